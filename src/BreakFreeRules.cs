@@ -1,0 +1,12 @@
+namespace RE4Ganados;
+
+public static class BreakFreeRules
+{
+    /// <summary>
+    /// Only these hold states can be broken; every other state refuses.
+    /// </summary>
+    public static bool Allowed(GanadoState state) => state is
+        GanadoState.Hold or GanadoState.RearHold or GanadoState.BombHold or
+        GanadoState.SpiderHold or GanadoState.SawHold or GanadoState.DogHold or
+        GanadoState.RegHold or GanadoState.RegCrawlHold;
+}
