@@ -10,3 +10,11 @@ public static class BreakFreeRules
         GanadoState.SpiderHold or GanadoState.SawHold or GanadoState.DogHold or
         GanadoState.RegHold or GanadoState.RegCrawlHold;
 }
+
+public static class GrabRules
+{
+    /// <summary>
+    /// At most one press counts per 1/30 s tick, so a repeated press in the same tick is dropped.
+    /// </summary>
+    public static bool AcceptPress(double now, double lastEscape) => now - lastEscape >= 1 / 30d;
+}

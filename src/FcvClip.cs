@@ -121,3 +121,10 @@ public sealed class FcvClip {
 		public Axis[] Axes = Array.Empty<Axis>();
 	}
 }
+
+/// <summary>
+/// Track kinds read from the id's low byte; the root track is kind 1.
+/// </summary>
+public static class AnimKind {
+	public const int Root = 1;
+}

@@ -161,7 +161,7 @@ public struct StatePacket {
         (int)Plaga <= (int)PlagaForm.Sprawl && double.IsFinite(CoreAttackAt) && CoreAttackAt>=-1 &&
         double.IsFinite(PlagaAt) && double.IsFinite(PoisonAt) && float.IsFinite(PoisonPosition.x) &&
         float.IsFinite(PoisonPosition.y) && float.IsFinite(PoisonPosition.z) && float.IsFinite(PoisonVelocity.x) &&
-        float.IsFinite(PoisonVelocity.y) && float.IsFinite(PoisonVelocity.z) && (int)Pool <= (int)GanadoPool.Regenerator &&
+        float.IsFinite(PoisonVelocity.y) && float.IsFinite(PoisonVelocity.z) && (int)Pool <= (int)GanadoPool.Facility &&
         GarradorRules.Valid(Pool,State,Loadout,Plaga) &&
         (Pool != GanadoPool.Colmillos || (Loadout==VillageWeapon.None && Plaga==PlagaForm.None &&
         ColmillosRules.IsDog(State))) && (Pool==GanadoPool.Colmillos || !ColmillosRules.IsDog(State)) &&

@@ -3,7 +3,6 @@ using System.Linq;
 using UnityEngine;
 using Unity.Netcode;
 using GameNetcodeStuff;
-using StateMachines;
 
 namespace RE4Ganados
 {
@@ -544,7 +543,7 @@ namespace RE4Ganados
                 case GanadoState.BombReload:
                 case GanadoState.BombThrow:
                 case GanadoState.TorchBreath:
-                case GanadoState.Axe:
+                case GanadoState.HoeThrust:
                 {
                     Stop();
                     var clip = GanadoRules.Clip(State, Variant);

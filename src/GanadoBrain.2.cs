@@ -4,7 +4,6 @@ using System;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
-using UnityEngine.InputSystem.UI;
 using GameNetcodeStuff;
 
 namespace RE4Ganados
@@ -39,17 +38,17 @@ namespace RE4Ganados
             {
                 Stop();
                 string clip=GanadoRules.Clip(State,Variant);
-                double offset=ChainsawRules.Offset(State);
+                double shift=ChainsawRules.Offset(State);
                 if(Target==null&&!contact){Set(GanadoState.Recover,now);return true;}
                 // The enemy turns toward the target only during the first 5 frames at 30 fps,
                 // about 0.17 s, at a rate of 168.75.
                 if(age<5/30.0&&Target!=null)Face(Target.transform.position,33750f/200f);
-                System.Numerics.Vector3 delta=MotionBank.ReactionStep(clip,Math.Max(0,previousAge)+offset,age+offset);
+                System.Numerics.Vector3 delta=MotionBank.ReactionStep(clip,Math.Max(0,previousAge)+shift,age+shift);
                 Vector3 move=Enemy.transform.TransformDirection(new Vector3(delta.X,delta.Y,delta.Z))*Plugin.Instance.ModelScale(Enemy.NetworkObjectId);
                 // Root motion is capped at 0.6 units per tick.
                 Enemy.agent.Move(Vector3.ClampMagnitude(move,.6f));
                 var sequence=MotionBank.Sequences[clip];
-                if(!contact&&Target!=null&&(sequence.Active(age+offset,1)||sequence.Crossed(previousAge+offset,age+offset,1))&&Clear(Target)&&Plugin.Instance.AxeContact(this,Target)&&!Plugin.Instance.Grabbed(Target))
+                if(!contact&&Target!=null&&(sequence.Active(age+shift,1)||sequence.Crossed(previousAge+shift,age+shift,1))&&Clear(Target)&&Plugin.Instance.AxeContact(this,Target)&&!Plugin.Instance.Grabbed(Target))
                 {
                     // A companion hit only marks contact. With contact set, a missing target no
                     // longer sends the enemy to Recover, and no second hit can land.
@@ -68,7 +67,7 @@ namespace RE4Ganados
                     return true;
                 }
                 previousAge=age;
-                if(age>=(MotionBank.Duration(clip)-offset)){NextAttack=now;Set(GanadoState.Walk,now);}
+                if(age>=(MotionBank.Duration(clip)-shift)){NextAttack=now;Set(GanadoState.Walk,now);}
                 return true;
             }
             if(State==GanadoState.SawHold||State==GanadoState.SawFatal)

@@ -71,11 +71,11 @@ namespace RE4Ganados
 				{
 					int weapon = nativeWeapon >= 0 ? nativeWeapon : (kind == ImpactKind.Blast ? 19 : kind == ImpactKind.Heavy ? 5 : kind == ImpactKind.Shotgun ? 7 : 1);
 					float distance = weaponDistance >= 0 ? weaponDistance : (from.HasValue ? Vector3.Distance(from.Value, Enemy.transform.position) : 0);
-					GanadoState? reaction = EnemyHitRules.ArmorBody(weapon, distance < 6, HitPoints < Plugin.Instance.StartingHealth * 0.5f, exposed, UnityEngine.Random.Range(0, 4), UnityEngine.Random.Range(0, 10));
-					if (reaction != null)
+					GanadoState? react = EnemyHitRules.ArmorBody(weapon, distance < 6, HitPoints < Plugin.Instance.StartingHealth * 0.5f, exposed, UnityEngine.Random.Range(0, 4), UnityEngine.Random.Range(0, 10));
+					if (react != null)
 					{
-						armorBreakPending = reaction == GanadoState.ArmorHeavy && !exposed && HitPoints < Plugin.Instance.StartingHealth * 0.5f;
-						ArmorReact(reaction.Value, now, from);
+						armorBreakPending = react == GanadoState.ArmorHeavy && !exposed && HitPoints < Plugin.Instance.StartingHealth * 0.5f;
+						ArmorReact(react.Value, now, from);
 					}
 				}
 				return;

@@ -2,7 +2,7 @@ using HarmonyLib;
 using UnityEngine;
 namespace RE4Ganados;
 public static class GanadoFactionRules{
- public static bool Ordinary(GanadoPool pool)=>pool is GanadoPool.Islanders or GanadoPool.SPStars or GanadoPool.Castle or GanadoPool.Facility;
+ public static bool Ordinary(GanadoPool pool)=>pool is GanadoPool.Day or GanadoPool.Night or GanadoPool.Mob or GanadoPool.Facility;
  /// <summary>
  /// Modes 1 and 2 force the theme. Any other mode hashes the seed into 1 or 2, and the same seed
  /// always gives the same theme.
@@ -59,13 +59,14 @@ public static class GanadoFactionRules{
  public const int FacilityLimit=5;
  public static bool Valid(GanadoPool pool,GanadoFaction faction,VillageWeapon weapon,uint anatomy){
   if(pool==GanadoPool.Facility&&!IndoorAllowed(weapon))return false;
-  if(faction>GanadoFaction.Zealot||(!Ordinary(pool)&&faction!=GanadoFaction.Village))return false;
+  if(faction>GanadoFaction.Soldier||(!Ordinary(pool)&&faction!=GanadoFaction.Village))return false;
   // Village returns here, before the anatomy bit check.
   if(faction==GanadoFaction.Village)return pool!=GanadoPool.Facility&&!(weapon is VillageWeapon.Scythe or VillageWeapon.Crossbow or VillageWeapon.Flail or VillageWeapon.Rocket or VillageWeapon.StunRod or VillageWeapon.Hammer);
   if((anatomy&~(Planks|Shield|Helmet))!=0)return false;
   return faction==GanadoFaction.Zealot?weapon is VillageWeapon.None or VillageWeapon.Scythe or VillageWeapon.Torch or VillageWeapon.Crossbow or VillageWeapon.Dynamite or VillageWeapon.Flail or VillageWeapon.Rocket:weapon is VillageWeapon.None or VillageWeapon.Hatchet or VillageWeapon.Crossbow or VillageWeapon.Dynamite or VillageWeapon.Flail or VillageWeapon.Rocket or VillageWeapon.StunRod or VillageWeapon.Hammer;
  }
 }
+public static class GanadoAnatomyFlags{public const uint Helmet=GanadoFactionRules.Helmet;}
 public sealed class GanadoShieldRules{
  int hits;public uint Broken{get;private set;}public bool Destroyed{get;private set;}
  /// <summary>

@@ -1,6 +1,36 @@
 using System;
 // Pure combat vocabulary used by the game patches; no game or Unity API dependencies.
 namespace RE4Ganados;
+/// <summary>
+/// Sent as one byte, so Grd173 stays last and below 256. Ranges tested by order hold exactly their
+/// family: ForwardKnockdown..GetUpFront ignore hits, PropaneSwing..HammerHold attack,
+/// Confused..ParasiteReturn keep village clips for factions, then every Dog, Faction, Reg (with
+/// RegGetUp, RegDead right after RegDownIdle), iron maiden and Armor state (ArmorDead last before
+/// ArmorFrozen).
+/// </summary>
+public enum GanadoState:byte{
+ Idle,Walk,Run,Wait,Search,Investigate,Alert,IdleTurn,Recover,RetrieveWeapon,PickupWeapon,HideSide,GuardWalk,
+ Grab,Hold,GrabEscape,RearEscape,AxeSwing,AxeThrow,NeckThrowOff,NeckEscape,AshleyLift,AshleyCarry,AshleyExit,SawStart,
+ Flinch,BackFlinch,Disarm,HeadStagger,LegFlinch,LegPain,LegStagger,LegCollapse,FlashStagger,FlashRecover,FlashRecoverEnd,
+ Knockdown,GetUp,RunStumble,RunTrip,KneeFall,DownHitFront,DownHitBack,ForwardKnockdown,GetUpFront,
+ Dead,DeadFront,DeadBack,DeadRun,DeadBlownFront,DeadBlownBack,DeadLadderFall,
+ PropaneSwing,HoeThrust,TorchBreath,Ignite,BombReload,BombThrow,DashGrab,RearHold,BombHold,Dodge,Guard,Threat,LadderMount,
+ LadderClimb,LadderTop,LadderFall,LadderLand,SawSwing,SawCritical,SawHold,SawFatal,SawEscape,SawRelease,HammerHold,
+ Confused,PlagaEmerge,PlagaIdle,PlagaWalk,PlagaAttack,PlagaThrow,PlagaPull,PlagaHurt,PlagaHitReact,PlagaPowerHurt,PlagaDie,ParasiteReturn,
+ SpiderIdle,SpiderWalk,SpiderRun,SpiderTurn,SpiderLeap,SpiderLand,SpiderGetUp,SpiderHold,SpiderFlinch,SpiderBlown,SpiderBurn,SpiderDie,SpiderFriendly,
+ GarradorIdle,GarradorInvestigate,GarradorWindup,GarradorCharge,GarradorStagger,GarradorRecover,GarradorRecoverWait,GarradorFatal,
+ DogSpawn,DogIdle,DogTurn,DogRunAbout,DogRun,DogThreat,DogEscape,DogDodge,DogPounce,DogJump,DogCatch,DogHold,DogRelease,DogFatal,
+ DogFlinch,DogBlown,DogGetUp,DogGrow,DogDead,DogLash,DogLashHold,
+ FactionMelee,FactionShield,FactionScythe,FactionBowRaise,FactionBowAim,FactionBowFire,FactionBowReload,FactionBowLower,
+ FactionRocketRaise,FactionRocketAim,FactionRocketFire,FactionRocketLower,FactionScytheThrow,
+ RegIdle,RegWalk,RegRun,RegTurn,RegThreat,RegSwing,RegCatch,RegLongCatch,RegHold,RegRelease,RegFatal,RegLeap,RegCrawl,RegCrawlHold,
+ RegCrawlRelease,RegFall,RegFlinch,RegWeakHit,RegGrowArm,RegGrowLeg,RegDownIdle,RegGetUp,RegDead,
+ RegSpine,RegDownSpine,RegImpale,RegImpaleFatal,RegPull,RegLostCatch,RegCrawlFatal,
+ ArmorIdle,ArmorWalk,ArmorRun,ArmorTurn,ArmorSwing,ArmorKick,ArmorCoreAttack,ArmorHead,ArmorFlinch,ArmorHeavy,ArmorStagger,ArmorBreak,
+ ArmorDead,ArmorFrozen,Grd173
+}
+public enum HitRegion:byte{Body,Head,Torso,Leg,LeftArm,RightArm,Parasite,Shield,Ground}
+public enum ImpactKind:byte{Bullet,Shotgun,Heavy,Blast,Light,Melee}
 
 /// <summary>
 /// Combat rules that return only the values they compute. Every state test below is a plain set

@@ -7,6 +7,7 @@ using GameNetcodeStuff;
 using UnityEngine;
 using UnityEngine.Rendering.HighDefinition;
 using Vector3 = UnityEngine.Vector3;
+using Quaternion = UnityEngine.Quaternion;
 
 namespace RE4Ganados;
 
@@ -625,3 +626,8 @@ public sealed class IndoorPresentation
         UnityEngine.Object.Destroy(baked);
     }
 }
+
+/// <summary>
+/// Marks the iron variant's model; it holds nothing.
+/// </summary>
+public sealed class IronMaidenIdentity : MonoBehaviour { }

@@ -51,6 +51,7 @@ namespace RE4Ganados
             state==GanadoState.RegHold||state==GanadoState.RegRelease||state==GanadoState.RegFatal||
             state==GanadoState.RegCrawlHold||state==GanadoState.RegCrawlRelease||
             state==GanadoState.RegPull||state==GanadoState.RegCrawlFatal;
+        public static bool Catching(GanadoState state)=>state==GanadoState.RegCatch||state==GanadoState.RegLongCatch;
         public static bool Locomotion(GanadoState state)=>state==GanadoState.RegWalk||state==GanadoState.RegRun||
             state==GanadoState.RegCrawl||state==GanadoState.ArmorWalk||state==GanadoState.ArmorRun;
         public static bool Loop(GanadoState state)=>Locomotion(state)||state==GanadoState.RegIdle||

@@ -199,7 +199,7 @@ namespace RE4Ganados
             }
             if(value==PlagaForm.Biter&&root!=null)root.transform.localRotation=Quaternion.identity;
             if(crawler&&(state==GanadoState.SpiderWalk||state==GanadoState.SpiderRun))
-                motion.Play(state,playback,variant);
+                motion.Play(state,playback,variant,Plugin.Now-age);
             else motion.SampleRole(role,playback,loop);
             if(crawler)
             {
@@ -293,6 +293,11 @@ namespace RE4Ganados
             return false;
         }
     }
+    /// <summary>
+    /// 1-3 are the attached forms and Sprawl stays last; Human is the host without a parasite.
+    /// </summary>
+    public enum PlagaForm : byte { None, Blade, Biter, Spider, Crawler, SpiderEmpty, Mantis, Sprawl, Human = None }
+    public enum PlagaCore { None }
     public static class PlagaRules
     {
         public const int HostHealth=3000;public const int CrawlerHealth=1000;

@@ -9,7 +9,6 @@ using System.Linq;
 using System.Numerics;
 using System.Reflection.Emit;
 using Unity.Collections;
-using Unity.Collections.LowLevel.Unsafe;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;

@@ -13,8 +13,6 @@ using HarmonyLib;
 using BepInEx.Configuration;
 using GameNetcodeStuff;
 using UnityEngine.AI;
-using UnityEngine.Networking;
-using Unity.Netcode.Components;
 using Newtonsoft.Json;
 using Object = UnityEngine.Object;
 using System.Text.RegularExpressions;

@@ -70,7 +70,7 @@ namespace RE4Ganados
                 RoundManager rounds = RoundManager.Instance;
                 if (round == null || rounds == null) return;
 
-                TemporaryIndoorTest.Input();
+                TemporaryIndoorTest.Input();TemporaryPlagaTest.Input();TemporaryChainsawTest.Input();TemporaryColmillosTest.Input();
                 if (network.IsHost) SpawnEcology.Tick(rounds, round);
 
                 // Iterates a copy because the host branch below removes ids from marked while
@@ -136,7 +136,7 @@ namespace RE4Ganados
                             RestOffset = model.transform.localPosition, Rig = model.GetComponent<Re4Rig>(), Motion = new OriginalMotion(model.GetComponent<Re4Rig>()),
                             Hurtboxes = barrier, Hitbox = barrier.Root, Hidden = hidden };
                         if (native.Faction != GanadoFaction.Ganados) visual.FactionGear = new FactionEquipment(native, model);
-                        if (native.Loadout != LoadoutTier.None) visual.Weapon = new GanadoWeapon(model.GetComponent<Re4Rig>(), native.Loadout);
+                        if (native.Loadout != VillageWeapon.None) visual.Weapon = new GanadoWeapon(model.GetComponent<Re4Rig>(), native.Loadout);
                         visual.Renderers = model.GetComponentsInChildren<Renderer>(true);
                         visual.Ground = IndoorRules.Pool(native.Pool) || native.Pool == GanadoPool.Colmillos || SpawnRules.Crawler(native.Pool) ? null : new GanadoGrounding(model.GetComponent<Re4Rig>());
                         if (IndoorRules.Pool(native.Pool)) visual.Indoor = new IndoorPresentation(native.Pool, model, visual.Motion, id);
@@ -151,7 +151,7 @@ namespace RE4Ganados
                             native.Pool == GanadoPool.Armadura ? GanadoState.ArmorIdle :
                             native.Pool == GanadoPool.Colmillos ? GanadoState.DogIdle : GanadoState.Idle, Pool = native.Pool,
                             Loadout = native.Loadout, Faction = native.Faction, PoseFrame = -1, WeaponScale = ModelScale(id), Health = native.enemyHP,
-                            Id = id, Position = native.transform.position, Started = Now, Armed = native.Loadout != LoadoutTier.None };
+                            Id = id, Position = native.transform.position, Started = Now, Armed = native.Loadout != VillageWeapon.None };
                         // Only the host gets a brain; on clients Brain stays null, so every
                         // brain-driven call below does nothing there.
                         if (network.IsHost) visual.Brain = new GanadoBrain(native);
@@ -252,7 +252,7 @@ namespace RE4Ganados
         {
             // Enemies with an exposed plaga are never kickable.
             if (v.Enemy == null || v.Enemy.Pool == GanadoPool.Garrador || IndoorRules.Pool(v.Enemy.Pool) || v.Enemy.Pool == GanadoPool.Colmillos || v.Enemy.isEnemyDead ||
-                (v.Brain?.Plaga ?? v.State.Plaga) != PlagaKind.None) return false;
+                (v.Brain?.Plaga ?? v.State.Plaga) != PlagaForm.None) return false;
             GanadoState state = v.Brain?.State ?? v.State.State;
             double elapsed = Now - (v.Brain?.Started ?? v.State.Started);
             int variant = v.Brain?.Variant ?? v.State.Variant;

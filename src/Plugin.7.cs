@@ -1,4 +1,4 @@
-using BepInEx; using BepInEx.Configuration; using System; using System.Collections.Generic; using System.Linq; using System.Reflection; using GameNetcodeStuff; using HarmonyLib; using UnityEngine; using Unity.Netcode; using Unity.Netcode.Components;
+using BepInEx; using BepInEx.Configuration; using System; using System.Collections.Generic; using System.Linq; using System.Reflection; using GameNetcodeStuff; using HarmonyLib; using UnityEngine; using Unity.Netcode;
 
 namespace RE4Ganados;
 public sealed partial class Plugin : BaseUnityPlugin {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections;
 using BepInEx;
 using BepInEx.Configuration;
-using Dawn.Utils;
 using GameNetcodeStuff;
 using HarmonyLib;
 using Newtonsoft.Json;
@@ -42,7 +41,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     private float[] indoorRays = Array.Empty<float>();
     private readonly List<StatePacket> snapshots = new();
     private readonly Dictionary<ulong, StatePacket> reliableState = new();
-    private readonly List<(Vector3 Origin, float Radius, PlayerControllerB Source, PlayerControllerB Killer)> crawlers = new();
+    private readonly List<(Vector3 point, float yaw, PlayerControllerB target, PlayerControllerB owner)> crawlers = new();
     private readonly Dictionary<ulong, uint> lastDamage = new();
     private readonly FrameGate ticks = new();
     private readonly FrameGate lateTicks = new();

@@ -1,5 +1,7 @@
 namespace RE4Ganados;
 
+public enum RegeneratorReaction { None, Normal, Big, Down, DownJump }
+
 /// <summary>Selects the Regenerator's hit reactions and their clips by weapon
 /// code.</summary>
 public static class RegeneratorReactionRules

@@ -56,7 +56,7 @@ internal static class SpawnEcology {
    if(!Plugin.Instance.EncountersEnabled||(arrival.Pool==GanadoPool.Day)==Night)continue;
    if(time>.94f)continue;
    double chance=.5;
-   if(arrival.Roll>=chance){Plugin.Log($"Ganado {arrival.Pool} arrival skipped: arrival chance {chance:F2}.");continue;}
+   if(arrival.Selection>=chance){Plugin.Log($"Ganado {arrival.Pool} arrival skipped: arrival chance {chance:F2}.");continue;}
    // Only Day and Night pool enemies count against the cap.
    int alive=manager.SpawnedEnemies.Count(e=>Live(e)&&e is GanadoEnemy g&&(g.Pool==GanadoPool.Day||g.Pool==GanadoPool.Night));
    if(alive>=ambientLimit)continue;

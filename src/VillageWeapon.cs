@@ -9,6 +9,13 @@ using UnityEngine.Rendering.HighDefinition;
 
 namespace RE4Ganados
 {
+    // Sent as one byte and packed in five bits of a faction variant, so every value stays below 32.
+    public enum VillageWeapon : byte
+    {
+        None, Hoe, Hatchet, Sickle, Chainsaw, Bucket, Scythe, Torch, Crossbow, Dynamite, Flail, Rocket,
+        StunRod, Hammer, Axe, Club, Knife, DoubleSword, TwoArmed
+    }
+
     internal static class VillageFlame
     {
         private static Material softFire;
@@ -140,6 +147,49 @@ namespace RE4Ganados
             glow.intensity = torch ? .8f : .1f;
             system.Play();
             return flame;
+        }
+    }
+
+    // A short dark red spray where a head is lost, built like the torch flame. The object and its
+    // particles are gone after a quarter second.
+    public static class HeadLossEffects
+    {
+        private static Material blood;
+
+        public static void Burst(Vector3 position)
+        {
+            GameObject burst = new GameObject("Head loss burst");
+            burst.transform.position = position;
+            // The cone emits along local +Z; this turns it upward.
+            burst.transform.rotation = Quaternion.Euler(-90f, 0f, 0f);
+            ParticleSystem system = burst.AddComponent<ParticleSystem>();
+            system.Stop();
+            ParticleSystem.MainModule main = system.main;
+            main.loop = false;
+            main.startLifetime = .25f;
+            main.startSpeed = 3f;
+            main.startSize = .06f;
+            main.startColor = new Color(.35f, 0f, 0f, 1f);
+            main.maxParticles = 64;
+            main.simulationSpace = ParticleSystemSimulationSpace.World;
+            ParticleSystem.EmissionModule emission = system.emission;
+            emission.rateOverTime = 240f;
+            ParticleSystem.ShapeModule shape = system.shape;
+            shape.shapeType = ParticleSystemShapeType.Cone;
+            shape.angle = 35f;
+            shape.radius = .05f;
+            // One unlit material is shared by every burst, as the projected flame shares its own.
+            if (blood == null)
+            {
+                Shader shader = Shader.Find("HDRP/Unlit") ?? Shader.Find("Unlit/Color");
+                blood = new Material(shader);
+                if (blood.HasProperty("_UnlitColor")) blood.SetColor("_UnlitColor", new Color(.35f, 0f, 0f));
+                if (shader.name.StartsWith("HDRP/")) HDMaterial.ValidateMaterial(blood);
+                UnityEngine.Object.DontDestroyOnLoad(blood);
+            }
+            burst.GetComponent<ParticleSystemRenderer>().sharedMaterial = blood;
+            system.Play();
+            UnityEngine.Object.Destroy(burst, .25f);
         }
     }
 
