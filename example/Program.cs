@@ -1,0 +1,210 @@
+// The start: a console program that does the loader's part (loads the plug-in as BepInEx would) and
+// the game's part (a small landed moon, the network as host, the round's spawners and clock), then
+// plays what a player gives on the command line and prints a summary.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using GameNetcodeStuff;
+using RE4Ganados;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.AI;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
+
+namespace Example;
+
+public sealed class Options
+{
+    public float Seconds = 60, Time = .3f;
+    public int Seed = 1234, Players = 1;
+    public string Config = Path.Combine(Path.GetTempPath(), "re4ganados-example", "config"), Risk = "B";
+    public Vector3 At = new(0, 0, -30);
+    public readonly List<(float at, string keys)> Keys = new();
+    public readonly List<(float at, Vector2 move)> Moves = new();
+    public readonly List<(float at, int force)> Hits = new();
+    public readonly List<float> Grenades = new();
+    public readonly List<string> With = new();
+
+    static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+    static (float, string) At2(string s) { int i = s.LastIndexOf('@'); return (F(s[(i + 1)..]), s[..i]); }
+    public static Options Parse(string[] args)
+    {
+        var o = new Options();
+        for (int i = 0; i + 1 < args.Length; i += 2)
+        {
+            string v = args[i + 1];
+            switch (args[i])
+            {
+                case "--seconds": o.Seconds = F(v); break;
+                case "--seed": o.Seed = int.Parse(v); break;
+                case "--time": o.Time = F(v); break;
+                case "--risk": o.Risk = v; break;
+                case "--players": o.Players = int.Parse(v); break;
+                case "--config": o.Config = v; break;
+                case "--at": { var p = v.Split(',').Select(F).ToArray(); o.At = new Vector3(p[0], 0, p[1]); break; }
+                case "--key": o.Keys.Add(At2(v)); break;
+                case "--move": { var (t, m) = At2(v); var p = m.Split(',').Select(F).ToArray(); o.Moves.Add((t, new Vector2(p[0], p[1]))); break; }
+                case "--hit": { var (t, f) = At2(v); o.Hits.Add((t, int.Parse(f))); break; }
+                case "--grenade": o.Grenades.Add(F(v)); break;
+                case "--with": o.With.Add(v); break;
+                default: throw new ArgumentException("unknown option " + args[i]);
+            }
+        }
+        return o;
+    }
+}
+
+public sealed class World
+{
+    public readonly Options Options;
+    public Plugin Plugin;
+    public NetworkManager Network;
+    public SelectableLevel Level;
+    public PlayerControllerB Local;
+    public readonly List<PlayerControllerB> Players = new();
+    public float Elapsed;
+    int hour = -1;
+    readonly List<KeyControl> held = new();
+
+    public World(Options options) => Options = options;
+
+    // The loader: a config folder, then the plug-in created on a GameObject with its DLL as its location.
+    public void Load()
+    {
+        Directory.CreateDirectory(Options.Config);
+        Paths.ConfigPath = Options.Config;
+        Plugin = Chainloader.Load<Plugin>(typeof(Plugin).Assembly.Location);
+    }
+
+    // The game: ground, ship, AI nodes, players, the network as host, and the landing.
+    public void Build()
+    {
+        NavMesh.AddGround(new Bounds(new Vector3(0, -.5f, 0), new Vector3(400, 1, 400)));
+        var ground = new GameObject("Ground") { layer = 8 }.AddComponent<BoxCollider>();
+        ground.center = new Vector3(0, -.5f, 0); ground.size = new Vector3(400, 1, 400);
+        var game = new GameObject("Game");
+        game.AddComponent<RoundManager>(); game.AddComponent<TimeOfDay>(); game.AddComponent<HUDManager>(); game.AddComponent<GameNetworkManager>();
+        new GameObject("Ship").AddComponent<StartOfRound>();
+        for (int i = 0; i < 12; i++) Node("OutsideAINode", Quaternion.Euler(0, i * 30, 0) * Vector3.forward * (40 + i % 3 * 20));
+        for (int i = 0; i < 6; i++) Node("AINode", new Vector3(150 + i % 3 * 10, 0, 150 + i / 3 * 10));
+        Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+        Network.StartHost();
+        for (int i = 0; i < Options.Players; i++)
+        {
+            var body = new GameObject("Player " + i);
+            body.AddComponent<NetworkObject>().OwnerClientId = (ulong)i;
+            body.transform.position = Options.At + new Vector3(i * 2, 0, 0);
+            var player = body.AddComponent<PlayerControllerB>();
+            player.actualClientId = (ulong)i;
+            Players.Add(player);
+        }
+        Local = Players[0];
+        StartOfRound.Instance.allPlayerScripts = Players.ToArray();
+        GameNetworkManager.Instance.localPlayerController = Local;
+        Level = ScriptableObject.CreateInstance<SelectableLevel>();
+        Level.sceneName = "Example moon"; Level.riskLevel = Options.Risk; Level.maxOutsideEnemyPowerCount = 8; Level.maxEnemyPowerCount = 10;
+        Level.OutsideEnemies.Add(new SpawnableEnemyWithRarity(Native("Forest giant", 3, true), 30));
+        StartOfRound.Instance.Land(Level, Options.Seed);
+        TimeOfDay.Instance.normalizedTimeOfDay = Options.Time;
+    }
+
+    static void Node(string tag, Vector3 at) => new GameObject(tag) { tag = tag }.transform.position = at;
+
+    // A game enemy of its own, so the moon's outdoor list has a major threat beside the plug-in's entries.
+    static EnemyType Native(string name, float power, bool outside)
+    {
+        var type = ScriptableObject.CreateInstance<EnemyType>();
+        type.name = name; type.PowerLevel = power; type.isOutsideEnemy = outside; type.MaxCount = 1;
+        var prefab = new GameObject(name); prefab.AddComponent<NetworkObject>(); prefab.AddComponent<ForestGiantAI>(); prefab.SetActive(false);
+        UnityEngine.Object.DontDestroyOnLoad(prefab);
+        type.enemyPrefab = prefab;
+        return type;
+    }
+
+    public static World Start(Options options) { var world = new World(options); world.Load(); world.Build(); return world; }
+
+    // One frame: the player's input due now, the engine's frame, then the game's hourly spawners.
+    public void Frame()
+    {
+        foreach (var key in held) key.Release();
+        held.Clear();
+        foreach (var (at, keys) in Options.Keys.Where(k => Due(k.at)))
+            foreach (string name in keys.Split('+')) { var key = Key(name); key.Press(); held.Add(key); }
+        foreach (var (at, move) in Options.Moves.Where(m => Due(m.at))) Local.moveInputVector = move;
+        foreach (var (at, force) in Options.Hits.Where(h => Due(h.at))) Hit(force);
+        foreach (float at in Options.Grenades.Where(Due)) Grenade();
+        Engine.Frame();
+        Elapsed += Engine.Step;
+        int now = (int)(TimeOfDay.Instance.normalizedTimeOfDay * 18);
+        if (now != hour && StartOfRound.Instance.shipHasLanded && !StartOfRound.Instance.shipIsLeaving)
+        {
+            hour = now;
+            RoundManager.Instance.SpawnRandomOutsideEnemy(RoundManager.Instance.outsideAINodes, TimeOfDay.Instance.normalizedTimeOfDay);
+            RoundManager.Instance.SpawnInsideEnemy();
+        }
+    }
+
+    bool Due(float at) => at >= Elapsed && at < Elapsed + Engine.Step;
+
+    static KeyControl Key(string name) => name.ToUpperInvariant() switch
+    {
+        "F9" => Keyboard.current.f9Key, "F10" => Keyboard.current.f10Key, "F11" => Keyboard.current.f11Key,
+        "F12" => Keyboard.current.f12Key, "Q" => Keyboard.current.qKey, _ => throw new ArgumentException("unknown key " + name)
+    };
+
+    public void Run(float seconds) { for (float end = Elapsed + seconds; Elapsed < end;) Frame(); }
+
+    public IEnumerable<GanadoEnemy> Enemies => Network.SpawnManager.SpawnedObjects.Values.Select(o => o.GetComponent<GanadoEnemy>()).Where(e => e != null);
+
+    public GanadoEnemy Nearest => Enemies.Where(e => !e.isEnemyDead).OrderBy(e => Vector3.Distance(e.transform.position, Local.transform.position)).FirstOrDefault();
+
+    // A shot through the game's hit path: the hittable on the nearest enemy's collider.
+    public bool Hit(int force)
+    {
+        var enemy = Nearest;
+        var target = enemy?.GetComponentsInChildren<Collider>(true).Select(c => c.GetComponent<IHittable>()).FirstOrDefault(h => h != null);
+        return target != null && target.Hit(force, (enemy.transform.position - Local.transform.position).normalized, Local, true, -1);
+    }
+
+    public void Grenade() { var enemy = Nearest; if (enemy != null) StunGrenadeItem.StunExplosion(enemy.transform.position, true, 1, 5, 1, false, null, Local); }
+
+    // What the host's brain or the replicated state says of an enemy: (state, health).
+    public (string state, float health) Inspect(GanadoEnemy enemy)
+    {
+        var visuals = (System.Collections.IDictionary)typeof(Plugin).GetField("visuals", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Plugin);
+        object visual = visuals.Contains(enemy.NetworkObjectId) ? visuals[enemy.NetworkObjectId] : null;
+        object brain = visual?.GetType().GetField("Brain").GetValue(visual);
+        if (brain == null) return (visual == null ? "unbuilt" : ((StatePacket)visual.GetType().GetField("State").GetValue(visual)).State.ToString(), enemy.enemyHP);
+        var pool = (HealthPool)brain.GetType().GetField("hitPoints", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(brain);
+        return (((GanadoBrain)brain).State.ToString(), pool?.Remaining ?? enemy.enemyHP);
+    }
+
+    public string Summary()
+    {
+        var lines = new List<string> { "== Summary ==" };
+        foreach (var e in Enemies.OrderBy(e => e.NetworkObjectId))
+        {
+            var (state, health) = Inspect(e);
+            var p = e.transform.position;
+            lines.Add(FormattableString.Invariant($"enemy {e.NetworkObjectId}: pool {e.Pool}, faction {e.Faction}, weapon {e.Loadout}, state {state}, health {health:0.##}{(e.isEnemyDead ? " (dead)" : "")}, at ({p.x:0.0}, {p.y:0.0}, {p.z:0.0})"));
+        }
+        foreach (var p in Players)
+            lines.Add($"player {p.actualClientId}: health {p.health}, {(p.isPlayerDead ? "dead" : "alive")}{(p.inSpecialInteractAnimation ? ", held" : "")}");
+        foreach (string file in Directory.GetFiles(Options.Config, "*.cfg")) lines.Add("config written: " + file);
+        return string.Join(Environment.NewLine, lines);
+    }
+
+    public static int Main(string[] args)
+    {
+        var world = Start(Options.Parse(args));
+        world.Run(world.Options.Seconds);
+        Console.WriteLine(world.Summary());
+        return 0;
+    }
+}
