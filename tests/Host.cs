@@ -1,0 +1,22 @@
+using System;
+using System.IO;
+using BepInEx.Bootstrap;
+using Example;
+using UnityEngine;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// The tests' host: the example's world with the plug-in loaded, fresh for each test.
+static class Host
+{
+    public static World Start(Action<Options> set = null, bool build = true)
+    {
+        Engine.Reset(); Chainloader.PluginInfos.Clear();
+        var options = new Options { Config = Path.Combine(Path.GetTempPath(), "re4ganados-tests", Guid.NewGuid().ToString("N")) };
+        set?.Invoke(options);
+        var world = new World(options);
+        world.Load();
+        if (build) world.Build();
+        return world;
+    }
+}
