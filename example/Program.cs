@@ -22,7 +22,7 @@ namespace Example;
 public sealed class Options
 {
     public float Seconds = 60, Time = .3f;
-    public int Seed = 1234, Players = 1;
+    public int Seed = 1234, Players = 1, Host, Client;
     public string Config = Path.Combine(Path.GetTempPath(), "re4ganados-example", "config"), Risk = "B";
     public Vector3 At = new(0, 0, -30);
     public readonly List<(float at, string keys)> Keys = new();
@@ -53,6 +53,8 @@ public sealed class Options
                 case "--hit": { var (t, f) = At2(v); o.Hits.Add((t, int.Parse(f))); break; }
                 case "--grenade": o.Grenades.Add(F(v)); break;
                 case "--with": o.With.Add(v); break;
+                case "--host": o.Host = int.Parse(v); break;
+                case "--client": o.Client = int.Parse(v); break;
                 default: throw new ArgumentException("unknown option " + args[i]);
             }
         }
@@ -71,6 +73,7 @@ public sealed class World
     public float Elapsed;
     int hour = -1;
     readonly List<KeyControl> held = new();
+    readonly System.Diagnostics.Stopwatch clock = new();
 
     public World(Options options) => Options = options;
 
@@ -79,6 +82,9 @@ public sealed class World
     {
         Directory.CreateDirectory(Options.Config);
         Paths.ConfigPath = Options.Config;
+        // Asked-for plug-ins the plug-in soft-depends on load first, as BepInEx orders them.
+        foreach (string name in Options.With)
+            Chainloader.Load(name switch { "dawnlib" => typeof(Dawn.DawnLibPlugin), "companion" => typeof(RE4Company.CompanionPlugin), _ => throw new ArgumentException("unknown plug-in " + name) }, typeof(Engine).Assembly.Location);
         Plugin = Chainloader.Load<Plugin>(typeof(Plugin).Assembly.Location);
     }
 
@@ -94,17 +100,21 @@ public sealed class World
         for (int i = 0; i < 12; i++) Node("OutsideAINode", Quaternion.Euler(0, i * 30, 0) * Vector3.forward * (40 + i % 3 * 20));
         for (int i = 0; i < 6; i++) Node("AINode", new Vector3(150 + i % 3 * 10, 0, 150 + i / 3 * 10));
         Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
-        Network.StartHost();
-        for (int i = 0; i < Options.Players; i++)
+        // As host or client of a host on 127.0.0.1 (port 0: in this process); a client waits up to 10 s for its host.
+        Network.Port = Options.Host + Options.Client;
+        for (int tries = 0; !(Options.Client > 0 ? Network.StartClient() : Network.StartHost()); tries++)
+            if (tries < 100) System.Threading.Thread.Sleep(100); else throw new InvalidOperationException("no host on 127.0.0.1:" + Network.Port);
+        // Across processes each peer has its own player; the others are slots that the game's player sync fills.
+        for (int i = 0; i < (Network.Port > 0 ? Math.Max(2, Options.Players) : Options.Players); i++)
         {
             var body = new GameObject("Player " + i);
             body.AddComponent<NetworkObject>().OwnerClientId = (ulong)i;
-            body.transform.position = Options.At + new Vector3(i * 2, 0, 0);
+            body.transform.position = Options.At + new Vector3((i - (int)Network.LocalClientId) * 2, 0, 0);
             var player = body.AddComponent<PlayerControllerB>();
-            player.actualClientId = (ulong)i;
+            player.actualClientId = (ulong)i; player.isPlayerControlled = Network.Port == 0 || player.IsOwner;
             Players.Add(player);
         }
-        Local = Players[0];
+        Local = Players[(int)Network.LocalClientId];
         StartOfRound.Instance.allPlayerScripts = Players.ToArray();
         GameNetworkManager.Instance.localPlayerController = Local;
         Level = ScriptableObject.CreateInstance<SelectableLevel>();
@@ -123,7 +133,7 @@ public sealed class World
         type.name = name; type.PowerLevel = power; type.isOutsideEnemy = outside; type.MaxCount = 1;
         var prefab = new GameObject(name); prefab.AddComponent<NetworkObject>(); prefab.AddComponent<ForestGiantAI>(); prefab.SetActive(false);
         UnityEngine.Object.DontDestroyOnLoad(prefab);
-        type.enemyPrefab = prefab;
+        type.enemyPrefab = prefab; NetworkManager.Singleton.AddNetworkPrefab(prefab);
         return type;
     }
 
@@ -132,6 +142,8 @@ public sealed class World
     // One frame: the player's input due now, the engine's frame, then the game's hourly spawners.
     public void Frame()
     {
+        // Across processes, frames keep to the wall clock so that the peers' times agree.
+        if (Network.Port > 0) { clock.Start(); System.Threading.Thread.Sleep(Math.Max(0, (int)(Elapsed * 1000 - clock.ElapsedMilliseconds))); }
         foreach (var key in held) key.Release();
         held.Clear();
         foreach (var (at, keys) in Options.Keys.Where(k => Due(k.at)))
@@ -142,7 +154,7 @@ public sealed class World
         Engine.Frame();
         Elapsed += Engine.Step;
         int now = (int)(TimeOfDay.Instance.normalizedTimeOfDay * 18);
-        if (now != hour && StartOfRound.Instance.shipHasLanded && !StartOfRound.Instance.shipIsLeaving)
+        if (now != hour && Network.IsServer && StartOfRound.Instance.shipHasLanded && !StartOfRound.Instance.shipIsLeaving)
         {
             hour = now;
             RoundManager.Instance.SpawnRandomOutsideEnemy(RoundManager.Instance.outsideAINodes, TimeOfDay.Instance.normalizedTimeOfDay);
@@ -164,10 +176,12 @@ public sealed class World
 
     public GanadoEnemy Nearest => Enemies.Where(e => !e.isEnemyDead).OrderBy(e => Vector3.Distance(e.transform.position, Local.transform.position)).FirstOrDefault();
 
-    // A shot through the game's hit path: the hittable on the nearest enemy's collider.
-    public bool Hit(int force)
+    // A shot through the game's hit path: the hittable on the nearest enemy's collider; with the companion, a shot or swing at it sent to its director.
+    public bool Hit(int force, bool melee = false)
     {
         var enemy = Nearest;
+        if (enemy != null && Options.With.Contains("companion"))
+            return RE4Company.Controller.SendCombat(Local, enemy.transform.position + Vector3.up - RE4Company.Controller.CombatOrigin(Local), force, melee);
         var target = enemy?.GetComponentsInChildren<Collider>(true).Select(c => c.GetComponent<IHittable>()).FirstOrDefault(h => h != null);
         return target != null && target.Hit(force, (enemy.transform.position - Local.transform.position).normalized, Local, true, -1);
     }
@@ -180,7 +194,8 @@ public sealed class World
         var visuals = (System.Collections.IDictionary)typeof(Plugin).GetField("visuals", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Plugin);
         object visual = visuals.Contains(enemy.NetworkObjectId) ? visuals[enemy.NetworkObjectId] : null;
         object brain = visual?.GetType().GetField("Brain").GetValue(visual);
-        if (brain == null) return (visual == null ? "unbuilt" : ((StatePacket)visual.GetType().GetField("State").GetValue(visual)).State.ToString(), enemy.enemyHP);
+        var packet = visual == null ? default : (StatePacket)visual.GetType().GetField("State").GetValue(visual);
+        if (brain == null) return (visual == null ? "unbuilt" : packet.State.ToString(), visual == null ? enemy.enemyHP : packet.RemainingHealth);
         var pool = (HealthPool)brain.GetType().GetField("hitPoints", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(brain);
         return (((GanadoBrain)brain).State.ToString(), pool?.Remaining ?? enemy.enemyHP);
     }
@@ -197,6 +212,9 @@ public sealed class World
         foreach (var p in Players)
             lines.Add($"player {p.actualClientId}: health {p.health}, {(p.isPlayerDead ? "dead" : "alive")}{(p.inSpecialInteractAnimation ? ", held" : "")}");
         foreach (string file in Directory.GetFiles(Options.Config, "*.cfg")) lines.Add("config written: " + file);
+        // The settings in force: on a client, the host's once they have arrived.
+        var sync = typeof(Plugin).Assembly.GetType("RE4Ganados.EnemySettings"); object settings = sync.GetProperty("Current").GetValue(null);
+        lines.Add($"settings{(Network.IsServer ? "" : (bool)sync.GetProperty("Synchronized").GetValue(null) ? " from host" : " (not synced)")}: " + string.Join(", ", settings.GetType().GetFields().Select(f => $"{f.Name} {f.GetValue(settings)}")));
         return string.Join(Environment.NewLine, lines);
     }
 

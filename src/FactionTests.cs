@@ -8,14 +8,14 @@ public static class FactionTestRules {
 	/// Faction and weapon pairs that At cycles through. The Ordinary faction has none.
 	/// </summary>
 	static readonly (GanadoFaction Faction, VillageWeapon Weapon)[] rows = {
-		(GanadoFaction.Zealot,VillageWeapon.Flail),(GanadoFaction.Zealot,VillageWeapon.TwoArmed),
-		(GanadoFaction.Zealot,VillageWeapon.Knife),(GanadoFaction.Zealot,VillageWeapon.Scythe),
-		(GanadoFaction.Zealot,VillageWeapon.Hoe),(GanadoFaction.Zealot,VillageWeapon.Sickle),
-		(GanadoFaction.Zealot,VillageWeapon.Hatchet),(GanadoFaction.Iron,VillageWeapon.Chainsaw),
-		(GanadoFaction.Iron,VillageWeapon.Club),(GanadoFaction.Iron,VillageWeapon.Knife),
-		(GanadoFaction.Iron,VillageWeapon.DoubleSword),(GanadoFaction.Iron,VillageWeapon.Flail),
-		(GanadoFaction.Iron,VillageWeapon.Scythe),(GanadoFaction.Iron,VillageWeapon.Sickle),
-		(GanadoFaction.Iron,VillageWeapon.Hatchet),
+		(GanadoFaction.Zealot,VillageWeapon.Flail),(GanadoFaction.Zealot,VillageWeapon.Torch),
+		(GanadoFaction.Zealot,VillageWeapon.Crossbow),(GanadoFaction.Zealot,VillageWeapon.Scythe),
+		(GanadoFaction.Zealot,VillageWeapon.Dynamite),(GanadoFaction.Zealot,VillageWeapon.Rocket),
+		(GanadoFaction.Zealot,VillageWeapon.None),(GanadoFaction.Soldier,VillageWeapon.Hammer),
+		(GanadoFaction.Soldier,VillageWeapon.StunRod),(GanadoFaction.Soldier,VillageWeapon.Crossbow),
+		(GanadoFaction.Soldier,VillageWeapon.Dynamite),(GanadoFaction.Soldier,VillageWeapon.Flail),
+		(GanadoFaction.Soldier,VillageWeapon.Rocket),(GanadoFaction.Soldier,VillageWeapon.None),
+		(GanadoFaction.Soldier,VillageWeapon.Hatchet),
 	};
 	public static int Count => rows.Length;
 	/// <summary>

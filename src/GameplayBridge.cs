@@ -292,7 +292,7 @@ namespace RE4Ganados {
             return amount;
         }
         public static void Dispose() {
-            knifeDamageScale = null;
+            knifeDamageScale = damageHit = null;
             var impact = GameplayType("RE4Company.CombatImpact");
             // Clears every delegate handed to the companion so it stops calling into this plugin.
             foreach (string name in new[] { "Override", "HoldAge", "Escaping", "CanBreakFree", "WeaponOverride", "CaptureClip", "CaptureCamera", "Consumable" }) impact?.GetField(name)?.SetValue(null, null);

@@ -10,7 +10,7 @@ namespace RE4Ganados
 {
     // Ganado faction groups.
     public enum GanadoFaction : byte { Village = 0, Zealot = 1, Soldier = 2,
-        None = Village, Ordinary = Village, Original = Village, Ganados = Village, Civilian = Village, Military = Village, Ganado = Village, Iron = Soldier }
+        None = Village, Ordinary = Village, Original = Village, Ganados = Village, Civilian = Village, Military = Village, Ganado = Village }
 
     // PCM WAV decoding (8- or 16-bit) into interleaved float samples.
     public sealed class WaveData

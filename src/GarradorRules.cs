@@ -33,7 +33,7 @@ internal static class GarradorRules
     public static Numerics.Vector3 CaptureOffset { get; } = new(-.24115f, 0, .97516f);
 
     /// <summary>Whether the state is one of the Garrador's own.</summary>
-    public static bool State(GanadoState state) => state is GanadoState.GarradorInvestigate
+    public static bool State(GanadoState state) => state is GanadoState.GarradorIdle or GanadoState.GarradorInvestigate
         or GanadoState.GarradorWindup or GanadoState.GarradorCharge or GanadoState.GarradorStagger
         or GanadoState.GarradorRecover or GanadoState.GarradorRecoverWait or GanadoState.GarradorFatal;
 

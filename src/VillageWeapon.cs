@@ -13,7 +13,7 @@ namespace RE4Ganados
     public enum VillageWeapon : byte
     {
         None, Hoe, Hatchet, Sickle, Chainsaw, Bucket, Scythe, Torch, Crossbow, Dynamite, Flail, Rocket,
-        StunRod, Hammer, Axe, Club, Knife, DoubleSword, TwoArmed
+        StunRod, Hammer, Axe
     }
 
     internal static class VillageFlame

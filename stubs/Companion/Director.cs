@@ -1,0 +1,123 @@
+// Stand-in for the companion plug-in (GUID re4company.overhaul): its combat director (shots, melee, kicks, native staggers, loot of its world) and the controller that sends a player's combat to it.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using BepInEx;
+using GameNetcodeStuff;
+using UnityEngine;
+
+namespace RE4Company
+{
+    [BepInPlugin("re4company.overhaul", "RE4 Company", "1.0.0")]
+    public sealed class CompanionPlugin : BaseUnityPlugin
+    {
+        void Awake() { Session.Instance = new Session(); gameObject.AddComponent<Director>(); }
+    }
+
+    public sealed class LootDrop { public string Kind; public int Count; public Vector3 Position; }
+    public sealed class CompanionWorld { public readonly List<LootDrop> Loot = new(); }
+
+    // Runs combat on the host: a shot or swing finds its target, a game enemy takes scaled damage and staggers for a while, in which it can be kicked.
+    public sealed class Director : MonoBehaviour
+    {
+        public static Director Instance;
+        public readonly CompanionWorld World = new();
+        readonly Dictionary<EnemyAI, float> nativeStaggers = new();
+        readonly Dictionary<PlayerControllerB, OriginalMotion> motions = new();
+        void Awake() => Instance = this;
+        void OnDestroy() { if (Instance == this) Instance = null; }
+        void Update()
+        {
+            var local = GameNetworkManager.Instance?.localPlayerController;
+            if (local == null) return;
+            AshleyCompanion.Follow(local);
+            if (ModBindings.Pressed("Kick") && CanKick(local)) Melee(local.actualClientId, local, local.gameplayCamera.transform.forward, true);
+        }
+        // A held player plays the clip its holder hands over, at the hold's age.
+        void LateUpdate()
+        {
+            foreach (var p in StartOfRound.Instance?.allPlayerScripts ?? Array.Empty<PlayerControllerB>())
+                if (p != null && CombatImpact.CaptureClip?.Invoke(p.actualClientId) is { Length: > 0 } clip)
+                    (motions.TryGetValue(p, out var m) ? m : motions[p] = new OriginalMotion(p.transform)).Scene(clip, CombatImpact.HoldAge?.Invoke(p.actualClientId) ?? 0);
+        }
+        public void AddLoot(string kind, int count, Vector3 position) => World.Loot.Add(new LootDrop { Kind = kind, Count = count, Position = position });
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Stagger(EnemyAI enemy) => nativeStaggers[enemy] = Time.time + 2f;
+        // The first enemy or hittable along the ray takes the shot; a solid collider stops it. Raw shots land unscaled.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool Shoot(ulong client, Vector3 origin, Vector3 direction, float range, int force, bool raw)
+        {
+            foreach (var hit in Physics.RaycastAll(origin, direction, range, -1, QueryTriggerInteraction.Collide).OrderBy(h => h.distance))
+            {
+                if (hit.collider.GetComponentInParent<PlayerControllerB>() != null) continue;
+                if (hit.collider.GetComponentInParent<EnemyAI>() is EnemyAI enemy && !enemy.isEnemyDead)
+                {
+                    if (raw) enemy.HitEnemyOnLocalClient(force, direction, DamageScale.Player(client), true, -1); else DamageScale.Hit(client, enemy, force, direction);
+                    Stagger(enemy); return true;
+                }
+                if (hit.collider.GetComponent<IHittable>() is IHittable target) return target.Hit(force, direction, DamageScale.Player(client), true, -1);
+                if (!hit.collider.isTrigger) return false;
+            }
+            return false;
+        }
+        // A knife swing (or a kick of a staggered enemy) hits the nearest living enemy within reach.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool Melee(ulong client, PlayerControllerB player, Vector3 direction, bool kick)
+        {
+            var enemy = Physics.SphereCastAll(Controller.CombatOrigin(player), .5f, direction, 2f, -1, QueryTriggerInteraction.Collide).OrderBy(h => h.distance)
+                .Select(h => h.collider.GetComponentInParent<EnemyAI>()).FirstOrDefault(e => e != null && !e.isEnemyDead);
+            if (enemy == null || kick && !CanKick(player)) return false;
+            DamageScale.Hit(client, enemy, kick ? 2 : Mathf.Max(1, Mathf.RoundToInt(EnemySupport.KnifeDamageScale(client))), direction);
+            if (kick) nativeStaggers.Remove(enemy); else Stagger(enemy);
+            return true;
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool CanKick(PlayerControllerB player) => nativeStaggers.Any(w => w.Key != null && !w.Key.isEnemyDead && w.Value > Time.time && Vector3.Distance(w.Key.transform.position, player.transform.position) < 2.5f);
+    }
+
+    public static class Controller
+    {
+        public const float Range = 100;
+        static long shots;
+        public static Vector3 CombatOrigin(PlayerControllerB player) => player.gameplayCamera.transform.position;
+        // A player's fire or swing along the aim, sent to the director: a shot heads for where the camera's ray meets the world, carrying the firing-time weapon.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool SendCombat(PlayerControllerB player, Vector3 aim, int force, bool melee)
+        {
+            ulong client = player.actualClientId; var gun = Session.Instance.For(client); Vector3 from = CombatOrigin(player);
+            gun.Pose.Aiming = !melee; gun.Pose.Armed = gun.Weapon >= 0; gun.Pose.Weapon = gun.Weapon; gun.Pose.Loaded = gun.Loaded; gun.Pose.Direction = aim.normalized;
+            gun.Pose.Climbing = player.isClimbingLadder; if (melee) gun.Pose.ActingUntil = Time.time + .5f;
+            if (melee) return Director.Instance.Melee(client, player, aim.normalized, false);
+            Vector3 target = Physics.Raycast(from, aim, out RaycastHit hit, Range, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore) ? hit.point : from + aim.normalized * Range;
+            WeaponShots.Current = gun.Weapon < 0 ? null : new WeaponShot { Weapon = gun.Weapon, PowerLevel = gun.PowerLevel, Id = ++shots, Origin = from, ImpactOrigin = target };
+            try { return Director.Instance.Shoot(client, from, (target - from).normalized, Range, force, false); }
+            finally { WeaponShots.Current = null; }
+        }
+    }
+
+    public static class DamageScale
+    {
+        public static int GunMultiplier = 2, DamageDivisor = 4;
+        public static PlayerControllerB Player(ulong client) => StartOfRound.Instance?.allPlayerScripts.FirstOrDefault(p => p != null && p.actualClientId == client);
+        // A player's damage to a game enemy, scaled to the game's units.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void Hit(ulong client, EnemyAI enemy, int damage, Vector3 direction) => enemy.HitEnemyOnLocalClient(Math.Max(1, damage * GunMultiplier / DamageDivisor), direction, Player(client), true, -1);
+    }
+
+    // Hooks another plug-in fills in: impacts, thrown items, the held player's camera and clip, and the hold's state.
+    public static class CombatImpact
+    {
+        public static Func<ulong, EnemyAI, int, Vector3, bool> Consumable;
+        public static Func<ulong, EnemyAI, int, Vector3, Vector3, string, bool> Override;
+        public static Func<ulong, EnemyAI, object, Vector3, Vector3, string, bool> WeaponOverride;
+        public static Func<ulong, Vector3[]> CaptureCamera;
+        public static Func<ulong, string> CaptureClip;
+        public static Func<ulong, float> HoldAge;
+        public static Func<ulong, bool> CanBreakFree, Escaping;
+        public static string Kind(ulong client) => Session.Instance.For(client).Kind;
+    }
+
+    public sealed class WeaponShot { public int Weapon, PowerLevel, ReferenceWeapon = -1; public float ReferenceDamageScale = 1; public long Id; public Vector3 Origin, ImpactOrigin; }
+    public static class WeaponShots { public static WeaponShot Current { get; internal set; } }
+}
