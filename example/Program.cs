@@ -70,6 +70,11 @@ public sealed class World
     public SelectableLevel Level;
     public PlayerControllerB Local;
     public readonly List<PlayerControllerB> Players = new();
+    // The facility: players in it count as inside; its door, its ladder, and the local player's flashlight (on).
+    public static readonly Bounds Inside = new(new Vector3(160, 2, 155), new Vector3(44, 6, 34));
+    public DoorLock Door;
+    public InteractTrigger Ladder;
+    public FlashlightItem Flashlight;
     public float Elapsed;
     int hour = -1;
     readonly List<KeyControl> held = new();
@@ -99,6 +104,12 @@ public sealed class World
         new GameObject("Ship").AddComponent<StartOfRound>();
         for (int i = 0; i < 12; i++) Node("OutsideAINode", Quaternion.Euler(0, i * 30, 0) * Vector3.forward * (40 + i % 3 * 20));
         for (int i = 0; i < 6; i++) Node("AINode", new Vector3(150 + i % 3 * 10, 0, 150 + i / 3 * 10));
+        // The facility around the inside nodes: a wall across it with a door, and a 3 m ledge with a ladder up its south face.
+        Solid("Wall", new Vector3(149.7f, 1.5f, 155), new Vector3(19.4f, 3, .2f)); Solid("Wall", new Vector3(170.3f, 1.5f, 155), new Vector3(19.4f, 3, .2f));
+        Door = Solid("Door", new Vector3(160, 1.1f, 155), new Vector3(1.2f, 2.2f, .1f)).AddComponent<DoorLock>(); Door.gameObject.AddComponent<AnimatedObjectTrigger>();
+        NavMesh.AddGround(new Bounds(new Vector3(175, 1.5f, 166), new Vector3(6, 3, 8))); Solid("Ledge", new Vector3(175, 1.5f, 166), new Vector3(6, 3, 8));
+        Ladder = new GameObject("Ladder").AddComponent<InteractTrigger>(); Ladder.transform.position = new Vector3(175, 1.5f, 161.8f);
+        Ladder.isLadder = true; Ladder.bottomOfLadderPosition = Node("Ladder bottom", new Vector3(175, 0, 161.4f)); Ladder.topOfLadderPosition = Node("Ladder top", new Vector3(175, 3, 162.6f));
         Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
         // As host or client of a host on 127.0.0.1 (port 0: in this process); a client waits up to 10 s for its host.
         Network.Port = Options.Host + Options.Client;
@@ -110,11 +121,15 @@ public sealed class World
             var body = new GameObject("Player " + i);
             body.AddComponent<NetworkObject>().OwnerClientId = (ulong)i;
             body.transform.position = Options.At + new Vector3((i - (int)Network.LocalClientId) * 2, 0, 0);
+            if (Physics.Raycast(body.transform.position + Vector3.up * 10, Vector3.down, out var floor, 20, 1 << 8)) body.transform.position = floor.point;
             var player = body.AddComponent<PlayerControllerB>();
+            player.isInsideFactory = Inside.Contains(body.transform.position);
             player.actualClientId = (ulong)i; player.isPlayerControlled = Network.Port == 0 || player.IsOwner;
             Players.Add(player);
         }
         Local = Players[(int)Network.LocalClientId];
+        Flashlight = new GameObject("Flashlight").AddComponent<FlashlightItem>(); Flashlight.transform.SetParent(Local.gameplayCamera.transform, false);
+        Flashlight.playerHeldBy = Local; Flashlight.isBeingUsed = true; Flashlight.flashlightBulb = Flashlight.gameObject.AddComponent<Light>(); Flashlight.flashlightBulb.type = LightType.Spot; Flashlight.flashlightBulb.range = 20; Flashlight.flashlightBulb.spotAngle = 50;
         StartOfRound.Instance.allPlayerScripts = Players.ToArray();
         GameNetworkManager.Instance.localPlayerController = Local;
         Level = ScriptableObject.CreateInstance<SelectableLevel>();
@@ -124,7 +139,10 @@ public sealed class World
         TimeOfDay.Instance.normalizedTimeOfDay = Options.Time;
     }
 
-    static void Node(string tag, Vector3 at) => new GameObject(tag) { tag = tag }.transform.position = at;
+    static Transform Node(string tag, Vector3 at) { var node = new GameObject(tag) { tag = tag }.transform; node.position = at; return node; }
+
+    // A solid box on the room layer, which blocks sight, hits and movement.
+    static GameObject Solid(string name, Vector3 at, Vector3 size) { var box = new GameObject(name) { layer = 8 }.AddComponent<BoxCollider>(); box.transform.position = at; box.size = size; return box.gameObject; }
 
     // A game enemy of its own, so the moon's outdoor list has a major threat beside the plug-in's entries.
     static EnemyType Native(string name, float power, bool outside)
@@ -210,7 +228,7 @@ public sealed class World
             lines.Add(FormattableString.Invariant($"enemy {e.NetworkObjectId}: pool {e.Pool}, faction {e.Faction}, weapon {e.Loadout}, state {state}, health {health:0.##}{(e.isEnemyDead ? " (dead)" : "")}, at ({p.x:0.0}, {p.y:0.0}, {p.z:0.0})"));
         }
         foreach (var p in Players)
-            lines.Add($"player {p.actualClientId}: health {p.health}, {(p.isPlayerDead ? "dead" : "alive")}{(p.inSpecialInteractAnimation ? ", held" : "")}");
+            lines.Add($"player {p.actualClientId}: health {p.health}, {(p.isPlayerDead ? $"dead ({p.causeOfDeath})" : "alive")}{(p.inSpecialInteractAnimation ? ", held" : "")}");
         foreach (string file in Directory.GetFiles(Options.Config, "*.cfg")) lines.Add("config written: " + file);
         // The settings in force: on a client, the host's once they have arrived.
         var sync = typeof(Plugin).Assembly.GetType("RE4Ganados.EnemySettings"); object settings = sync.GetProperty("Current").GetValue(null);

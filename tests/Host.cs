@@ -6,12 +6,12 @@ using UnityEngine;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// The tests' host: the example's world with the plug-in loaded, fresh for each test.
+// The tests' host: the example's world with the plug-in loaded, fresh and with the same random draws for each test.
 static class Host
 {
     public static World Start(Action<Options> set = null, bool build = true)
     {
-        Engine.Reset(); Chainloader.PluginInfos.Clear();
+        Engine.Reset(); Chainloader.PluginInfos.Clear(); UnityEngine.Random.InitState(1);
         var options = new Options { Config = Path.Combine(Path.GetTempPath(), "re4ganados-tests", Guid.NewGuid().ToString("N")) };
         set?.Invoke(options);
         var world = new World(options);

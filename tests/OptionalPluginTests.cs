@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using Dawn;
 using RE4Company;
 using UnityEngine;

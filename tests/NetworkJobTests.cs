@@ -1,0 +1,85 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using Example;
+
+// One run of the example as host and as client, two processes on 127.0.0.1: the host stays in its ship with two F9+F10 test
+// Ganados outside (its AxeDamage set to 30); the client's player stands in their way and presses Q from 2 s on.
+public sealed class NetworkRun
+{
+    public readonly string Host, Client;
+    public NetworkRun()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); string port = ((IPEndPoint)probe.LocalEndpoint).Port.ToString(); probe.Stop();
+        string dir = Path.Combine(Path.GetTempPath(), "re4ganados-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(dir, "host"));
+        File.WriteAllText(Path.Combine(dir, "host", "re4enemies.host.cfg"), "[Combat]\nAxeDamage = 30\n");
+        Process[] peers = [Start(["--host", port, "--at", "0,0", "--seconds", "20", "--key", "F9+F10@1", "--key", "F9+F10@2.5", "--config", Path.Combine(dir, "host")]),
+            Start(["--client", port, "--at", "0,-18", "--seconds", "17", "--config", Path.Combine(dir, "client"), .. Enumerable.Range(20, 150).SelectMany(i => new[] { "--key", $"Q@{i / 10}.{i % 10}" })])];
+        var output = peers.Select(p => p.StandardOutput.ReadToEndAsync()).ToArray();
+        foreach (var p in peers) if (!p.WaitForExit(60_000)) p.Kill(true);
+        (Host, Client) = (output[0].Result, output[1].Result);
+    }
+    static Process Start(System.Collections.Generic.IEnumerable<string> args)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+        foreach (string a in args.Prepend(typeof(World).Assembly.Location)) start.ArgumentList.Add(a);
+        return Process.Start(start);
+    }
+
+    // Summary lines: enemy id → (pool, faction, weapon, state, health, position), player id → health.
+    public static Match[] Enemies(string output) => Regex.Matches(output, @"enemy (\d+): pool (\w+), faction (\w+), weapon (\w+), state (\w+), health ([\d.]+).*at (.*)").ToArray();
+    public static int Health(string output, int player) => int.Parse(Regex.Match(output, $@"player {player}: health (\d+)").Groups[1].Value);
+}
+
+public class NetworkJobTests(NetworkRun run) : IClassFixture<NetworkRun>
+{
+    [Fact]
+    public void BothSidesAttach()
+    {
+        Assert.Contains("Ganado host network attached.", run.Host);
+        Assert.Contains("Ganado client network attached.", run.Client);
+    }
+
+    // Answered hello: the first snapshot, and the host's 80 bytes of settings, which it sends a late joiner only then.
+    [Fact]
+    public void JoinBringsTheHostsSettings()
+    {
+        Assert.Contains("First Ganado host snapshot accepted", run.Client);
+        string settings = Regex.Match(run.Host, "settings: (.*)").Groups[1].Value;
+        Assert.Contains("AxeDamage 30,", settings);
+        Assert.Contains("settings from host: " + settings, run.Client);
+    }
+
+    // Client ids, pools, factions and weapons are the host's; the idle Garrador, landed before the client joined, matches in full.
+    [Fact]
+    public void ClientMirrorsTheHostsEnemies()
+    {
+        var host = NetworkRun.Enemies(run.Host).ToDictionary(m => m.Groups[1].Value);
+        var mirrored = NetworkRun.Enemies(run.Client);
+        Assert.True(mirrored.Length >= 5);
+        foreach (var e in mirrored)
+        {
+            Assert.Equal(string.Concat(host[e.Groups[1].Value].Groups.Values.Skip(2).Take(3)), string.Concat(e.Groups.Values.Skip(2).Take(3)));
+            Assert.NotEqual("unbuilt", e.Groups[5].Value);
+        }
+        Assert.Contains(host.Values.Single(m => m.Groups[2].Value == "Garrador").Value, run.Client);
+    }
+
+    // The host's Ganados hurt the client's player by Damage messages; the host sees it through the players' sync; its own player is safe in the ship.
+    [Fact]
+    public void HostEnemiesDamageTheClientsPlayer()
+    {
+        Assert.True(NetworkRun.Health(run.Client, 1) < 100);
+        Assert.True(NetworkRun.Health(run.Host, 1) < 100);
+        Assert.Equal(100, NetworkRun.Health(run.Client, 0));
+    }
+
+    // The client's Q presses reach the host as escape messages: the neck hold breaks and the holder takes the escape's damage.
+    [Fact]
+    public void ClientsEscapeBreaksTheHold() => Assert.Contains(NetworkRun.Enemies(run.Host), e => e.Groups[2].Value == "Night" && float.Parse(e.Groups[6].Value, System.Globalization.CultureInfo.InvariantCulture) < 6);
+}
