@@ -109,7 +109,7 @@ public sealed class World
         Door = Solid("Door", new Vector3(160, 1.1f, 155), new Vector3(1.2f, 2.2f, .1f)).AddComponent<DoorLock>(); Door.gameObject.AddComponent<AnimatedObjectTrigger>();
         NavMesh.AddGround(new Bounds(new Vector3(175, 1.5f, 166), new Vector3(6, 3, 8))); Solid("Ledge", new Vector3(175, 1.5f, 166), new Vector3(6, 3, 8));
         Ladder = new GameObject("Ladder").AddComponent<InteractTrigger>(); Ladder.transform.position = new Vector3(175, 1.5f, 161.8f);
-        Ladder.isLadder = true; Ladder.bottomOfLadderPosition = Node("Ladder bottom", new Vector3(175, 0, 161.4f)); Ladder.topOfLadderPosition = Node("Ladder top", new Vector3(175, 3, 162.6f));
+        Ladder.isLadder = true; Ladder.bottomOfLadderPosition = Node("Ladder bottom", new Vector3(175, 0, 161.7f)); Ladder.topOfLadderPosition = Node("Ladder top", new Vector3(175, 3, 162.6f));
         Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
         // As host or client of a host on 127.0.0.1 (port 0: in this process); a client waits up to 10 s for its host.
         Network.Port = Options.Host + Options.Client;
@@ -141,8 +141,8 @@ public sealed class World
 
     static Transform Node(string tag, Vector3 at) { var node = new GameObject(tag) { tag = tag }.transform; node.position = at; return node; }
 
-    // A solid box on the room layer, which blocks sight, hits and movement.
-    static GameObject Solid(string name, Vector3 at, Vector3 size) { var box = new GameObject(name) { layer = 8 }.AddComponent<BoxCollider>(); box.transform.position = at; box.size = size; return box.gameObject; }
+    // A solid box on the room layer, which blocks sight, hits, players and (while enabled) walking agents.
+    static GameObject Solid(string name, Vector3 at, Vector3 size) { var box = new GameObject(name) { layer = 8 }.AddComponent<BoxCollider>(); box.transform.position = at; box.size = size; NavMesh.AddObstacle(box); return box.gameObject; }
 
     // A game enemy of its own, so the moon's outdoor list has a major threat beside the plug-in's entries.
     static EnemyType Native(string name, float power, bool outside)
@@ -228,7 +228,7 @@ public sealed class World
             lines.Add(FormattableString.Invariant($"enemy {e.NetworkObjectId}: pool {e.Pool}, faction {e.Faction}, weapon {e.Loadout}, state {state}, health {health:0.##}{(e.isEnemyDead ? " (dead)" : "")}, at ({p.x:0.0}, {p.y:0.0}, {p.z:0.0})"));
         }
         foreach (var p in Players)
-            lines.Add($"player {p.actualClientId}: health {p.health}, {(p.isPlayerDead ? $"dead ({p.causeOfDeath})" : "alive")}{(p.inSpecialInteractAnimation ? ", held" : "")}");
+            lines.Add($"player {p.actualClientId}: health {p.health}, {(p.isPlayerDead ? $"dead ({p.causeOfDeath})" : "alive")}{(Plugin.Grabbed(p) ? ", held" : "")}");
         foreach (string file in Directory.GetFiles(Options.Config, "*.cfg")) lines.Add("config written: " + file);
         // The settings in force: on a client, the host's once they have arrived.
         var sync = typeof(Plugin).Assembly.GetType("RE4Ganados.EnemySettings"); object settings = sync.GetProperty("Current").GetValue(null);

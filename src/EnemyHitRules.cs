@@ -49,7 +49,7 @@ public static class EnemyHitRules
         // Armor break takes priority over every weapon rule.
         if (belowHalf && !exposed)
         {
-            return GanadoState.ArmorBreak;
+            return GanadoState.ArmorHeavy;
         }
         if (native is 7 or 8 or 33)
         {
@@ -59,7 +59,7 @@ public static class EnemyHitRules
             {
                 return null;
             }
-            return GanadoState.ArmorStagger;
+            return GanadoState.ArmorHeavy;
         }
         if (native is 0 or 1 or 2 or 3 or 4 or 9 or 10 or 11 or 12 or 14 or 16 or 17
             or 27 or 29 or 38 or 39 or 40 or 43)

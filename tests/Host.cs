@@ -19,4 +19,12 @@ static class Host
         if (build) world.Build();
         return world;
     }
+
+    // What the plug-in and the game print while run runs.
+    public static string Logged(Action run)
+    {
+        var console = Console.Out; var output = new StringWriter(); Console.SetOut(output);
+        try { run(); } finally { Console.SetOut(console); }
+        return output.ToString();
+    }
 }

@@ -9,8 +9,9 @@ public class OptionalPluginTests
 {
     static (Example.World world, string log) Start(params string[] with)
     {
-        var console = Console.Out; var output = new StringWriter(); Console.SetOut(output);
-        try { return (Host.Start(o => o.With.AddRange(with)), output.ToString()); } finally { Console.SetOut(console); }
+        Example.World world = null;
+        string log = Host.Logged(() => world = Host.Start(o => o.With.AddRange(with)));
+        return (world, log);
     }
     static GanadoEnemy Villager(Example.World world, float x) => GanadoPrefab.SpawnFactionTest(world.Local.transform.position + new Vector3(x, 0, 1.5f), 180, GanadoFaction.Village, VillageWeapon.None);
 

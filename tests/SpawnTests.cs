@@ -76,13 +76,6 @@ public class SpawnTests
     public void FactionTestRowsAreFactionsAndWeaponsTheRulesAccept()
         => Assert.All(Enumerable.Range(0, FactionTestRules.Count).Select(FactionTestRules.At), r => Assert.True(GanadoFactionRules.Valid(GanadoPool.Night, r.Faction, r.Weapon, 0) && GanadoLoadouts.Valid(r.Weapon), r.ToString()));
 
-    static string Captured(Action run)
-    {
-        var console = Console.Out; var output = new StringWriter(); Console.SetOut(output);
-        try { run(); } finally { Console.SetOut(console); }
-        return output.ToString();
-    }
-
     [Theory]
     [InlineData("F9+F10", "Spawned test Iron Maiden", "guaranteed Blade Plaga", GanadoPool.Regenerator, GanadoPool.Night)]
     [InlineData("F9+F11", "Spawned test Zealot / Flail", "Spawned Dr. Salvador", GanadoPool.Night, GanadoPool.Salvador)]
@@ -90,7 +83,7 @@ public class SpawnTests
     public void ChordSpawnsInFrontOfTheShipWithItsTipOnceASecond(string keys, string tip, string tip2, GanadoPool pool, GanadoPool pool2)
     {
         List<(GanadoEnemy enemy, Vector3 at, Vector3[] players)> first = null, later = null;
-        string log = Captured(() =>
+        string log = Host.Logged(() =>
         {
             var world = Host.Start(o => { o.Time = .1f; o.Keys.AddRange([(1, keys), (1.5f, keys), (2.2f, keys)]); });
             first = Watch(world, seconds: 2).Where(s => s.at.magnitude < 30).ToList();
@@ -106,7 +99,7 @@ public class SpawnTests
     [Fact]
     public void ChordsRefuseBeforeTheShipHasLanded()
     {
-        string log = Captured(() =>
+        string log = Host.Logged(() =>
         {
             var world = Host.Start(o => o.Keys.Add((1, "F9+F10+F11+F12")));
             StartOfRound.Instance.shipHasLanded = false;

@@ -25,7 +25,6 @@ public class VillagerJobTests
         GanadoPrefab.SpawnFactionTest(w.Local.transform.position + new Vector3(side, 0, ahead), 180, faction, weapon);
     static bool Until(World w, float seconds, Func<bool> done) { float end = w.Elapsed + seconds; do w.Frame(); while (!done() && w.Elapsed < end); return done(); }
     static (string, string) Scan(GanadoEnemy e) { var node = e.GetComponentInChildren<ScanNodeProperties>(); return (node.headerText, node.subText); }
-    static string Logged(Action run) { var log = new StringWriter(); var console = Console.Out; Console.SetOut(log); try { run(); } finally { Console.SetOut(console); } return log.ToString(); }
 
     [Fact] // 8
     public void SpawnedVillagerIsRegisteredGivenTheSetsFactionAndBuilt()
@@ -91,9 +90,11 @@ public class VillagerJobTests
     }
 
     [Fact] // 17
-    public void VillagerSpawnedNearThePlayerTargetsAndReachesIt()
+    public void VillagerSpawnedNearThePlayerTargetsItAlertsAnotherAndReachesIt()
     {
         var world = Start(); var enemy = Villager(world, 15);
+        var other = GanadoPrefab.SpawnFactionTest(world.Local.transform.position + new Vector3(25, 0, 25), 0, GanadoFaction.Village, VillageWeapon.None);
+        Assert.True(Until(world, 2, () => Brain(world, other).State == GanadoState.Investigate));
         Assert.True(Until(world, 10, () => Vector3.Distance(enemy.transform.position, world.Local.transform.position) < 2));
         Assert.Same(world.Local, Brain(world, enemy).Target);
     }
@@ -158,13 +159,14 @@ public class VillagerJobTests
     }
 
     [Fact] // 32
-    public void EachHitLowersHealthWithAReactionAndTheSixthKills()
+    public void ShotsToTheHeadStaggerAndKillInThreeHits()
     {
-        var world = Start(); var enemy = Villager(world, 10);
-        world.Run(.5f);
-        world.Hit(1); world.Run(.1f);
-        Assert.Equal(("Flinch", 5f), world.Inspect(enemy));
-        for (int i = 0; i < 5; i++) { world.Hit(1); world.Run(.1f); }
+        // With the companion, health is 3 (base 6 at its 0.5 multiplier) and a head shot deals 1 (1 + 1 for the head, at its 1/4 scale and 2x gun multiplier).
+        var world = Start(set: o => o.With.Add("companion")); var enemy = Villager(world, 6);
+        void Shoot() { world.Run(.5f); var head = enemy.GetComponentsInChildren<Collider>().First(c => c.name == "Head"); RE4Company.Controller.SendCombat(world.Local, head.bounds.center - RE4Company.Controller.CombatOrigin(world.Local), 28, false); }
+        Shoot(); world.Run(.1f);
+        Assert.Equal(("HeadStagger", 2f), world.Inspect(enemy));
+        Shoot(); Shoot();
         Assert.True(enemy.isEnemyDead);
     }
 
@@ -210,7 +212,7 @@ public class VillagerJobTests
         try
         {
             var world = Start(client: "[Audio]\nVolume = 0.8\n"); Villager(world, 10, VillageWeapon.Dynamite);
-            string log = Logged(() => world.Run(8));
+            string log = Host.Logged(() => world.Run(8));
             var shots = UnityEngine.Object.FindObjectsOfType<AudioSource>().SelectMany(s => s.oneShots).ToArray();
             Assert.True(shots.Count(s => s.clip.name == "Unavailable enemy sound" && s.volumeScale == .8f) > 1);
             Assert.Single(Regex.Matches(log, "Unavailable enemy audio 'shared_ignite'"));
@@ -223,7 +225,7 @@ public class VillagerJobTests
     {
         var world = Start(); var broken = Villager(world, 15, side: -4); var other = Villager(world, 15, side: 4);
         world.Run(.1f); Visual(world, broken).GetType().GetField("Motion").SetValue(Visual(world, broken), null);
-        string log = Logged(() => world.Run(12));
+        string log = Host.Logged(() => world.Run(12));
         Assert.Equal(2, Regex.Matches(log, $"Ganado {broken.NetworkObjectId} presentation failed").Count);
         Assert.True(Vector3.Distance(other.transform.position, world.Local.transform.position) < 3);
     }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's navigation (NavMesh, NavMeshAgent, NavMeshPath): walkable ground is declared boxes whose top faces are the surface; paths are straight where the ground is open.
+// Stand-in for Unity's navigation (NavMesh, NavMeshAgent, NavMeshPath): walkable ground is declared boxes whose top faces are the surface; paths are straight where the ground is open; declared obstacles stop agents.
 using System;
 using System.Collections.Generic;
 namespace UnityEngine.AI
@@ -32,8 +32,11 @@ namespace UnityEngine.AI
         // The highest step between two grounds that a walk crosses, and how far off the surface a point still maps onto it.
         internal const float Climb = .5f, Reach = 2;
         static readonly List<Bounds> ground = new();
+        // Solid bodies (walls, closed doors) that stop an agent walking into them while their collider is enabled; paths still cross them.
+        static readonly List<Collider> obstacles = new();
         public static void AddGround(Bounds area) => ground.Add(area);
-        public static void Clear() => ground.Clear();
+        public static void AddObstacle(Collider body) => obstacles.Add(body);
+        public static void Clear() { ground.Clear(); obstacles.Clear(); }
 
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
@@ -76,12 +79,22 @@ namespace UnityEngine.AI
             hit = new NavMeshHit { position = end, normal = Vector3.up, distance = Vector3.Distance(from, end), mask = 1 };
             return false;
         }
+        // How far an agent of that radius gets from one point toward another before it walks into an obstacle.
+        internal static Vector3 Walk(Vector3 from, Vector3 to, float radius)
+        {
+            bool Blocked(Vector3 p) => obstacles.Exists(o => o != null && o.enabled && new Bounds(o.bounds.center, o.bounds.size + new Vector3(2 * radius, 0, 2 * radius)).Contains(p + Vector3.up * .5f));
+            int steps = (int)Math.Ceiling(Vector3.Distance(from, to) / .05f);
+            for (int i = 1; i <= steps; i++)
+                if (Blocked(Vector3.Lerp(from, to, (float)i / steps))) return Vector3.Lerp(from, to, (float)(i - 1) / steps);
+            return to;
+        }
         // A straight path: complete where the ground between is open, else partial up to where it ends.
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
         {
             path.corners = []; path.status = NavMeshPathStatus.PathInvalid;
             if (!SamplePosition(sourcePosition, out var s, Reach, areaMask) || !SamplePosition(targetPosition, out var e, Reach, areaMask)) return false;
-            bool blocked = Raycast(s.position, e.position, out var edge, areaMask);
+            // A walk that ends off the target's surface (under a ledge, say) reaches only that far.
+            bool blocked = Raycast(s.position, e.position, out var edge, areaMask) || Math.Abs(edge.position.y - e.position.y) > Climb;
             path.corners = [s.position, blocked ? edge.position : e.position];
             path.status = blocked ? NavMeshPathStatus.PathPartial : NavMeshPathStatus.PathComplete;
             return true;
@@ -127,7 +140,7 @@ namespace UnityEngine.AI
         {
             if (!isOnNavMesh) return;
             var from = transform.position; NavMesh.Raycast(from, from + offset, out var hit, areaMask);
-            if (updatePosition) transform.position = hit.position;
+            if (updatePosition) transform.position = NavMesh.Walk(from, hit.position, radius);
         }
         internal void Step(float dt)
         {
@@ -144,7 +157,7 @@ namespace UnityEngine.AI
                 }
                 else { pos += (corner - pos) * (budget / d); budget = 0; }
             }
-            velocity = (pos - start) / dt;
+            pos = NavMesh.Walk(start, pos, radius); velocity = (pos - start) / dt;
             if (updatePosition) transform.position = pos;
             var flat = new Vector3(velocity.x, 0, velocity.z);
             if (updateRotation && flat.sqrMagnitude > 1e-6f) transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(flat), angularSpeed * dt);
