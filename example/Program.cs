@@ -104,12 +104,12 @@ public sealed class World
         new GameObject("Ship").AddComponent<StartOfRound>();
         for (int i = 0; i < 12; i++) Node("OutsideAINode", Quaternion.Euler(0, i * 30, 0) * Vector3.forward * (40 + i % 3 * 20));
         for (int i = 0; i < 6; i++) Node("AINode", new Vector3(150 + i % 3 * 10, 0, 150 + i / 3 * 10));
-        // The facility around the inside nodes: a wall across it with a door, and a 3 m ledge with a ladder up its south face.
+        // The facility around the inside nodes: a wall across it with a door, and a 3 m ledge with a ladder up its west face.
         Solid("Wall", new Vector3(149.7f, 1.5f, 155), new Vector3(19.4f, 3, .2f)); Solid("Wall", new Vector3(170.3f, 1.5f, 155), new Vector3(19.4f, 3, .2f));
         Door = Solid("Door", new Vector3(160, 1.1f, 155), new Vector3(1.2f, 2.2f, .1f)).AddComponent<DoorLock>(); Door.gameObject.AddComponent<AnimatedObjectTrigger>();
         NavMesh.AddGround(new Bounds(new Vector3(175, 1.5f, 166), new Vector3(6, 3, 8))); Solid("Ledge", new Vector3(175, 1.5f, 166), new Vector3(6, 3, 8));
-        Ladder = new GameObject("Ladder").AddComponent<InteractTrigger>(); Ladder.transform.position = new Vector3(175, 1.5f, 161.8f);
-        Ladder.isLadder = true; Ladder.bottomOfLadderPosition = Node("Ladder bottom", new Vector3(175, 0, 161.7f)); Ladder.topOfLadderPosition = Node("Ladder top", new Vector3(175, 3, 162.6f));
+        Ladder = new GameObject("Ladder").AddComponent<InteractTrigger>(); Ladder.transform.SetPositionAndRotation(new Vector3(171.8f, 1.5f, 163), Quaternion.Euler(0, 90, 0));
+        Ladder.isLadder = true; Ladder.bottomOfLadderPosition = Node("Ladder bottom", new Vector3(171.7f, 0, 163)); Ladder.topOfLadderPosition = Node("Ladder top", new Vector3(172.6f, 3, 163));
         Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
         // As host or client of a host on 127.0.0.1 (port 0: in this process); a client waits up to 10 s for its host.
         Network.Port = Options.Host + Options.Client;
@@ -121,6 +121,7 @@ public sealed class World
             var body = new GameObject("Player " + i);
             body.AddComponent<NetworkObject>().OwnerClientId = (ulong)i;
             body.transform.position = Options.At + new Vector3((i - (int)Network.LocalClientId) * 2, 0, 0);
+            // On the floor under that point (the ledge's top, say); inside when that is in the facility.
             if (Physics.Raycast(body.transform.position + Vector3.up * 10, Vector3.down, out var floor, 20, 1 << 8)) body.transform.position = floor.point;
             var player = body.AddComponent<PlayerControllerB>();
             player.isInsideFactory = Inside.Contains(body.transform.position);
@@ -229,6 +230,7 @@ public sealed class World
         }
         foreach (var p in Players)
             lines.Add($"player {p.actualClientId}: health {p.health}, {(p.isPlayerDead ? $"dead ({p.causeOfDeath})" : "alive")}{(Plugin.Grabbed(p) ? ", held" : "")}");
+        lines.Add("facility door: " + (Door.GetComponent<AnimatedObjectTrigger>().boolValue ? "open" : "closed"));
         foreach (string file in Directory.GetFiles(Options.Config, "*.cfg")) lines.Add("config written: " + file);
         // The settings in force: on a client, the host's once they have arrived.
         var sync = typeof(Plugin).Assembly.GetType("RE4Ganados.EnemySettings"); object settings = sync.GetProperty("Current").GetValue(null);

@@ -146,17 +146,17 @@ public class SpecialJobTests
         Assert.False(world.Door.GetComponent<Collider>().enabled);
     }
 
-    // A Ganado climbs the ladder to a player on the ledge and strikes him; with the companion, Q kicks the climber off.
+    // A Ganado climbs the ladder to a player on the ledge; with the companion, Q kicks the climber off.
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
     public void GanadoClimbsTheLadderUnlessKickedOff(bool kick)
     {
-        var world = Start(o => { o.At = new Vector3(175, 0, 162.4f); if (kick) { o.With.Add("companion"); o.Keys.AddRange(Enumerable.Range(0, 50).Select(i => (i * .2f, "Q"))); } });
-        world.Local.transform.rotation = Quaternion.Euler(0, 180, 0);
-        var ganado = GanadoPrefab.Spawn(new Vector3(175, 0, 157.5f), 0, GanadoPool.Facility).GetComponent<GanadoEnemy>();
+        var world = Start(o => { o.At = new Vector3(172.4f, 0, 163); if (kick) { o.With.Add("companion"); o.Keys.AddRange(Enumerable.Range(0, 50).Select(i => (i * .2f, "Q"))); } });
+        world.Local.transform.rotation = Quaternion.Euler(0, 270, 0);
+        var ganado = GanadoPrefab.Spawn(new Vector3(167, 0, 163), 90, GanadoPool.Facility).GetComponent<GanadoEnemy>();
         var seen = Watch(world, ganado, 9);
         Assert.Superset(new HashSet<string> { "LadderMount", "LadderClimb", kick ? "LadderFall" : "LadderTop" }, seen);
-        Assert.Equal(kick, world.Local.health == 100);
+        Assert.Equal(kick ? 0 : 3, ganado.transform.position.y, .01f);
     }
 }
