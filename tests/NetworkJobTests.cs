@@ -12,17 +12,21 @@ using Example;
 public sealed class NetworkRun
 {
     public readonly string Host, Client;
-    public NetworkRun()
+    public NetworkRun() => (Host, Client) = Play(["--seconds", "20", "--key", "F9+F10@1", "--key", "F9+F10@2.5"],
+        ["--seconds", "17", .. Enumerable.Range(20, 150).SelectMany(i => new[] { "--key", $"Q@{i / 10}.{i % 10}" })], "[Combat]\nAxeDamage = 30\n");
+
+    // The host (its player in the ship, its host settings given) and a client at (0, -18), each with its own arguments.
+    public static (string Host, string Client) Play(string[] host, string[] client, string hostSettings = "")
     {
         var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); string port = ((IPEndPoint)probe.LocalEndpoint).Port.ToString(); probe.Stop();
         string dir = Path.Combine(Path.GetTempPath(), "re4ganados-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(dir, "host"));
-        File.WriteAllText(Path.Combine(dir, "host", "re4enemies.host.cfg"), "[Combat]\nAxeDamage = 30\n");
-        Process[] peers = [Start(["--host", port, "--at", "0,0", "--seconds", "20", "--key", "F9+F10@1", "--key", "F9+F10@2.5", "--config", Path.Combine(dir, "host")]),
-            Start(["--client", port, "--at", "0,-18", "--seconds", "17", "--config", Path.Combine(dir, "client"), .. Enumerable.Range(20, 150).SelectMany(i => new[] { "--key", $"Q@{i / 10}.{i % 10}" })])];
+        File.WriteAllText(Path.Combine(dir, "host", "re4enemies.host.cfg"), hostSettings);
+        Process[] peers = [Start(["--host", port, "--at", "0,0", "--config", Path.Combine(dir, "host"), .. host]),
+            Start(["--client", port, "--at", "0,-18", "--config", Path.Combine(dir, "client"), .. client])];
         var output = peers.Select(p => p.StandardOutput.ReadToEndAsync()).ToArray();
         foreach (var p in peers) if (!p.WaitForExit(60_000)) p.Kill(true);
-        (Host, Client) = (output[0].Result, output[1].Result);
+        return (output[0].Result, output[1].Result);
     }
     static Process Start(System.Collections.Generic.IEnumerable<string> args)
     {
@@ -82,4 +86,26 @@ public class NetworkJobTests(NetworkRun run) : IClassFixture<NetworkRun>
     // The client's Q presses reach the host as escape messages: the neck hold breaks and the holder takes the escape's damage.
     [Fact]
     public void ClientsEscapeBreaksTheHold() => Assert.Contains(NetworkRun.Enemies(run.Host), e => e.Groups[2].Value == "Night" && float.Parse(e.Groups[6].Value, System.Globalization.CultureInfo.InvariantCulture) < 6);
+}
+
+// A client's own input in a second run: the host spawns a test Zealot and Dr. Salvador with F9+F11; the client presses F9+F12
+// and shoots the nearest enemy hard at 5 s.
+public sealed class ClientInputRun
+{
+    public readonly string Host, Client;
+    public ClientInputRun() => (Host, Client) = NetworkRun.Play(["--seconds", "10", "--key", "F9+F11@1"], ["--seconds", "8", "--key", "F9+F12@1", "--hit", "100@5"]);
+}
+
+public class ClientInputTests(ClientInputRun run) : IClassFixture<ClientInputRun>
+{
+    // The game hands a client's hit to the host, whose brain runs it: the shot Zealot dies there.
+    [Fact]
+    public void ClientsHitKillsOnTheHost() => Assert.Contains(NetworkRun.Enemies(run.Host), e => e.Groups[3].Value == "Zealot" && e.Value.Contains("(dead)"));
+
+    [Fact]
+    public void ChordsRefuseOnAClient()
+    {
+        Assert.Contains("Only the host can spawn test Colmillos.", run.Client);
+        Assert.DoesNotContain(NetworkRun.Enemies(run.Host), e => e.Groups[2].Value == "Colmillos");
+    }
 }

@@ -1,5 +1,7 @@
 // Stand-in for the game's enemy base (EnemyAI), enemy types, hit detection and the native enemies src looks for.
 using System.Collections.Generic;
+using System.Linq;
+using Unity.Collections;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -42,6 +44,7 @@ public class EnemyAI : NetworkBehaviour {
 	public virtual void Start() {
 		agent = GetComponentInChildren<NavMeshAgent>(); thisNetworkObject = NetworkObject;
 		if (RoundManager.Instance != null) thisEnemyIndex = RoundManager.Instance.numberOfEnemiesInScene++;
+		if (NetworkManager != null && NetworkManager.IsServer) NetworkManager.CustomMessagingManager.RegisterNamedMessageHandler(HitMessage, OnHit);
 	}
 	// Counts the stun down (scaled by the type's multiplier) and runs the AI every 0.2 s on the server.
 	public virtual void Update() {
@@ -59,7 +62,21 @@ public class EnemyAI : NetworkBehaviour {
 		enemyHP -= force;
 		if (enemyHP <= 0) KillEnemyOnOwnerClient();
 	}
-	public void HitEnemyOnLocalClient(int force = 1, Vector3 hitDirection = default, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1) => HitEnemy(force, playerWhoHit, playHitSFX, hitID);
+	// The game runs a hit on every peer: a client's hit also goes to the host, which runs the enemy.
+	const string HitMessage = "EnemyAI.Hit";
+	public void HitEnemyOnLocalClient(int force = 1, Vector3 hitDirection = default, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1) {
+		HitEnemy(force, playerWhoHit, playHitSFX, hitID);
+		var net = NetworkManager;
+		if (net == null || !net.IsListening || net.IsServer || !IsSpawned) return;
+		using var w = new FastBufferWriter(16, Allocator.Temp);
+		w.WriteValueSafe(NetworkObjectId); w.WriteValueSafe(force); w.WriteValueSafe(hitID);
+		net.CustomMessagingManager.SendNamedMessage(HitMessage, NetworkManager.ServerClientId, w);
+	}
+	static void OnHit(ulong sender, FastBufferReader r) {
+		r.ReadValueSafe(out ulong id); r.ReadValueSafe(out int force); r.ReadValueSafe(out int hitID);
+		if (NetworkManager.Singleton.SpawnManager.SpawnedObjects.TryGetValue(id, out var o) && o.GetComponent<EnemyAI>() is EnemyAI enemy)
+			enemy.HitEnemy(force, StartOfRound.Instance?.allPlayerScripts.FirstOrDefault(p => p != null && p.actualClientId == sender), true, hitID);
+	}
 	public void KillEnemyOnOwnerClient(bool overrideDestroy = false) { if (IsOwner) KillEnemy(overrideDestroy); }
 	public virtual void KillEnemy(bool destroy = false) {
 		if (IsServer) SubtractFromPowerLevel();
