@@ -29,6 +29,7 @@ public sealed class Options
     public readonly List<(float at, Vector2 move)> Moves = new();
     public readonly List<(float at, int force)> Hits = new();
     public readonly List<float> Grenades = new();
+    public readonly List<float> Bombs = new();
     public readonly List<string> With = new();
 
     static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
@@ -52,6 +53,7 @@ public sealed class Options
                 case "--move": { var (t, m) = At2(v); var p = m.Split(',').Select(F).ToArray(); o.Moves.Add((t, new Vector2(p[0], p[1]))); break; }
                 case "--hit": { var (t, f) = At2(v); o.Hits.Add((t, int.Parse(f))); break; }
                 case "--grenade": o.Grenades.Add(F(v)); break;
+                case "--bomb": o.Bombs.Add(F(v)); break;
                 case "--with": o.With.Add(v); break;
                 case "--host": o.Host = int.Parse(v); break;
                 case "--client": o.Client = int.Parse(v); break;
@@ -170,6 +172,7 @@ public sealed class World
         foreach (var (at, move) in Options.Moves.Where(m => Due(m.at))) Local.moveInputVector = move;
         foreach (var (at, force) in Options.Hits.Where(h => Due(h.at))) Hit(force);
         foreach (float at in Options.Grenades.Where(Due)) Grenade();
+        foreach (float at in Options.Bombs.Where(Due)) Bomb();
         Engine.Frame();
         Elapsed += Engine.Step;
         int now = (int)(TimeOfDay.Instance.normalizedTimeOfDay * 18);
@@ -204,6 +207,11 @@ public sealed class World
         var target = enemy?.GetComponentsInChildren<Collider>(true).Select(c => c.GetComponent<IHittable>()).FirstOrDefault(h => h != null);
         return target != null && target.Hit(force, (enemy.transform.position - Local.transform.position).normalized, Local, true, -1);
     }
+
+    // A shot at a lit bomb in a live enemy's hand, the nearest first: the hittable on its enabled hitbox.
+    public bool Bomb() => Enemies.Where(e => !e.isEnemyDead).OrderBy(e => Vector3.Distance(e.transform.position, Local.transform.position))
+        .SelectMany(e => e.GetComponentsInChildren<Collider>()).Where(c => c.enabled).Select(c => c.GetComponent<GanadoWeaponHit>()).FirstOrDefault(h => h != null)
+        ?.Hit(1, Vector3.forward, Local, true, -1) ?? false;
 
     public void Grenade() { var enemy = Nearest; if (enemy != null) StunGrenadeItem.StunExplosion(enemy.transform.position, true, 1, 5, 1, false, null, Local); }
 

@@ -109,3 +109,18 @@ public class ClientInputTests(ClientInputRun run) : IClassFixture<ClientInputRun
         Assert.DoesNotContain(NetworkRun.Enemies(run.Host), e => e.Groups[2].Value == "Colmillos");
     }
 }
+
+// A third run: the host's second F9+F10 brings a test villager with dynamite; the client shoots at any lit bomb in a hand from 3 s on.
+public sealed class BombHitRun
+{
+    public readonly string Host;
+    public BombHitRun() => Host = NetworkRun.Play(["--seconds", "18", "--key", "F9+F10@1", "--key", "F9+F10@2.5"],
+        ["--seconds", "16", .. Enumerable.Range(30, 120).SelectMany(i => new[] { "--bomb", $"{i / 10}.{i % 10}" })]).Host;
+}
+
+public class BombHitTests(BombHitRun run) : IClassFixture<BombHitRun>
+{
+    // The client's hit on the lit bomb reaches the host as a bomb-hit message, which sets it off in the villager's hand.
+    [Fact]
+    public void ClientsShotSetsOffTheHeldBomb() => Assert.Contains(NetworkRun.Enemies(run.Host), e => e.Groups[4].Value == "Dynamite" && e.Value.Contains("(dead)"));
+}
