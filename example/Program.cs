@@ -208,10 +208,9 @@ public sealed class World
         return target != null && target.Hit(force, (enemy.transform.position - Local.transform.position).normalized, Local, true, -1);
     }
 
-    // A shot at a lit bomb in a live enemy's hand, the nearest first: the hittable on its enabled hitbox.
-    public bool Bomb() => Enemies.Where(e => !e.isEnemyDead).OrderBy(e => Vector3.Distance(e.transform.position, Local.transform.position))
-        .SelectMany(e => e.GetComponentsInChildren<Collider>()).Where(c => c.enabled).Select(c => c.GetComponent<GanadoWeaponHit>()).FirstOrDefault(h => h != null)
-        ?.Hit(1, Vector3.forward, Local, true, -1) ?? false;
+    // A shot at the nearest lit bomb, in a hand or thrown: the hittable on its enabled hitbox.
+    public bool Bomb() => UnityEngine.Object.FindObjectsOfType<Collider>().Where(c => c.enabled).OrderBy(c => Vector3.Distance(c.transform.position, Local.transform.position))
+        .Select(c => c.GetComponent<IHittable>()).FirstOrDefault(h => h is GanadoWeaponHit or DynamiteProjectileHit)?.Hit(1, Vector3.forward, Local, true, -1) ?? false;
 
     public void Grenade() { var enemy = Nearest; if (enemy != null) StunGrenadeItem.StunExplosion(enemy.transform.position, true, 1, 5, 1, false, null, Local); }
 

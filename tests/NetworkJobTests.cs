@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -110,17 +111,23 @@ public class ClientInputTests(ClientInputRun run) : IClassFixture<ClientInputRun
     }
 }
 
-// A third run: the host's second F9+F10 brings a test villager with dynamite; the client shoots at any lit bomb in a hand from 3 s on.
+// A third run: the host's second F9+F10 brings a test villager with dynamite, which throws a stick at the client's player at 10 s
+// (its fuse runs at least 1.67 s) and lights another later; the client, at (0, -20), shoots at the nearest lit bomb from 3 s on.
 public sealed class BombHitRun
 {
     public readonly string Host;
     public BombHitRun() => Host = NetworkRun.Play(["--seconds", "18", "--key", "F9+F10@1", "--key", "F9+F10@2.5"],
-        ["--seconds", "16", .. Enumerable.Range(30, 120).SelectMany(i => new[] { "--bomb", $"{i / 10}.{i % 10}" })]).Host;
+        ["--seconds", "16", "--at", "0,-20", .. Enumerable.Range(30, 120).SelectMany(i => new[] { "--bomb", $"{i / 10}.{i % 10}" })]).Host;
 }
 
 public class BombHitTests(BombHitRun run) : IClassFixture<BombHitRun>
 {
-    // The client's hit on the lit bomb reaches the host as a bomb-hit message, which sets it off in the villager's hand.
+    // The client's hit on a stick in flight reaches the host as a dynamite message; the host, the client's player within 4 m, sets it off early, low over the ground.
+    [Fact]
+    public void ClientsShotSetsOffAThrownStick() => Assert.Contains(Regex.Matches(run.Host, @"\[Explosion\] \(.*, (.*), .*\) at (.*) s"),
+        m => float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) < 1 && float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture) < 11.5f);
+
+    // The client's hit on the lit bomb in a hand reaches the host as a bomb-hit message, which sets it off there.
     [Fact]
     public void ClientsShotSetsOffTheHeldBomb() => Assert.Contains(NetworkRun.Enemies(run.Host), e => e.Groups[4].Value == "Dynamite" && e.Value.Contains("(dead)"));
 }

@@ -33,6 +33,8 @@ public class Landmine : MonoBehaviour {
 	public static void SpawnExplosion(Vector3 explosionPosition, bool spawnExplosionEffect = false, float killRange = 1, float damageRange = 1, int nonLethalDamage = 50, float physicsForce = 0, GameObject overridePrefab = null, bool goThroughCar = false) {
 		var round = StartOfRound.Instance;
 		var prefab = overridePrefab != null ? overridePrefab : round != null ? round.explosionPrefab : null;
+		// The effect the game shows, as a line: where and when.
+		if (spawnExplosionEffect) System.Console.WriteLine($"[Explosion] {explosionPosition} at {Time.time.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)} s");
 		if (spawnExplosionEffect && prefab != null) Object.Destroy(Object.Instantiate(prefab, explosionPosition, Quaternion.identity), 5);
 		if (round == null) return;
 		foreach (var player in round.allPlayerScripts) {
