@@ -26,6 +26,7 @@ public sealed class Options
     public string Config = Path.Combine(Path.GetTempPath(), "re4ganados-example", "config"), Risk = "B";
     public Vector3 At = new(0, 0, -30);
     public readonly List<(float at, string keys)> Keys = new();
+    public readonly List<(float at, string setting)> Sets = new();
     public readonly List<(float at, Vector2 move)> Moves = new();
     public readonly List<(float at, int force)> Hits = new();
     public readonly List<float> Grenades = new();
@@ -50,6 +51,7 @@ public sealed class Options
                 case "--config": o.Config = v; break;
                 case "--at": { var p = v.Split(',').Select(F).ToArray(); o.At = new Vector3(p[0], 0, p[1]); break; }
                 case "--key": o.Keys.Add(At2(v)); break;
+                case "--set": o.Sets.Add(At2(v)); break;
                 case "--move": { var (t, m) = At2(v); var p = m.Split(',').Select(F).ToArray(); o.Moves.Add((t, new Vector2(p[0], p[1]))); break; }
                 case "--hit": { var (t, f) = At2(v); o.Hits.Add((t, int.Parse(f))); break; }
                 case "--grenade": o.Grenades.Add(F(v)); break;
@@ -169,6 +171,7 @@ public sealed class World
         held.Clear();
         foreach (var (at, keys) in Options.Keys.Where(k => Due(k.at)))
             foreach (string name in keys.Split('+')) { var key = Key(name); key.Press(); held.Add(key); }
+        foreach (var (at, setting) in Options.Sets.Where(s => Due(s.at))) Set(setting);
         foreach (var (at, move) in Options.Moves.Where(m => Due(m.at))) Local.moveInputVector = move;
         foreach (var (at, force) in Options.Hits.Where(h => Due(h.at))) Hit(force);
         foreach (float at in Options.Grenades.Where(Due)) Grenade();
@@ -182,6 +185,14 @@ public sealed class World
             RoundManager.Instance.SpawnRandomOutsideEnemy(RoundManager.Instance.outsideAINodes, TimeOfDay.Instance.normalizedTimeOfDay);
             RoundManager.Instance.SpawnInsideEnemy();
         }
+    }
+
+    // A setting changed in play, as a config manager does: the plug-in's entry "Section.Key=value".
+    void Set(string setting)
+    {
+        int i = setting.IndexOf('=');
+        typeof(Plugin).GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Select(f => f.GetValue(Plugin)).OfType<BepInEx.Configuration.ConfigEntryBase>()
+            .Single(e => e.Definition.ToString() == setting[..i]).SetSerializedValue(setting[(i + 1)..]);
     }
 
     bool Due(float at) => at >= Elapsed && at < Elapsed + Engine.Step;

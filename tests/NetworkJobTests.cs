@@ -89,12 +89,12 @@ public class NetworkJobTests(NetworkRun run) : IClassFixture<NetworkRun>
     public void ClientsEscapeBreaksTheHold() => Assert.Contains(NetworkRun.Enemies(run.Host), e => e.Groups[2].Value == "Night" && float.Parse(e.Groups[6].Value, System.Globalization.CultureInfo.InvariantCulture) < 6);
 }
 
-// A client's own input in a second run: the host spawns a test Zealot and Dr. Salvador with F9+F11; the client presses F9+F12
-// and shoots the nearest enemy hard at 5 s.
+// A client's own input in a second run: the host spawns a test Zealot and Dr. Salvador with F9+F11 and turns loot off at 3 s;
+// the client presses F9+F12 and shoots the nearest enemy hard at 5 s.
 public sealed class ClientInputRun
 {
     public readonly string Host, Client;
-    public ClientInputRun() => (Host, Client) = NetworkRun.Play(["--seconds", "10", "--key", "F9+F11@1"], ["--seconds", "8", "--key", "F9+F12@1", "--hit", "100@5"]);
+    public ClientInputRun() => (Host, Client) = NetworkRun.Play(["--seconds", "10", "--key", "F9+F11@1", "--set", "Loot.Enabled=false@3"], ["--seconds", "8", "--key", "F9+F12@1", "--hit", "100@5"]);
 }
 
 public class ClientInputTests(ClientInputRun run) : IClassFixture<ClientInputRun>
@@ -102,6 +102,10 @@ public class ClientInputTests(ClientInputRun run) : IClassFixture<ClientInputRun
     // The game hands a client's hit to the host, whose brain runs it: the shot Zealot dies there.
     [Fact]
     public void ClientsHitKillsOnTheHost() => Assert.Contains(NetworkRun.Enemies(run.Host), e => e.Groups[3].Value == "Zealot" && e.Value.Contains("(dead)"));
+
+    // A setting changed on the host after the client joined reaches it within a second.
+    [Fact]
+    public void ChangedSettingsReachTheClient() => Assert.Matches("settings from host: .*Loot False,", run.Client);
 
     [Fact]
     public void ChordsRefuseOnAClient()
