@@ -86,7 +86,7 @@ public class NetworkJobTests(NetworkRun run) : IClassFixture<NetworkRun>
 
     // The client's Q presses reach the host as escape messages: the neck hold breaks and the holder takes the escape's damage.
     [Fact]
-    public void ClientsEscapeBreaksTheHold() => Assert.Contains(NetworkRun.Enemies(run.Host), e => e.Groups[2].Value == "Night" && float.Parse(e.Groups[6].Value, System.Globalization.CultureInfo.InvariantCulture) < 6);
+    public void ClientsEscapeBreaksTheHold() => Assert.Contains(NetworkRun.Enemies(run.Host), e => e.Groups[2].Value == "Night" && float.Parse(e.Groups[6].Value, CultureInfo.InvariantCulture) < 6);
 }
 
 // A client's own input in a second run: the host spawns a test Zealot and Dr. Salvador with F9+F11 and turns loot off at 3 s;

@@ -34,7 +34,7 @@ public class Landmine : MonoBehaviour {
 		var round = StartOfRound.Instance;
 		var prefab = overridePrefab != null ? overridePrefab : round != null ? round.explosionPrefab : null;
 		// The effect the game shows, as a line: where and when.
-		if (spawnExplosionEffect) System.Console.WriteLine($"[Explosion] {explosionPosition} at {Time.time.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)} s");
+		if (spawnExplosionEffect) System.Console.WriteLine(System.FormattableString.Invariant($"[Explosion] {explosionPosition} at {Time.time:0.00} s"));
 		if (spawnExplosionEffect && prefab != null) Object.Destroy(Object.Instantiate(prefab, explosionPosition, Quaternion.identity), 5);
 		if (round == null) return;
 		foreach (var player in round.allPlayerScripts) {
