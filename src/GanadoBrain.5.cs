@@ -411,12 +411,11 @@ namespace RE4Ganados
                     : Armed && Weapon == VillageWeapon.Torch ? 2.5f * Plugin.Instance.ModelScale(Enemy.NetworkObjectId)
                     : Armed ? 1.7f * Plugin.Instance.ModelScale(Enemy.NetworkObjectId) : 1.65f;
                 if (TryCatch(now, freshContact, targetDistance)) return;
-                // Dynamite, ranged weapons, scythe, flail, sickle and axe are left out here
+                // Dynamite, ranged weapons, scythe and flail are left out here
                 // because other branches handle them.
                 bool meleeReach = targetDistance <= selectedReach && freshContact && Armed &&
                     Weapon != VillageWeapon.Dynamite && !FactionCombatRules.Ranged(Weapon) &&
-                    Weapon != VillageWeapon.Scythe && Weapon != VillageWeapon.Flail &&
-                    Weapon != VillageWeapon.Sickle && Weapon != VillageWeapon.Axe;
+                    Weapon != VillageWeapon.Scythe && Weapon != VillageWeapon.Flail;
                 if (meleeReach)
                 {
                     Stop();

@@ -615,7 +615,7 @@ namespace RE4Ganados
 			{
 				Vector3 point = Enemy.transform.InverseTransformPoint(ArmorPrediction);
 				float targetYaw = Mathf.Atan2(point.x, point.z);
-				IndoorSet(ArmaduraRules.Lunge(targetYaw, UnityEngine.Random.Range(0, 256), false) ? GanadoState.ArmorKick : GanadoState.ArmorSwing, now);
+				IndoorSet((Anatomy & 0x10000) != 0 ? GanadoState.ArmorCoreAttack : ArmaduraRules.Lunge(targetYaw, UnityEngine.Random.Range(0, 256), false) ? GanadoState.ArmorKick : GanadoState.ArmorSwing, now);
 				return;
 			}
 			if (now >= NextAttack && visible && !IsArmor)

@@ -54,7 +54,8 @@ public static class GanadoPrefab
     /// <summary>A Ganado that starts with the attached form out, or a crawler for the crawler form.</summary>
     public static GanadoEnemy SpawnPlaga(Vector3 point,float yaw,PlagaForm form)=>
         Make(point,yaw,form==PlagaForm.Crawler?GanadoPool.Parasite:GanadoPool.Night,e=>e.InitialPlaga=form);
-    public static GanadoEnemy SpawnTest(Vector3 point,float yaw,PlagaForm form)=>Make(point,yaw,GanadoPool.Night,e=>e.TestPlaga=form);
+    /// <summary>The loadout is a hatchet, marked assigned, so no dynamite or chainsaw keeps the form in.</summary>
+    public static GanadoEnemy SpawnTest(Vector3 point,float yaw,PlagaForm form)=>Make(point,yaw,GanadoPool.Night,e=>{e.TestPlaga=form;e.Loadout=VillageWeapon.Hatchet;e.LoadoutAssigned=true;});
     public static GanadoEnemy SpawnChainsaw(Vector3 point,float yaw,GanadoPool pool)=>Make(point,yaw,pool,null);
     public static GanadoEnemy SpawnRegeneratorTest(Vector3 point,float yaw,bool ironMaiden)=>Make(point,yaw,GanadoPool.Regenerator,e=>e.TestIronMaiden=ironMaiden);
     /// <summary>The loadout is marked assigned, so registration keeps the asked faction and weapon.</summary>

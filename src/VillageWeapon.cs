@@ -13,7 +13,7 @@ namespace RE4Ganados
     public enum VillageWeapon : byte
     {
         None, Hoe, Hatchet, Sickle, Chainsaw, Bucket, Scythe, Torch, Crossbow, Dynamite, Flail, Rocket,
-        StunRod, Hammer, Axe
+        StunRod, Hammer
     }
 
     internal static class VillageFlame

@@ -20,6 +20,14 @@ static class Host
         return world;
     }
 
+    // The host's brain of an enemy.
+    public static GanadoBrain Brain(World world, GanadoEnemy enemy)
+    {
+        const System.Reflection.BindingFlags any = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+        object visual = ((System.Collections.IDictionary)typeof(RE4Ganados.Plugin).GetField("visuals", any).GetValue(world.Plugin))[enemy.NetworkObjectId];
+        return (GanadoBrain)visual.GetType().GetField("Brain", any).GetValue(visual);
+    }
+
     // What the plug-in and the game print while run runs.
     public static string Logged(Action run)
     {

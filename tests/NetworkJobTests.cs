@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using Example;
 
@@ -29,7 +30,7 @@ public sealed class NetworkRun
         foreach (var p in peers) if (!p.WaitForExit(60_000)) p.Kill(true);
         return (output[0].Result, output[1].Result);
     }
-    static Process Start(System.Collections.Generic.IEnumerable<string> args)
+    public static Process Start(System.Collections.Generic.IEnumerable<string> args)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
         foreach (string a in args.Prepend(typeof(World).Assembly.Location)) start.ArgumentList.Add(a);
@@ -115,21 +116,39 @@ public class ClientInputTests(ClientInputRun run) : IClassFixture<ClientInputRun
     }
 }
 
-// A third run: the host's second F9+F10 brings a test villager with dynamite, which throws a stick at the client's player at 10 s
-// (its fuse runs at least 1.67 s) and lights another later; the client, at (0, -20), shoots at the nearest lit bomb from 3 s on.
+// A third run, its host in this process: a villager with dynamite, set down at 2.5 s where the test chord puts its Ganados, facing the
+// client's player at (0, -20), throws a stick at him (its fuse recorded) and lights another later; the client shoots at the nearest
+// lit bomb from 3 s on.
 public sealed class BombHitRun
 {
     public readonly string Host;
-    public BombHitRun() => Host = NetworkRun.Play(["--seconds", "18", "--key", "F9+F10@1", "--key", "F9+F10@2.5"],
-        ["--seconds", "16", "--at", "0,-20", .. Enumerable.Range(30, 120).SelectMany(i => new[] { "--bomb", $"{i / 10}.{i % 10}" })]).Host;
+    public double Fuse;
+    public BombHitRun()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+        var client = NetworkRun.Start(["--client", port.ToString(), "--at", "0,-20", "--seconds", "16", "--config", Path.Combine(Path.GetTempPath(), "re4ganados-tests", Guid.NewGuid().ToString("N")),
+            .. Enumerable.Range(30, 120).SelectMany(i => new[] { "--bomb", $"{i / 10}.{i % 10}" })]);
+        client.StandardOutput.ReadToEndAsync();
+        Host = global::Host.Logged(() =>
+        {
+            var world = global::Host.Start(o => { o.Host = port; o.At = UnityEngine.Vector3.zero; });
+            world.Run(2.5f);
+            GanadoPrefab.SpawnFactionTest(new UnityEngine.Vector3(0, 0, -13), 180, GanadoFaction.Village, VillageWeapon.Dynamite);
+            var flights = (System.Collections.IDictionary)typeof(Plugin).GetField("dynamiteFlights", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(world.Plugin);
+            for (; world.Elapsed < 18; world.Frame()) if (Fuse == 0 && flights.Count > 0) Fuse = flights.Values.Cast<DynamiteFlight>().First().Fuse;
+            Console.WriteLine(world.Summary());
+            world.Network.Shutdown();
+        });
+        if (!client.WaitForExit(60_000)) client.Kill(true);
+    }
 }
 
 public class BombHitTests(BombHitRun run) : IClassFixture<BombHitRun>
 {
-    // The client's hit on a stick in flight reaches the host as a dynamite message; the host, the client's player within 4 m, sets it off early, low over the ground.
+    // The client's hit on a stick in flight reaches the host as a dynamite message; the host, the client's player within 4 m, sets it off before its fuse, low over the ground.
     [Fact]
     public void ClientsShotSetsOffAThrownStick() => Assert.Contains(Regex.Matches(run.Host, @"\[Explosion\] \(.*, (.*), .*\) at (.*) s"),
-        m => float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) < 1 && float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture) < 11.5f);
+        m => float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) < 1 && float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture) < run.Fuse - .05);
 
     // The client's hit on the lit bomb in a hand reaches the host as a bomb-hit message, which sets it off there.
     [Fact]

@@ -134,6 +134,24 @@ public class SpecialJobTests
         Assert.Superset(new HashSet<string> { "ArmorHead", "ArmorRun", "ArmorDead" }, seen);
     }
 
+    // Armadura: head shots bare its core; a player then in its reach is attacked with the core, whose strike starts.
+    [Fact]
+    public void ArmaduraWithItsCoreBaredAttacksWithTheCore()
+    {
+        var world = Start(o => { o.At = new Vector3(160, 0, 146); o.With.Add("companion"); });
+        world.Flashlight.isBeingUsed = false;
+        world.Local.transform.rotation = Quaternion.Euler(0, 180, 0);
+        var armadura = GanadoPrefab.Spawn(new Vector3(160, 0, 142), 0, GanadoPool.Armadura).GetComponent<GanadoEnemy>();
+        world.Run(.5f);
+        var brain = Host.Brain(world, armadura);
+        for (int i = 0; i < 20 && (brain.Anatomy & 0x10000) == 0; i++) { Shoot(world, armadura.transform.position + Vector3.up * 2.1f); world.Run(1); }
+        Assert.NotEqual(0u, brain.Anatomy & 0x10000);
+        var seenModes = new HashSet<int>();
+        var seen = Watch(world, armadura, 10, t => { if (brain.State == GanadoState.ArmorCoreAttack) seenModes.Add(brain.CoreState & 15); });
+        Assert.Contains("ArmorCoreAttack", seen);
+        Assert.Contains(seenModes, m => m is 4 or 5);
+    }
+
     // A Garrador that hears a player behind the facility's closed door pushes it open and comes through.
     [Fact]
     public void IndoorEnemyPushesTheDoorOpen()

@@ -13,7 +13,7 @@ public class VillagerJobTests
     const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
     static T Field<T>(object o, string name) => (T)(o as Type ?? o.GetType()).GetField(name, Any).GetValue(o is Type ? null : o);
     static object Visual(World w, GanadoEnemy e) => Field<IDictionary>(w.Plugin, "visuals")[e.NetworkObjectId];
-    static GanadoBrain Brain(World w, GanadoEnemy e) => Field<GanadoBrain>(Visual(w, e), "Brain");
+    static GanadoBrain Brain(World w, GanadoEnemy e) => Host.Brain(w, e);
     static World Start(string host = "", string client = "", Action<Options> set = null) => Host.Start(o =>
     {
         Directory.CreateDirectory(o.Config);
@@ -131,6 +131,13 @@ public class VillagerJobTests
         Assert.Equal(stick.Fuse, Plugin.Now, .05);
     }
 
+    [Fact] // 18
+    public void SickleVillagerInReachSwingsAndHurtsThePlayer()
+    {
+        var world = Start(); var enemy = Villager(world, 2, VillageWeapon.Sickle); bool swung = false;
+        Assert.True(Until(world, 8, () => (swung |= Brain(world, enemy).State == GanadoState.AxeSwing) && world.Local.health < 100));
+    }
+
     [Fact] // 21
     public void ZealotsFlailHitsThePlayer()
     {
@@ -147,6 +154,18 @@ public class VillagerJobTests
         Assert.Equal((PlagaForm.Blade, 18f), (Brain(world, enemy).Plaga, world.Inspect(enemy).health));
         world.Run(2); world.Grenade(); world.Run(.5f);
         Assert.True(enemy.isEnemyDead);
+    }
+
+    // Each F9+F10 test Ganado, shot down, brings out the form its tip promised, also where its id would have drawn dynamite.
+    [Fact] // 16
+    public void TestChordsGanadosEachBringOutThePromisedForm()
+    {
+        var world = Start(set: o => o.Keys.AddRange([(1, "F9+F10"), (2.5f, "F9+F10"), (4, "F9+F10")]));
+        world.Run(5);
+        var tests = world.Enemies.Where(e => e.Pool == GanadoPool.Night).OrderBy(e => e.NetworkObjectId).ToArray();
+        Assert.Contains(tests, e => VillageRules.Weapon(e.NetworkObjectId) == VillageWeapon.Dynamite);
+        foreach (var e in tests) for (int i = 0; i < 6; i++) { e.GetComponentsInChildren<Collider>(true).Select(c => c.GetComponent<IHittable>()).First(h => h != null).Hit(1, Vector3.forward, world.Local, true, -1); world.Run(.1f); }
+        Assert.Equal(new[] { PlagaForm.Blade, PlagaForm.Biter, PlagaForm.Spider }, tests.Select(e => Brain(world, e).Plaga));
     }
 
     [Fact] // 31
