@@ -28,7 +28,7 @@ public sealed class Options
     public readonly List<(float at, string keys)> Keys = new();
     public readonly List<(float at, string setting)> Sets = new();
     public readonly List<(float at, Vector2 move)> Moves = new();
-    public readonly List<(float at, int force)> Hits = new();
+    public readonly List<(float at, int force, string region)> Hits = new();
     public readonly List<float> Grenades = new();
     public readonly List<float> Bombs = new();
     public readonly List<string> With = new();
@@ -53,7 +53,7 @@ public sealed class Options
                 case "--key": o.Keys.Add(At2(v)); break;
                 case "--set": o.Sets.Add(At2(v)); break;
                 case "--move": { var (t, m) = At2(v); var p = m.Split(',').Select(F).ToArray(); o.Moves.Add((t, new Vector2(p[0], p[1]))); break; }
-                case "--hit": { var (t, f) = At2(v); o.Hits.Add((t, int.Parse(f))); break; }
+                case "--hit": { var (t, f) = At2(v); var p = f.Split(':'); o.Hits.Add((t, int.Parse(p[0]), p.Length > 1 ? p[1] : null)); break; }
                 case "--grenade": o.Grenades.Add(F(v)); break;
                 case "--bomb": o.Bombs.Add(F(v)); break;
                 case "--with": o.With.Add(v); break;
@@ -173,7 +173,7 @@ public sealed class World
             foreach (string name in keys.Split('+')) { var key = Key(name); key.Press(); held.Add(key); }
         foreach (var (at, setting) in Options.Sets.Where(s => Due(s.at))) Set(setting);
         foreach (var (at, move) in Options.Moves.Where(m => Due(m.at))) Local.moveInputVector = move;
-        foreach (var (at, force) in Options.Hits.Where(h => Due(h.at))) Hit(force);
+        foreach (var (at, force, region) in Options.Hits.Where(h => Due(h.at))) Hit(force, region: region);
         foreach (float at in Options.Grenades.Where(Due)) Grenade();
         foreach (float at in Options.Bombs.Where(Due)) Bomb();
         Engine.Frame();
@@ -210,12 +210,14 @@ public sealed class World
     public GanadoEnemy Nearest => Enemies.Where(e => !e.isEnemyDead).OrderBy(e => Vector3.Distance(e.transform.position, Local.transform.position)).FirstOrDefault();
 
     // A shot through the game's hit path: the hittable on the nearest enemy's collider; with the companion, a shot or swing at it sent to its director.
-    public bool Hit(int force, bool melee = false)
+    // A named region (head, body or legs) aims it at that hurtbox.
+    public bool Hit(int force, bool melee = false, string region = null)
     {
         var enemy = Nearest;
+        var aim = region == null ? null : enemy?.GetComponentsInChildren<GanadoHurtRegion>().First(r => r.Region == region switch { "head" => HitRegion.Head, "legs" => HitRegion.Leg, _ => HitRegion.Body }).GetComponent<Collider>();
         if (enemy != null && Options.With.Contains("companion"))
-            return RE4Company.Controller.SendCombat(Local, enemy.transform.position + Vector3.up - RE4Company.Controller.CombatOrigin(Local), force, melee);
-        var target = enemy?.GetComponentsInChildren<Collider>(true).Select(c => c.GetComponent<IHittable>()).FirstOrDefault(h => h != null);
+            return RE4Company.Controller.SendCombat(Local, (aim?.bounds.center ?? enemy.transform.position + Vector3.up) - RE4Company.Controller.CombatOrigin(Local), force, melee);
+        var target = (aim != null ? new[] { aim } : enemy?.GetComponentsInChildren<Collider>(true))?.Select(c => c.GetComponent<IHittable>()).FirstOrDefault(h => h != null);
         return target != null && target.Hit(force, (enemy.transform.position - Local.transform.position).normalized, Local, true, -1);
     }
 

@@ -58,7 +58,7 @@ public class SpecialJobTests
         });
         Assert.Superset(new HashSet<string> { "DogPounce", "DogCatch", "DogHold", "DogRelease", "DogLash", "DogLashHold" }, seen);
         Assert.True(world.Local.isPlayerDead);
-        world = Start(o => { o.With.Add("companion"); o.Hits.AddRange(Enumerable.Range(1, 8).Select(i => (i * 1.5f, 1))); });
+        world = Start(o => { o.With.Add("companion"); o.Hits.AddRange(Enumerable.Range(1, 8).Select(i => (i * 1.5f, 1, (string)null))); });
         dog = GanadoPrefab.Spawn(world.Local.transform.position + new Vector3(0, 0, 12), 180, GanadoPool.Colmillos).GetComponent<GanadoEnemy>();
         Assert.Superset(new HashSet<string> { "DogFlinch", "DogDodge" }, Watch(world, dog, 13));
     }

@@ -178,14 +178,19 @@ public class VillagerJobTests
     }
 
     [Fact] // 32
-    public void ShotsToTheHeadStaggerAndKillInThreeHits()
+    public void ShotsToTheHeadStaggerAndKillInThreeHitsWhereALegShotStumbles()
     {
         // With the companion, health is 3 (base 6 at its 0.5 multiplier) and a head shot deals 1 (1 + 1 for the head, at its 1/4 scale and 2x gun multiplier).
         var world = Start(set: o => o.With.Add("companion")); var enemy = Villager(world, 6);
-        void Shoot() { world.Run(.5f); var head = enemy.GetComponentsInChildren<Collider>().First(c => c.name == "Head"); RE4Company.Controller.SendCombat(world.Local, head.bounds.center - RE4Company.Controller.CombatOrigin(world.Local), 28, false); }
-        Shoot(); world.Run(.1f);
-        Assert.Equal(("HeadStagger", 2f), world.Inspect(enemy));
-        Shoot(); Shoot();
+        void Shoot(string region) { world.Run(.5f); world.Hit(28, region: region); world.Run(.1f); }
+        Shoot("legs");
+        var (state, health) = world.Inspect(enemy);
+        Assert.Equal(2.5f, health);
+        Assert.StartsWith("Leg", state);
+        world.Run(3);
+        Shoot("head");
+        Assert.Equal(("HeadStagger", 1.5f), world.Inspect(enemy));
+        Shoot("head"); Shoot("head");
         Assert.True(enemy.isEnemyDead);
     }
 
