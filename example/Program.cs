@@ -31,6 +31,7 @@ public sealed class Options
     public readonly List<(float at, int force, string region)> Hits = new();
     public readonly List<float> Grenades = new();
     public readonly List<float> Bombs = new();
+    public readonly List<(float at, string item)> Throws = new();
     public readonly List<string> With = new();
 
     static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
@@ -56,6 +57,7 @@ public sealed class Options
                 case "--hit": { var (t, f) = At2(v); var p = f.Split(':'); o.Hits.Add((t, int.Parse(p[0]), p.Length > 1 ? p[1] : null)); break; }
                 case "--grenade": o.Grenades.Add(F(v)); break;
                 case "--bomb": o.Bombs.Add(F(v)); break;
+                case "--throw": o.Throws.Add(At2(v)); break;
                 case "--with": o.With.Add(v); break;
                 case "--host": o.Host = int.Parse(v); break;
                 case "--client": o.Client = int.Parse(v); break;
@@ -176,6 +178,7 @@ public sealed class World
         foreach (var (at, force, region) in Options.Hits.Where(h => Due(h.at))) Hit(force, region: region);
         foreach (float at in Options.Grenades.Where(Due)) Grenade();
         foreach (float at in Options.Bombs.Where(Due)) Bomb();
+        foreach (var (at, item) in Options.Throws.Where(t => Due(t.at))) Throw(item);
         Engine.Frame();
         Elapsed += Engine.Step;
         int now = (int)(TimeOfDay.Instance.normalizedTimeOfDay * 18);
@@ -225,6 +228,9 @@ public sealed class World
     public bool Bomb() => UnityEngine.Object.FindObjectsOfType<Collider>().Where(c => c.enabled).OrderBy(c => Vector3.Distance(c.transform.position, Local.transform.position))
         .Select(c => c.GetComponent<IHittable>()).FirstOrDefault(h => h is GanadoWeaponHit or DynamiteProjectileHit)?.Hit(1, Vector3.forward, Local, true, -1) ?? false;
 
+    // The companion's thrown item (flash, incendiary or grenade) at the nearest enemy's feet.
+    public void Throw(string item) { var enemy = Nearest; if (enemy != null) RE4Company.Director.Instance.Throw(Local.actualClientId, item switch { "flash" => 14, "incendiary" => 2, _ => 1 }, enemy.transform.position); }
+
     public void Grenade() { var enemy = Nearest; if (enemy != null) StunGrenadeItem.StunExplosion(enemy.transform.position, true, 1, 5, 1, false, null, Local); }
 
     // What the host's brain or the replicated state says of an enemy: (state, health).
@@ -250,6 +256,8 @@ public sealed class World
         }
         foreach (var p in Players)
             lines.Add($"player {p.actualClientId}: health {p.health}, {(p.isPlayerDead ? $"dead ({p.causeOfDeath})" : "alive")}{(Plugin.Grabbed(p) ? ", held" : "")}");
+        if (RE4Company.AshleyCompanion.EnemyTarget() is { } npc)
+            lines.Add(FormattableString.Invariant($"companion NPC: health {npc.health}, at ({npc.transform.position.x:0.0}, {npc.transform.position.y:0.0}, {npc.transform.position.z:0.0}){(npc.isPlayerDead ? ", dead" : "")}{(RE4Company.AshleyCompanion.IsRestrained() ? ", held" : "")}"));
         lines.Add("facility door: " + (Door.GetComponent<AnimatedObjectTrigger>().boolValue ? "open" : "closed"));
         foreach (string file in Directory.GetFiles(Options.Config, "*.cfg")) lines.Add("config written: " + file);
         // The settings in force: on a client, the host's once they have arrived.

@@ -12,6 +12,8 @@ static class Host
     public static World Start(Action<Options> set = null, bool build = true)
     {
         Engine.Reset(); Chainloader.PluginInfos.Clear(); UnityEngine.Random.InitState(1);
+        // The plug-in looks for the companion's NPC once a process; each world looks again.
+        typeof(Plugin).Assembly.GetType("RE4Ganados.CompanionTargets").GetField("resolved", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
         var options = new Options { Config = Path.Combine(Path.GetTempPath(), "re4ganados-tests", Guid.NewGuid().ToString("N")) };
         set?.Invoke(options);
         var world = new World(options);

@@ -1,10 +1,11 @@
 using System;
 using System.IO;
+using System.Linq;
 using Dawn;
 using RE4Company;
 using UnityEngine;
 
-// Jobs 36, 37 and 33's loot: the optional plug-ins' stand-ins loaded beside the plug-in, or neither.
+// Jobs 30, 36, 37 and the companion's parts of 23, 32, 33 and 35: the optional plug-ins' stand-ins loaded beside the plug-in, or neither.
 public class OptionalPluginTests
 {
     static (Example.World world, string log) Start(params string[] with)
@@ -33,6 +34,48 @@ public class OptionalPluginTests
         var drop = Assert.Single(Director.Instance.World.Loot);
         Assert.Equal(("Flash grenade", 1), (drop.Kind, drop.Count));
         Assert.True(Vector3.Distance(drop.Position, second.transform.position) < .01f);
+    }
+
+    // Job 30: a villager targets the NPC beside the player, lifts it and carries it to an exit, where it is lost.
+    [Fact]
+    public void VillagerLiftsTheCompanionNpcAndCarriesItToAnExit()
+    {
+        var (world, _) = Start("companion"); world.Run(.5f);
+        var npc = AshleyCompanion.EnemyTarget(); var start = npc.transform.position;
+        var villager = GanadoPrefab.SpawnFactionTest(start + new Vector3(0, 0, -8), 0, GanadoFaction.Village, VillageWeapon.None);
+        var seen = new System.Collections.Generic.HashSet<string>();
+        for (float end = world.Elapsed + 20; world.Elapsed < end && !npc.isPlayerDead;) { world.Frame(); seen.Add(world.Inspect(villager).state); }
+        Assert.Superset(new System.Collections.Generic.HashSet<string> { "AshleyLift", "AshleyCarry", "AshleyExit" }, seen);
+        Assert.True(npc.isPlayerDead && Vector3.Distance(npc.transform.position, start) > 5);
+    }
+
+    // The companion's thrown items through its consumable hook: a flash kills a Plaga that is out, a hand grenade's blast a villager.
+    [Fact]
+    public void CompanionsFlashKillsAnExposedPlagaAndItsGrenadeAVillager()
+    {
+        var (world, _) = Start("companion");
+        var enemy = GanadoPrefab.SpawnTest(world.Local.transform.position + new Vector3(-3, 0, 10), 180, PlagaForm.Blade);
+        world.Run(.5f); world.Hit(280); world.Run(2);
+        Assert.Equal(PlagaForm.Blade, Host.Brain(world, enemy).Plaga);
+        world.Throw("flash"); world.Run(.5f);
+        Assert.True(enemy.isEnemyDead);
+        var villager = Villager(world, -3); world.Run(.2f);
+        world.Throw("grenade"); world.Run(.1f);
+        Assert.Equal("DeadBlownBack", world.Inspect(villager).state);
+    }
+
+    // Job 35 with the companion: the held player's camera takes the holder's view.
+    [Fact]
+    public void HeldPlayersCameraTakesTheHoldersView()
+    {
+        var (world, _) = Start("companion");
+        var villager = GanadoPrefab.SpawnFactionTest(world.Local.transform.position + new Vector3(-2, 0, 6), 180, GanadoFaction.Village, VillageWeapon.None);
+        var eye = world.Local.gameplayCamera.transform;
+        for (float end = world.Elapsed + 8; world.Elapsed < end && !world.Plugin.Grabbed(world.Local);) world.Frame();
+        world.Run(.5f);
+        var view = CombatImpact.CaptureCamera(world.Local.actualClientId);
+        Assert.True(Vector3.Distance(world.Local.transform.TransformPoint(view[1]), eye.position) < .01f);
+        Assert.True(Vector3.Dot(eye.forward, (view[0] - eye.position).normalized) > .99f);
     }
 
     [Fact]

@@ -32,14 +32,31 @@ namespace RE4Company
             var local = GameNetworkManager.Instance?.localPlayerController;
             if (local == null) return;
             AshleyCompanion.Follow(local);
-            if (ModBindings.Pressed("Kick") && CanKick(local)) Melee(local.actualClientId, local, local.gameplayCamera.transform.forward, true);
+            // While held, the kick key is the holder's to read: it breaks free when it may, and an escape takes no kick.
+            ulong id = local.actualClientId;
+            if (ModBindings.Pressed("Kick") && CombatImpact.CanBreakFree?.Invoke(id) != true && CombatImpact.Escaping?.Invoke(id) != true && CanKick(local)) Melee(id, local, local.gameplayCamera.transform.forward, true);
         }
-        // A held player plays the clip its holder hands over, at the hold's age.
+        // A held player plays the clip its holder hands over, at the hold's age; the local player's camera takes the holder's view
+        // (a point to look at, and the camera's place in the player's frame) and goes back to the eye when the hold ends.
         void LateUpdate()
         {
             foreach (var p in StartOfRound.Instance?.allPlayerScripts ?? Array.Empty<PlayerControllerB>())
                 if (p != null && CombatImpact.CaptureClip?.Invoke(p.actualClientId) is { Length: > 0 } clip)
                     (motions.TryGetValue(p, out var m) ? m : motions[p] = new OriginalMotion(p.transform)).Scene(clip, CombatImpact.HoldAge?.Invoke(p.actualClientId) ?? 0);
+            var local = GameNetworkManager.Instance?.localPlayerController;
+            if (local == null) return;
+            var eye = local.gameplayCamera.transform;
+            if (CombatImpact.CaptureCamera?.Invoke(local.actualClientId) is { Length: 2 } view) { eye.position = local.transform.TransformPoint(view[1]); eye.rotation = Quaternion.LookRotation(view[0] - eye.position); viewed = true; }
+            else if (viewed) { eye.localPosition = new Vector3(0, 1.6f, 0); eye.localRotation = Quaternion.identity; viewed = false; }
+        }
+        bool viewed;
+        // A thrown item goes off at a point (1 hand grenade, 2 incendiary, 14 flash): each living enemy within 5 m is offered to the
+        // consumable hook; what it does not take, the director handles: a flash stuns, the others hurt.
+        public void Throw(ulong client, int id, Vector3 point)
+        {
+            foreach (var enemy in FindObjectsOfType<EnemyAI>().Where(e => !e.isEnemyDead && Vector3.Distance(e.transform.position, point) < 5).ToArray())
+                if (CombatImpact.Consumable?.Invoke(client, enemy, id, point) != true)
+                    if (id == 14) enemy.SetEnemyStunned(true, 5, DamageScale.Player(client)); else DamageScale.Hit(client, enemy, id == 1 ? 40 : 8, enemy.transform.position - point);
         }
         public void AddLoot(string kind, int count, Vector3 position) => World.Loot.Add(new LootDrop { Kind = kind, Count = count, Position = position });
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -53,6 +70,8 @@ namespace RE4Company
                 if (hit.collider.GetComponentInParent<PlayerControllerB>() != null) continue;
                 if (hit.collider.GetComponentInParent<EnemyAI>() is EnemyAI enemy && !enemy.isEnemyDead)
                 {
+                    // The impact is offered to the impact hook first; what it takes is not hurt again here.
+                    if (CombatImpact.Override?.Invoke(client, enemy, force, direction, hit.point, CombatImpact.Kind(client)) == true) return true;
                     if (raw) enemy.HitEnemyOnLocalClient(force, direction, DamageScale.Player(client), true, -1); else DamageScale.Hit(client, enemy, force, direction);
                     Stagger(enemy); return true;
                 }

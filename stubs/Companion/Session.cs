@@ -85,6 +85,7 @@ namespace RE4Company
         internal static void Follow(PlayerControllerB lead)
         {
             leader = lead;
+            if (npc != null) npc.isInsideFactory = lead.isInsideFactory;
             if (npc == null && StartOfRound.Instance is { shipHasLanded: true })
             {
                 var body = new GameObject("Companion"); body.transform.position = lead.transform.position + lead.transform.right * 1.5f;
