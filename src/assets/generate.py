@@ -11,24 +11,29 @@ P = lambda f, *v: struct.pack('<' + f, *v)
 
 # Motions. A clip is one root track (kind 1; x, y, z in mm, +z forward) and, for turns, a kind 0x40 heading
 # track (y in radians). Its sequence has one entry per frame (frame i at i*64) with flags and sounds.
-def fcv(frames, root, arc, turn):
+# bones adds (kind, bone, axes) tracks: kind 2 a rotation (x, y, z in radians), kind 4 a position (mm from the parent);
+# an axis (like a root axis) is a value or a list of (frame, value) points, linear between them.
+lin = lambda pts: [(f, v, v - pts[i - 1][1] if i else 0, pts[i + 1][1] - v if i + 1 < len(pts) else 0) for i, (f, v) in enumerate(pts)]
+def fcv(frames, root, arc, turn, bones=()):
     last = frames - 1
     def axis(d, peak=0):  # linear from 0 to d (tangents d), or an eased rise to peak and back
+        if isinstance(d, list): return lin(d)
         return [(0, 0, d, d), (last, d, d, d)] if not peak else [(0, 0, 0, 0), (last // 2, peak, 0, 0), (last, 0, 0, 0)]
     tracks = [(1, [axis(root[0]), axis(root[1], arc), axis(root[2])])] + ([(0x40, [axis(0), axis(turn), axis(0)])] if turn else [])
+    tracks += [(k | b << 16, [axis(a) if isinstance(a, list) else [(0, a, 0, 0)] for a in axes]) for k, b, axes in bones]
     n = len(tracks); start = (3 + 3 * n + 3) & ~3
-    head = (P('HB', last, n) + b''.join(P('H', k) for k, _ in tracks) + bytes(n)).ljust(start, b'\0') + P('I', 0)
+    head = (P('HB', last, n) + b''.join(P('H', k & 0xffff) for k, _ in tracks) + bytes(k >> 16 for k, _ in tracks)).ljust(start, b'\0') + P('I', 0)
     body, offsets = b'', []
     for _, axes in tracks:
         offsets.append(start + 4 + 4 * n + len(body))
         for keys in axes: body += P('H', len(keys)) + b''.join(P('H', k[0]) for k in keys) + b''.join(P('3f', *k[1:]) for k in keys)
     return head + b''.join(P('I', o) for o in offsets) + body
-def clip(name, frames=30, root=(0, 0, 0), flags=(), sounds=(), arc=0, turn=0):
+def clip(name, frames=30, root=(0, 0, 0), flags=(), sounds=(), arc=0, turn=0, bones=()):
     f, s = [0] * frames, [0] * frames
     for mask, a, b in flags:
         for i in range(a, b + 1): f[i] |= mask
     for i, v in sounds: s[i] = v
-    put(f'motions/em10_{name}.fcv', fcv(frames, root, arc, turn))
+    put(f'motions/em10_{name}.fcv', fcv(frames, root, arc, turn, bones))
     put(f'motions/em10_{name}.seq', P('HH', frames, 0) + b''.join(P('HBB', i * 64, s[i], f[i]) for i in range(frames)))
 WALK, RUN = dict(frames=45, root=(0, 0, 1500), sounds=((11, 1), (33, 2))), dict(frames=24, root=(0, 0, 2400), sounds=((6, 3), (18, 4)))
 HIT = dict(frames=40, flags=((8, 8, 16), (32, 16, 16), (1, 18, 22)), root=(0, 0, 300))   # aim, swish, contact
