@@ -44,18 +44,13 @@ public class SpecialJobTests
         Assert.Equal(mash, !world.Local.isPlayerDead);
     }
 
-    // Colmillos: a player running into its pounce is caught and held, then lashed to death; shot at, it flinches and dodges.
+    // Colmillos: a player standing still is pounced on, caught and held, then lashed to death; shot at, it flinches and dodges.
     [Fact]
     public void ColmillosPounceHoldLashAndDodge()
     {
         var world = Start(seed: 5);
         var dog = GanadoPrefab.Spawn(world.Local.transform.position + new Vector3(0, 0, 12), 180, GanadoPool.Colmillos).GetComponent<GanadoEnemy>();
-        var seen = Watch(world, dog, 17, t =>
-        {
-            bool pounce = world.Inspect(dog).state == "DogPounce";
-            if (pounce) world.Local.transform.rotation = Quaternion.LookRotation(dog.transform.position - world.Local.transform.position);
-            world.Local.isSprinting = pounce; world.Local.moveInputVector = pounce ? new Vector2(0, 1) : Vector2.zero;
-        });
+        var seen = Watch(world, dog, 17);
         Assert.Superset(new HashSet<string> { "DogPounce", "DogCatch", "DogHold", "DogRelease", "DogLash", "DogLashHold" }, seen);
         Assert.True(world.Local.isPlayerDead);
         world = Start(o => { o.With.Add("companion"); o.Hits.AddRange(Enumerable.Range(1, 8).Select(i => (i * 1.5f, 1, (string)null))); });
@@ -102,7 +97,7 @@ public class SpecialJobTests
         Assert.Contains("RegDead", seen);
     }
 
-    // A Regenerator's catch holds the player, an Iron Maiden's impales him: here he steps into the long catch's hand.
+    // A Regenerator's catch holds the player, an Iron Maiden's impales him: the long catch's hand reaches him where he stands.
     [Theory]
     [InlineData(false, "RegHold")]
     [InlineData(true, "RegImpale")]
@@ -110,10 +105,7 @@ public class SpecialJobTests
     {
         var world = Start(o => o.At = new Vector3(160, 0, 146));
         var regenerator = GanadoPrefab.SpawnRegeneratorTest(new Vector3(160, 0, 140), 0, ironMaiden);
-        var seen = Watch(world, regenerator, 7, t =>
-        {
-            if (world.Inspect(regenerator).state == "RegLongCatch" && world.Plugin.IndoorHand(regenerator, out var hand)) world.Local.transform.position = new Vector3(hand.x, 0, hand.z);
-        });
+        var seen = Watch(world, regenerator, 7);
         Assert.Superset(new HashSet<string> { "RegLongCatch", "RegPull", caught }, seen);
         Assert.True(world.Local.health < 100);
     }
@@ -134,9 +126,12 @@ public class SpecialJobTests
         Assert.Superset(new HashSet<string> { "ArmorHead", "ArmorRun", "ArmorDead" }, seen);
     }
 
-    // Armadura: head shots bare its core; a player then in its reach is attacked with the core, whose strike starts.
-    [Fact]
-    public void ArmaduraWithItsCoreBaredAttacksWithTheCore()
+    // Armadura: head shots, or body shots that take it below half health, bare its core; a player then in its reach is
+    // attacked with the core, whose strike starts.
+    [Theory]
+    [InlineData(2.1f)]
+    [InlineData(1.2f)]
+    public void ArmaduraWithItsCoreBaredAttacksWithTheCore(float shotHeight)
     {
         var world = Start(o => { o.At = new Vector3(160, 0, 146); o.With.Add("companion"); });
         world.Flashlight.isBeingUsed = false;
@@ -144,7 +139,8 @@ public class SpecialJobTests
         var armadura = GanadoPrefab.Spawn(new Vector3(160, 0, 142), 0, GanadoPool.Armadura).GetComponent<GanadoEnemy>();
         world.Run(.5f);
         var brain = Host.Brain(world, armadura);
-        for (int i = 0; i < 20 && (brain.Anatomy & 0x10000) == 0; i++) { Shoot(world, armadura.transform.position + Vector3.up * 2.1f); world.Run(1); }
+        for (int i = 0; i < 20 && (brain.Anatomy & 0x10000) == 0 && brain.State != GanadoState.ArmorHeavy; i++) { Shoot(world, armadura.transform.position + Vector3.up * shotHeight); world.Run(1); }
+        world.Run(2.5f);
         Assert.NotEqual(0u, brain.Anatomy & 0x10000);
         var seenModes = new HashSet<int>();
         var seen = Watch(world, armadura, 10, t => { if (brain.State == GanadoState.ArmorCoreAttack) seenModes.Add(brain.CoreState & 15); });

@@ -49,6 +49,8 @@ public class VillagerJobTests
         Assert.True(Until(world, 5, () => Brain(world, enemy).State == GanadoState.RetrieveWeapon));
         Assert.Null(weapon.parent);
         Assert.True(Vector3.Distance(weapon.position, Brain(world, enemy).DropPosition) < .5f);
+        world.Run(.5f);  // walking to it, the model is posed from the walk clip
+        Assert.True(Field<Re4Rig>(Visual(world, enemy), "Rig").Bone(18).localRotation.w < .999f);
     }
 
     [Fact] // 10
@@ -112,10 +114,10 @@ public class VillagerJobTests
     [Fact] // 19
     public void ThrownHatchetHitsThePlayerLandsAndIsPickedUpAgain()
     {
-        // The player steps into the throw's path once the thrower has committed to its heading, then backs off.
-        var world = Start(set: o => { o.Moves.Add((1.8f, new Vector2(-1, 0))); o.Moves.Add((2.03f, Vector2.zero)); o.Moves.Add((2.7f, new Vector2(0, -1))); o.Moves.Add((4.2f, Vector2.zero)); });
+        // The player stands still until the hatchet has struck, then backs off from where it lies.
+        var world = Start(set: o => { o.Moves.Add((2.7f, new Vector2(0, -1))); o.Moves.Add((4.2f, Vector2.zero)); });
         var enemy = Villager(world, 8, VillageWeapon.Hatchet);
-        Assert.True(Until(world, 3, () => world.Local.health < 100));
+        Assert.True(Until(world, 2.65f, () => world.Local.health < 100));
         Assert.Equal(100 - 22, world.Local.health);
         Assert.True(Until(world, 10, () => Brain(world, enemy).Armed));
     }
@@ -143,6 +145,24 @@ public class VillagerJobTests
     {
         var world = Start(); Villager(world, 8, VillageWeapon.Flail, GanadoFaction.Zealot);
         Assert.True(Until(world, 8, () => world.Local.health < 100));
+    }
+
+    // A soldier's bolts and rockets fly along its facing at the player standing in front of it.
+    [Theory] // 21
+    [InlineData(VillageWeapon.Crossbow)]
+    [InlineData(VillageWeapon.Rocket)]
+    public void SoldiersBoltsAndRocketsHitTheStandingPlayer(VillageWeapon weapon)
+    {
+        var world = Start(); Villager(world, 12, weapon, GanadoFaction.Soldier);
+        Assert.True(Until(world, 10, () => world.Local.health < 100));
+    }
+
+    // A Head Biter that attacks from its full reach closes in on the standing player and bites.
+    [Fact] // 23
+    public void HeadBiterClosesInAndBites()
+    {
+        var world = Start(); GanadoPrefab.SpawnPlaga(world.Local.transform.position + new Vector3(0, 0, 6), 180, PlagaForm.Biter);
+        Assert.True(Until(world, 30, () => world.Local.health < 100));
     }
 
     [Fact] // 23

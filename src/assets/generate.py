@@ -35,7 +35,10 @@ def clip(name, frames=30, root=(0, 0, 0), flags=(), sounds=(), arc=0, turn=0, bo
     for i, v in sounds: s[i] = v
     put(f'motions/em10_{name}.fcv', fcv(frames, root, arc, turn, bones))
     put(f'motions/em10_{name}.seq', P('HH', frames, 0) + b''.join(P('HBB', i * 64, s[i], f[i]) for i in range(frames)))
-WALK, RUN = dict(frames=45, root=(0, 0, 1500), sounds=((11, 1), (33, 2))), dict(frames=24, root=(0, 0, 2400), sounds=((6, 3), (18, 4)))
+STRIDE = lambda last: ((2, 18, ([(0, -.4), (last // 2, .4), (last, -.4)], 0, 0)),)                         # the right thigh swings
+WALK, RUN = dict(frames=45, root=(0, 0, 1500), sounds=((11, 1), (33, 2)), bones=STRIDE(44)), dict(frames=24, root=(0, 0, 2400), sounds=((6, 3), (18, 4)), bones=STRIDE(23))
+ARM = lambda x, y, z: dict(bones=((2, 7, (x, y, z)),))   # bow and rocket fire along -z and -x of the weapon; hatchet, scythe reach -z
+BOW, ROCKET, HATCHET, SCYTHE = ARM(-1.1526, 1.5708, -1.5708), ARM(.4636, 1.5708, -.4636), ARM(0, 1.0402, .1047), ARM(0, .7352, .3142)
 HIT = dict(frames=40, flags=((8, 8, 16), (32, 16, 16), (1, 18, 22)), root=(0, 0, 300))   # aim, swish, contact
 CATCH = dict(frames=40, flags=((8, 0, 12), (2, 16, 22)))                                  # home, catch
 for n in 'walk walk_alt guard_walk saw_chase plaga_biter_walk'.split(): clip(n, **WALK)
@@ -55,7 +58,7 @@ for n, z in (('knockdown', -600), ('knockdown_forward', 600), ('run_trip', 800),
 clip('back_flinch', flags=((4, 22, 22),), root=(0, 0, 150)); clip('run_stumble', root=(0, 0, 500)); clip('dodge', root=(900, 0, 0))
 clip('alert', 40, flags=((32, 12, 12),)); clip('leg_stagger', 45, flags=((2, 12, 12),))       # alert call; kneeling
 clip('grab', flags=((8, 0, 12), (2, 14, 18)), root=(0, 0, 300)); clip('dash_grab', 45, flags=((8, 0, 15), (2, 20, 24)), root=(0, 0, 1500))
-clip('axe_throw', 40, flags=((1, 20, 20),), root=(0, 0, 100)); clip('weapon_pickup', 40, flags=((4, 18, 18),)); clip('ignite', 40, flags=((1, 20, 20),))
+clip('axe_throw', 40, flags=((1, 20, 20),), root=(0, 0, 100), **HATCHET); clip('weapon_pickup', 40, flags=((4, 18, 18),)); clip('ignite', 40, flags=((1, 20, 20),))
 clip('torch_breath', 50, flags=((2, 10, 10), (32, 10, 10), (1, 12, 36)))                       # flame start, fire sound, breath
 clip('rear_escape', 60, root=(0, 0, 300)); clip('neck_throwoff', 50); clip('player_escape', 50)
 clip('ladder_player', root=(0, 600, 0)); clip('ladder_fall', 24, flags=((4, 12, 23),), root=(0, -1200, -300))
@@ -64,11 +67,11 @@ for n, f in (('saw_hold', 90), ('saw_escape', 40), ('saw_release', 40), ('ashley
 clip('ashley_village_carry', 40, root=(0, 0, 1200))
 for n in ('saw_player_hold', 90), ('saw_player_escape', 40), ('saw_player_fatal', 60): clip(*n)
 for p in 'zealot', 'soldier':  # faction natives: roles are 3-digit hex clip numbers
-    for r in '080 170 178 1a5 148 13d 16e'.split(): clip(f'{p}_native_{r}', 36, flags=((8, 0, 10), (32, 14, 14), (1, 16, 20)), root=(0, 0, 300))
-    clip(f'{p}_native_13d_throw', 36, flags=((32, 14, 14), (1, 16, 16))); clip(f'{p}_native_12f', 15, flags=((1, 3, 3),))
+    for r in '080 170 178 1a5 148 13d 16e'.split(): clip(f'{p}_native_{r}', 36, flags=((8, 0, 10), (32, 14, 14), (1, 16, 20)), root=(0, 0, 300), **(SCYTHE if r in ('148', '13d') else {}))
+    clip(f'{p}_native_13d_throw', 36, flags=((32, 14, 14), (1, 16, 16)), **SCYTHE); clip(f'{p}_native_12f', 15, flags=((1, 3, 3),), **BOW)
     clip(f'{p}_native_131', 40, flags=((1, 20, 20),)); clip(f'{p}_native_18a', flags=((1, 10, 10),))
-    for r in '12c 139 181 184'.split(): clip(f'{p}_native_{r}', 20)
-    for r in '12e 183 005 186 187 188 189 133 134 136 137'.split(): clip(f'{p}_native_{r}')
+    for r in '12c 139 181 184'.split(): clip(f'{p}_native_{r}', 20, **(ROCKET if r == '184' else {}))
+    for r in '12e 183 005 186 187 188 189 133 134 136 137'.split(): clip(f'{p}_native_{r}', **{'12': BOW, '13': BOW, '18': ROCKET}.get(r[:2], {}))
     for r in '165 13a 17c 0d7'.split(): clip(f'{p}_native_{r}', 60)
     for r in '166 13b 17d 126'.split() + ['0ce'] * (p == 'zealot'): clip(f'{p}_native_{r}', **WALK)
     for r in '168 140 0de'.split() + ['0d4'] * (p == 'zealot'): clip(f'{p}_native_{r}', **RUN)
@@ -80,14 +83,14 @@ for n, f in (('plaga_spider_floor_idle', 60), ('plaga_spider_turn', 20), ('plaga
 clip('plaga_spider_walk', root=(0, 0, 600)); clip('plaga_spider_run', 20, root=(0, 0, 1200)); clip('plaga_spider_blown', root=(0, 0, -600))
 clip('plaga_spider_leap', flags=((1, 10, 16),), root=(0, 0, 1500), arc=300); clip('plaga_spider_bite', flags=((1, 12, 12),))
 for i, f in zip((0, 1, 2, 3, 4, 7, 8, 9, 10), (60, 60, 60, 60, 60, 30, 30, 24, 40)): clip(f'plaga_blade_{i}', f)  # 9 raises (flag at 20), 10 lowers (36)
-for i in range(11): clip(f'plaga_biter_{i}', 60 if i < 2 else 10 if i == 9 else 30)
+for i in range(11): clip(f'plaga_biter_{i}', 60 if i < 2 else 10 if i == 9 else 75 if 3 <= i <= 6 else 30)  # 3-6 attacks outlast the hold
 for n, f in (('idle', 60), ('threat', 45), ('turn', 20), ('turn_alt', 20), ('catch', 20), ('hold', 60), ('release', 30), ('fatal', 60), ('flinch', 20),
              ('flinch_alt', 20), ('blown_alt', 30), ('blown_side', 30), ('getup', 30), ('getup_alt', 30), ('lash_catch', 45), ('parasite_idle', 40),
              ('lash_hold', 45), ('lash_hold_alt', 45), ('lash_idle', 30), ('lash_attack', 20), ('player_catch', 20), ('player_hold', 60),
              ('player_release', 67), ('player_fatal', 60), ('player_lash', 60)): clip('colmillos_' + n, f)
 for n in [f'run_{i}' for i in range(5)] + ['escape']: clip('colmillos_' + n, 20, root=(0, 0, 1800), sounds=((5, 3), (15, 3)))
 clip('colmillos_sidestep', 15, root=(1000, 0, 0)); clip('colmillos_blown', root=(0, 0, -800)); clip('colmillos_grow', 60, flags=((1, 30, 30),))
-clip('colmillos_pounce', flags=((1, 10, 16),), root=(0, 0, 1500)); clip('colmillos_jump', flags=((1, 12, 18),), sounds=((25, 17),), arc=700)
+clip('colmillos_pounce', flags=((1, 10, 16),), root=(0, 0, [(0, 0), (10, 810), (16, 3390), (29, 4490)])); clip('colmillos_jump', flags=((1, 12, 18),), sounds=((25, 17),), arc=700)
 clip('colmillos_lash', 45, flags=((128, 8, 44), (64, 14, 14), (1, 18, 24)))                    # whip out, lash start, contact
 for n, f in (('idle', 60), ('recover', 40), ('ready', 30), ('fatal', 135), ('weak', 40), ('hurt_front', 30), ('hurt', 30), ('death', 60),
              ('core_idle', 60), ('core_hurt', 30), ('player_fatal', 135)): clip('garrador_' + n, f)
@@ -107,7 +110,7 @@ R('027', 45, root=(0, 0, 900)); R('029', root=(0, 0, 1500)); R('0a1', 45, root=(
 R('031', 45, flags=((1, 0, 20),)); R('064', 36, flags=((2, 12, 20),), root=(0, 0, 2000))
 for n in '044 046'.split(): R(n, 45, flags=((1, 18, 24),), root=(0, 0, 300))
 for n in '035 037 040'.split(): R(n, **CATCH)
-R('039', 45, flags=((8, 0, 14), (2, 18, 24))); R('0a3', 45, flags=((1, 10, 25),)); R('0a5', 45, flags=((1, 10, 25),))
+R('039', 45, flags=((8, 0, 14), (2, 18, 24)), bones=((4, 10, ([(0, -10), (16, 270), (34, 270), (44, -10)], -30, [(0, 100), (16, 700), (18, 960), (24, 3170), (34, 100)])),)); R('0a3', 45, flags=((1, 10, 25),)); R('0a5', 45, flags=((1, 10, 25),))
 A = lambda n, *a, **k: clip('armadura_' + n, *a, **k)
 for n in '010 02a 04d 04e 052'.split(): A(n, 60)
 for n in '011 02b'.split(): A(n, 45, root=(0, 0, 900))
@@ -115,7 +118,7 @@ for n in '013 02d'.split(): A(n, root=(0, 0, 1500))
 for n in '01b 035 04f 053 050 060 063'.split(): A(n, 20 if n in ('04f', '053') else 30)
 for n in '01d 037'.split(): A(n, 40, flags=((1, 18, 22),), root=(0, 0, 200))
 for n in '01f 039'.split(): A(n, 40, flags=((1, 16, 20),), root=(0, 0, 500))
-for n in '027 041 021 023 025 03b 03d 03f'.split(): A(n, 40, flags=((1, 15, 15),))           # armour breaks at flag 1
+for n in '027 041 021 023 025 03b 03d 03f'.split(): A(n, 75 if n in ('025', '03f') else 40, flags=((1, 15, 15),))  # armour breaks at flag 1; heavy 025, 03f outlast 2 s
 for n in '051 04a'.split(): A(n, 45)
 for n in '054 055'.split(): A(n, 50)
 A('061', 40, root=(0, 0, -500))
