@@ -153,8 +153,9 @@ public class VillagerJobTests
     [InlineData(VillageWeapon.Rocket)]
     public void SoldiersBoltsAndRocketsHitTheStandingPlayer(VillageWeapon weapon)
     {
-        var world = Start(); Villager(world, 12, weapon, GanadoFaction.Soldier);
+        var world = Start(); var enemy = Villager(world, 12, weapon, GanadoFaction.Soldier);
         Assert.True(Until(world, 10, () => world.Local.health < 100));
+        Assert.True(Vector3.Distance(enemy.transform.position, world.Local.transform.position) > 8);  // struck from afar, not in melee
     }
 
     // A Head Biter that attacks from its full reach closes in on the standing player and bites.
