@@ -140,10 +140,12 @@ public class VillagerJobTests
         Assert.True(Until(world, 8, () => (swung |= Brain(world, enemy).State == GanadoState.AxeSwing) && world.Local.health < 100));
     }
 
-    [Fact] // 21
-    public void ZealotsFlailHitsThePlayer()
+    [Theory] // 21
+    [InlineData(VillageWeapon.Flail)]
+    [InlineData(VillageWeapon.Scythe)]
+    public void ZealotsFlailAndScytheHitThePlayer(VillageWeapon weapon)
     {
-        var world = Start(); Villager(world, 8, VillageWeapon.Flail, GanadoFaction.Zealot);
+        var world = Start(); Villager(world, 3, weapon, GanadoFaction.Zealot);
         Assert.True(Until(world, 8, () => world.Local.health < 100));
     }
 
@@ -164,6 +166,15 @@ public class VillagerJobTests
     {
         var world = Start(); GanadoPrefab.SpawnPlaga(world.Local.transform.position + new Vector3(0, 0, 6), 180, PlagaForm.Biter);
         Assert.True(Until(world, 30, () => world.Local.health < 100));
+    }
+
+    // A Spider that spits from its full reach hits the standing player while still more than 4.5 m off.
+    [Fact] // 23
+    public void SpiderSpitFromItsReachHitsTheStandingPlayer()
+    {
+        var world = Start(); var spider = GanadoPrefab.SpawnPlaga(world.Local.transform.position + new Vector3(0, 0, 9), 180, PlagaForm.Spider);
+        Assert.True(Until(world, 6, () => world.Local.health < 100));
+        Assert.True(Vector3.Distance(spider.transform.position, world.Local.transform.position) > 4.5f);
     }
 
     [Fact] // 23

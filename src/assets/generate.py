@@ -78,8 +78,9 @@ for p in 'zealot', 'soldier':  # faction natives: roles are 3-digit hex clip num
     for r in '17a 1a7'.split(): clip(f'{p}_native_{r}', 45, root=(0, 0, -500))
 for n, f in (('plaga_spider_floor_idle', 60), ('plaga_spider_turn', 20), ('plaga_spider_land', 20), ('plaga_spider_hold', 90), ('plaga_spider_flinch', 20),
              ('plaga_spider_burn', 60), ('plaga_spider_appear', 30), ('plaga_spider_idle', 60), ('plaga_spider_rear', 60), ('plaga_spider_duck', 60),
-             ('plaga_spider_hurt', 20), ('plaga_spider_hurt_alt', 20), ('plaga_spider_poison', 30), ('plaga_spider_attached_die', 40), ('plaga_tendril', 60),
+             ('plaga_spider_hurt', 20), ('plaga_spider_hurt_alt', 20), ('plaga_spider_attached_die', 40), ('plaga_tendril', 60),
              ('plaga_spider_tendril', 60), ('plaga_spider_player_hold', 90)): clip(n, f)
+clip('plaga_spider_poison', bones=((4, 2, (0, 20, [(0, 70), (12, 70), (18, 800), (24, 70)])),))          # the mouth leans out to spit at 0.6 s
 clip('plaga_spider_walk', root=(0, 0, 600)); clip('plaga_spider_run', 20, root=(0, 0, 1200)); clip('plaga_spider_blown', root=(0, 0, -600))
 clip('plaga_spider_leap', flags=((1, 10, 16),), root=(0, 0, 1500), arc=300); clip('plaga_spider_bite', flags=((1, 12, 12),))
 for i, f in zip((0, 1, 2, 3, 4, 7, 8, 9, 10), (60, 60, 60, 60, 60, 30, 30, 24, 40)): clip(f'plaga_blade_{i}', f)  # 9 raises (flag at 20), 10 lowers (36)
