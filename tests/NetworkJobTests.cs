@@ -20,7 +20,7 @@ public sealed class NetworkRun
     // The host (its player in the ship, its host settings given) and a client at (0, -18), each with its own arguments.
     public static (string Host, string Client) Play(string[] host, string[] client, string hostSettings = "")
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); string port = ((IPEndPoint)probe.LocalEndpoint).Port.ToString(); probe.Stop();
+        string port = FreePort().ToString();
         string dir = Path.Combine(Path.GetTempPath(), "re4ganados-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(dir, "host"));
         File.WriteAllText(Path.Combine(dir, "host", "re4enemies.host.cfg"), hostSettings);
@@ -30,6 +30,8 @@ public sealed class NetworkRun
         foreach (var p in peers) if (!p.WaitForExit(60_000)) p.Kill(true);
         return (output[0].Result, output[1].Result);
     }
+    // A port on 127.0.0.1 that nothing listens on.
+    public static int FreePort() { var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop(); return port; }
     public static Process Start(System.Collections.Generic.IEnumerable<string> args)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
@@ -125,7 +127,7 @@ public sealed class BombHitRun
     public double Fuse;
     public BombHitRun()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+        int port = NetworkRun.FreePort();
         var client = NetworkRun.Start(["--client", port.ToString(), "--at", "0,-20", "--seconds", "16", "--config", Path.Combine(Path.GetTempPath(), "re4ganados-tests", Guid.NewGuid().ToString("N")),
             .. Enumerable.Range(30, 120).SelectMany(i => new[] { "--bomb", $"{i / 10}.{i % 10}" })]);
         client.StandardOutput.ReadToEndAsync();
