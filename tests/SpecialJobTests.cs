@@ -126,8 +126,8 @@ public class SpecialJobTests
         Assert.Superset(new HashSet<string> { "ArmorHead", "ArmorRun", "ArmorDead" }, seen);
     }
 
-    // Armadura: head shots, or body shots that take it below half health, bare its core; a player then in its reach is
-    // attacked with the core, whose strike starts.
+    // Armadura: head shots, or body shots that take it below half health, bare its core; the core's strike (mode 5)
+    // then hurts the standing player.
     [Theory]
     [InlineData(2.1f)]
     [InlineData(1.2f)]
@@ -140,12 +140,11 @@ public class SpecialJobTests
         world.Run(.5f);
         var brain = Host.Brain(world, armadura);
         for (int i = 0; i < 20 && (brain.Anatomy & 0x10000) == 0 && brain.State != GanadoState.ArmorHeavy; i++) { Shoot(world, armadura.transform.position + Vector3.up * shotHeight); world.Run(1); }
-        world.Run(2.5f);
+        int health = world.Local.health; bool struck = false;
+        var seen = Watch(world, armadura, 12.5f, t => { struck |= world.Local.health < health && (brain.CoreState & 15) == 5; health = world.Local.health; });
         Assert.NotEqual(0u, brain.Anatomy & 0x10000);
-        var seenModes = new HashSet<int>();
-        var seen = Watch(world, armadura, 10, t => { if (brain.State == GanadoState.ArmorCoreAttack) seenModes.Add(brain.CoreState & 15); });
         Assert.Contains("ArmorCoreAttack", seen);
-        Assert.Contains(seenModes, m => m is 4 or 5);
+        Assert.True(struck);
     }
 
     // A Garrador that hears a player behind the facility's closed door pushes it open and comes through.

@@ -121,7 +121,10 @@ for n in '01d 037'.split(): A(n, 40, flags=((1, 18, 22),), root=(0, 0, 200))
 for n in '01f 039'.split(): A(n, 40, flags=((1, 16, 20),), root=(0, 0, 500))
 for n in '027 041 021 023 025 03b 03d 03f'.split(): A(n, 75 if n in ('025', '03f') else 40, flags=((1, 15, 15),))  # armour breaks at flag 1; heavy 025, 03f outlast 2 s
 for n in '051 04a'.split(): A(n, 45)
-for n in '054 055'.split(): A(n, 50)
+# The core strikes (054, alternate 055): bone 16, and the core tip after it, drops from the rest pose (20 up, 60 ahead of
+# bone 15; track z is forward) to chest height and sweeps out through the strike window (ArmaduraCore.Delay, Window) to reach 3 m ahead.
+for n, d, w in ('054', 34, 8), ('055', 28, 6):
+    A(n, 50, bones=((4, 16, (0, [(0, 20), (d - 10, 20), (d, -910), (d + w, -910), (49, 20)], [(0, 60), (d - 10, 60), (d, -460), (d + w, 720), (49, 60)])),))
 A('061', 40, root=(0, 0, -500))
 
 # Models: bones (id, parent, rest offset from the parent) and triangles, each vertex skinned fully to one bone id.
