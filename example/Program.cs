@@ -54,18 +54,20 @@ public sealed class Options
                 case "--key": o.Keys.Add(At2(v)); break;
                 case "--set": o.Sets.Add(At2(v)); break;
                 case "--move": { var (t, m) = At2(v); var p = m.Split(',').Select(F).ToArray(); o.Moves.Add((t, new Vector2(p[0], p[1]))); break; }
-                case "--hit": { var (t, f) = At2(v); var p = f.Split(':'); o.Hits.Add((t, int.Parse(p[0]), p.Length > 1 ? p[1] : null)); break; }
+                case "--hit": { var (t, f) = At2(v); var p = f.Split(':'); o.Hits.Add((t, int.Parse(p[0]), p.Length > 1 ? Known(p[1], "region", "head", "body", "legs") : null)); break; }
                 case "--grenade": o.Grenades.Add(F(v)); break;
                 case "--bomb": o.Bombs.Add(F(v)); break;
-                case "--throw": o.Throws.Add(At2(v)); break;
+                case "--throw": { var (t, item) = At2(v); o.Throws.Add((t, Known(item, "item", "flash", "incendiary", "grenade"))); break; }
                 case "--with": o.With.Add(v); break;
                 case "--host": o.Host = int.Parse(v); break;
                 case "--client": o.Client = int.Parse(v); break;
                 default: throw new ArgumentException("unknown option " + args[i]);
             }
         }
+        if (o.Throws.Count > 0 && !o.With.Contains("companion")) throw new ArgumentException("--throw needs --with companion");
         return o;
     }
+    static string Known(string name, string what, params string[] known) => known.Contains(name) ? name : throw new ArgumentException($"unknown {what} {name}");
 }
 
 public sealed class World

@@ -156,3 +156,27 @@ public class BombHitTests(BombHitRun run) : IClassFixture<BombHitRun>
     [Fact]
     public void ClientsShotSetsOffTheHeldBomb() => Assert.Contains(NetworkRun.Enemies(run.Host), e => e.Groups[4].Value == "Dynamite" && e.Value.Contains("(dead)"));
 }
+
+public class CompanionNetworkTests
+{
+    // Host (in this process) and client both with the companion: a villager stands 4 m before the client's player at (0, -20),
+    // facing away; the client's head shot at 3 s goes to the host's director, where the plug-in takes it by region.
+    [Fact]
+    public void ClientsHeadShotStaggersTheHostsGanado()
+    {
+        int port = NetworkRun.FreePort(); var states = new System.Collections.Generic.HashSet<string>();
+        var client = NetworkRun.Start(["--client", port.ToString(), "--at", "0,-20", "--seconds", "6", "--with", "companion", "--hit", "28:head@3",
+            "--config", Path.Combine(Path.GetTempPath(), "re4ganados-tests", Guid.NewGuid().ToString("N"))]);
+        client.StandardOutput.ReadToEndAsync();
+        global::Host.Logged(() =>
+        {
+            var world = global::Host.Start(o => { o.Host = port; o.At = UnityEngine.Vector3.zero; o.With.Add("companion"); });
+            world.Run(.1f);
+            var villager = GanadoPrefab.SpawnFactionTest(new UnityEngine.Vector3(0, 0, -16), 0, GanadoFaction.Village, VillageWeapon.None);
+            for (; world.Elapsed < 9; world.Frame()) states.Add(world.Inspect(villager).state);
+            world.Network.Shutdown();
+        });
+        if (!client.WaitForExit(60_000)) client.Kill(true);
+        Assert.Contains("HeadStagger", states);
+    }
+}

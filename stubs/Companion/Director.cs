@@ -5,6 +5,8 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using GameNetcodeStuff;
+using Unity.Collections;
+using Unity.Netcode;
 using UnityEngine;
 
 namespace RE4Company
@@ -18,9 +20,16 @@ namespace RE4Company
     public sealed class LootDrop { public string Kind; public int Count; public Vector3 Position; }
     public sealed class CompanionWorld { public readonly List<LootDrop> Loot = new(); }
 
+    // A shot (0), swing (1) or thrown item (2) for the director to run; Armed carries the firing-time weapon.
+    public struct Request { public byte Kind; public bool Armed; public ulong Client; public Vector3 Origin, Direction, ImpactOrigin; public int Force, Item, Weapon, PowerLevel; }
+
     // Runs combat on the host: a shot or swing finds its target, a game enemy takes scaled damage and staggers for a while, in which it can be kicked.
+    // A client's requests come to it by a named message.
     public sealed class Director : MonoBehaviour
     {
+        const string Channel = "RE4Company.Combat";
+        static long shots;
+        NetworkManager registered;
         public static Director Instance;
         public readonly CompanionWorld World = new();
         readonly Dictionary<EnemyAI, float> nativeStaggers = new();
@@ -29,6 +38,7 @@ namespace RE4Company
         void OnDestroy() { if (Instance == this) Instance = null; }
         void Update()
         {
+            if (NetworkManager.Singleton is { } network && network != registered) (registered = network).CustomMessagingManager.RegisterNamedMessageHandler(Channel, (_, r) => { r.ReadValueSafe(out Request request); Run(request); });
             var local = GameNetworkManager.Instance?.localPlayerController;
             if (local == null) return;
             AshleyCompanion.Follow(local);
@@ -54,9 +64,28 @@ namespace RE4Company
         // consumable hook; what it does not take, the director handles: a flash stuns, the others hurt.
         public void Throw(ulong client, int id, Vector3 point)
         {
+            if (Send(new Request { Kind = 2, Client = client, Item = id, Origin = point })) return;
             foreach (var enemy in FindObjectsOfType<EnemyAI>().Where(e => !e.isEnemyDead && Vector3.Distance(e.transform.position, point) < 5).ToArray())
                 if (CombatImpact.Consumable?.Invoke(client, enemy, id, point) != true)
                     if (id == 14) enemy.SetEnemyStunned(true, 5, DamageScale.Player(client)); else DamageScale.Hit(client, enemy, id == 1 ? 40 : 8, enemy.transform.position - point);
+        }
+        // On a client the request goes to the host and counts as done; elsewhere false.
+        public static bool Send(Request request)
+        {
+            var network = NetworkManager.Singleton;
+            if (network == null || !network.IsListening || network.IsServer) return false;
+            using var w = new FastBufferWriter(128, Allocator.Temp);
+            w.WriteValueSafe(request); network.CustomMessagingManager.SendNamedMessage(Channel, NetworkManager.ServerClientId, w);
+            return true;
+        }
+        // Runs a request for its client, with its firing-time weapon as the current shot.
+        public bool Run(Request r)
+        {
+            if (r.Kind == 2) { Throw(r.Client, r.Item, r.Origin); return true; }
+            if (r.Kind == 1) return DamageScale.Player(r.Client) is PlayerControllerB player && Melee(r.Client, player, r.Direction, false);
+            WeaponShots.Current = r.Armed ? new WeaponShot { Weapon = r.Weapon, PowerLevel = r.PowerLevel, Id = ++shots, Origin = r.Origin, ImpactOrigin = r.ImpactOrigin } : null;
+            try { return Shoot(r.Client, r.Origin, r.Direction, Controller.Range, r.Force, false); }
+            finally { WeaponShots.Current = null; }
         }
         public void AddLoot(string kind, int count, Vector3 position) => World.Loot.Add(new LootDrop { Kind = kind, Count = count, Position = position });
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -98,20 +127,22 @@ namespace RE4Company
     public static class Controller
     {
         public const float Range = 100;
-        static long shots;
         public static Vector3 CombatOrigin(PlayerControllerB player) => player.gameplayCamera.transform.position;
-        // A player's fire or swing along the aim, sent to the director: a shot heads for where the camera's ray meets the world, carrying the firing-time weapon.
+        // A player's fire or swing along the aim, sent to the director (the host's, from a client): a shot heads for where the camera's ray meets the world,
+        // carrying the firing-time weapon.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool SendCombat(PlayerControllerB player, Vector3 aim, int force, bool melee)
         {
             ulong client = player.actualClientId; var gun = Session.Instance.For(client); Vector3 from = CombatOrigin(player);
             gun.Pose.Aiming = !melee; gun.Pose.Armed = gun.Weapon >= 0; gun.Pose.Weapon = gun.Weapon; gun.Pose.Loaded = gun.Loaded; gun.Pose.Direction = aim.normalized;
             gun.Pose.Climbing = player.isClimbingLadder; if (melee) gun.Pose.ActingUntil = Time.time + .5f;
-            if (melee) return Director.Instance.Melee(client, player, aim.normalized, false);
-            Vector3 target = Physics.Raycast(from, aim, out RaycastHit hit, Range, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore) ? hit.point : from + aim.normalized * Range;
-            WeaponShots.Current = gun.Weapon < 0 ? null : new WeaponShot { Weapon = gun.Weapon, PowerLevel = gun.PowerLevel, Id = ++shots, Origin = from, ImpactOrigin = target };
-            try { return Director.Instance.Shoot(client, from, (target - from).normalized, Range, force, false); }
-            finally { WeaponShots.Current = null; }
+            var request = new Request { Kind = 1, Client = client, Origin = from, Direction = aim.normalized };
+            if (!melee)
+            {
+                Vector3 target = Physics.Raycast(from, aim, out RaycastHit hit, Range, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore) ? hit.point : from + aim.normalized * Range;
+                request = request with { Kind = 0, Direction = (target - from).normalized, Force = force, Armed = gun.Weapon >= 0, Weapon = gun.Weapon, PowerLevel = gun.PowerLevel, ImpactOrigin = target };
+            }
+            return Director.Send(request) || Director.Instance.Run(request);
         }
     }
 
