@@ -32,6 +32,22 @@ public sealed class NetworkRun
     }
     // A port on 127.0.0.1 that nothing listens on.
     public static int FreePort() { var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop(); return port; }
+    // The host in this process (its player at the origin, set adds to its options) and a client at (0, -20) with its own arguments;
+    // run plays the host's part once its world is built. Returns what the host printed.
+    public static string HostHere(string[] client, Action<Options> set, Action<World> run)
+    {
+        int port = FreePort();
+        var peer = Start(["--client", port.ToString(), "--at", "0,-20", "--config", Path.Combine(Path.GetTempPath(), "re4ganados-tests", Guid.NewGuid().ToString("N")), .. client]);
+        peer.StandardOutput.ReadToEndAsync();
+        string output = global::Host.Logged(() =>
+        {
+            var world = global::Host.Start(o => { o.Host = port; o.At = UnityEngine.Vector3.zero; set?.Invoke(o); });
+            run(world);
+            world.Network.Shutdown();
+        });
+        if (!peer.WaitForExit(60_000)) peer.Kill(true);
+        return output;
+    }
     public static Process Start(System.Collections.Generic.IEnumerable<string> args)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
@@ -125,24 +141,14 @@ public sealed class BombHitRun
 {
     public readonly string Host;
     public double Fuse;
-    public BombHitRun()
+    public BombHitRun() => Host = NetworkRun.HostHere(["--seconds", "16", .. Enumerable.Range(30, 120).SelectMany(i => new[] { "--bomb", $"{i / 10}.{i % 10}" })], null, world =>
     {
-        int port = NetworkRun.FreePort();
-        var client = NetworkRun.Start(["--client", port.ToString(), "--at", "0,-20", "--seconds", "16", "--config", Path.Combine(Path.GetTempPath(), "re4ganados-tests", Guid.NewGuid().ToString("N")),
-            .. Enumerable.Range(30, 120).SelectMany(i => new[] { "--bomb", $"{i / 10}.{i % 10}" })]);
-        client.StandardOutput.ReadToEndAsync();
-        Host = global::Host.Logged(() =>
-        {
-            var world = global::Host.Start(o => { o.Host = port; o.At = UnityEngine.Vector3.zero; });
-            world.Run(2.5f);
-            GanadoPrefab.SpawnFactionTest(new UnityEngine.Vector3(0, 0, -13), 180, GanadoFaction.Village, VillageWeapon.Dynamite);
-            var flights = (System.Collections.IDictionary)typeof(Plugin).GetField("dynamiteFlights", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(world.Plugin);
-            for (; world.Elapsed < 18; world.Frame()) if (Fuse == 0 && flights.Count > 0) Fuse = flights.Values.Cast<DynamiteFlight>().First().Fuse;
-            Console.WriteLine(world.Summary());
-            world.Network.Shutdown();
-        });
-        if (!client.WaitForExit(60_000)) client.Kill(true);
-    }
+        world.Run(2.5f);
+        GanadoPrefab.SpawnFactionTest(new UnityEngine.Vector3(0, 0, -13), 180, GanadoFaction.Village, VillageWeapon.Dynamite);
+        var flights = (System.Collections.IDictionary)typeof(Plugin).GetField("dynamiteFlights", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(world.Plugin);
+        for (; world.Elapsed < 18; world.Frame()) if (Fuse == 0 && flights.Count > 0) Fuse = flights.Values.Cast<DynamiteFlight>().First().Fuse;
+        Console.WriteLine(world.Summary());
+    });
 }
 
 public class BombHitTests(BombHitRun run) : IClassFixture<BombHitRun>
@@ -164,19 +170,13 @@ public class CompanionNetworkTests
     [Fact]
     public void ClientsHeadShotStaggersTheHostsGanado()
     {
-        int port = NetworkRun.FreePort(); var states = new System.Collections.Generic.HashSet<string>();
-        var client = NetworkRun.Start(["--client", port.ToString(), "--at", "0,-20", "--seconds", "6", "--with", "companion", "--hit", "28:head@3",
-            "--config", Path.Combine(Path.GetTempPath(), "re4ganados-tests", Guid.NewGuid().ToString("N"))]);
-        client.StandardOutput.ReadToEndAsync();
-        global::Host.Logged(() =>
+        var states = new System.Collections.Generic.HashSet<string>();
+        NetworkRun.HostHere(["--seconds", "6", "--with", "companion", "--hit", "28:head@3"], o => o.With.Add("companion"), world =>
         {
-            var world = global::Host.Start(o => { o.Host = port; o.At = UnityEngine.Vector3.zero; o.With.Add("companion"); });
             world.Run(.1f);
             var villager = GanadoPrefab.SpawnFactionTest(new UnityEngine.Vector3(0, 0, -16), 0, GanadoFaction.Village, VillageWeapon.None);
             for (; world.Elapsed < 9; world.Frame()) states.Add(world.Inspect(villager).state);
-            world.Network.Shutdown();
         });
-        if (!client.WaitForExit(60_000)) client.Kill(true);
         Assert.Contains("HeadStagger", states);
     }
 }
