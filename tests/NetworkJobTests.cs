@@ -168,15 +168,28 @@ public class CompanionNetworkTests
     // Host (in this process) and client both with the companion: a villager stands 4 m before the client's player at (0, -20),
     // facing away; the client's head shot at 3 s goes to the host's director, where the plug-in takes it by region.
     [Fact]
-    public void ClientsHeadShotStaggersTheHostsGanado()
+    public void ClientsHeadShotStaggersTheHostsGanado() => Assert.Contains("HeadStagger", Watch(["--hit", "28:head@3"], -16, 0, GanadoFaction.Village));
+
+    // Host and client with the companion, the client's player at (0, -20) and an enemy spawned 0.1 s in at z with its facing, watched to 9 s.
+    static System.Collections.Generic.HashSet<string> Watch(string[] client, float z, float facing, GanadoFaction faction)
     {
         var states = new System.Collections.Generic.HashSet<string>();
-        NetworkRun.HostHere(["--seconds", "6", "--with", "companion", "--hit", "28:head@3"], o => o.With.Add("companion"), world =>
+        NetworkRun.HostHere(["--seconds", "6", "--with", "companion", .. client], o => o.With.Add("companion"), world =>
         {
             world.Run(.1f);
-            var villager = GanadoPrefab.SpawnFactionTest(new UnityEngine.Vector3(0, 0, -16), 0, GanadoFaction.Village, VillageWeapon.None);
-            for (; world.Elapsed < 9; world.Frame()) states.Add(world.Inspect(villager).state);
+            var enemy = GanadoPrefab.SpawnFactionTest(new UnityEngine.Vector3(0, 0, z), facing, faction, VillageWeapon.None);
+            for (; world.Elapsed < 9; world.Frame()) states.Add(world.Inspect(enemy).state);
         });
-        Assert.Contains("HeadStagger", states);
+        return states;
     }
+
+    // The client's Q kick of the villager its head shot staggered, 2 m before it and facing away, runs as a kick in the host's director:
+    // the plug-in's kick kills it blown away, not with a plain death.
+    [Fact]
+    public void ClientsKickKnocksDownTheHostsGanado() => Assert.Contains(Watch(["--hit", "28:head@3", .. Enumerable.Range(0, 10).Select(i => 31 + 2 * i).SelectMany(t => new[] { "--key", $"Q@{t / 10}.{t % 10}" })], -18, 0, GanadoFaction.Village),
+        s => s is "Knockdown" or "DeadBlownBack" or "DeadBlownFront");
+
+    // The client's aim, set on the host with its shot: a zealot (no head guard) 12 m away, stumbled by it, walks on into the aim and dodges.
+    [Fact]
+    public void ClientsAimMakesTheHostsZealotDodge() => Assert.Contains("Dodge", Watch(["--hit", "1:body@2"], -8, 180, GanadoFaction.Zealot));
 }

@@ -20,8 +20,8 @@ namespace RE4Company
     public sealed class LootDrop { public string Kind; public int Count; public Vector3 Position; }
     public sealed class CompanionWorld { public readonly List<LootDrop> Loot = new(); }
 
-    // A shot (0), swing (1) or thrown item (2) for the director to run; Armed carries the firing-time weapon.
-    public struct Request { public byte Kind; public bool Armed; public ulong Client; public Vector3 Origin, Direction, ImpactOrigin; public int Force, Item, Weapon, PowerLevel; }
+    // A shot (0), swing (1), thrown item (2) or kick (3) for the director to run; Armed carries the firing-time weapon, and with Loaded and Climbing the pose it sets.
+    public struct Request { public byte Kind; public bool Armed, Climbing; public ulong Client; public Vector3 Origin, Direction, ImpactOrigin; public int Force, Item, Weapon, Loaded, PowerLevel; }
 
     // Runs combat on the host: a shot or swing finds its target, a game enemy takes scaled damage and staggers for a while, in which it can be kicked.
     // A client's requests come to it by a named message.
@@ -38,13 +38,14 @@ namespace RE4Company
         void OnDestroy() { if (Instance == this) Instance = null; }
         void Update()
         {
-            if (NetworkManager.Singleton is { } network && network != registered) (registered = network).CustomMessagingManager.RegisterNamedMessageHandler(Channel, (_, r) => { r.ReadValueSafe(out Request request); Run(request); });
+            if (NetworkManager.Singleton is { } network && network != registered) (registered = network).CustomMessagingManager.RegisterNamedMessageHandler(Channel, (_, r) => { r.ReadValueSafe(out Request request); if (request.Kind < 2) Controller.Pose(request); Run(request); });
             var local = GameNetworkManager.Instance?.localPlayerController;
             if (local == null) return;
             AshleyCompanion.Follow(local);
             // While held, the kick key is the holder's to read: it breaks free when it may, and an escape takes no kick.
             ulong id = local.actualClientId;
-            if (ModBindings.Pressed("Kick") && CombatImpact.CanBreakFree?.Invoke(id) != true && CombatImpact.Escaping?.Invoke(id) != true && CanKick(local)) Melee(id, local, local.gameplayCamera.transform.forward, true);
+            if (ModBindings.Pressed("Kick") && CombatImpact.CanBreakFree?.Invoke(id) != true && CombatImpact.Escaping?.Invoke(id) != true && CanKick(local))
+            { var kick = new Request { Kind = 3, Client = id, Direction = local.gameplayCamera.transform.forward }; if (!Send(kick)) Run(kick); }
         }
         // A held player plays the clip its holder hands over, at the hold's age; the local player's camera takes the holder's view
         // (a point to look at, and the camera's place in the player's frame) and goes back to the eye when the hold ends.
@@ -82,7 +83,7 @@ namespace RE4Company
         public bool Run(Request r)
         {
             if (r.Kind == 2) { Throw(r.Client, r.Item, r.Origin); return true; }
-            if (r.Kind == 1) return DamageScale.Player(r.Client) is PlayerControllerB player && Melee(r.Client, player, r.Direction, false);
+            if (r.Kind != 0) return DamageScale.Player(r.Client) is PlayerControllerB player && Melee(r.Client, player, r.Direction, r.Kind == 3);
             WeaponShots.Current = r.Armed ? new WeaponShot { Weapon = r.Weapon, PowerLevel = r.PowerLevel, Id = ++shots, Origin = r.Origin, ImpactOrigin = r.ImpactOrigin } : null;
             try { return Shoot(r.Client, r.Origin, r.Direction, Controller.Range, r.Force, false); }
             finally { WeaponShots.Current = null; }
@@ -134,15 +135,21 @@ namespace RE4Company
         public static bool SendCombat(PlayerControllerB player, Vector3 aim, int force, bool melee)
         {
             ulong client = player.actualClientId; var gun = Session.Instance.For(client); Vector3 from = CombatOrigin(player);
-            gun.Pose.Aiming = !melee; gun.Pose.Armed = gun.Weapon >= 0; gun.Pose.Weapon = gun.Weapon; gun.Pose.Loaded = gun.Loaded; gun.Pose.Direction = aim.normalized;
-            gun.Pose.Climbing = player.isClimbingLadder; if (melee) gun.Pose.ActingUntil = Time.time + .5f;
-            var request = new Request { Kind = 1, Client = client, Origin = from, Direction = aim.normalized };
+            var request = new Request { Kind = 1, Client = client, Origin = from, Direction = aim.normalized, Armed = gun.Weapon >= 0, Weapon = gun.Weapon, Loaded = gun.Loaded, Climbing = player.isClimbingLadder };
             if (!melee)
             {
                 Vector3 target = Physics.Raycast(from, aim, out RaycastHit hit, Range, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore) ? hit.point : from + aim.normalized * Range;
-                request = request with { Kind = 0, Direction = (target - from).normalized, Force = force, Armed = gun.Weapon >= 0, Weapon = gun.Weapon, PowerLevel = gun.PowerLevel, ImpactOrigin = target };
+                request = request with { Kind = 0, Direction = (target - from).normalized, Force = force, PowerLevel = gun.PowerLevel, ImpactOrigin = target };
             }
+            Pose(request);
             return Director.Send(request) || Director.Instance.Run(request);
+        }
+        // The pose a shot or swing sets for its player in this process's session (the host's too, for a client's).
+        public static void Pose(Request r)
+        {
+            var pose = Session.Instance.For(r.Client).Pose;
+            pose.Aiming = r.Kind == 0; pose.Armed = r.Armed; pose.Weapon = r.Weapon; pose.Loaded = r.Loaded; pose.Direction = r.Direction; pose.Climbing = r.Climbing;
+            if (r.Kind == 1) pose.ActingUntil = Time.time + .5f;
         }
     }
 
