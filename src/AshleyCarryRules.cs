@@ -19,5 +19,5 @@ public static class AshleyCarryRules
     public static bool Contact(float x, float y, float z, bool clear) =>
         clear && x > -0.40f && x < 0.40f && y >= -0.50f && y <= 0.50f && z >= 0f && z <= 0.90f;
     public static bool PreferExit(float angle, float distanceSquared, float bestAngle, float bestDistanceSquared) =>
-        angle < Math.PI / 2.0 && bestAngle < angle || bestAngle < Math.PI / 2.0 || distanceSquared < bestDistanceSquared;
+        angle < Math.PI / 2.0 ? bestAngle < angle : bestAngle < Math.PI / 2.0 || distanceSquared < bestDistanceSquared;
 }

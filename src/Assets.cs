@@ -95,8 +95,8 @@ public static class Assets
         var vertices=r.ReadInt32();var boneCount=r.ReadInt32();var subMeshCount=r.ReadInt32();
         if(vertices<1||vertices>1000000||boneCount<1||boneCount>512||subMeshCount<1||subMeshCount>256)throw new InvalidDataException("Invalid Ganado model dimensions");
         // This temporary hierarchy exists only to derive rest positions and bindposes and is
-        // destroyed at the end.
-        var root=new GameObject(name);Vector3 V(){return new Vector3(r.ReadSingle(),r.ReadSingle(),r.ReadSingle());}
+        // destroyed at the end, or with the partial mesh when reading fails.
+        var root=new GameObject(name);Mesh mesh=null;try{Vector3 V(){return new Vector3(r.ReadSingle(),r.ReadSingle(),r.ReadSingle());}
         var bones=new Transform[boneCount];var ids=new int[boneCount];var parents=new int[boneCount];var index=new Dictionary<int,int>();
         for(var i=0;i<boneCount;i++)
         {
@@ -114,7 +114,7 @@ public static class Assets
             weights[i]=new BoneWeight{boneIndex0=index.TryGetValue(a,out var ia)?ia:0,boneIndex1=index.TryGetValue(b,out var ib)?ib:0,boneIndex2=index.TryGetValue(c,out var ic)?ic:0,weight0=wa/sum,weight1=wb/sum,weight2=wc/sum};
         }
         // 32-bit indices are needed because a model may have up to a million vertices.
-        var mesh=new Mesh{name="Original RE4 Ganado "+name,indexFormat=UnityEngine.Rendering.IndexFormat.UInt32,vertices=vs,normals=ns,uv=uv,boneWeights=weights,subMeshCount=subMeshCount};
+        mesh=new Mesh{name="Original RE4 Ganado "+name,indexFormat=UnityEngine.Rendering.IndexFormat.UInt32,vertices=vs,normals=ns,uv=uv,boneWeights=weights,subMeshCount=subMeshCount};
         mesh.bindposes=bones.Select(b=>b.worldToLocalMatrix*root.transform.localToWorldMatrix).ToArray();
         var resourceJson=File.ReadAllText(Path.Combine(Plugin.AssetPath,"models",name+".json"));
         var info=JsonConvert.DeserializeObject<ModelInfo>(resourceJson)!;var materials=new Material[subMeshCount];
@@ -130,6 +130,7 @@ public static class Assets
         mesh.RecalculateBounds();UnityEngine.Object.DontDestroyOnLoad(mesh);
         var data=new ModelData{Ids=ids,Parents=parents,Rest=bones.Select(b=>b.localPosition).ToArray(),Mesh=mesh,Materials=materials};
         UnityEngine.Object.Destroy(root);return data;
+        }catch{UnityEngine.Object.Destroy(root);if(mesh!=null)UnityEngine.Object.Destroy(mesh);throw;}
     }
 
     public static void HandPose(GameObject root,GanadoState state,bool armed,VillageWeapon kind=VillageWeapon.Hatchet)

@@ -534,7 +534,7 @@ namespace RE4Ganados {
             if (!__3) {
                 Plugin.Instance.PrecisionHit(enemyAI, KnifeScale(__0), __1,
                     closest.collider.GetComponent<GanadoHurtRegion>()?.Region == HitRegion.Shield ? HitRegion.Shield : HitRegion.Body,
-                    false, ImpactKind.Bullet, from, false, 16, -1, closest.point);
+                    false, ImpactKind.Bullet, from, false, 16, -1, closest.distance > 0 ? closest.point : closest.collider.ClosestPoint(from));
                 Plugin.Instance.DogKnifeGuard(enemyAI);
             }
             return false;

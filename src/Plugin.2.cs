@@ -315,11 +315,11 @@ namespace RE4Ganados
                 {
                     Vector3 delta=projectile.Velocity/30;float distance=delta.magnitude;
                     if(distance<1e-5f){done=true;break;}
-                    float hitFraction=1;PlayerControllerB hit=null;
+                    float hitFraction=1;PlayerControllerB hit=null;RaycastHit surfaceHit=default;
                     // Rockets ignore surfaces for their first two steps so they clear the
                     // launcher.
                     bool arrived=(!projectile.Rocket||projectile.At-projectile.Launched>=1d/15)&&Physics.SphereCast(
-                        projectile.Position,0.025f*projectile.Scale,delta/distance,out RaycastHit surfaceHit,
+                        projectile.Position,0.025f*projectile.Scale,delta/distance,out surfaceHit,
                         distance,StartOfRound.Instance.collidersAndRoomMaskAndDefault,QueryTriggerInteraction.Ignore);
                     if(arrived)hitFraction=Mathf.Clamp01(surfaceHit.distance/distance);
                     foreach(PlayerControllerB player in CompanionTargets.Players(StartOfRound.Instance).Where(player=>player!=null&&player.isPlayerControlled&&

@@ -150,7 +150,7 @@ namespace RE4Ganados
                         visual.State = new StatePacket { State = native.Pool == GanadoPool.Regenerator ? GanadoState.RegIdle :
                             native.Pool == GanadoPool.Armadura ? GanadoState.ArmorIdle :
                             native.Pool == GanadoPool.Colmillos ? GanadoState.DogIdle : GanadoState.Idle, Pool = native.Pool,
-                            Loadout = native.Loadout, Faction = native.Faction, PoseFrame = -1, WeaponScale = ModelScale(id), Health = native.enemyHP,
+                            Loadout = native.Loadout, Faction = native.Faction, PoseFrame = -1, WeaponScale = model.transform.localScale.y, Health = native.enemyHP,
                             Id = id, Position = native.transform.position, Started = Now, Armed = native.Loadout != VillageWeapon.None };
                         // Only the host gets a brain; on clients Brain stays null, so every
                         // brain-driven call below does nothing there.

@@ -75,7 +75,8 @@ internal static class TemporaryChainsawTest
             var second = onNavMesh.position;
             // The second sister needs navmesh 2 m to the side; otherwise the whole candidate is
             // skipped.
-            if (pair && !NavMesh.SamplePosition(onNavMesh.position + side * 2f, out var onSecondPath, 2, NavMesh.AllAreas)) continue;
+            NavMeshHit onSecondPath = default;
+            if (pair && !NavMesh.SamplePosition(onNavMesh.position + side * 2f, out onSecondPath, 2, NavMesh.AllAreas)) continue;
             if (pair) second = onSecondPath.position;
 
             foreach (var form in pair ? new[] { GanadoPool.Bella, GanadoPool.BellaSecond } : new[] { GanadoPool.Salvador })

@@ -65,7 +65,8 @@ internal static class TemporaryColmillosTest
                 || Vector3.Dot(onNavMesh.position - door.position, outward) < 3f
                 || start.shipBounds != null && start.shipBounds.bounds.Contains(onNavMesh.position)) continue;
             var second = onNavMesh.position;
-            if (pair && !NavMesh.SamplePosition(onNavMesh.position + side * 2f, out var onSecondPath, 2, NavMesh.AllAreas)) continue;
+            NavMeshHit onSecondPath = default;
+            if (pair && !NavMesh.SamplePosition(onNavMesh.position + side * 2f, out onSecondPath, 2, NavMesh.AllAreas)) continue;
             if (pair) second = onSecondPath.position;
 
             int i = 0;

@@ -72,7 +72,10 @@ namespace RE4Ganados
             breath.name = "Torch projected flame (original SEQ 2)";
             breath.SetActive(false);
             breath.transform.localScale = Vector3.one;
-            breath.GetComponent<ParticleSystemRenderer>().sharedMaterial = FireMaterial();
+            ParticleSystemRenderer renderer = breath.GetComponent<ParticleSystemRenderer>();
+            // The emitter's own material gives way to the shared one, so it is destroyed.
+            UnityEngine.Object.Destroy(renderer.sharedMaterial);
+            renderer.sharedMaterial = FireMaterial();
             ParticleSystem system = breath.GetComponent<ParticleSystem>();
             // This clears particles the torch emitter already produced before the module values
             // change.

@@ -36,6 +36,24 @@ public class OptionalPluginTests
         Assert.True(Vector3.Distance(drop.Position, second.transform.position) < .01f);
     }
 
+    // The companion's knife: a swing that starts inside an armoured soldier's hurtbox strikes where it touches, not at the
+    // world's origin, so it does what the same swing from two metres does (no armoured foot taking the torso's blow).
+    [Fact]
+    public void KnifeAtAnArmouredSoldierUpCloseStrikesWhereItTouches()
+    {
+        float Swing(float distance)
+        {
+            var (world, _) = Start("companion"); world.Run(.2f);
+            GanadoEnemy soldier;
+            do soldier = GanadoPrefab.SpawnFactionTest(world.Local.transform.position + new Vector3(20, 0, 0), 0, GanadoFaction.Soldier, VillageWeapon.Hammer);
+            while (soldier.NetworkObjectId % 9 != 8);
+            soldier.transform.position = world.Local.transform.position + new Vector3(0, 0, -distance); world.Run(.2f);
+            Assert.True(world.Hit(1, melee: true)); world.Run(.1f);
+            return world.Inspect(soldier).health;
+        }
+        Assert.Equal(Swing(2), Swing(.5f));
+    }
+
     // Job 30: a villager targets the NPC beside the player, lifts it and carries it to an exit, where it is lost.
     [Fact]
     public void VillagerLiftsTheCompanionNpcAndCarriesItToAnExit()

@@ -75,6 +75,17 @@ public class RulesTests
     [InlineData(GanadoState.Flinch, false)]
     public void Attacking(GanadoState state, bool attacking) => Assert.Equal(attacking, GanadoRules.Attacking(state));
 
+    // Exits for a carried companion: one away from the player (angle to the player of 90 degrees or more) beats one toward
+    // the player, the nearer of two away, the wider of two toward.
+    [Theory]
+    [InlineData(2.0f, 100f, 0.5f, 1f, true)]
+    [InlineData(1.0f, 1f, 2.5f, 4f, false)]
+    [InlineData(2.0f, 9f, 2.5f, 4f, false)]
+    [InlineData(0.3f, 4f, 0.5f, 1f, false)]
+    [InlineData(0.8f, 4f, 0.5f, 1f, true)]
+    public void ExitsAwayFromThePlayerWin(float angle, float distanceSquared, float bestAngle, float bestDistanceSquared, bool preferred)
+        => Assert.Equal(preferred, AshleyCarryRules.PreferExit(angle, distanceSquared, bestAngle, bestDistanceSquared));
+
     [Fact]
     public void VariantPacking()
     {
