@@ -84,7 +84,7 @@ public sealed class PlagaTracking {
     /// Rotates a bone and everything whose native parent chain reaches it about the bone's own
     /// position. Nothing happens for an unknown id or before native parents have been recorded.
     /// </summary>
-    static void Turn(Re4Rig rig, int id, Quaternion correction, bool local) {
+    internal static void Turn(Re4Rig rig, int id, Quaternion correction, bool local) {
         int index = Array.IndexOf(rig.Ids, id);
         if (index < 0 || rig.NativeParents.Length != rig.Bones.Length) return;
         Transform bone = rig.Bones[index];

@@ -29,7 +29,7 @@ public enum GanadoState:byte{
  ArmorIdle,ArmorWalk,ArmorRun,ArmorTurn,ArmorSwing,ArmorKick,ArmorCoreAttack,ArmorHead,ArmorFlinch,ArmorHeavy,ArmorStagger,ArmorBreak,
  ArmorDead,ArmorFrozen,Grd173
 }
-public enum HitRegion:byte{Body,Head,Torso,Leg,LeftArm,RightArm,Parasite,Shield,Ground}
+public enum HitRegion:byte{Body,Head,Leg,LeftArm,RightArm,Parasite,Shield,Ground,Torso=Body}
 public enum ImpactKind:byte{Bullet,Shotgun,Heavy,Blast,Light,Melee}
 
 /// <summary>

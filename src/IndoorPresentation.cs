@@ -104,12 +104,9 @@ public sealed class IndoorPresentation
             return;
         Re4Rig coreRig = parasite.GetComponent<Re4Rig>();
         // Each of the two bones takes half the yaw, so together they turn the full coreNeck angle.
+        // The rig is flattened, so each turn carries the bones below it, as PlagaTracking does.
         foreach (int bone in new[] { 1, 2 })
-        {
-            Transform part = coreRig.Bone(bone);
-            if (part != null)
-                part.localRotation = part.localRotation * Quaternion.Euler(0, coreNeck * .5f, 0);
-        }
+            PlagaTracking.Turn(coreRig, bone, Quaternion.Euler(0, coreNeck * .5f, 0), true);
     }
     public static void Preload()
     {

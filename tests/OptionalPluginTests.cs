@@ -36,22 +36,37 @@ public class OptionalPluginTests
         Assert.True(Vector3.Distance(drop.Position, second.transform.position) < .01f);
     }
 
-    // The companion's knife: a swing that starts inside an armoured soldier's hurtbox strikes where it touches, not at the
-    // world's origin, so it does what the same swing from two metres does (no armoured foot taking the torso's blow).
+    // The companion's knife on faction Ganados. A torso blow on the armoured soldier (native type 24, ids 8 mod 9) is
+    // quartered as the torso's armour asks. A swing that starts inside the shield strikes the plank it touches, not one
+    // picked by the world's origin, so the same swing breaks the same plank on either side of it.
     [Fact]
-    public void KnifeAtAnArmouredSoldierUpCloseStrikesWhereItTouches()
+    public void KnifeMeetsTheArmourAndShieldPlankItTouches()
     {
-        float Swing(float distance)
+        (Example.World, GanadoEnemy) Close(GanadoFaction faction, VillageWeapon weapon, Func<ulong, bool> id, float z)
         {
             var (world, _) = Start("companion"); world.Run(.2f);
-            GanadoEnemy soldier;
-            do soldier = GanadoPrefab.SpawnFactionTest(world.Local.transform.position + new Vector3(20, 0, 0), 0, GanadoFaction.Soldier, VillageWeapon.Hammer);
-            while (soldier.NetworkObjectId % 9 != 8);
-            soldier.transform.position = world.Local.transform.position + new Vector3(0, 0, -distance); world.Run(.2f);
+            var at = world.Local.transform.position;
+            GanadoEnemy enemy;
+            do enemy = GanadoPrefab.SpawnFactionTest(at + new Vector3(20, 0, 0), 0, faction, weapon); while (!id(enemy.NetworkObjectId));
+            enemy.transform.SetPositionAndRotation(at + new Vector3(0, 0, z), Quaternion.Euler(0, z > 0 ? 180 : 0, 0)); world.Run(.2f);
+            return (world, enemy);
+        }
+        float Torso(bool armoured)
+        {
+            var (world, soldier) = Close(GanadoFaction.Soldier, VillageWeapon.Hammer, id => id % 9 == 8 == armoured, -.5f);
             Assert.True(world.Hit(1, melee: true)); world.Run(.1f);
             return world.Inspect(soldier).health;
         }
-        Assert.Equal(Swing(2), Swing(.5f));
+        Assert.True(Torso(true) > Torso(false));
+        uint Plank(float z)
+        {
+            var (world, zealot) = Close(GanadoFaction.Zealot, VillageWeapon.Flail, id => (id / 3 & 1) != 0, z);
+            var brain = Host.Brain(world, zealot);
+            for (int i = 0; i < 8 && (brain.Anatomy & 511) == 0; i++) { world.Hit(1, melee: true); world.Run(.1f); }
+            return brain.Anatomy & 511;
+        }
+        uint broken = Plank(1.5f);
+        Assert.NotEqual(0u, broken); Assert.Equal(broken, Plank(-1.5f));
     }
 
     // Job 30: a villager targets the NPC beside the player, lifts it and carries it to an exit, where it is lost.

@@ -127,11 +127,12 @@ public class SpecialJobTests
     }
 
     // Armadura: head shots, or body shots that take it below half health, bare its core; the core's strike (mode 5)
-    // then hurts the standing player.
+    // then hurts the standing player in its first attack, the core's neck turning to a player off to the side.
     [Theory]
-    [InlineData(2.1f)]
-    [InlineData(1.2f)]
-    public void ArmaduraWithItsCoreBaredAttacksWithTheCore(float shotHeight)
+    [InlineData(2.1f, 0f)]
+    [InlineData(1.2f, 0f)]
+    [InlineData(2.1f, 40f)]
+    public void ArmaduraWithItsCoreBaredAttacksWithTheCore(float shotHeight, float side)
     {
         var world = Start(o => { o.At = new Vector3(160, 0, 146); o.With.Add("companion"); });
         world.Flashlight.isBeingUsed = false;
@@ -140,8 +141,13 @@ public class SpecialJobTests
         world.Run(.5f);
         var brain = Host.Brain(world, armadura);
         for (int i = 0; i < 20 && (brain.Anatomy & 0x10000) == 0 && brain.State != GanadoState.ArmorHeavy; i++) { Shoot(world, armadura.transform.position + Vector3.up * shotHeight); world.Run(1); }
-        int health = world.Local.health; bool struck = false;
-        var seen = Watch(world, armadura, 12.5f, t => { struck |= world.Local.health < health && (brain.CoreState & 15) == 5; health = world.Local.health; });
+        world.Local.transform.position = armadura.transform.position + Quaternion.Euler(0, side, 0) * (world.Local.transform.position - armadura.transform.position);
+        int health = world.Local.health; bool struck = false, attacked = false, after = false;
+        var seen = Watch(world, armadura, 12.5f, t =>
+        {
+            bool attacking = brain.State == GanadoState.ArmorCoreAttack; after |= attacked && !attacking; attacked |= attacking;
+            struck |= !after && world.Local.health < health && (brain.CoreState & 15) == 5; health = world.Local.health;
+        });
         Assert.NotEqual(0u, brain.Anatomy & 0x10000);
         Assert.Contains("ArmorCoreAttack", seen);
         Assert.True(struck);
