@@ -62,8 +62,8 @@ public class OptionalPluginTests
         {
             var (world, zealot) = Close(GanadoFaction.Zealot, VillageWeapon.Flail, id => (id / 3 & 1) != 0, z);
             var brain = Host.Brain(world, zealot);
-            for (int i = 0; i < 8 && (brain.Anatomy & 511) == 0; i++) { world.Hit(1, melee: true); world.Run(.1f); }
-            return brain.Anatomy & 511;
+            for (int i = 0; i < 8 && (brain.Anatomy & GanadoFactionRules.Planks) == 0; i++) { world.Hit(1, melee: true); world.Run(.1f); }
+            return brain.Anatomy & GanadoFactionRules.Planks;
         }
         uint broken = Plank(1.5f);
         Assert.NotEqual(0u, broken); Assert.Equal(broken, Plank(-1.5f));
