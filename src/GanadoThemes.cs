@@ -17,7 +17,7 @@ internal static class GanadoThemes
             // the seed is still used on a later read.
             if (!selected && StartOfRound.Instance is not null)
             {
-                current = (int)GanadoFactionRules.Theme(
+                current = GanadoFactionRules.Theme(
                     StartOfRound.Instance.randomMapSeed,
                     EnemySettings.Current.GanadoSet);
                 selected = true;
