@@ -13,7 +13,7 @@ public static class FactionCombatRules
     /// </summary>
     public static int Pack(GanadoFaction faction,VillageWeapon weapon,int low=0,int pitch=255)=>(byte)faction<<25|(byte)weapon<<8|(pitch&511)<<16|(low&255);
     public static GanadoFaction Faction(int variant)=>(GanadoFaction)((variant>>25)&3);
-    public static VillageWeapon Weapon(int variant)=>(VillageWeapon)(byte)((variant>>8)&31);
+    public static VillageWeapon Weapon(int variant)=>(VillageWeapon)((variant>>8)&31);
     public static int Pitch(int variant)=>(variant>>16)&511;
     public static bool Ranged(VillageWeapon weapon)=>weapon is VillageWeapon.Crossbow or VillageWeapon.Rocket;
     public static bool Aim(GanadoState state)=>state is GanadoState.FactionBowAim or GanadoState.FactionRocketAim;
