@@ -293,7 +293,7 @@ namespace RE4Ganados
             Resolve();
             // Sets restraint on every call, so it turns off whenever the target is not the
             // companion or capture stops.
-            restraint?.Invoke((EnemyAI)brain.Enemy, capturing && brain.Target != null && Is(brain.Target));
+            restraint?.Invoke(brain.Enemy, capturing && brain.Target != null && Is(brain.Target));
         }
     }
 }
