@@ -12,7 +12,7 @@ public sealed class OriginalRandom
     public byte Next()
     {
         var input = (uint)state;
-        var value = (uint)((((input >> 1) + (input >> 8)) & byte.MaxValue) << 8 | (input >> 1) & byte.MaxValue);
+        var value = (((input >> 1) + (input >> 8)) & byte.MaxValue) << 8 | (input >> 1) & byte.MaxValue;
         var mixed = value & 0xffff;
         // A step that would return the same state adds one to both bytes so the stream never
         // sticks.
