@@ -22,7 +22,7 @@ internal sealed class FactionEquipment
     {
         prefix=GanadoFactionRules.Prefix(enemy.Faction);
         sound=root.AddComponent<AudioSource>();sound.playOnAwake=false;sound.spatialBlend=1;sound.minDistance=2;sound.maxDistance=16;sound.dopplerLevel=0;
-        var carrierRig=root.GetComponent<Re4Rig>();carrier=carrierRig;shield=Assets.Model(prefix+"_shield");
+        carrier=root.GetComponent<Re4Rig>();shield=Assets.Model(prefix+"_shield");
         shield.transform.SetParent(root.transform,false);
         FactionShieldPose.Apply(carrier,shield.transform);
         shieldRig=shield.GetComponent<Re4Rig>();
