@@ -33,8 +33,7 @@ internal sealed class FactionEquipment
         // per axis.
         for(int plank=0;plank<10;plank++)
         {
-            int id=plank;
-            var points=Enumerable.Range(0,vertices.Length).Where(i=>shieldRig.Ids[weights[i].boneIndex0]==id&&weights[i].weight0>.5f).Select(i=>vertices[i]).ToArray();
+            var points=Enumerable.Range(0,vertices.Length).Where(i=>shieldRig.Ids[weights[i].boneIndex0]==plank&&weights[i].weight0>.5f).Select(i=>vertices[i]).ToArray();
             if(points.Length==0)continue;
             var b=new Bounds(points[0],Vector3.zero);foreach(var p in points)b.Encapsulate(p);
             var child=new GameObject($"Original shield plank {plank}"){layer=19};child.transform.SetParent(shield.transform,false);
