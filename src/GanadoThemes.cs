@@ -36,7 +36,7 @@ internal static class GanadoThemes
     /// <summary>
     /// The cap is five distinct facility Ganados for the round.
     /// </summary>
-    internal static bool FacilityFull => facility.Count >= 5;
+    internal static bool FacilityFull => facility.Count >= GanadoFactionRules.FacilityLimit;
 
     internal static bool Register(GanadoEnemy enemy)
     {
