@@ -109,9 +109,9 @@ internal static class SpawnEcology {
   // spawned. 16 is reported as a full group.
   int spawned=GanadoPrefab.MobType.numberSpawned-Math.Max(0,before);
   if(spawned<=0)return;
-  string diagnosis=spawned<16?
+  string diagnosis=spawned<SpawnRules.MobSize?
    " Partial group: check available power, other spawn patches and native spawn errors.":"";
-  Plugin.Log($"Ganado mob native spawn completed: {spawned}/{16} members; group setting {GanadoPrefab.MobType.spawnInGroupsOf}, cost {spawned*GanadoPrefab.MobType.PowerLevel:F2} outdoor power, remaining {manager.currentMaxOutsidePower-manager.currentOutsideEnemyPowerNoDeaths:F2}.{diagnosis}");
+  Plugin.Log($"Ganado mob native spawn completed: {spawned}/{SpawnRules.MobSize} members; group setting {GanadoPrefab.MobType.spawnInGroupsOf}, cost {spawned*GanadoPrefab.MobType.PowerLevel:F2} outdoor power, remaining {manager.currentMaxOutsidePower-manager.currentOutsideEnemyPowerNoDeaths:F2}.{diagnosis}");
  }
  public static void BeginSelection(RoundManager manager)=>Register(manager.currentLevel);
 }
