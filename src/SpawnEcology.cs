@@ -54,7 +54,7 @@ internal static class SpawnEcology {
    // Day arrivals spawn only by day and night arrivals only at night. Late-day arrivals after 0.94
    // are dropped.
    if(!Plugin.Instance.EncountersEnabled||(arrival.Pool==GanadoPool.Day)==Night)continue;
-   if(time>.94f)continue;
+   if(time>SpawnRules.LastArrival)continue;
    double chance=.5;
    if(arrival.Selection>=chance){Plugin.Log($"Ganado {arrival.Pool} arrival skipped: arrival chance {chance:F2}.");continue;}
    // Only Day and Night pool enemies count against the cap.
