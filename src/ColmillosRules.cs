@@ -48,7 +48,7 @@ namespace RE4Ganados
         /// </summary>
         public static int GrowthFrames(int random) => 300 + System.Math.Abs(random % 900);
         public static bool Spawnable(bool enabled, bool night, int weight, float free, int spawned, int max)
-            => enabled && night && weight > 0 && free >= 1 && spawned + PairSize <= max;
+            => enabled && night && weight > 0 && free >= PairPower && spawned + PairSize <= max;
         /// <summary>
         /// Only run and flinch take Abs. Elsewhere a negative v gives a negative remainder, so -4
         /// on Blown yields -1 and "blown_side", and negative odd turns pick "turn_alt". Every name
