@@ -35,10 +35,10 @@ public static class SpawnRules
         GanadoPool.Mob => .1875f,
         GanadoPool.Salvador => 2f,
         GanadoPool.Bella or GanadoPool.BellaSecond => 1f,
-        GanadoPool.Colmillos => .5f,
+        GanadoPool.Colmillos => ColmillosRules.Power,
         GanadoPool.Regenerator => 2f,
         GanadoPool.Armadura => 2f,
-        GanadoPool.Garrador => 1f,
+        GanadoPool.Garrador => GarradorRules.Power,
         GanadoPool.IndoorParasite => 1f,
         _ => 0
     };
