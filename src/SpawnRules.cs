@@ -107,7 +107,7 @@ public static class SpawnRules
 
     /// <summary>Night only, no mob seen yet, and at least 3 power left.</summary>
     public static bool MobEligible(bool enabled, bool night, bool majorAlive, bool mobSeen, float capacity, float spent) =>
-        enabled && night && !mobSeen && capacity - spent >= 3;
+        enabled && night && !mobSeen && capacity - spent >= MobPower;
 
 }
 
