@@ -57,18 +57,18 @@ internal sealed class FactionEquipment
     {
         FactionShieldPose.Apply(carrier,shield.transform);
         if(initialized&&((lastAnatomy^anatomy)&0x801FF)!=0&&!parasite&&!dead)
-        sound.PlayOneShot(GanadoAudio.Clip(prefix+((anatomy&(1u<<19))==0?"_shield_break":"_shield_plank")),Plugin.Instance.AudioVolume);
+        sound.PlayOneShot(GanadoAudio.Clip(prefix+((anatomy&GanadoFactionRules.Shield)==0?"_shield_break":"_shield_plank")),Plugin.Instance.AudioVolume);
         // Setting initialized here keeps the first call silent, since there is no earlier state to
         // compare with.
         lastAnatomy=anatomy;initialized=true;
-        bool standing=!parasite&&!dead&&(anatomy&(1u<<19))!=0&&state!=GanadoState.LadderMount&&state!=GanadoState.LadderClimb&&state!=GanadoState.LadderTop;
+        bool standing=!parasite&&!dead&&(anatomy&GanadoFactionRules.Shield)!=0&&state!=GanadoState.LadderMount&&state!=GanadoState.LadderClimb&&state!=GanadoState.LadderTop;
         shield.SetActive(standing);
         foreach(var shape in shapes)
         {bool visible=shape.Plank==0||((int)anatomy&(1<<(shape.Plank-1)))==0;shape.Collider.enabled=standing&&visible;
         var bone=shieldRig.Bone(shape.Plank);if(bone)bone.localScale=visible?Vector3.one:Vector3.zero;}
-        if(helmet)helmet.SetActive(!parasite&&(anatomy&(1u<<20))!=0);
+        if(helmet)helmet.SetActive(!parasite&&(anatomy&GanadoFactionRules.Helmet)!=0);
         // Hood shows only while bit 20 is clear, so it never shows together with the helmet.
-        if(hood)hood.SetActive(hoodAllowed&&!parasite&&(anatomy&(1u<<20))==0);
+        if(hood)hood.SetActive(hoodAllowed&&!parasite&&(anatomy&GanadoFactionRules.Helmet)==0);
     }
     /// <summary>
     /// Returns the nearest enabled plank other than 0, or 0 when none is enabled.
