@@ -148,7 +148,7 @@ namespace RE4Ganados
         static System.Func<bool> hittable, catchable;
         static System.Func<EnemyAI, int, bool> reaction, sourceReaction, nativeContact;
         static bool resolved;
-        static System.Func<GameNetcodeStuff.PlayerControllerB> get;
+        static System.Func<GameNetcodeStuff.PlayerControllerB> companion;
         static System.Func<GameNetcodeStuff.PlayerControllerB, bool> identify;
         static System.Func<GameNetcodeStuff.PlayerControllerB, int, bool> hurt;
         static System.Func<GameNetcodeStuff.PlayerControllerB, bool> fatal;
@@ -172,7 +172,7 @@ namespace RE4Ganados
             // and stay null if missing. Every bound method must be static with exactly these
             // signatures.
             if (enemyTarget == null || isTarget == null || enemyDamage == null || enemyFatal == null) return;
-            get = (System.Func<GameNetcodeStuff.PlayerControllerB>)
+            companion = (System.Func<GameNetcodeStuff.PlayerControllerB>)
                 System.Delegate.CreateDelegate(typeof(System.Func<GameNetcodeStuff.PlayerControllerB>), enemyTarget);
             identify = (System.Func<GameNetcodeStuff.PlayerControllerB, bool>)
                 System.Delegate.CreateDelegate(typeof(System.Func<GameNetcodeStuff.PlayerControllerB, bool>), isTarget);
@@ -219,7 +219,7 @@ namespace RE4Ganados
             // The companion is added only on the host, only while inactive in the hierarchy, and
             // only if it is not already a player script, so it is never yielded twice.
             if (!Plugin.Instance.IsHost) yield break;
-            var npc = get?.Invoke();
+            var npc = companion?.Invoke();
             if (npc != null && !npc.gameObject.activeInHierarchy && System.Array.IndexOf(round.allPlayerScripts, npc) < 0)
                 yield return npc;
         }
