@@ -180,34 +180,34 @@ namespace RE4Ganados
                 System.Delegate.CreateDelegate(typeof(System.Func<GameNetcodeStuff.PlayerControllerB, int, bool>), enemyDamage);
             fatal = (System.Func<GameNetcodeStuff.PlayerControllerB, bool>)
                 System.Delegate.CreateDelegate(typeof(System.Func<GameNetcodeStuff.PlayerControllerB, bool>), enemyFatal);
-            var impact = type.GetMethod("EnemyHittable");
-            if (impact != null) hittable = (System.Func<bool>)System.Delegate.CreateDelegate(typeof(System.Func<bool>), impact);
-            var capture = type.GetMethod("EnemyCatchable");
-            if (capture != null) catchable = (System.Func<bool>)System.Delegate.CreateDelegate(typeof(System.Func<bool>), capture);
-            var native = type.GetMethod("EnemyContact");
-            if (native != null) nativeContact = (System.Func<EnemyAI, int, bool>)
-                System.Delegate.CreateDelegate(typeof(System.Func<EnemyAI, int, bool>), native);
-            var source = type.GetMethod("EnemySourceReaction");
-            if (source != null) sourceReaction = (System.Func<EnemyAI, int, bool>)
-                System.Delegate.CreateDelegate(typeof(System.Func<EnemyAI, int, bool>), source);
-            var immediate = type.GetMethod("EnemyReaction");
-            if (immediate != null) reaction = (System.Func<EnemyAI, int, bool>)
-                System.Delegate.CreateDelegate(typeof(System.Func<EnemyAI, int, bool>), immediate);
-            var grabbed = type.GetMethod("EnemyPose");
-            if (grabbed != null) pose = (System.Func<EnemyAI, int, double, UnityEngine.Vector3, float, bool>)
-                System.Delegate.CreateDelegate(typeof(System.Func<EnemyAI, int, double, UnityEngine.Vector3, float, bool>), grabbed);
-            var ratio = type.GetMethod("EnemyCaptureScale");
-            if (ratio != null) scale = (System.Func<float>)System.Delegate.CreateDelegate(typeof(System.Func<float>), ratio);
-            var point = type.GetMethod("EnemyLeader");
-            if (point != null) leader = (System.Func<UnityEngine.Vector3>)System.Delegate.CreateDelegate(typeof(System.Func<UnityEngine.Vector3>), point);
-            var phrase = type.GetMethod("EnemyVoice");
-            if (phrase != null) voice = (System.Action<EnemyAI, int>)System.Delegate.CreateDelegate(typeof(System.Action<EnemyAI, int>), phrase);
-            var restrain = type.GetMethod("EnemyRestraint");
-            if (restrain != null) restraint = (System.Action<EnemyAI, bool>)System.Delegate.CreateDelegate(typeof(System.Action<EnemyAI, bool>), restrain);
-            var holding = type.GetMethod("IsRestrained");
-            if (holding != null) restrained = (System.Func<bool>)System.Delegate.CreateDelegate(typeof(System.Func<bool>), holding);
-            var selection = type.GetMethod("CanTarget");
-            if (selection != null) targetable = (System.Func<EnemyAI, bool>)System.Delegate.CreateDelegate(typeof(System.Func<EnemyAI, bool>), selection);
+            var enemyHittable = type.GetMethod("EnemyHittable");
+            if (enemyHittable != null) hittable = (System.Func<bool>)System.Delegate.CreateDelegate(typeof(System.Func<bool>), enemyHittable);
+            var enemyCatchable = type.GetMethod("EnemyCatchable");
+            if (enemyCatchable != null) catchable = (System.Func<bool>)System.Delegate.CreateDelegate(typeof(System.Func<bool>), enemyCatchable);
+            var enemyContact = type.GetMethod("EnemyContact");
+            if (enemyContact != null) nativeContact = (System.Func<EnemyAI, int, bool>)
+                System.Delegate.CreateDelegate(typeof(System.Func<EnemyAI, int, bool>), enemyContact);
+            var enemySourceReaction = type.GetMethod("EnemySourceReaction");
+            if (enemySourceReaction != null) sourceReaction = (System.Func<EnemyAI, int, bool>)
+                System.Delegate.CreateDelegate(typeof(System.Func<EnemyAI, int, bool>), enemySourceReaction);
+            var enemyReaction = type.GetMethod("EnemyReaction");
+            if (enemyReaction != null) reaction = (System.Func<EnemyAI, int, bool>)
+                System.Delegate.CreateDelegate(typeof(System.Func<EnemyAI, int, bool>), enemyReaction);
+            var enemyPose = type.GetMethod("EnemyPose");
+            if (enemyPose != null) pose = (System.Func<EnemyAI, int, double, UnityEngine.Vector3, float, bool>)
+                System.Delegate.CreateDelegate(typeof(System.Func<EnemyAI, int, double, UnityEngine.Vector3, float, bool>), enemyPose);
+            var enemyCaptureScale = type.GetMethod("EnemyCaptureScale");
+            if (enemyCaptureScale != null) scale = (System.Func<float>)System.Delegate.CreateDelegate(typeof(System.Func<float>), enemyCaptureScale);
+            var enemyLeader = type.GetMethod("EnemyLeader");
+            if (enemyLeader != null) leader = (System.Func<UnityEngine.Vector3>)System.Delegate.CreateDelegate(typeof(System.Func<UnityEngine.Vector3>), enemyLeader);
+            var enemyVoice = type.GetMethod("EnemyVoice");
+            if (enemyVoice != null) voice = (System.Action<EnemyAI, int>)System.Delegate.CreateDelegate(typeof(System.Action<EnemyAI, int>), enemyVoice);
+            var enemyRestraint = type.GetMethod("EnemyRestraint");
+            if (enemyRestraint != null) restraint = (System.Action<EnemyAI, bool>)System.Delegate.CreateDelegate(typeof(System.Action<EnemyAI, bool>), enemyRestraint);
+            var isRestrained = type.GetMethod("IsRestrained");
+            if (isRestrained != null) restrained = (System.Func<bool>)System.Delegate.CreateDelegate(typeof(System.Func<bool>), isRestrained);
+            var canTarget = type.GetMethod("CanTarget");
+            if (canTarget != null) targetable = (System.Func<EnemyAI, bool>)System.Delegate.CreateDelegate(typeof(System.Func<EnemyAI, bool>), canTarget);
         }
 
         internal static System.Collections.Generic.IEnumerable<GameNetcodeStuff.PlayerControllerB> Players(StartOfRound round)
