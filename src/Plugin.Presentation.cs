@@ -114,7 +114,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
         // Visual objects are destroyed before the dictionary is cleared.
         foreach (var v in visuals.Values) { v.Garrador?.Dispose(); v.Hurtboxes.Dispose(); if (v.Root != null) Destroy(v.Root); if (v.Hitbox != null) Destroy(v.Hitbox); if (v.Weapon?.Root != null) Destroy(v.Weapon.Root); if (v.Poison != null) Destroy(v.Poison); }
         // The loot random restarts from the same seed on every detach.
-        visuals.Clear(); marked.Clear(); pending.Clear(); crawlers.Clear(); TemporaryPlagaTest.Clear(); TemporaryChainsawTest.Clear(); TemporaryColmillosTest.Clear(); TemporaryIndoorTest.Clear(); reportedSnapshot = false; initialized.Clear(); lastDamage.Clear(); lootLedger.Clear(); burns.Clear(); GanadoBrain.ClearLadders(); lootSelection.Reset(); lootRandom.Reset(3383); network = null; SpawnEcology.Clear(); helloAt = syncAt = 0;
+        visuals.Clear(); marked.Clear(); pending.Clear(); crawlers.Clear(); PlagaTestShortcut.Clear(); ChainsawTestShortcut.Clear(); ColmillosTestShortcut.Clear(); IndoorTestShortcut.Clear(); reportedSnapshot = false; initialized.Clear(); lastDamage.Clear(); lootLedger.Clear(); burns.Clear(); GanadoBrain.ClearLadders(); lootSelection.Reset(); lootRandom.Reset(3383); network = null; SpawnEcology.Clear(); helloAt = syncAt = 0;
     }
     void OnDisable() { Log("Ganado bootstrap disabled; persistent runtime callbacks retained."); }
     /// <summary>

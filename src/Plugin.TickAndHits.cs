@@ -70,7 +70,7 @@ namespace RE4Ganados
                 RoundManager rounds = RoundManager.Instance;
                 if (round == null || rounds == null) return;
 
-                TemporaryIndoorTest.Input();TemporaryPlagaTest.Input();TemporaryChainsawTest.Input();TemporaryColmillosTest.Input();
+                IndoorTestShortcut.Input();PlagaTestShortcut.Input();ChainsawTestShortcut.Input();ColmillosTestShortcut.Input();
                 if (network.IsHost) SpawnEcology.Tick(rounds, round);
 
                 // Iterates a copy because the host branch below removes ids from marked while

@@ -7,7 +7,7 @@ namespace RE4Ganados
 {
     // F9 with F10 spawns a Ganado in front of the landed ship with a guaranteed
     // Plaga on defeat, cycling through the Plaga forms.
-    internal static class TemporaryPlagaTest
+    internal static class PlagaTestShortcut
     {
         private static int nextForm;
         private static float ready;

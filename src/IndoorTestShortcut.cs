@@ -7,7 +7,7 @@ namespace RE4Ganados
 {
     // F9 with F10 spawns a test Regenerator, and F9 with F11 cycles faction and
     // weapon test Ganados, on the ground in front of the landed ship.
-    internal static class TemporaryIndoorTest
+    internal static class IndoorTestShortcut
     {
         private static float ready;
         private static int factionTest;

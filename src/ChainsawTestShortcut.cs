@@ -7,7 +7,7 @@ namespace RE4Ganados;
 
 /// <summary>Host-only F9+F11 shortcut that spawns Dr. Salvador, or on
 /// alternate presses the Bella Sisters, in front of the landed ship.</summary>
-internal static class TemporaryChainsawTest
+internal static class ChainsawTestShortcut
 {
     /// <summary>
     /// Even values spawn Salvador and odd values the Bella pair. The counter advances only after a

@@ -6,7 +6,7 @@ namespace RE4Ganados;
 
 /// <summary>Host-only F9+F12 shortcut that spawns two Colmillos in front of
 /// the landed ship.</summary>
-internal static class TemporaryColmillosTest
+internal static class ColmillosTestShortcut
 {
     static int nextForm;
     static float ready;
