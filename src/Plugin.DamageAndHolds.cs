@@ -177,7 +177,7 @@ namespace RE4Ganados
         {
             // Disposed in finally because Temp-allocated writers must be released even if Write or
             // the send throws.
-            FastBufferWriter writer = new FastBufferWriter(252, Unity.Collections.Allocator.Temp);
+            FastBufferWriter writer = new FastBufferWriter(StatePacket.Bytes, Unity.Collections.Allocator.Temp);
             try
             {
                 packet.Write(ref writer);
@@ -205,7 +205,7 @@ namespace RE4Ganados
         {
             // A snapshot must be exactly 252 bytes, which matches the writer size in Send. Change
             // both together if StatePacket grows.
-            if (sender != NetworkManager.ServerClientId || reader.Length - reader.Position != 252) return;
+            if (sender != NetworkManager.ServerClientId || reader.Length - reader.Position != StatePacket.Bytes) return;
             StatePacket packet = StatePacket.Read(ref reader);
             AcceptState(packet);
         }

@@ -216,7 +216,7 @@ namespace RE4Ganados {
                 // With only the host connected there is nobody to send to, but reliableState is
                 // still updated so later comparisons stay correct.
                 if(!direct)continue;
-                FastBufferWriter writer=new(252,Allocator.Temp);
+                FastBufferWriter writer=new(StatePacket.Bytes,Allocator.Temp);
                 try{
                     packet.Write(ref writer);
                     foreach(ulong client in network.ConnectedClientsIds)
@@ -231,7 +231,7 @@ namespace RE4Ganados {
             // packet is budgeted 252 bytes behind a 2-byte count.
             for(int index=0;index<snapshots.Count;index+=4) {
                 int count=Math.Min(4,snapshots.Count-index);
-                FastBufferWriter writer=new(2+252*count,Allocator.Temp);
+                FastBufferWriter writer=new(2+StatePacket.Bytes*count,Allocator.Temp);
                 try{
                     ushort packets=(ushort)count;writer.WriteValueSafe(ref packets);
                     for(int offset=0;offset<count;offset++)snapshots[index+offset].Write(ref writer);
