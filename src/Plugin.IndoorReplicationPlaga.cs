@@ -229,8 +229,8 @@ namespace RE4Ganados {
             if(!direct)return;
             // Batches hold at most four packets, which matches the four-slot span in OnBatch. Each
             // packet is budgeted 252 bytes behind a 2-byte count.
-            for(int index=0;index<snapshots.Count;index+=4) {
-                int count=Math.Min(4,snapshots.Count-index);
+            for(int index=0;index<snapshots.Count;index+=BatchSize) {
+                int count=Math.Min(BatchSize,snapshots.Count-index);
                 FastBufferWriter writer=new(2+StatePacket.Bytes*count,Allocator.Temp);
                 try{
                     ushort packets=(ushort)count;writer.WriteValueSafe(ref packets);
@@ -248,7 +248,7 @@ namespace RE4Ganados {
             if(!SnapshotBatchRules.Valid(count,reader.Length-reader.Position))return;
             // The span has room for only four packets, so the count check must keep count at or
             // below 4.
-            Span<StatePacket> packets=stackalloc StatePacket[4];
+            Span<StatePacket> packets=stackalloc StatePacket[BatchSize];
             // All packets are read before any is applied, so one invalid packet drops the whole
             // batch.
             for(int index=0;index<count;index++){packets[index]=StatePacket.Read(ref reader);if(!packets[index].Valid)return;}
