@@ -367,7 +367,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     {
         if (network == null || !IsHost) return;
         // The 69 bytes match the fixed packet size used by the batch sender and the reader.
-        var writer = new FastBufferWriter(1 + (packet == null ? 0 : 69), Allocator.Temp);
+        var writer = new FastBufferWriter(1 + (packet == null ? 0 : DynamitePacket.Bytes), Allocator.Temp);
         try
         {
             writer.WriteValueSafe(kind);
@@ -389,10 +389,10 @@ public sealed partial class Plugin : BaseUnityPlugin
         var packets = only == null ? dynamiteStates.Values.ToArray() : new[] { only.Value };
         // Sends go in batches of 12. Each message is 1 byte kind, 2 byte count and 12 × 69 byte
         // packets, 831 bytes at most.
-        for (int offset = 0; offset < packets.Length; offset += 12)
+        for (int offset = 0; offset < packets.Length; offset += DynamitePacket.MaxBatch)
         {
-            int count = Math.Min(12, packets.Length - offset);
-            var writer = new FastBufferWriter(3 + count * 69, Allocator.Temp);
+            int count = Math.Min(DynamitePacket.MaxBatch, packets.Length - offset);
+            var writer = new FastBufferWriter(3 + count * DynamitePacket.Bytes, Allocator.Temp);
             try
             {
                 byte kind = 0;
@@ -438,7 +438,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         }
         if (kind == 1)
         {
-            if (reader.Length - reader.Position != 69) return;
+            if (reader.Length - reader.Position != DynamitePacket.Bytes) return;
             var final = DynamitePacket.Read(ref reader);
             if (!final.Valid || dynamiteFinished.ContainsKey(final.Id)) return;
             ForgetDynamite(final.Id);
@@ -450,7 +450,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         reader.ReadValueSafe(out ushort count);
         // Count must be between 1 and 12 and the remaining length must match it exactly (69 bytes
         // per packet).
-        if (count < 1 || count > 12 || reader.Length - reader.Position != count * 69) return;
+        if (count < 1 || count > DynamitePacket.MaxBatch || reader.Length - reader.Position != count * DynamitePacket.Bytes) return;
         var packets = new DynamitePacket[count];
         for (int i = 0; i < count; i++)
         {
