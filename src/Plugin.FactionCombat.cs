@@ -238,7 +238,7 @@ namespace RE4Ganados
                 return;
             }
             // Spawn and removal payloads must be exactly 65 bytes after the kind byte.
-            if(kind>2||reader.Length-reader.Position!=65)return;
+            if(kind>2||reader.Length-reader.Position!=FactionProjectile.Bytes)return;
             FactionProjectile p=new();
             reader.ReadValueSafe(out p.Id);reader.ReadValueSafe(out p.Owner);reader.ReadValueSafe(out p.Kind);
             reader.ReadValueSafe(out p.Launched);reader.ReadValueSafe(out p.Scale);reader.ReadValueSafe(out p.Start);
