@@ -60,7 +60,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
             if (ashleyCarry || v.AshleyScale) { v.Root.transform.localScale = ashleyCarry ? Vector3.one * CompanionTargets.CaptureScale : v.RestScale; v.Root.transform.localPosition = ashleyCarry ? Vector3.zero : v.RestOffset; }
             v.AshleyScale = ashleyCarry;
             v.Motion.Faction = v.Enemy.Faction;
-            v.Motion.Shield = ((v.Brain?.Anatomy ?? v.State.Anatomy) & 524288u) != 0;
+            v.Motion.Shield = ((v.Brain?.Anatomy ?? v.State.Anatomy) & GanadoFactionRules.Shield) != 0;
             v.Motion.Weapon = v.Enemy.Loadout;
             // Biters use style 8. Others get a stable 0–4 from their id.
             v.Motion.Style = (v.Brain?.Plaga ?? v.State.Plaga) == PlagaForm.Biter ? 8 : (int)(entry.Key % 5);

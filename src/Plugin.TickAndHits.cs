@@ -298,7 +298,7 @@ namespace RE4Ganados
                     StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore)) return false;
             visual.Motion.Faction = brain.Enemy.Faction;
             // Bit 19 (524288) of the brain's anatomy flags drives the shield pose.
-            visual.Motion.Shield = (brain.Anatomy & 524288u) != 0u;
+            visual.Motion.Shield = (brain.Anatomy & GanadoFactionRules.Shield) != 0u;
             visual.Motion.Weapon = brain.Weapon;
             visual.Motion.Armed = brain.Armed;
             // Style is 0 to 4, fixed per network id.
