@@ -125,7 +125,7 @@ namespace RE4Ganados {
             if(enemy.Pool==GanadoPool.Armadura){
                 // When Anatomy bit 16 is set, only an explicit head region counts as a headshot.
                 // Otherwise, hits above 1.55 × scale also count. Parasite hits never do.
-                bool shielded=(visual.Brain.Anatomy&(1u<<16))!=0;
+                bool shielded=(visual.Brain.Anatomy&IndoorRules.Exposed)!=0;
                 headshot=region!=HitRegion.Parasite&&(region==HitRegion.Head||
                     !shielded&&point.y-enemy.transform.position.y>1.55f*IndoorRules.Scale(enemy.Pool));
                 if(headshot)region=HitRegion.Head;
