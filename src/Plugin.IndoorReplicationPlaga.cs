@@ -125,9 +125,9 @@ namespace RE4Ganados {
             if(enemy.Pool==GanadoPool.Armadura){
                 // When Anatomy bit 16 is set, only an explicit head region counts as a headshot.
                 // Otherwise, hits above 1.55 × scale also count. Parasite hits never do.
-                bool shielded=(visual.Brain.Anatomy&IndoorRules.Exposed)!=0;
+                bool exposed=(visual.Brain.Anatomy&IndoorRules.Exposed)!=0;
                 headshot=region!=HitRegion.Parasite&&(region==HitRegion.Head||
-                    !shielded&&point.y-enemy.transform.position.y>1.55f*IndoorRules.Scale(enemy.Pool));
+                    !exposed&&point.y-enemy.transform.position.y>1.55f*IndoorRules.Scale(enemy.Pool));
                 if(headshot)region=HitRegion.Head;
             }
             // Zero damage still returns true, so the shot is treated as handled.
