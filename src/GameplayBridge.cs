@@ -123,7 +123,7 @@ namespace RE4Ganados {
                 poseActing?.GetValue(p) is not false, poseClimbing?.GetValue(p) is not false, loaded,
                 OriginalWeaponDamage.NativeWeapon(weapon), (player.transform.position - enemy.transform.position).sqrMagnitude,
                 Vector3.Dot(enemy.transform.forward, side.normalized), Vector3.Dot(toHead, aim),
-                Vector3.Dot(toHead, right), Vector3.Dot(toHead, up), exposed, 1.3586956f);
+                Vector3.Dot(toHead, right), Vector3.Dot(toHead, up), exposed, ColmillosRules.Scale);
         }
         static Vector3 originAvailable(PlayerControllerB player) {
             // Without the companion's CombatOrigin, the origin is 1.6 units above the player's
