@@ -34,7 +34,7 @@ namespace RE4Ganados
         public void ReleaseAttackLocks(GanadoBrain caller, double now)
         {
             foreach (Visual visual in visuals.Values)
-                if (visual.Brain != null && Vector3.Distance(visual.Enemy.transform.position, caller.Enemy.transform.position) < 14f)
+                if (visual.Brain != null && Vector3.Distance(visual.Enemy.transform.position, caller.Enemy.transform.position) < GanadoRules.GroupRadius)
                 {
                     // Lets nearby enemies within 14 units attack again immediately.
                     visual.Brain.NextAttack = now;

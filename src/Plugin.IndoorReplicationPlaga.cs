@@ -274,7 +274,7 @@ namespace RE4Ganados {
         }
         void ClearReplication(){snapshots.Clear();reliableState.Clear();}
         public int ActivePlagas(GanadoBrain source) => visuals.Values.Count(v=>v.Brain!=null&&v.Brain!=source&&!v.Enemy.isEnemyDead&&v.Brain.Plaga is PlagaForm.Blade or PlagaForm.Biter or PlagaForm.Spider&&
-            Vector3.Distance(v.Enemy.transform.position,source.Enemy.transform.position)<=14);
+            Vector3.Distance(v.Enemy.transform.position,source.Enemy.transform.position)<=GanadoRules.GroupRadius);
         /// <summary>
         /// On the host the brain is authoritative. Clients fall back to the last replicated state.
         /// </summary>

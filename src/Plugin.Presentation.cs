@@ -194,7 +194,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
     public void Rank10MeleeContact(GanadoBrain source, double now) {
         // Within 14 units, and including the source, attacks are pushed back at least 1 s and
         // throws 3 s.
-        foreach (var visual in visuals.Values) if (visual.Brain != null && Vector3.Distance(visual.Enemy.transform.position, source.Enemy.transform.position) < 14) { visual.Brain.NextAttack = Math.Max(visual.Brain.NextAttack, now + 1); visual.Brain.ReserveThrow(now + 3); }
+        foreach (var visual in visuals.Values) if (visual.Brain != null && Vector3.Distance(visual.Enemy.transform.position, source.Enemy.transform.position) < GanadoRules.GroupRadius) { visual.Brain.NextAttack = Math.Max(visual.Brain.NextAttack, now + 1); visual.Brain.ReserveThrow(now + 3); }
     }
     public void DynamiteExplosion(GanadoBrain source, Vector3 point) {
         if (!IsHost) return;

@@ -195,7 +195,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         foreach (var visual in visuals.Values)
         {
             if (visual.Brain != null && visual.Brain != source && !visual.Enemy.isEnemyDead &&
-                Vector3.Distance(visual.Enemy.transform.position, source.Enemy.transform.position) < 14f)
+                Vector3.Distance(visual.Enemy.transform.position, source.Enemy.transform.position) < GanadoRules.GroupRadius)
             {
                 // Other brains within 14 m hold off attacking for 1 s and throwing for 4 s. Max
                 // keeps any longer delay already set.
