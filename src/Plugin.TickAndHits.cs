@@ -419,7 +419,7 @@ namespace RE4Ganados
             if (IndoorRules.Pool(enemy.Pool)) { visual.Brain.HearIndoor(point, loudness, Now); return; }
             // Other enemies ignore noises of loudness 0.3 or less and those beyond their radius.
             if (loudness <= 0.3f) return;
-            float radius = enemy.Pool == GanadoPool.Colmillos ? 33.967392f : 8f;
+            float radius = enemy.Pool == GanadoPool.Colmillos ? 33.967392f : GanadoRules.Hearing;
             if (Vector3.Distance(enemy.transform.position, point) >= radius) return;
             if (enemy.Pool == GanadoPool.Colmillos) { visual.Brain.NoiseColmillos(point, Now); return; }
             visual.Brain.Alert(point, Now);
