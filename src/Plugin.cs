@@ -52,7 +52,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     ConfigEntry<int> bellaWeight;
 
     ConfigEntry<int> health;
-    ConfigEntry<int> damage;
+    ConfigEntry<int> grabDamage;
     ConfigEntry<int> axeDamage;
     public const float Height = 2.5f;
     ConfigEntry<float> audioVolume;
