@@ -42,7 +42,7 @@ namespace RE4Ganados {
             if(!IsHost||(!IndoorRules.Pool(enemy.Pool)&&enemy.Pool!=GanadoPool.Garrador)||enemy.isEnemyDead)return;
             ulong id=enemy.NetworkObjectId;
             // Door attempts run at most every 0.25 s per enemy.
-            if(indoorDoorAt.TryGetValue(id,out double code)&&Now<code)return;
+            if(indoorDoorAt.TryGetValue(id,out double nextAttempt)&&Now<nextAttempt)return;
             indoorDoorAt[id]=Now+0.25;
             DoorLock chosen=null; float best=float.MaxValue;
             foreach(Collider collider in Physics.OverlapSphere(enemy.transform.position+Vector3.up,1.2f,-1,QueryTriggerInteraction.Collide)){
