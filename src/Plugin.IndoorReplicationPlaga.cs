@@ -113,10 +113,10 @@ namespace RE4Ganados {
                 float scanned=float.MaxValue;int anatomy=-1; Vector3 unit=direction.normalized;
                 for(int i=0;i<5;i++){
                     if((visual.Brain.Anatomy&(1u<<i))==0)continue;
-                    Vector3 point2=visual.Indoor.WeakPoint(i),toPoint=point2-source;float travel=Vector3.Dot(toPoint,unit);
+                    Vector3 weakPoint=visual.Indoor.WeakPoint(i),toPoint=weakPoint-source;float travel=Vector3.Dot(toPoint,unit);
                     float radius=.1f*IndoorRules.Scale(enemy.Pool);
                     if(travel<=0||travel>=scanned||(toPoint-unit*travel).sqrMagnitude>radius*radius||
-                        Physics.Linecast(source,point2,StartOfRound.Instance.collidersAndRoomMaskAndDefault,QueryTriggerInteraction.Ignore))continue;
+                        Physics.Linecast(source,weakPoint,StartOfRound.Instance.collidersAndRoomMaskAndDefault,QueryTriggerInteraction.Ignore))continue;
                     scanned=travel;anatomy=i;
                 }
                 if(anatomy>=0){visual.Brain.WeakIndoor(anatomy,player,Now);return true;}
