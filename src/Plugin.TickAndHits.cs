@@ -217,9 +217,9 @@ namespace RE4Ganados
                     // The blend factor depends on frame time, so smoothing speed doesn't change
                     // with frame rate. At 60 fps (dt about 0.0167) it is about 0.21 per frame; at
                     // 30 fps it is about 0.37, which equals two 60 fps frames combined.
-                    float listen = 1f - Mathf.Exp(-Time.deltaTime * 14f);
-                    visual.Enemy.transform.position = Vector3.Lerp(visual.Enemy.transform.position, visual.State.Position, listen);
-                    visual.Enemy.transform.rotation = Quaternion.Slerp(visual.Enemy.transform.rotation, Quaternion.Euler(0f, visual.State.Yaw, 0f), listen);
+                    float blend = 1f - Mathf.Exp(-Time.deltaTime * 14f);
+                    visual.Enemy.transform.position = Vector3.Lerp(visual.Enemy.transform.position, visual.State.Position, blend);
+                    visual.Enemy.transform.rotation = Quaternion.Slerp(visual.Enemy.transform.rotation, Quaternion.Euler(0f, visual.State.Yaw, 0f), blend);
                     visual.Enemy.Pool = visual.State.Pool;
                     // Clients mirror pool, type, health and death from the replicated state every
                     // frame.
