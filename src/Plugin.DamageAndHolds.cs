@@ -237,8 +237,8 @@ namespace RE4Ganados
             if (holder == null) return Array.Empty<Vector3>();
             if ((holder.Brain?.State ?? holder.State.State) == GanadoState.SpiderHold)
             {
-                PlayerControllerB hs = StartOfRound.Instance.allPlayerScripts.FirstOrDefault(p => p && p.actualClientId == client);
-                if (hs) return new[] { hs.transform.position + Vector3.up * 1.5f, new Vector3(1.1f, 1.5f, -1.8f) };
+                PlayerControllerB held = StartOfRound.Instance.allPlayerScripts.FirstOrDefault(p => p && p.actualClientId == client);
+                if (held) return new[] { held.transform.position + Vector3.up * 1.5f, new Vector3(1.1f, 1.5f, -1.8f) };
             }
             if (holder.Enemy.Pool == GanadoPool.Colmillos)
             {
