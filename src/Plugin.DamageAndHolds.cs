@@ -251,9 +251,9 @@ namespace RE4Ganados
                     // alternate camera point and offset are used. Model scale stretches only x and
                     // z, not height.
                     bool blocked = Physics.Linecast(P(new Vector3(-.115f, .349f, .136f)), P(new Vector3(.015f, .225f, -1.604f)), StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
-                    Vector3 v = blocked ? new Vector3(.137f, .211f, -.208f) : new Vector3(-.196f, .358f, -.045f);
-                    Vector3 l = blocked ? new Vector3(-1.221f, 1.748f, 1.085f) : new Vector3(.373f, .101f, -1.26f);
-                    return new[] { P(v), l * scale };
+                    Vector3 focus = blocked ? new Vector3(.137f, .211f, -.208f) : new Vector3(-.196f, .358f, -.045f);
+                    Vector3 offset = blocked ? new Vector3(-1.221f, 1.748f, 1.085f) : new Vector3(.373f, .101f, -1.26f);
+                    return new[] { P(focus), offset * scale };
                 }
             }
             // The low bit of the variant picks the mirrored side for the default offset.
