@@ -80,7 +80,7 @@ namespace RE4Ganados {
             object p = presentationGet?.Invoke(null, new object[] { player.actualClientId });
             if (p == null || poseAiming?.GetValue(p) is not bool || !(bool)poseAiming.GetValue(p)
                 || poseLoaded?.GetValue(p) is not int loaded || loaded <= 0) return false;
-            Vector3 origin = originAvailable(player),
+            Vector3 origin = AimOrigin(player),
                 aim = poseDirection?.GetValue(p) is Vector3 v ? v : player.gameplayCamera.transform.forward,
                 offset = head - origin;
             float along = Vector3.Dot(offset, aim.normalized);
@@ -93,7 +93,7 @@ namespace RE4Ganados {
             object p = presentationGet?.Invoke(null, new object[] { player.actualClientId });
             if (p == null || poseAiming?.GetValue(p) is not bool || !(bool)poseAiming.GetValue(p)) return false;
             Vector3 aim = poseDirection?.GetValue(p) is Vector3 v ? v : player.gameplayCamera.transform.forward,
-                offset = head - originAvailable(player);
+                offset = head - AimOrigin(player);
             float along = Vector3.Dot(offset, aim.normalized);
             // A looser, strict cylinder: length under 13 × scale and radius under 1.25 × scale
             // (1.5625 is 1.25²). Unlike HeadAimed, it does not need a loaded count.
@@ -104,7 +104,7 @@ namespace RE4Ganados {
             if (p == null || poseLoaded?.GetValue(p) is not int loaded || poseWeapon?.GetValue(p) is not int weapon
                 || poseDirection?.GetValue(p) is not Vector3 aim || aim.sqrMagnitude < .001f) return false;
             aim = aim.normalized;
-            Vector3 origin = originAvailable(player), toHead = enemy.transform.position - origin,
+            Vector3 origin = AimOrigin(player), toHead = enemy.transform.position - origin,
                 right = Vector3.Cross(Vector3.up, aim),
                 up;
             // When aim points straight up or down, the cross product with up vanishes, so the
@@ -125,7 +125,7 @@ namespace RE4Ganados {
                 Vector3.Dot(enemy.transform.forward, side.normalized), Vector3.Dot(toHead, aim),
                 Vector3.Dot(toHead, right), Vector3.Dot(toHead, up), exposed, ColmillosRules.Scale);
         }
-        static Vector3 originAvailable(PlayerControllerB player) {
+        static Vector3 AimOrigin(PlayerControllerB player) {
             // Without the companion's CombatOrigin, the origin is 1.6 units above the player's
             // feet.
             return origin != null ? Origin(player) : player.transform.position + Vector3.up * 1.6f;
