@@ -260,7 +260,7 @@ namespace RE4Ganados {
         }
         static readonly ShotHitLedger originalHits = new ShotHitLedger();
         static bool vestSearched; static FieldInfo sessionSingleton, sessionPlayers, vestState;
-        static MethodInfo isMerc, armorDamage;
+        static MethodInfo isLeon, armorDamage;
         public static bool GenericDamage(ulong __0, EnemyAI __1, int __2, Vector3 __3) {
             // Clients and non-Ganado enemies fall through to the original Hit.
             if (!Plugin.Instance.IsHost || !(__1 is GanadoEnemy enemy) || !Plugin.IsGanado(enemy)) return true;
@@ -280,12 +280,12 @@ namespace RE4Ganados {
                 sessionSingleton = sessionType?.GetField("Instance");
                 sessionPlayers = sessionType?.GetField("Players");
                 vestState = GameplayType("RE4Company.Loadout")?.GetField("TacticalVest");
-                isMerc = GameplayType("RE4Company.LeonSuit")?.GetMethod("IsLeon");
+                isLeon = GameplayType("RE4Company.LeonSuit")?.GetMethod("IsLeon");
                 armorDamage = GameplayType("RE4Company.ArmorRules")?.GetMethod("Damage");
             }
             // Armour applies only when IsLeon holds, the session lists the player, and the
             // player's TacticalVest reads true.
-            if (isMerc?.Invoke(null, new object[] { player }) is true && sessionSingleton?.GetValue(null) is object session
+            if (isLeon?.Invoke(null, new object[] { player }) is true && sessionSingleton?.GetValue(null) is object session
                 && sessionPlayers?.GetValue(session) is IDictionary players && players.Contains(player.actualClientId)
                 && vestState?.GetValue(players[player.actualClientId]) is true && armorDamage != null)
                 return (int)armorDamage.Invoke(null, new object[] { amount, true });
