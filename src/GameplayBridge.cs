@@ -333,14 +333,14 @@ namespace RE4Ganados {
             // Colmillos takes 99999 from anything except id 1. Otherwise id 1 deals 2500 and other
             // ids deal 10. Garrador id 1 uses its own table, and chainsaw pools cap id 1 at 1000
             // (2500 becomes 1000).
-            int native_damage = native.Pool == GanadoPool.Colmillos && id != 1 ? 99999
+            int nativeDamage = native.Pool == GanadoPool.Colmillos && id != 1 ? 99999
                 : id == 1 ? 2500 : 10;
             if (native.Pool == GanadoPool.Garrador && id == 1)
-                native_damage = GarradorWeaponDamage.Damage(15, 0, 0f, 1);
-            if (id == 1 && ChainsawRules.IsChainsaw(native.Pool)) native_damage = Math.Min(1000, native_damage);
+                nativeDamage = GarradorWeaponDamage.Damage(15, 0, 0f, 1);
+            if (id == 1 && ChainsawRules.IsChainsaw(native.Pool)) nativeDamage = Math.Min(1000, nativeDamage);
             // Id 1 lands as a blast carrying native weapon 19; every other id lands as a bullet
             // with no native weapon.
-            Plugin.Instance.PrecisionHit(native, OriginalWeaponDamage.ToHealth(native_damage, HealthMultiplier), player, HitRegion.Body, false, id == 1 ? ImpactKind.Blast : ImpactKind.Bullet, point, false, id == 1 ? 19 : -1);
+            Plugin.Instance.PrecisionHit(native, OriginalWeaponDamage.ToHealth(nativeDamage, HealthMultiplier), player, HitRegion.Body, false, id == 1 ? ImpactKind.Blast : ImpactKind.Bullet, point, false, id == 1 ? 19 : -1);
             return true;
         }
 
@@ -487,7 +487,7 @@ namespace RE4Ganados {
             bool critical = enemy.Pool != GanadoPool.Garrador
                 && (region == HitRegion.Head || region == HitRegion.Parasite), crawler = Plugin.Instance.IsCrawler(enemy);
             float distance = Vector3.Distance(source, point) / Mathf.Max(.01f, Plugin.Instance.ModelScale(enemy.NetworkObjectId));
-            int native_damage = OriginalWeaponDamage.FactionDamage(enemy.Faction,
+            int nativeDamage = OriginalWeaponDamage.FactionDamage(enemy.Faction,
                 Plugin.Instance.FactionArmor(enemy, region, point, closest.collider?.GetComponent<GanadoHurtRegion>()?.NativePart ?? -1),
                 weapon, level, critical && !crawler && enemy.Pool != GanadoPool.Colmillos,
                 distance, critical ? (byte)UnityEngine.Random.Range(0, 256) : (byte)0,
@@ -498,14 +498,14 @@ namespace RE4Ganados {
             // The Colmillos and Garrador tables replace the faction result outright. The crawler
             // adjustment below is applied last, to whichever value is left.
             if (enemy.Pool == GanadoPool.Colmillos)
-                native_damage = OriginalWeaponDamage.Colmillos(weapon, level, distance,
+                nativeDamage = OriginalWeaponDamage.Colmillos(weapon, level, distance,
                     Plugin.Instance.ColmillosExposed(enemy));
             if (enemy.Pool == GanadoPool.Garrador)
-                native_damage = GarradorWeaponDamage.Damage(weapon, level, distance,
+                nativeDamage = GarradorWeaponDamage.Damage(weapon, level, distance,
                     Plugin.Instance.GarradorPart(enemy.NetworkObjectId, point, region));
-            if (crawler) native_damage = PlagaRules.CrawlerDamage(native_damage, false);
+            if (crawler) nativeDamage = PlagaRules.CrawlerDamage(nativeDamage, false);
             var player = StartOfRound.Instance.allPlayerScripts.FirstOrDefault(p => p != null && p.isPlayerControlled && p.actualClientId == client);
-            Plugin.Instance.PrecisionFactionHit(enemy, OriginalWeaponDamage.ToHealth(native_damage, HealthMultiplier) * referenceScale,
+            Plugin.Instance.PrecisionFactionHit(enemy, OriginalWeaponDamage.ToHealth(nativeDamage, HealthMultiplier) * referenceScale,
                 player, region, region == HitRegion.Leg && point.y - enemy.transform.position.y < .2f
                 * Plugin.Instance.ModelScale(enemy.NetworkObjectId) * 1.84f,
                 enemy.Pool == GanadoPool.Colmillos ? ColmillosRules.WeaponKind(OriginalWeaponDamage.NativeWeapon(weapon), distance) : Kind(kind, distance),
