@@ -29,8 +29,8 @@ internal static class DawnCompat
         {
             Assembly assembly = info.Instance.GetType().Assembly;
             Type builder = assembly.GetType("Dawn.EnemyInfoBuilder", true);
-            Type info2 = assembly.GetType("Dawn.DawnEnemyInfo", true);
-            Type key = assembly.GetType("Dawn.NamespacedKey`1", true).MakeGenericType(info2);
+            Type enemyInfoType = assembly.GetType("Dawn.DawnEnemyInfo", true);
+            Type key = assembly.GetType("Dawn.NamespacedKey`1", true).MakeGenericType(enemyInfoType);
             from = key.GetMethod("From", new Type[] { typeof(string), typeof(string) })
                 ?? throw new MissingMethodException("Dawn NamespacedKey.From");
             Type dawnLib = assembly.GetType("Dawn.DawnLib", true);
@@ -55,7 +55,7 @@ internal static class DawnCompat
                 ?? throw new MissingMethodException("Dawn GetDawnInfo");
             setInfo = extensions.GetMethod("SetDawnInfo",
                     BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null,
-                    new[] { typeof(EnemyType), info2 }, null)
+                    new[] { typeof(EnemyType), enemyInfoType }, null)
                 ?? throw new MissingMethodException("Dawn SetDawnInfo");
             // The builder type is only known at runtime, so the Action<builder> callback is
             // compiled from an expression that passes the builder to Configure as an object.
