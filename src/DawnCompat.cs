@@ -90,10 +90,10 @@ internal static class DawnCompat
                 // "ganado_indoorparasite".
                 object value = from.Invoke(null,
                     new object[] { "re4enemies", "ganado_" + pool.ToString().ToLowerInvariant() });
-                object info3 = define.Invoke(null, new object[] { value, type, lambda });
-                if (info3 != null)
+                object enemyInfo = define.Invoke(null, new object[] { value, type, lambda });
+                if (enemyInfo != null)
                 {
-                    metadata[pool] = info3;
+                    metadata[pool] = enemyInfo;
                 }
                 registered.Add(type);
             }
