@@ -268,8 +268,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         dynamiteFlights.Add(id, flight);
         // The new stick is sent at once so clients see it before the next 0.1 s sync.
         dynamiteStates[id] = DynamitePacket.From(flight);
-        DynamitePacket? packet = dynamiteStates[id];
-        SendDynamite(only: packet);
+        SendDynamite(only: dynamiteStates[id]);
         return true;
     }
 
