@@ -206,8 +206,7 @@ namespace RE4Ganados
             // A snapshot must be exactly 252 bytes, which matches the writer size in Send. Change
             // both together if StatePacket grows.
             if (sender != NetworkManager.ServerClientId || reader.Length - reader.Position != StatePacket.Bytes) return;
-            StatePacket packet = StatePacket.Read(ref reader);
-            AcceptState(packet);
+            AcceptState(StatePacket.Read(ref reader));
         }
         /// <summary>
         /// Escape states still count as holding only early on. Grab and neck escapes hold for under
