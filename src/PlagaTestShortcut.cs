@@ -85,7 +85,7 @@ namespace RE4Ganados
                         // nextForm stays in 0 to 2, so the form cycles through byte values 1, 2
                         // and 3. For example, nextForm 2 gives form 3, and value 0 is never
                         // chosen.
-                        PlagaForm form = (PlagaForm)(byte)(1 + nextForm % 3);
+                        PlagaForm form = (PlagaForm)(1 + nextForm % 3);
                         GanadoEnemy enemy = GanadoPrefab.SpawnTest(
                             navigation.position,
                             Quaternion.LookRotation(-forward).eulerAngles.y, form);
