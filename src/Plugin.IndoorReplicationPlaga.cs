@@ -110,16 +110,16 @@ namespace RE4Ganados {
             // still set in Anatomy count. The nearest unobstructed point within 0.1 × scale of the
             // ray wins and consumes the shot.
             if(enemy.Pool==GanadoPool.Regenerator&&nativeWeapon is 9 or 10 or 40&&GameplayBridge.Thermal(client)&&visual.Indoor!=null){
-                float nearest=float.MaxValue;int anatomy=-1; Vector3 unit=direction.normalized;
+                float nearest=float.MaxValue;int weak=-1; Vector3 unit=direction.normalized;
                 for(int i=0;i<5;i++){
                     if((visual.Brain.Anatomy&(1u<<i))==0)continue;
                     Vector3 weakPoint=visual.Indoor.WeakPoint(i),toPoint=weakPoint-source;float travel=Vector3.Dot(toPoint,unit);
                     float radius=.1f*IndoorRules.Scale(enemy.Pool);
                     if(travel<=0||travel>=nearest||(toPoint-unit*travel).sqrMagnitude>radius*radius||
                         Physics.Linecast(source,weakPoint,StartOfRound.Instance.collidersAndRoomMaskAndDefault,QueryTriggerInteraction.Ignore))continue;
-                    nearest=travel;anatomy=i;
+                    nearest=travel;weak=i;
                 }
-                if(anatomy>=0){visual.Brain.WeakIndoor(anatomy,player,Now);return true;}
+                if(weak>=0){visual.Brain.WeakIndoor(weak,player,Now);return true;}
             }
             bool headshot=false;
             if(enemy.Pool==GanadoPool.Armadura){
