@@ -203,7 +203,7 @@ namespace RE4Ganados {
             a.Armed!=b.Armed||a.InFlight!=b.InFlight||a.WeaponLost!=b.WeaponLost||a.WeaponLit!=b.WeaponLit||a.FuseAt!=b.FuseAt||a.ExplosionSerial!=b.ExplosionSerial;
         void Replicate() {
             using var cost=new PerformanceSample("snapshot replication");
-            snapshots.Clear();bool direct=network.ConnectedClientsIds.Count>1;
+            snapshots.Clear();bool remoteClients=network.ConnectedClientsIds.Count>1;
             foreach(Visual visual in visuals.Values) {
                 // Only spawned enemies with a host brain are replicated.
                 if(visual.Enemy==null||!visual.Enemy.IsSpawned||visual.Brain==null)continue;
@@ -215,7 +215,7 @@ namespace RE4Ganados {
                 reliableState[packet.Id]=packet;
                 // With only the host connected there is nobody to send to, but reliableState is
                 // still updated so later comparisons stay correct.
-                if(!direct)continue;
+                if(!remoteClients)continue;
                 FastBufferWriter writer=new(StatePacket.Bytes,Allocator.Temp);
                 try{
                     packet.Write(ref writer);
@@ -226,7 +226,7 @@ namespace RE4Ganados {
             Dirty=false;
             // Dirty is cleared on every call, but batches go out at most every 0.1 s.
             if(Time.time<syncAt)return;syncAt=Time.time+.1f;
-            if(!direct)return;
+            if(!remoteClients)return;
             // Batches hold at most four packets, which matches the four-slot span in OnBatch. Each
             // packet is budgeted 252 bytes behind a 2-byte count.
             for(int index=0;index<snapshots.Count;index+=BatchSize) {
