@@ -83,14 +83,14 @@ namespace RE4Ganados
             if (holder != null && holder.Brain != brain && (ChainsawRules.Capture(holder.Brain?.State ?? holder.State.State) || (holder.Brain?.State ?? holder.State.State) == GanadoState.GarradorFatal)) return;
             // The serial is bumped even on the host's direct path, so clients can see gaps. That
             // is fine because only increasing order matters.
-            uint message = ++damageSerial;
+            uint serial = ++damageSerial;
             // The host's own player takes damage directly. Only remote victims get a message.
             if (player.IsOwner) { player.DamagePlayer(amount, true, true, axe ? CauseOfDeath.Bludgeoning : CauseOfDeath.Strangulation); return; }
             using (FastBufferWriter writer = new FastBufferWriter(32, Unity.Collections.Allocator.Temp))
             {
                 ulong id = brain.Enemy.NetworkObjectId;
                 writer.WriteValueSafe(in id);
-                writer.WriteValueSafe(in message);
+                writer.WriteValueSafe(in serial);
                 writer.WriteValueSafe(in amount);
                 writer.WriteValueSafe(in axe);
                 network.CustomMessagingManager.SendNamedMessage(Damage, player.actualClientId, writer);
@@ -103,14 +103,14 @@ namespace RE4Ganados
             // this number.
             if (sender != NetworkManager.ServerClientId || reader.Length - reader.Position != 17) return;
             reader.ReadValueSafe(out ulong id);
-            reader.ReadValueSafe(out uint message);
+            reader.ReadValueSafe(out uint serial);
             reader.ReadValueSafe(out int amount);
             reader.ReadValueSafe(out bool axe);
             // Per-enemy serial filter. A message whose serial is not above the last one seen for
             // this enemy is a replay or arrived out of order, and is dropped. Unmarked ids are
             // ignored as well.
-            if (!marked.Contains(id) || lastDamage.TryGetValue(id, out uint last) && message <= last) return;
-            lastDamage[id] = message;
+            if (!marked.Contains(id) || lastDamage.TryGetValue(id, out uint last) && serial <= last) return;
+            lastDamage[id] = serial;
             PlayerControllerB localPlayer = GameNetworkManager.Instance.localPlayerController;
             if (amount > 0 && localPlayer && visuals.TryGetValue(id, out Visual victim) && victim.Enemy.Pool == GanadoPool.Regenerator)
             {
