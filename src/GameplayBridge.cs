@@ -422,12 +422,12 @@ namespace RE4Ganados {
             }
             HitRegion region = __5 ? HitRegion.Body : closest.collider.GetComponent<GanadoHurtRegion>()?.Region ?? Plugin.Instance.Region(enemyAI, closest.point);
             var player = StartOfRound.Instance.allPlayerScripts.FirstOrDefault(p => p != null && p.isPlayerControlled && p.actualClientId == __0);
-            ImpactKind damage = __5 ? ImpactKind.Bullet : Kind(impactKind?.Invoke(null, new object[] { __0 }) as string ?? "bullet", closest.distance / Mathf.Max(.01f, Plugin.Instance.ModelScale(enemyAI.NetworkObjectId)));
+            ImpactKind impact = __5 ? ImpactKind.Bullet : Kind(impactKind?.Invoke(null, new object[] { __0 }) as string ?? "bullet", closest.distance / Mathf.Max(.01f, Plugin.Instance.ModelScale(enemyAI.NetworkObjectId)));
             // Damage is max(1, round(__4 / 28)) plus 1 on the head, times HealthScale and
             // gunMultiplier (1 when __5 is set). For example, __4 = 56 on the head gives 3 × 0.25
             // = 0.75. The leg flag needs the hit within 0.2 × scale × 1.84 of the feet, which is
             // 0.368 at scale 1.
-            Plugin.Instance.PrecisionHit(enemyAI, ScaleDamage(enemyAI, Mathf.Max(1, Mathf.RoundToInt(__4 / 28f)) + (region == HitRegion.Head ? 1 : 0)) * (__5 ? 1 : gunMultiplier), player, region, region == HitRegion.Leg && closest.point.y - enemyAI.transform.position.y < .2f * Plugin.Instance.ModelScale(enemyAI.NetworkObjectId) * 1.84f, damage, __1,
+            Plugin.Instance.PrecisionHit(enemyAI, ScaleDamage(enemyAI, Mathf.Max(1, Mathf.RoundToInt(__4 / 28f)) + (region == HitRegion.Head ? 1 : 0)) * (__5 ? 1 : gunMultiplier), player, region, region == HitRegion.Leg && closest.point.y - enemyAI.transform.position.y < .2f * Plugin.Instance.ModelScale(enemyAI.NetworkObjectId) * 1.84f, impact, __1,
                 false, -1, -1, enemyAI.Pool == GanadoPool.Garrador ? closest.point : null);
             __result = true;
             return false;
