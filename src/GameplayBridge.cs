@@ -184,10 +184,10 @@ namespace RE4Ganados {
                 var bindings = GameplayType("RE4Company.ModBindings");
                 kickPressed = bindings == null ? null : AccessTools.Method(bindings, "Pressed");
                 kickLabel = bindings == null ? null : AccessTools.Method(bindings, "Label");
-                var direct = GameplayType("RE4Company.Director");
+                var director = GameplayType("RE4Company.Director");
                 // Returning here leaves damageHit null, so HealthScale stays 1 and the native hit
                 // path is used.
-                if (direct == null) { Plugin.Log("RE4 Gameplay absent: native hit forwarding remains available; supply drops unavailable."); return; }
+                if (director == null) { Plugin.Log("RE4 Gameplay absent: native hit forwarding remains available; supply drops unavailable."); return; }
                 InstallPlagaPlayerMotion();
                 var characters = GameplayType("RE4Company.PlayableCharacters");
                 characterFor = characters == null ? null : AccessTools.Method(characters, "For");
@@ -231,19 +231,19 @@ namespace RE4Ganados {
                     weaponHit.SetValue(null, (Func<ulong, EnemyAI, object, Vector3, Vector3, string, bool>)OriginalImpact);
                     Plugin.Log("Retail RE4 Ganado damage enabled: owned UHD tables, native upgrades, head/critical/range rules; native-enemy damage unchanged.");
                 } else Plugin.Log("Legacy Gameplay build: original weapon damage requires RE4 Gameplay 0.23.0 or newer; preserving legacy hit adapter.");
-                harmony.Patch(AccessTools.Method(direct, "Stagger"), prefix: new HarmonyMethod(typeof(GameplayBridge),
+                harmony.Patch(AccessTools.Method(director, "Stagger"), prefix: new HarmonyMethod(typeof(GameplayBridge),
                 nameof(NativeStagger)));
-                nativeWindows = AccessTools.Field(direct, "nativeStaggers");
-                directorInstance = AccessTools.Field(direct, "Instance");
-                worldField = AccessTools.Field(direct, "World");
+                nativeWindows = AccessTools.Field(director, "nativeStaggers");
+                directorInstance = AccessTools.Field(director, "Instance");
+                worldField = AccessTools.Field(director, "World");
                 lootField = worldField == null ? null : AccessTools.Field(worldField.FieldType, "Loot");
-                addLoot = AccessTools.Method(direct, "AddLoot", new[] { typeof(string), typeof(int), typeof(Vector3) });
+                addLoot = AccessTools.Method(director, "AddLoot", new[] { typeof(string), typeof(int), typeof(Vector3) });
                 origin = AccessTools.Method(GameplayType("RE4Company.Controller"), "CombatOrigin");
-                var shoot = AccessTools.Method(direct, "Shoot", new[] { typeof(ulong), typeof(Vector3),
+                var shoot = AccessTools.Method(director, "Shoot", new[] { typeof(ulong), typeof(Vector3),
                 typeof(Vector3), typeof(float), typeof(int), typeof(bool) });
-                var melee = AccessTools.Method(direct, "Melee", new[] { typeof(ulong), typeof(PlayerControllerB),
+                var melee = AccessTools.Method(director, "Melee", new[] { typeof(ulong), typeof(PlayerControllerB),
                 typeof(Vector3), typeof(bool) });
-                var kick = AccessTools.Method(direct, "CanKick", new[] { typeof(PlayerControllerB) });
+                var kick = AccessTools.Method(director, "CanKick", new[] { typeof(PlayerControllerB) });
                 // Patches already installed above stay active if this throws.
                 if (shoot == null || melee == null || kick == null || origin == null || addLoot == null) throw new MissingMethodException("RE4 Gameplay optional combat API is incompatible");
                 var send = AccessTools.Method(GameplayType("RE4Company.Controller"), "SendCombat");
