@@ -80,7 +80,7 @@ namespace RE4Ganados {
             object p = presentationGet?.Invoke(null, new object[] { player.actualClientId });
             if (p == null || poseAiming?.GetValue(p) is not bool || !(bool)poseAiming.GetValue(p)
                 || poseLoaded?.GetValue(p) is not int loaded || loaded <= 0) return false;
-            Vector3 origin = originAvailable(player),
+            Vector3 origin = AimOrigin(player),
                 aim = poseDirection?.GetValue(p) is Vector3 v ? v : player.gameplayCamera.transform.forward,
                 offset = head - origin;
             float along = Vector3.Dot(offset, aim.normalized);
@@ -93,7 +93,7 @@ namespace RE4Ganados {
             object p = presentationGet?.Invoke(null, new object[] { player.actualClientId });
             if (p == null || poseAiming?.GetValue(p) is not bool || !(bool)poseAiming.GetValue(p)) return false;
             Vector3 aim = poseDirection?.GetValue(p) is Vector3 v ? v : player.gameplayCamera.transform.forward,
-                offset = head - originAvailable(player);
+                offset = head - AimOrigin(player);
             float along = Vector3.Dot(offset, aim.normalized);
             // A looser, strict cylinder: length under 13 × scale and radius under 1.25 × scale
             // (1.5625 is 1.25²). Unlike HeadAimed, it does not need a loaded count.
@@ -104,7 +104,7 @@ namespace RE4Ganados {
             if (p == null || poseLoaded?.GetValue(p) is not int loaded || poseWeapon?.GetValue(p) is not int weapon
                 || poseDirection?.GetValue(p) is not Vector3 aim || aim.sqrMagnitude < .001f) return false;
             aim = aim.normalized;
-            Vector3 origin = originAvailable(player), toHead = enemy.transform.position - origin,
+            Vector3 origin = AimOrigin(player), toHead = enemy.transform.position - origin,
                 right = Vector3.Cross(Vector3.up, aim),
                 up;
             // When aim points straight up or down, the cross product with up vanishes, so the
@@ -123,9 +123,9 @@ namespace RE4Ganados {
                 poseActing?.GetValue(p) is not false, poseClimbing?.GetValue(p) is not false, loaded,
                 OriginalWeaponDamage.NativeWeapon(weapon), (player.transform.position - enemy.transform.position).sqrMagnitude,
                 Vector3.Dot(enemy.transform.forward, side.normalized), Vector3.Dot(toHead, aim),
-                Vector3.Dot(toHead, right), Vector3.Dot(toHead, up), exposed, 1.3586956f);
+                Vector3.Dot(toHead, right), Vector3.Dot(toHead, up), exposed, ColmillosRules.Scale);
         }
-        static Vector3 originAvailable(PlayerControllerB player) {
+        static Vector3 AimOrigin(PlayerControllerB player) {
             // Without the companion's CombatOrigin, the origin is 1.6 units above the player's
             // feet.
             return origin != null ? Origin(player) : player.transform.position + Vector3.up * 1.6f;
@@ -184,10 +184,10 @@ namespace RE4Ganados {
                 var bindings = GameplayType("RE4Company.ModBindings");
                 kickPressed = bindings == null ? null : AccessTools.Method(bindings, "Pressed");
                 kickLabel = bindings == null ? null : AccessTools.Method(bindings, "Label");
-                var direct = GameplayType("RE4Company.Director");
+                var director = GameplayType("RE4Company.Director");
                 // Returning here leaves damageHit null, so HealthScale stays 1 and the native hit
                 // path is used.
-                if (direct == null) { Plugin.Log("RE4 Gameplay absent: native hit forwarding remains available; supply drops unavailable."); return; }
+                if (director == null) { Plugin.Log("RE4 Gameplay absent: native hit forwarding remains available; supply drops unavailable."); return; }
                 InstallPlagaPlayerMotion();
                 var characters = GameplayType("RE4Company.PlayableCharacters");
                 characterFor = characters == null ? null : AccessTools.Method(characters, "For");
@@ -231,19 +231,19 @@ namespace RE4Ganados {
                     weaponHit.SetValue(null, (Func<ulong, EnemyAI, object, Vector3, Vector3, string, bool>)OriginalImpact);
                     Plugin.Log("Retail RE4 Ganado damage enabled: owned UHD tables, native upgrades, head/critical/range rules; native-enemy damage unchanged.");
                 } else Plugin.Log("Legacy Gameplay build: original weapon damage requires RE4 Gameplay 0.23.0 or newer; preserving legacy hit adapter.");
-                harmony.Patch(AccessTools.Method(direct, "Stagger"), prefix: new HarmonyMethod(typeof(GameplayBridge),
+                harmony.Patch(AccessTools.Method(director, "Stagger"), prefix: new HarmonyMethod(typeof(GameplayBridge),
                 nameof(NativeStagger)));
-                nativeWindows = AccessTools.Field(direct, "nativeStaggers");
-                directorInstance = AccessTools.Field(direct, "Instance");
-                worldField = AccessTools.Field(direct, "World");
+                nativeWindows = AccessTools.Field(director, "nativeStaggers");
+                directorInstance = AccessTools.Field(director, "Instance");
+                worldField = AccessTools.Field(director, "World");
                 lootField = worldField == null ? null : AccessTools.Field(worldField.FieldType, "Loot");
-                addLoot = AccessTools.Method(direct, "AddLoot", new[] { typeof(string), typeof(int), typeof(Vector3) });
+                addLoot = AccessTools.Method(director, "AddLoot", new[] { typeof(string), typeof(int), typeof(Vector3) });
                 origin = AccessTools.Method(GameplayType("RE4Company.Controller"), "CombatOrigin");
-                var shoot = AccessTools.Method(direct, "Shoot", new[] { typeof(ulong), typeof(Vector3),
+                var shoot = AccessTools.Method(director, "Shoot", new[] { typeof(ulong), typeof(Vector3),
                 typeof(Vector3), typeof(float), typeof(int), typeof(bool) });
-                var melee = AccessTools.Method(direct, "Melee", new[] { typeof(ulong), typeof(PlayerControllerB),
+                var melee = AccessTools.Method(director, "Melee", new[] { typeof(ulong), typeof(PlayerControllerB),
                 typeof(Vector3), typeof(bool) });
-                var kick = AccessTools.Method(direct, "CanKick", new[] { typeof(PlayerControllerB) });
+                var kick = AccessTools.Method(director, "CanKick", new[] { typeof(PlayerControllerB) });
                 // Patches already installed above stay active if this throws.
                 if (shoot == null || melee == null || kick == null || origin == null || addLoot == null) throw new MissingMethodException("RE4 Gameplay optional combat API is incompatible");
                 var send = AccessTools.Method(GameplayType("RE4Company.Controller"), "SendCombat");
@@ -260,7 +260,7 @@ namespace RE4Ganados {
         }
         static readonly ShotHitLedger originalHits = new ShotHitLedger();
         static bool vestSearched; static FieldInfo sessionSingleton, sessionPlayers, vestState;
-        static MethodInfo isMerc, armorDamage;
+        static MethodInfo isLeon, armorDamage;
         public static bool GenericDamage(ulong __0, EnemyAI __1, int __2, Vector3 __3) {
             // Clients and non-Ganado enemies fall through to the original Hit.
             if (!Plugin.Instance.IsHost || !(__1 is GanadoEnemy enemy) || !Plugin.IsGanado(enemy)) return true;
@@ -280,12 +280,12 @@ namespace RE4Ganados {
                 sessionSingleton = sessionType?.GetField("Instance");
                 sessionPlayers = sessionType?.GetField("Players");
                 vestState = GameplayType("RE4Company.Loadout")?.GetField("TacticalVest");
-                isMerc = GameplayType("RE4Company.LeonSuit")?.GetMethod("IsLeon");
+                isLeon = GameplayType("RE4Company.LeonSuit")?.GetMethod("IsLeon");
                 armorDamage = GameplayType("RE4Company.ArmorRules")?.GetMethod("Damage");
             }
             // Armour applies only when IsLeon holds, the session lists the player, and the
             // player's TacticalVest reads true.
-            if (isMerc?.Invoke(null, new object[] { player }) is true && sessionSingleton?.GetValue(null) is object session
+            if (isLeon?.Invoke(null, new object[] { player }) is true && sessionSingleton?.GetValue(null) is object session
                 && sessionPlayers?.GetValue(session) is IDictionary players && players.Contains(player.actualClientId)
                 && vestState?.GetValue(players[player.actualClientId]) is true && armorDamage != null)
                 return (int)armorDamage.Invoke(null, new object[] { amount, true });
@@ -333,14 +333,14 @@ namespace RE4Ganados {
             // Colmillos takes 99999 from anything except id 1. Otherwise id 1 deals 2500 and other
             // ids deal 10. Garrador id 1 uses its own table, and chainsaw pools cap id 1 at 1000
             // (2500 becomes 1000).
-            int native_damage = native.Pool == GanadoPool.Colmillos && id != 1 ? 99999
+            int nativeDamage = native.Pool == GanadoPool.Colmillos && id != 1 ? 99999
                 : id == 1 ? 2500 : 10;
             if (native.Pool == GanadoPool.Garrador && id == 1)
-                native_damage = GarradorWeaponDamage.Damage(15, 0, 0f, 1);
-            if (id == 1 && ChainsawRules.IsChainsaw(native.Pool)) native_damage = Math.Min(1000, native_damage);
+                nativeDamage = GarradorWeaponDamage.Damage(15, 0, 0f, 1);
+            if (id == 1 && ChainsawRules.IsChainsaw(native.Pool)) nativeDamage = Math.Min(1000, nativeDamage);
             // Id 1 lands as a blast carrying native weapon 19; every other id lands as a bullet
             // with no native weapon.
-            Plugin.Instance.PrecisionHit(native, OriginalWeaponDamage.ToHealth(native_damage, HealthMultiplier), player, HitRegion.Body, false, id == 1 ? ImpactKind.Blast : ImpactKind.Bullet, point, false, id == 1 ? 19 : -1);
+            Plugin.Instance.PrecisionHit(native, OriginalWeaponDamage.ToHealth(nativeDamage, HealthMultiplier), player, HitRegion.Body, false, id == 1 ? ImpactKind.Blast : ImpactKind.Bullet, point, false, id == 1 ? 19 : -1);
             return true;
         }
 
@@ -422,12 +422,12 @@ namespace RE4Ganados {
             }
             HitRegion region = __5 ? HitRegion.Body : closest.collider.GetComponent<GanadoHurtRegion>()?.Region ?? Plugin.Instance.Region(enemyAI, closest.point);
             var player = StartOfRound.Instance.allPlayerScripts.FirstOrDefault(p => p != null && p.isPlayerControlled && p.actualClientId == __0);
-            ImpactKind damage = __5 ? ImpactKind.Bullet : Kind(impactKind?.Invoke(null, new object[] { __0 }) as string ?? "bullet", closest.distance / Mathf.Max(.01f, Plugin.Instance.ModelScale(enemyAI.NetworkObjectId)));
+            ImpactKind impact = __5 ? ImpactKind.Bullet : Kind(impactKind?.Invoke(null, new object[] { __0 }) as string ?? "bullet", closest.distance / Mathf.Max(.01f, Plugin.Instance.ModelScale(enemyAI.NetworkObjectId)));
             // Damage is max(1, round(__4 / 28)) plus 1 on the head, times HealthScale and
             // gunMultiplier (1 when __5 is set). For example, __4 = 56 on the head gives 3 × 0.25
             // = 0.75. The leg flag needs the hit within 0.2 × scale × 1.84 of the feet, which is
             // 0.368 at scale 1.
-            Plugin.Instance.PrecisionHit(enemyAI, ScaleDamage(enemyAI, Mathf.Max(1, Mathf.RoundToInt(__4 / 28f)) + (region == HitRegion.Head ? 1 : 0)) * (__5 ? 1 : gunMultiplier), player, region, region == HitRegion.Leg && closest.point.y - enemyAI.transform.position.y < .2f * Plugin.Instance.ModelScale(enemyAI.NetworkObjectId) * 1.84f, damage, __1,
+            Plugin.Instance.PrecisionHit(enemyAI, ScaleDamage(enemyAI, Mathf.Max(1, Mathf.RoundToInt(__4 / 28f)) + (region == HitRegion.Head ? 1 : 0)) * (__5 ? 1 : gunMultiplier), player, region, region == HitRegion.Leg && closest.point.y - enemyAI.transform.position.y < .2f * Plugin.Instance.ModelScale(enemyAI.NetworkObjectId) * 1.84f, impact, __1,
                 false, -1, -1, enemyAI.Pool == GanadoPool.Garrador ? closest.point : null);
             __result = true;
             return false;
@@ -487,7 +487,7 @@ namespace RE4Ganados {
             bool critical = enemy.Pool != GanadoPool.Garrador
                 && (region == HitRegion.Head || region == HitRegion.Parasite), crawler = Plugin.Instance.IsCrawler(enemy);
             float distance = Vector3.Distance(source, point) / Mathf.Max(.01f, Plugin.Instance.ModelScale(enemy.NetworkObjectId));
-            int native_damage = OriginalWeaponDamage.FactionDamage(enemy.Faction,
+            int nativeDamage = OriginalWeaponDamage.FactionDamage(enemy.Faction,
                 Plugin.Instance.FactionArmor(enemy, region, point, closest.collider?.GetComponent<GanadoHurtRegion>()?.NativePart ?? -1),
                 weapon, level, critical && !crawler && enemy.Pool != GanadoPool.Colmillos,
                 distance, critical ? (byte)UnityEngine.Random.Range(0, 256) : (byte)0,
@@ -498,14 +498,14 @@ namespace RE4Ganados {
             // The Colmillos and Garrador tables replace the faction result outright. The crawler
             // adjustment below is applied last, to whichever value is left.
             if (enemy.Pool == GanadoPool.Colmillos)
-                native_damage = OriginalWeaponDamage.Colmillos(weapon, level, distance,
+                nativeDamage = OriginalWeaponDamage.Colmillos(weapon, level, distance,
                     Plugin.Instance.ColmillosExposed(enemy));
             if (enemy.Pool == GanadoPool.Garrador)
-                native_damage = GarradorWeaponDamage.Damage(weapon, level, distance,
+                nativeDamage = GarradorWeaponDamage.Damage(weapon, level, distance,
                     Plugin.Instance.GarradorPart(enemy.NetworkObjectId, point, region));
-            if (crawler) native_damage = PlagaRules.CrawlerDamage(native_damage, false);
+            if (crawler) nativeDamage = PlagaRules.CrawlerDamage(nativeDamage, false);
             var player = StartOfRound.Instance.allPlayerScripts.FirstOrDefault(p => p != null && p.isPlayerControlled && p.actualClientId == client);
-            Plugin.Instance.PrecisionFactionHit(enemy, OriginalWeaponDamage.ToHealth(native_damage, HealthMultiplier) * referenceScale,
+            Plugin.Instance.PrecisionFactionHit(enemy, OriginalWeaponDamage.ToHealth(nativeDamage, HealthMultiplier) * referenceScale,
                 player, region, region == HitRegion.Leg && point.y - enemy.transform.position.y < .2f
                 * Plugin.Instance.ModelScale(enemy.NetworkObjectId) * 1.84f,
                 enemy.Pool == GanadoPool.Colmillos ? ColmillosRules.WeaponKind(OriginalWeaponDamage.NativeWeapon(weapon), distance) : Kind(kind, distance),

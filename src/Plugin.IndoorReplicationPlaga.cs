@@ -42,7 +42,7 @@ namespace RE4Ganados {
             if(!IsHost||(!IndoorRules.Pool(enemy.Pool)&&enemy.Pool!=GanadoPool.Garrador)||enemy.isEnemyDead)return;
             ulong id=enemy.NetworkObjectId;
             // Door attempts run at most every 0.25 s per enemy.
-            if(indoorDoorAt.TryGetValue(id,out double code)&&Now<code)return;
+            if(indoorDoorAt.TryGetValue(id,out double nextAttempt)&&Now<nextAttempt)return;
             indoorDoorAt[id]=Now+0.25;
             DoorLock chosen=null; float best=float.MaxValue;
             foreach(Collider collider in Physics.OverlapSphere(enemy.transform.position+Vector3.up,1.2f,-1,QueryTriggerInteraction.Collide)){
@@ -110,24 +110,24 @@ namespace RE4Ganados {
             // still set in Anatomy count. The nearest unobstructed point within 0.1 × scale of the
             // ray wins and consumes the shot.
             if(enemy.Pool==GanadoPool.Regenerator&&nativeWeapon is 9 or 10 or 40&&GameplayBridge.Thermal(client)&&visual.Indoor!=null){
-                float scanned=float.MaxValue;int anatomy=-1; Vector3 unit=direction.normalized;
+                float nearest=float.MaxValue;int weak=-1; Vector3 unit=direction.normalized;
                 for(int i=0;i<5;i++){
                     if((visual.Brain.Anatomy&(1u<<i))==0)continue;
-                    Vector3 point2=visual.Indoor.WeakPoint(i),toPoint=point2-source;float travel=Vector3.Dot(toPoint,unit);
+                    Vector3 weakPoint=visual.Indoor.WeakPoint(i),toPoint=weakPoint-source;float travel=Vector3.Dot(toPoint,unit);
                     float radius=.1f*IndoorRules.Scale(enemy.Pool);
-                    if(travel<=0||travel>=scanned||(toPoint-unit*travel).sqrMagnitude>radius*radius||
-                        Physics.Linecast(source,point2,StartOfRound.Instance.collidersAndRoomMaskAndDefault,QueryTriggerInteraction.Ignore))continue;
-                    scanned=travel;anatomy=i;
+                    if(travel<=0||travel>=nearest||(toPoint-unit*travel).sqrMagnitude>radius*radius||
+                        Physics.Linecast(source,weakPoint,StartOfRound.Instance.collidersAndRoomMaskAndDefault,QueryTriggerInteraction.Ignore))continue;
+                    nearest=travel;weak=i;
                 }
-                if(anatomy>=0){visual.Brain.WeakIndoor(anatomy,player,Now);return true;}
+                if(weak>=0){visual.Brain.WeakIndoor(weak,player,Now);return true;}
             }
             bool headshot=false;
             if(enemy.Pool==GanadoPool.Armadura){
                 // When Anatomy bit 16 is set, only an explicit head region counts as a headshot.
                 // Otherwise, hits above 1.55 × scale also count. Parasite hits never do.
-                bool shielded=(visual.Brain.Anatomy&(1u<<16))!=0;
+                bool exposed=(visual.Brain.Anatomy&IndoorRules.Exposed)!=0;
                 headshot=region!=HitRegion.Parasite&&(region==HitRegion.Head||
-                    !shielded&&point.y-enemy.transform.position.y>1.55f*IndoorRules.Scale(enemy.Pool));
+                    !exposed&&point.y-enemy.transform.position.y>1.55f*IndoorRules.Scale(enemy.Pool));
                 if(headshot)region=HitRegion.Head;
             }
             // Zero damage still returns true, so the shot is treated as handled.
@@ -203,7 +203,7 @@ namespace RE4Ganados {
             a.Armed!=b.Armed||a.InFlight!=b.InFlight||a.WeaponLost!=b.WeaponLost||a.WeaponLit!=b.WeaponLit||a.FuseAt!=b.FuseAt||a.ExplosionSerial!=b.ExplosionSerial;
         void Replicate() {
             using var cost=new PerformanceSample("snapshot replication");
-            snapshots.Clear();bool direct=network.ConnectedClientsIds.Count>1;
+            snapshots.Clear();bool remoteClients=network.ConnectedClientsIds.Count>1;
             foreach(Visual visual in visuals.Values) {
                 // Only spawned enemies with a host brain are replicated.
                 if(visual.Enemy==null||!visual.Enemy.IsSpawned||visual.Brain==null)continue;
@@ -215,8 +215,8 @@ namespace RE4Ganados {
                 reliableState[packet.Id]=packet;
                 // With only the host connected there is nobody to send to, but reliableState is
                 // still updated so later comparisons stay correct.
-                if(!direct)continue;
-                FastBufferWriter writer=new(252,Allocator.Temp);
+                if(!remoteClients)continue;
+                FastBufferWriter writer=new(StatePacket.Bytes,Allocator.Temp);
                 try{
                     packet.Write(ref writer);
                     foreach(ulong client in network.ConnectedClientsIds)
@@ -226,12 +226,12 @@ namespace RE4Ganados {
             Dirty=false;
             // Dirty is cleared on every call, but batches go out at most every 0.1 s.
             if(Time.time<syncAt)return;syncAt=Time.time+.1f;
-            if(!direct)return;
+            if(!remoteClients)return;
             // Batches hold at most four packets, which matches the four-slot span in OnBatch. Each
             // packet is budgeted 252 bytes behind a 2-byte count.
-            for(int index=0;index<snapshots.Count;index+=4) {
-                int count=Math.Min(4,snapshots.Count-index);
-                FastBufferWriter writer=new(2+252*count,Allocator.Temp);
+            for(int index=0;index<snapshots.Count;index+=BatchSize) {
+                int count=Math.Min(BatchSize,snapshots.Count-index);
+                FastBufferWriter writer=new(2+StatePacket.Bytes*count,Allocator.Temp);
                 try{
                     ushort packets=(ushort)count;writer.WriteValueSafe(ref packets);
                     for(int offset=0;offset<count;offset++)snapshots[index+offset].Write(ref writer);
@@ -248,7 +248,7 @@ namespace RE4Ganados {
             if(!SnapshotBatchRules.Valid(count,reader.Length-reader.Position))return;
             // The span has room for only four packets, so the count check must keep count at or
             // below 4.
-            Span<StatePacket> packets=stackalloc StatePacket[4];
+            Span<StatePacket> packets=stackalloc StatePacket[BatchSize];
             // All packets are read before any is applied, so one invalid packet drops the whole
             // batch.
             for(int index=0;index<count;index++){packets[index]=StatePacket.Read(ref reader);if(!packets[index].Valid)return;}
@@ -274,7 +274,7 @@ namespace RE4Ganados {
         }
         void ClearReplication(){snapshots.Clear();reliableState.Clear();}
         public int ActivePlagas(GanadoBrain source) => visuals.Values.Count(v=>v.Brain!=null&&v.Brain!=source&&!v.Enemy.isEnemyDead&&v.Brain.Plaga is PlagaForm.Blade or PlagaForm.Biter or PlagaForm.Spider&&
-            Vector3.Distance(v.Enemy.transform.position,source.Enemy.transform.position)<=14);
+            Vector3.Distance(v.Enemy.transform.position,source.Enemy.transform.position)<=GanadoRules.GroupRadius);
         /// <summary>
         /// On the host the brain is authoritative. Clients fall back to the last replicated state.
         /// </summary>

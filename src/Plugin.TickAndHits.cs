@@ -70,7 +70,7 @@ namespace RE4Ganados
                 RoundManager rounds = RoundManager.Instance;
                 if (round == null || rounds == null) return;
 
-                TemporaryIndoorTest.Input();TemporaryPlagaTest.Input();TemporaryChainsawTest.Input();TemporaryColmillosTest.Input();
+                IndoorTestShortcut.Input();PlagaTestShortcut.Input();ChainsawTestShortcut.Input();ColmillosTestShortcut.Input();
                 if (network.IsHost) SpawnEcology.Tick(rounds, round);
 
                 // Iterates a copy because the host branch below removes ids from marked while
@@ -217,9 +217,9 @@ namespace RE4Ganados
                     // The blend factor depends on frame time, so smoothing speed doesn't change
                     // with frame rate. At 60 fps (dt about 0.0167) it is about 0.21 per frame; at
                     // 30 fps it is about 0.37, which equals two 60 fps frames combined.
-                    float listen = 1f - Mathf.Exp(-Time.deltaTime * 14f);
-                    visual.Enemy.transform.position = Vector3.Lerp(visual.Enemy.transform.position, visual.State.Position, listen);
-                    visual.Enemy.transform.rotation = Quaternion.Slerp(visual.Enemy.transform.rotation, Quaternion.Euler(0f, visual.State.Yaw, 0f), listen);
+                    float blend = 1f - Mathf.Exp(-Time.deltaTime * 14f);
+                    visual.Enemy.transform.position = Vector3.Lerp(visual.Enemy.transform.position, visual.State.Position, blend);
+                    visual.Enemy.transform.rotation = Quaternion.Slerp(visual.Enemy.transform.rotation, Quaternion.Euler(0f, visual.State.Yaw, 0f), blend);
                     visual.Enemy.Pool = visual.State.Pool;
                     // Clients mirror pool, type, health and death from the replicated state every
                     // frame.
@@ -298,7 +298,7 @@ namespace RE4Ganados
                     StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore)) return false;
             visual.Motion.Faction = brain.Enemy.Faction;
             // Bit 19 (524288) of the brain's anatomy flags drives the shield pose.
-            visual.Motion.Shield = (brain.Anatomy & 524288u) != 0u;
+            visual.Motion.Shield = (brain.Anatomy & GanadoFactionRules.Shield) != 0u;
             visual.Motion.Weapon = brain.Weapon;
             visual.Motion.Armed = brain.Armed;
             // Style is 0 to 4, fixed per network id.
@@ -419,7 +419,7 @@ namespace RE4Ganados
             if (IndoorRules.Pool(enemy.Pool)) { visual.Brain.HearIndoor(point, loudness, Now); return; }
             // Other enemies ignore noises of loudness 0.3 or less and those beyond their radius.
             if (loudness <= 0.3f) return;
-            float radius = enemy.Pool == GanadoPool.Colmillos ? 33.967392f : 8f;
+            float radius = enemy.Pool == GanadoPool.Colmillos ? 33.967392f : GanadoRules.Hearing;
             if (Vector3.Distance(enemy.transform.position, point) >= radius) return;
             if (enemy.Pool == GanadoPool.Colmillos) { visual.Brain.NoiseColmillos(point, Now); return; }
             visual.Brain.Alert(point, Now);

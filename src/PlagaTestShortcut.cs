@@ -7,7 +7,7 @@ namespace RE4Ganados
 {
     // F9 with F10 spawns a Ganado in front of the landed ship with a guaranteed
     // Plaga on defeat, cycling through the Plaga forms.
-    internal static class TemporaryPlagaTest
+    internal static class PlagaTestShortcut
     {
         private static int nextForm;
         private static float ready;
@@ -85,7 +85,7 @@ namespace RE4Ganados
                         // nextForm stays in 0 to 2, so the form cycles through byte values 1, 2
                         // and 3. For example, nextForm 2 gives form 3, and value 0 is never
                         // chosen.
-                        PlagaForm form = (PlagaForm)(byte)(1 + nextForm % 3);
+                        PlagaForm form = (PlagaForm)(1 + nextForm % 3);
                         GanadoEnemy enemy = GanadoPrefab.SpawnTest(
                             navigation.position,
                             Quaternion.LookRotation(-forward).eulerAngles.y, form);

@@ -14,14 +14,14 @@ public sealed partial class Plugin : BaseUnityPlugin {
         var holderState = holder.Brain?.State ?? holder.State.State;
         // Each anchor below overwrites the one before it, so the later rules win: bomb hand over
         // neck hold, then Regenerator, then Colmillos.
-        if (holderState is GanadoState.Hold or GanadoState.NeckThrowOff) { var jaw = NeckHangRules.Offset(holderState, Math.Max(0, Now - (holder.Brain?.Started ?? holder.State.Started)), GameplayBridge.IsAda(local)); expected = holder.Enemy.transform.TransformPoint(new Vector3(jaw.X, 0, jaw.Z) * ModelScale(holder.Enemy.NetworkObjectId)); }
-        if (ChainsawRules.Capture(holderState)) { var jaw = ChainsawRules.CaptureOffset(holderState == GanadoState.SawFatal, GameplayBridge.IsAda(local)); expected = holder.Enemy.transform.position + holder.Enemy.transform.TransformDirection(new Vector3(jaw.X, 0, jaw.Z)) * ModelScale(holder.Enemy.NetworkObjectId); }
+        if (holderState is GanadoState.Hold or GanadoState.NeckThrowOff) { var offset = NeckHangRules.Offset(holderState, Math.Max(0, Now - (holder.Brain?.Started ?? holder.State.Started)), GameplayBridge.IsAda(local)); expected = holder.Enemy.transform.TransformPoint(new Vector3(offset.X, 0, offset.Z) * ModelScale(holder.Enemy.NetworkObjectId)); }
+        if (ChainsawRules.Capture(holderState)) { var offset = ChainsawRules.CaptureOffset(holderState == GanadoState.SawFatal, GameplayBridge.IsAda(local)); expected = holder.Enemy.transform.position + holder.Enemy.transform.TransformDirection(new Vector3(offset.X, 0, offset.Z)) * ModelScale(holder.Enemy.NetworkObjectId); }
         if (holderState is GanadoState.GarradorFatal) { var grasp = GarradorRules.CaptureOffset; expected = holder.Enemy.transform.TransformPoint(new Vector3(grasp.X, 0, grasp.Z) * ModelScale(holder.Enemy.NetworkObjectId)); }
         if (bombHeld) { var rightHand = holder.Root.GetComponent<Re4Rig>()?.Bone(2); if (rightHand != null) expected = rightHand.TransformPoint(new Vector3(.17863f, 0f, .19003f)); }
         // Turn before moving. A near-zero direction is skipped because LookRotation of a zero
         // vector is undefined. Bomb holds copy the holder's rotation outright.
         if (!Escaping(local.actualClientId)) { var direction = holderState is GanadoState.GarradorFatal || holder.Enemy.Pool == GanadoPool.Regenerator ? -holder.Enemy.transform.forward : holder.Enemy.transform.position - local.transform.position; direction.y = 0; if (direction.sqrMagnitude > .001f) local.thisPlayerBody.rotation = bombHeld ? holder.Enemy.transform.rotation : Quaternion.LookRotation(direction); }
-        if (holder.Enemy.Pool == GanadoPool.Regenerator) { var jaw = RegeneratorCaptureRules.Offset(holderState, Math.Max(0, Now - (holder.Brain?.Started ?? holder.State.Started)), holder.Brain?.Variant ?? holder.State.Variant); expected = holder.Enemy.transform.TransformPoint(new Vector3(jaw.X, 0, jaw.Z) * IndoorRules.Scale(holder.Enemy.Pool)); }
+        if (holder.Enemy.Pool == GanadoPool.Regenerator) { var offset = RegeneratorCaptureRules.Offset(holderState, Math.Max(0, Now - (holder.Brain?.Started ?? holder.State.Started)), holder.Brain?.Variant ?? holder.State.Variant); expected = holder.Enemy.transform.TransformPoint(new Vector3(offset.X, 0, offset.Z) * IndoorRules.Scale(holder.Enemy.Pool)); }
         if (holder.Enemy.Pool == GanadoPool.Colmillos) expected = holder.Enemy.transform.TransformPoint(new Vector3(-.03586f, 0, .23552f) * ModelScale(holder.Enemy.NetworkObjectId));
         // Pull toward the anchor only when it is within Height, so a distant or stale anchor never
         // drags the player across the map. The smoothed branch closes the same share of the gap
@@ -60,7 +60,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
             if (ashleyCarry || v.AshleyScale) { v.Root.transform.localScale = ashleyCarry ? Vector3.one * CompanionTargets.CaptureScale : v.RestScale; v.Root.transform.localPosition = ashleyCarry ? Vector3.zero : v.RestOffset; }
             v.AshleyScale = ashleyCarry;
             v.Motion.Faction = v.Enemy.Faction;
-            v.Motion.Shield = ((v.Brain?.Anatomy ?? v.State.Anatomy) & 524288u) != 0;
+            v.Motion.Shield = ((v.Brain?.Anatomy ?? v.State.Anatomy) & GanadoFactionRules.Shield) != 0;
             v.Motion.Weapon = v.Enemy.Loadout;
             // Biters use style 8. Others get a stable 0–4 from their id.
             v.Motion.Style = (v.Brain?.Plaga ?? v.State.Plaga) == PlagaForm.Biter ? 8 : (int)(entry.Key % 5);
@@ -114,7 +114,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
         // Visual objects are destroyed before the dictionary is cleared.
         foreach (var v in visuals.Values) { v.Garrador?.Dispose(); v.Hurtboxes.Dispose(); if (v.Root != null) Destroy(v.Root); if (v.Hitbox != null) Destroy(v.Hitbox); if (v.Weapon?.Root != null) Destroy(v.Weapon.Root); if (v.Poison != null) Destroy(v.Poison); }
         // The loot random restarts from the same seed on every detach.
-        visuals.Clear(); marked.Clear(); pending.Clear(); crawlers.Clear(); TemporaryPlagaTest.Clear(); TemporaryChainsawTest.Clear(); TemporaryColmillosTest.Clear(); TemporaryIndoorTest.Clear(); reportedSnapshot = false; initialized.Clear(); lastDamage.Clear(); lootLedger.Clear(); burns.Clear(); GanadoBrain.ClearLadders(); lootSelection.Reset(); lootRandom.Reset(3383); network = null; SpawnEcology.Clear(); helloAt = syncAt = 0;
+        visuals.Clear(); marked.Clear(); pending.Clear(); crawlers.Clear(); PlagaTestShortcut.Clear(); ChainsawTestShortcut.Clear(); ColmillosTestShortcut.Clear(); IndoorTestShortcut.Clear(); reportedSnapshot = false; initialized.Clear(); lastDamage.Clear(); lootLedger.Clear(); burns.Clear(); GanadoBrain.ClearLadders(); lootSelection.Reset(); lootRandom.Reset(3383); network = null; SpawnEcology.Clear(); helloAt = syncAt = 0;
     }
     void OnDisable() { Log("Ganado bootstrap disabled; persistent runtime callbacks retained."); }
     /// <summary>
@@ -194,7 +194,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
     public void Rank10MeleeContact(GanadoBrain source, double now) {
         // Within 14 units, and including the source, attacks are pushed back at least 1 s and
         // throws 3 s.
-        foreach (var visual in visuals.Values) if (visual.Brain != null && Vector3.Distance(visual.Enemy.transform.position, source.Enemy.transform.position) < 14) { visual.Brain.NextAttack = Math.Max(visual.Brain.NextAttack, now + 1); visual.Brain.ReserveThrow(now + 3); }
+        foreach (var visual in visuals.Values) if (visual.Brain != null && Vector3.Distance(visual.Enemy.transform.position, source.Enemy.transform.position) < GanadoRules.GroupRadius) { visual.Brain.NextAttack = Math.Max(visual.Brain.NextAttack, now + 1); visual.Brain.ReserveThrow(now + 3); }
     }
     public void DynamiteExplosion(GanadoBrain source, Vector3 point) {
         if (!IsHost) return;

@@ -34,7 +34,7 @@ namespace RE4Ganados
         public void ReleaseAttackLocks(GanadoBrain caller, double now)
         {
             foreach (Visual visual in visuals.Values)
-                if (visual.Brain != null && Vector3.Distance(visual.Enemy.transform.position, caller.Enemy.transform.position) < 14f)
+                if (visual.Brain != null && Vector3.Distance(visual.Enemy.transform.position, caller.Enemy.transform.position) < GanadoRules.GroupRadius)
                 {
                     // Lets nearby enemies within 14 units attack again immediately.
                     visual.Brain.NextAttack = now;
@@ -83,14 +83,14 @@ namespace RE4Ganados
             if (holder != null && holder.Brain != brain && (ChainsawRules.Capture(holder.Brain?.State ?? holder.State.State) || (holder.Brain?.State ?? holder.State.State) == GanadoState.GarradorFatal)) return;
             // The serial is bumped even on the host's direct path, so clients can see gaps. That
             // is fine because only increasing order matters.
-            uint message = ++damageSerial;
+            uint serial = ++damageSerial;
             // The host's own player takes damage directly. Only remote victims get a message.
             if (player.IsOwner) { player.DamagePlayer(amount, true, true, axe ? CauseOfDeath.Bludgeoning : CauseOfDeath.Strangulation); return; }
             using (FastBufferWriter writer = new FastBufferWriter(32, Unity.Collections.Allocator.Temp))
             {
                 ulong id = brain.Enemy.NetworkObjectId;
                 writer.WriteValueSafe(in id);
-                writer.WriteValueSafe(in message);
+                writer.WriteValueSafe(in serial);
                 writer.WriteValueSafe(in amount);
                 writer.WriteValueSafe(in axe);
                 network.CustomMessagingManager.SendNamedMessage(Damage, player.actualClientId, writer);
@@ -103,14 +103,14 @@ namespace RE4Ganados
             // this number.
             if (sender != NetworkManager.ServerClientId || reader.Length - reader.Position != 17) return;
             reader.ReadValueSafe(out ulong id);
-            reader.ReadValueSafe(out uint message);
+            reader.ReadValueSafe(out uint serial);
             reader.ReadValueSafe(out int amount);
             reader.ReadValueSafe(out bool axe);
             // Per-enemy serial filter. A message whose serial is not above the last one seen for
             // this enemy is a replay or arrived out of order, and is dropped. Unmarked ids are
             // ignored as well.
-            if (!marked.Contains(id) || lastDamage.TryGetValue(id, out uint last) && message <= last) return;
-            lastDamage[id] = message;
+            if (!marked.Contains(id) || lastDamage.TryGetValue(id, out uint last) && serial <= last) return;
+            lastDamage[id] = serial;
             PlayerControllerB localPlayer = GameNetworkManager.Instance.localPlayerController;
             if (amount > 0 && localPlayer && visuals.TryGetValue(id, out Visual victim) && victim.Enemy.Pool == GanadoPool.Regenerator)
             {
@@ -177,7 +177,7 @@ namespace RE4Ganados
         {
             // Disposed in finally because Temp-allocated writers must be released even if Write or
             // the send throws.
-            FastBufferWriter writer = new FastBufferWriter(252, Unity.Collections.Allocator.Temp);
+            FastBufferWriter writer = new FastBufferWriter(StatePacket.Bytes, Unity.Collections.Allocator.Temp);
             try
             {
                 packet.Write(ref writer);
@@ -205,9 +205,8 @@ namespace RE4Ganados
         {
             // A snapshot must be exactly 252 bytes, which matches the writer size in Send. Change
             // both together if StatePacket grows.
-            if (sender != NetworkManager.ServerClientId || reader.Length - reader.Position != 252) return;
-            StatePacket packet = StatePacket.Read(ref reader);
-            AcceptState(packet);
+            if (sender != NetworkManager.ServerClientId || reader.Length - reader.Position != StatePacket.Bytes) return;
+            AcceptState(StatePacket.Read(ref reader));
         }
         /// <summary>
         /// Escape states still count as holding only early on. Grab and neck escapes hold for under
@@ -237,8 +236,8 @@ namespace RE4Ganados
             if (holder == null) return Array.Empty<Vector3>();
             if ((holder.Brain?.State ?? holder.State.State) == GanadoState.SpiderHold)
             {
-                PlayerControllerB hs = StartOfRound.Instance.allPlayerScripts.FirstOrDefault(p => p && p.actualClientId == client);
-                if (hs) return new[] { hs.transform.position + Vector3.up * 1.5f, new Vector3(1.1f, 1.5f, -1.8f) };
+                PlayerControllerB held = StartOfRound.Instance.allPlayerScripts.FirstOrDefault(p => p && p.actualClientId == client);
+                if (held) return new[] { held.transform.position + Vector3.up * 1.5f, new Vector3(1.1f, 1.5f, -1.8f) };
             }
             if (holder.Enemy.Pool == GanadoPool.Colmillos)
             {
@@ -250,10 +249,10 @@ namespace RE4Ganados
                     // Tests whether the space behind the captured player is blocked. If so, the
                     // alternate camera point and offset are used. Model scale stretches only x and
                     // z, not height.
-                    bool sub = Physics.Linecast(P(new Vector3(-.115f, .349f, .136f)), P(new Vector3(.015f, .225f, -1.604f)), StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
-                    Vector3 v = sub ? new Vector3(.137f, .211f, -.208f) : new Vector3(-.196f, .358f, -.045f);
-                    Vector3 l = sub ? new Vector3(-1.221f, 1.748f, 1.085f) : new Vector3(.373f, .101f, -1.26f);
-                    return new[] { P(v), l * scale };
+                    bool blocked = Physics.Linecast(P(new Vector3(-.115f, .349f, .136f)), P(new Vector3(.015f, .225f, -1.604f)), StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
+                    Vector3 focus = blocked ? new Vector3(.137f, .211f, -.208f) : new Vector3(-.196f, .358f, -.045f);
+                    Vector3 offset = blocked ? new Vector3(-1.221f, 1.748f, 1.085f) : new Vector3(.373f, .101f, -1.26f);
+                    return new[] { P(focus), offset * scale };
                 }
             }
             // The low bit of the variant picks the mirrored side for the default offset.
