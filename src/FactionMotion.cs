@@ -20,31 +20,31 @@ public static class FactionMotion {
 		}
 		var prefix = GanadoFactionRules.Prefix(faction);
 		var exact = prefix + "_" + backup;
-		var scyene = -1;
+		var native = -1;
 		if (shield && state == GanadoState.Alert) {
-			scyene = 0x165;
+			native = 0x165;
 		}
 		if (state is GanadoState.Idle or GanadoState.Wait or GanadoState.Recover) {
 			// A shield outranks any weapon here, and -1 means there is no native clip for this
 			// pose.
-			scyene = shield ? 0x165 : armed && weapon == VillageWeapon.Scythe ? 0x13a
+			native = shield ? 0x165 : armed && weapon == VillageWeapon.Scythe ? 0x13a
 				: armed && weapon == VillageWeapon.Rocket ? 0x17c
 				: armed && weapon == VillageWeapon.Flail ? 0xd7 : -1;
 		}
 		if (state is GanadoState.Walk or GanadoState.Search or GanadoState.RetrieveWeapon or GanadoState.Investigate) {
-			scyene = shield ? 0x166
+			native = shield ? 0x166
 				: armed && weapon == VillageWeapon.Scythe ? 0x13b
 				: armed && weapon == VillageWeapon.Rocket ? 0x17d
 				: armed && weapon == VillageWeapon.Crossbow ? 0x126
 				: faction == GanadoFaction.Zealot ? 0xce : -1;
 		}
 		if (state == GanadoState.Run) {
-			scyene = shield ? 0x168 : armed && weapon == VillageWeapon.Scythe ? 0x140
+			native = shield ? 0x168 : armed && weapon == VillageWeapon.Scythe ? 0x140
 				: armed && weapon == VillageWeapon.Flail ? 0xde
 				: faction == GanadoFaction.Zealot ? 0xd4 : -1;
 		}
-		if (scyene >= 0) {
-			exact = prefix + "_native_" + scyene.ToString("x3");
+		if (native >= 0) {
+			exact = prefix + "_native_" + native.ToString("x3");
 			// Math.Abs keeps negative styles within 0..4, so style -7 gives suffix "_2".
 			var complete = exact + "_" + Math.Abs(style % 5);
 			// Only these four states take the style suffix. Others keep the plain native name even
