@@ -84,8 +84,8 @@ public sealed class GanadoWeapon {
 		if (flying) {
 			var rotation = OriginalAxe.Rotation(new(velocity.x,velocity.y,velocity.z),Plugin.Now-launched);
 			Root.transform.rotation = new(rotation.X,rotation.Y,rotation.Z,rotation.W);
-			var velocityProblem = OriginalAxe.Predict(new(drop.x,drop.y,drop.z),new(velocity.x,velocity.y,velocity.z),weaponScale,extrapolate);
-			var center = new Vector3(velocityProblem.X,velocityProblem.Y,velocityProblem.Z);
+			var predicted = OriginalAxe.Predict(new(drop.x,drop.y,drop.z),new(velocity.x,velocity.y,velocity.z),weaponScale,extrapolate);
+			var center = new Vector3(predicted.X,predicted.Y,predicted.Z);
 			// Subtracting the rotated pivot puts the mesh center, not the transform origin, on the
 			// predicted point.
 			Root.transform.position = center-Root.transform.TransformVector(flightCenter);
