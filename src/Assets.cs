@@ -218,8 +218,8 @@ public static class Assets
         // Only active renderers are gathered, so the hidden stumps, grips and point hands do not
         // widen the bounds. Example: height 1.8 over a size.y of 2.0 gives scale 0.9, and a min.y
         // of -0.1 raises the root by 0.09.
-        var bounds=root.GetComponentsInChildren<SkinnedMeshRenderer>();var b=bounds[0].sharedMesh.bounds;
-        foreach(var r in bounds)b.Encapsulate(r.sharedMesh.bounds);
+        var renderers=root.GetComponentsInChildren<SkinnedMeshRenderer>();var b=renderers[0].sharedMesh.bounds;
+        foreach(var r in renderers)b.Encapsulate(r.sharedMesh.bounds);
         var scale=height/b.size.y;
         // Raise the polygons so the lowest actual vertex, not the pelvis bone,
         // rests on the floor.
