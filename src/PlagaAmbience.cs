@@ -231,7 +231,7 @@ namespace RE4Ganados
             }
             if(value==PlagaForm.Spider&&!crawler&&root!=null)
             {
-                tracking.Step(Plugin.Now,PlagaTracking.Desired(((Component)host).transform,target),true,(posture&16)!=0);
+                tracking.Step(Plugin.Now,PlagaTracking.Desired(host.transform,target),true,(posture&16)!=0);
                 root.transform.localRotation=Quaternion.Euler(0,tracking.Yaw,0);
                 // Grows as 1-0.9^frames. After 10 frames the scale is about 0.65; after 30 it is
                 // about 0.96.
@@ -239,7 +239,7 @@ namespace RE4Ganados
             }
             if(value==PlagaForm.Blade||value==PlagaForm.Biter)
             {
-                tracking.Step(Plugin.Now,PlagaTracking.Desired(((Component)host).transform,target),false);
+                tracking.Step(Plugin.Now,PlagaTracking.Desired(host.transform,target),false);
                 PlagaTracking.Apply(rig,tracking.Yaw,
                     value==PlagaForm.Blade?HostInclination*Mathf.Rad2Deg:0);
             }
