@@ -327,7 +327,7 @@ namespace RE4Ganados
         public static float Reach(PlagaForm form,bool poisonReady)
             =>form==PlagaForm.Spider?(poisonReady?3500:1300)
                 :form==PlagaForm.Biter?2000
-                :HostHealth;
+                :3000;
         public static bool CanAttack(PlagaForm form,float distance,float height,float facing,
             bool clear,bool ready,bool poisonReady)
             =>form!=PlagaForm.None&&form!=PlagaForm.Crawler&&ready&&clear
@@ -340,14 +340,14 @@ namespace RE4Ganados
         public static int BiterSlot(float horizontal,float rise)
             =>rise>500?6:horizontal<1200?3:horizontal<1800?4:5;
         public static bool Window(double previous,double age,int start,int ticks)
-            =>age*CrawlerLifetime>=start&&previous*CrawlerLifetime<start+ticks;
+            =>age*30>=start&&previous*30<start+ticks;
         public static bool CrawlerLeap(float distance,float facing,bool clear,bool occupied,bool ready)
             =>distance<2000&&facing>.8660254f&&clear&&!occupied&&ready;
         public static bool CrawlerCatch(float x,float height,float forward,bool clear,bool occupied)
             =>!occupied&&clear&&Math.Abs(x)<=300&&Math.Abs(height)<=250&&forward>=0&&forward<=1000;
         public static int BiteTicks(double previous,double age)
-            =>Math.Max(0,Math.Min(50,(int)(age*CrawlerLifetime))
-                -Math.Min(50,Math.Max(0,(int)(previous*CrawlerLifetime))));
+            =>Math.Max(0,Math.Min(50,(int)(age*30))
+                -Math.Min(50,Math.Max(0,(int)(previous*30))));
         public static int CrawlerDamage(int baseDamage,bool flash)
             =>flash?9999:Math.Min(19998,Math.Max(0,baseDamage)*2);
         public static bool Exposed(PlagaForm form)=>form!=PlagaForm.None
