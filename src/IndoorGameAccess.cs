@@ -57,7 +57,7 @@ namespace RE4Ganados
     }
 
     static class LadderPoseClearance {
-        const int Torso=7,LeftShoulder=8,LeftHand=10,RightShoulder=13,RightElbow=14,RightHand=16,
+        const int LeftShoulder=7,LeftElbow=8,LeftHand=10,RightShoulder=13,RightElbow=14,RightHand=16,
             LeftHip=18,LeftKnee=19,LeftFoot=20,RightHip=22,RightKnee=23,RightFoot=24;
         /// <summary>
         /// Only ladder states are adjusted. Each tuple is the root, middle and end bone of one
@@ -68,7 +68,7 @@ namespace RE4Ganados
             if(state!=GanadoState.LadderMount&&state!=GanadoState.LadderClimb&&state!=GanadoState.LadderTop)return;
             if(StartOfRound.Instance==null)return;
             int mask=StartOfRound.Instance.collidersAndRoomMaskAndDefault;
-            foreach(var limb in new[]{(Torso,LeftShoulder,LeftHand),(RightShoulder,RightElbow,RightHand),
+            foreach(var limb in new[]{(LeftShoulder,LeftElbow,LeftHand),(RightShoulder,RightElbow,RightHand),
                 (LeftHip,LeftKnee,LeftFoot),(RightHip,RightKnee,RightFoot)})
             {
                 var proximal=rig.Bone(limb.Item1);var middle=rig.Bone(limb.Item2);var distal=rig.Bone(limb.Item3);
