@@ -174,13 +174,13 @@ internal sealed class GarradorPresentation : IDisposable
         {
             return false;
         }
-        CharacterController player_capsule = player.thisController;
-        Vector3 center = player_capsule.transform.TransformPoint(player_capsule.center);
-        Vector3 scale = player_capsule.transform.lossyScale;
+        CharacterController capsule = player.thisController;
+        Vector3 center = capsule.transform.TransformPoint(capsule.center);
+        Vector3 scale = capsule.transform.lossyScale;
         // Radius uses the larger horizontal scale. The axis half-length is half the height minus
         // the radius, floored at zero so a squat capsule becomes a sphere.
-        float radius = player_capsule.radius * Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.z));
-        Vector3 axis = player_capsule.transform.up * Mathf.Max(0, player_capsule.height
+        float radius = capsule.radius * Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.z));
+        Vector3 axis = capsule.transform.up * Mathf.Max(0, capsule.height
             * Mathf.Abs(scale.y) * .5f - radius);
         Vector3 inner = wrist.TransformPoint(new(left ? -.5f : .5f, 0, 0));
         int passes = role == "garrador_overhead" ? 3 : 4;
