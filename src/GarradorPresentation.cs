@@ -77,7 +77,7 @@ internal sealed class GarradorPresentation : IDisposable
 
     public static string Role(GanadoState state, int variant = 0)
     {
-        string action = state switch
+        return state switch
         {
             GanadoState.GarradorInvestigate => "garrador_walk",
             GanadoState.GarradorWindup => GarradorRules.Action(variant) switch
@@ -101,7 +101,6 @@ internal sealed class GarradorPresentation : IDisposable
             GanadoState.Dead => "garrador_death",
             _ => "garrador_idle",
         };
-        return action;
     }
 
     public int Part(Vector3 world)
