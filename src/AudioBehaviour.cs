@@ -126,8 +126,7 @@ public sealed class GanadoAudio
 
     void Footstep(string key)
     {
-        AudioClip clip = null;
-        clip = Clip("shared_" + key);
+        AudioClip clip = Clip("shared_" + key);
         // The shared silent clip marks a missing or failed file. The footstep then falls back to a
         // random clip from the first game footstep surface that has any.
         if (ReferenceEquals(clip, silence))
