@@ -153,7 +153,7 @@ public sealed class OriginalMotion
         if (state is GanadoState.Dodge or GanadoState.Guard or GanadoState.Threat or GanadoState.LadderFall or GanadoState.LadderLand or GanadoState.DeadLadderFall or GanadoState.GuardWalk && variant % 2 != 0) Mirror();
         // Blend-in takes 1/3 s for saw states, 1/6 s for plaga and bomb attacks, and 0.15 s
         // otherwise. The blend stops at 1.
-        var w = blend; blend = Mathf.Min(1f, w + Time.deltaTime / (state is GanadoState.SawStart or GanadoState.SawSwing or GanadoState.SawCritical ? 1 / 3f : state is GanadoState.PlagaAttack or GanadoState.PlagaThrow or GanadoState.PlagaPull or GanadoState.BombThrow ? 1 / 6f : 0.15f));
+        blend = Mathf.Min(1f, blend + Time.deltaTime / (state is GanadoState.SawStart or GanadoState.SawSwing or GanadoState.SawCritical ? 1 / 3f : state is GanadoState.PlagaAttack or GanadoState.PlagaThrow or GanadoState.PlagaPull or GanadoState.BombThrow ? 1 / 6f : 0.15f));
         var e = Mathf.SmoothStep(0, 1, blend);
         if (blend < 1) for (var i = 0; i < rest.Length; i++) { var b = rig.Bones[i]; b.localPosition = Vector3.Lerp(from[i], b.localPosition, e); b.localRotation = Quaternion.Slerp(rotations[i], b.localRotation, e); }
     }
