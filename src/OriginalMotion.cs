@@ -363,18 +363,18 @@ public sealed class OriginalMotion
         // sampled targets, then take their sampled rotation.
         foreach (var chain in chainEnds)
         {
-            var shoulderId = chain.Part == 7 ? 8 : chain.Part == 13 ? 14 : chain.Part == 18 ? 19 : chain.Part == 22 ? 23 : -1;
+            var elbowId = chain.Part == 7 ? 8 : chain.Part == 13 ? 14 : chain.Part == 18 ? 19 : chain.Part == 22 ? 23 : -1;
             var wristId = chain.Part == 7 ? 10 : chain.Part == 13 ? 16 : chain.Part == 18 ? 20 : chain.Part == 22 ? 24 : -1;
-            var root = rig.Bone(chain.Part); var shoulder = rig.Bone(shoulderId); var wrist = rig.Bone(wristId);
-            if (root == null || shoulder == null || wrist == null || !targets.TryGetValue(wristId, out var position)) continue;
+            var root = rig.Bone(chain.Part); var elbow = rig.Bone(elbowId); var wrist = rig.Bone(wristId);
+            if (root == null || elbow == null || wrist == null || !targets.TryGetValue(wristId, out var position)) continue;
             // Targets are rig-local and the limb is solved in world space.
             var target = rig.transform.TransformPoint(position);
             var normal = Vector3.Cross(chain.Channel switch { 0 => Vector3.up, 1 => Vector3.down, 2 => Vector3.right, 3 => Vector3.left, 4 => Vector3.back, _ => Vector3.forward }, bind[wristId] - bind[chain.Part]);
             var side = -normal.normalized;
             normal = Vector3.Cross(root.TransformDirection(side), target - root.position); var forward = normal.normalized;
-            // Falls back to the shoulder direction when the bend axis is degenerate.
-            if (forward.sqrMagnitude < 0.01f) forward = shoulder.position - root.position;
-            Re4Rig.SolveLimb(root, shoulder, wrist, target, root.position + forward);
+            // Falls back to the elbow direction when the bend axis is degenerate.
+            if (forward.sqrMagnitude < 0.01f) forward = elbow.position - root.position;
+            Re4Rig.SolveLimb(root, elbow, wrist, target, root.position + forward);
             if (rawRotations.TryGetValue(wristId, out var endRot)) wrist.rotation = rig.transform.rotation * endRot;
             var palm = rig.Bone(chain.Part == 7 ? 6 : chain.Part == 13 ? 12 : -1);
             // The palm takes half of the root's local rotation.
