@@ -282,7 +282,7 @@ public sealed class OriginalMotion
         {
             // The chain is taken as three consecutive bones: upper, middle, end.
             var p = Array.IndexOf(rig.Ids, t.Part); if (p < 0 || p + 2 >= rig.Bones.Length) continue;
-            var m = p + 1; var l = p + 2; var child = rig.Bones[p]; var hand = rig.Bones[m]; var end = rig.Bones[l];
+            var m = p + 1; var l = p + 2; var root = rig.Bones[p]; var middle = rig.Bones[m]; var end = rig.Bones[l];
             if (!targets.TryGetValue(rig.Ids[l], out var position)) continue;
             if ((t.Kind & 32) != 0 && l + 1 < rig.Bones.Length && rig.NativeParents[l + 1] == l)
             {
@@ -294,24 +294,24 @@ public sealed class OriginalMotion
                 position -= endRotation * rig.NativeRest[l + 1];
             }
             var upper = Vector3.Distance(bind[rig.Ids[p]], bind[rig.Ids[m]]); var lower = Vector3.Distance(bind[rig.Ids[m]], bind[rig.Ids[l]]);
-            var ap = child.localPosition; var toTarget = position - ap;
+            var ap = root.localPosition; var toTarget = position - ap;
             // Clamps the reach to what two segments can form. For example, segments of 0.3 and
             // 0.25 allow about 0.05 to 0.55.
             var distance = Mathf.Clamp(toTarget.magnitude, Mathf.Abs(upper - lower) + 0.000001f, upper + lower - 0.000001f);
             // A target at the chain root gives no direction.
             var forward = toTarget.normalized; if (forward.sqrMagnitude < 0.01f) continue;
             var normal = Vector3.Cross(t.Channel switch { 0 => Vector3.up, 1 => Vector3.down, 2 => Vector3.right, 3 => Vector3.left, 4 => Vector3.back, _ => Vector3.forward }, bind[rig.Ids[l]] - bind[rig.Ids[p]]);
-            var side = -normal.normalized; normal = Vector3.Cross(child.localRotation * side, forward); var along = normal.normalized;
+            var side = -normal.normalized; normal = Vector3.Cross(root.localRotation * side, forward); var along = normal.normalized;
             // If the bend plane collapses, the current middle joint direction defines it.
-            if (along.sqrMagnitude < 0.01f) { normal = Vector3.ProjectOnPlane(hand.localPosition - ap, forward); along = normal.normalized; }
+            if (along.sqrMagnitude < 0.01f) { normal = Vector3.ProjectOnPlane(middle.localPosition - ap, forward); along = normal.normalized; }
             var elbowAlong = MotionRules.ElbowAlong(upper, lower, distance);
             // Right triangle: upper² = along² + offset².
             var offset = Mathf.Sqrt(Mathf.Max(0, upper * upper - elbowAlong * elbowAlong));
             var elbow = ap + forward * elbowAlong + along * offset; var goal = ap + forward * distance;
             // The upper bone turns first and carries the middle and end with it. The lower bone
             // then turns about the new middle position.
-            RotateNative(p, ap, Quaternion.FromToRotation(hand.localPosition - ap, elbow - ap));
-            RotateNative(m, hand.localPosition, Quaternion.FromToRotation(end.localPosition - hand.localPosition, goal - hand.localPosition));
+            RotateNative(p, ap, Quaternion.FromToRotation(middle.localPosition - ap, elbow - ap));
+            RotateNative(m, middle.localPosition, Quaternion.FromToRotation(end.localPosition - middle.localPosition, goal - middle.localPosition));
             if (targetRotations.TryGetValue(rig.Ids[l], out var rotation)) RotateNative(l, end.localPosition, rotation * Quaternion.Inverse(end.localRotation));
         }
     }
