@@ -525,7 +525,7 @@ public sealed class IndoorPresentation
         bool impaled = state == GanadoState.RegThreat && MotionBank.Sequences.TryGetValue(role, out MotionSequence impaleMotion) && impaleMotion.Active(age, 1);
         // && binds tighter than ||: the impale states extend spines when fatal or during their
         // first 1.5 seconds.
-        bool out_ = burst || impaled || imminent && (state == GanadoState.RegImpaleFatal || age < 1.5);
+        bool extended = burst || impaled || imminent && (state == GanadoState.RegImpaleFatal || age < 1.5);
         int mode = burst ? 2 : imminent ? 1 : 0;
         int group = 0;
         if (GanadoRules.Dead(state) && age < MotionBank.Duration(role) || (state == GanadoState.RegWeakHit || role is "regenerator_048" or "regenerator_049") && age < 2)
@@ -537,16 +537,16 @@ public sealed class IndoorPresentation
             // A draw of 5 retracts the spines; 0 to 4 extend them, with 1 and 2 picking other
             // shapes and 3 and 4 limiting which spines move.
             int draw = (int)(value % 6);
-            out_ = draw < 5;
+            extended = draw < 5;
             mode = draw == 2 ? 2 : draw == 1 ? 1 : 0;
             group = draw == 3 ? 2 : draw == 4 ? 1 : 0;
             // Cleared so leaving this phase with spines out plays the extend sound again.
             spinesOut = false;
         }
-        else if (out_ != spinesOut)
+        else if (extended != spinesOut)
         {
-            spinesOut = out_;
-            Sound(out_ ? 0x32 : 0x33);
+            spinesOut = extended;
+            Sound(extended ? 0x32 : 0x33);
         }
         for (int i = 0; i < 14; i++)
         {
@@ -554,7 +554,7 @@ public sealed class IndoorPresentation
             if (spine == null)
                 continue;
             // Group 1 moves only spines 3 to 5, group 2 spines 6 to 8, group 0 all fourteen.
-            spines[i] = IronMaidenRules.SpineEase(spines[i], out_ && (group == 0 || group == 1 && i >= 3 && i <= 5 || group == 2 && i >= 6 && i <= 8), Time.deltaTime);
+            spines[i] = IronMaidenRules.SpineEase(spines[i], extended && (group == 0 || group == 1 && i >= 3 && i <= 5 || group == 2 && i >= 6 && i <= 8), Time.deltaTime);
             spine.localScale = new Vector3(Mathf.Lerp(1, IronMaidenRules.SpineScale(i, mode, 0), spines[i]),
                 Mathf.Lerp(1, IronMaidenRules.SpineScale(i, mode, 1), spines[i]),
                 Mathf.Lerp(1, IronMaidenRules.SpineScale(i, mode, 2), spines[i]));
