@@ -95,7 +95,7 @@ public sealed class GanadoHurtboxes:System.IDisposable{
   float scale=rig.transform.lossyScale.y;
   // The height adds both caps so the capsule ends reach the bones. Example: span 0.4 and radius
   // 0.13 give 0.66. A missing bone leaves that capsule at its last pose.
-  foreach(var (collider,from,to,radius)in limbs){var from0=rig.Bone(from);var to0=rig.Bone(to);if(from0==null||to0==null)continue;var span=to0.position-from0.position;collider.transform.position=(from0.position+to0.position)*.5f;collider.transform.rotation=Quaternion.FromToRotation(Vector3.up,span);collider.radius=radius*scale;collider.height=span.magnitude+2*collider.radius;}
+  foreach(var (collider,from,to,radius)in limbs){var fromBone=rig.Bone(from);var toBone=rig.Bone(to);if(fromBone==null||toBone==null)continue;var span=toBone.position-fromBone.position;collider.transform.position=(fromBone.position+toBone.position)*.5f;collider.transform.rotation=Quaternion.FromToRotation(Vector3.up,span);collider.radius=radius*scale;collider.height=span.magnitude+2*collider.radius;}
  }
  public void Dispose(){Object.Destroy(extraBake);Object.Destroy(bodyBake);Object.Destroy(headBake);}
 }
