@@ -185,17 +185,17 @@ namespace RE4Ganados
                     var frame = motion.CurrentFrame; var foot = false;
                     for (var i = 0; i < step.Count; i++)
                     {
-                        var ended = step.Frames[i];
+                        var authored = step.Frames[i];
                         // When frame is below oldFrame the loop has wrapped, so events after
                         // oldFrame or up to frame both count.
-                        if (frame >= oldFrame ? ended > oldFrame && ended <= frame : ended > oldFrame || ended <= frame)
+                        if (frame >= oldFrame ? authored > oldFrame && authored <= frame : authored > oldFrame || authored <= frame)
                             SequenceSound(step.Sounds[i]);
                     }
                     for (var i = 0; i < step.Count; i++)
                         if (step.Sounds[i] is 3 or 5 or 6 or 9 or 10)
                         {
-                            var ended = step.Frames[i];
-                            if (frame >= oldFrame ? ended > oldFrame && ended <= frame : ended > oldFrame || ended <= frame)
+                            var authored = step.Frames[i];
+                            if (frame >= oldFrame ? authored > oldFrame && authored <= frame : authored > oldFrame || authored <= frame)
                                 foot = true;
                         }
                     if (foot && StartOfRound.Instance?.footstepSurfaces?.FirstOrDefault(s => s.clips != null && s.clips.Length > 0) is FootstepSurface surface)
