@@ -88,7 +88,7 @@ namespace RE4Ganados
             // Reset every frame so the hips lift and the death sink below start from zero instead
             // of adding up.
             body.transform.localPosition = Vector3.zero;
-            var hips = MotionBank.Clips[action].Tracks.FirstOrDefault(t => t.Kind == 1);
+            var hips = MotionBank.Clips[action].Tracks.FirstOrDefault(t => t.Kind == AnimKind.Root);
             if (poseFrame < 0 && hips != null &&
                 (state == GanadoState.DogPounce || state == GanadoState.DogBlown || state == GanadoState.DogDead ||
                  state == GanadoState.DogGetUp))

@@ -78,7 +78,7 @@ public sealed class FcvClip {
 	public float RootDistance {
 		get {
 			foreach (var track in Tracks) {
-				if (track.Kind!=1) continue;
+				if (track.Kind!=AnimKind.Root) continue;
 				double sum = 0;
 				foreach (var axis in track.Axes) {
 					var delta = axis.At(MaxFrame)-axis.At(0);

@@ -102,7 +102,7 @@ namespace RE4Ganados
         /// </summary>
         public static System.Numerics.Vector3 ReactionStep(string role,double previous,double current) {
             if(current<=previous)return System.Numerics.Vector3.Zero;
-            var motion=Clips[role].Tracks.FirstOrDefault(t=>t.Kind==1);
+            var motion=Clips[role].Tracks.FirstOrDefault(t=>t.Kind==AnimKind.Root);
             if(motion==null)return System.Numerics.Vector3.Zero;
             float start=Frame(role,Math.Max(0,previous),false),end=Frame(role,current,false);
             return new System.Numerics.Vector3(

@@ -206,7 +206,7 @@ namespace RE4Ganados
                 // The position is rebuilt from basePosition every call, so offsets never add up
                 // across frames.
                 body.transform.localPosition=basePosition;
-                var track=MotionBank.Clips[role].Tracks.FirstOrDefault(t=>t.Kind==1);
+                var track=MotionBank.Clips[role].Tracks.FirstOrDefault(t=>t.Kind==AnimKind.Root);
                 if(track!=null&&(state==GanadoState.SpiderLand||state==GanadoState.SpiderLeap||
                     state==GanadoState.SpiderGetUp||state==GanadoState.SpiderBurn))
                 {
