@@ -11,7 +11,7 @@ public sealed class GanadoGrounding(Re4Rig rig){
  /// Height of the lower of bones 20 and 24 above the bind-pose mesh bottom, in world units. It is 0
  /// if either bone is missing.
  /// </summary>
- readonly float sole=rig.Bone(20) is {} foot&&rig.Bone(24) is {} toe?(Mathf.Min(rig.transform.InverseTransformPoint(foot.position).y,rig.transform.InverseTransformPoint(toe.position).y)-rig.GetComponent<SkinnedMeshRenderer>().sharedMesh.bounds.min.y)*rig.transform.lossyScale.y:0;
+ readonly float sole=rig.Bone(20) is {} left&&rig.Bone(24) is {} right?(Mathf.Min(rig.transform.InverseTransformPoint(left.position).y,rig.transform.InverseTransformPoint(right.position).y)-rig.GetComponent<SkinnedMeshRenderer>().sharedMesh.bounds.min.y)*rig.transform.lossyScale.y:0;
  readonly float bindBottom=rig.GetComponent<SkinnedMeshRenderer>().sharedMesh.bounds.min.y*rig.transform.lossyScale.y;
  public void Apply(EnemyAI enemy,GanadoState state){
   // These states keep the animation's own height.
