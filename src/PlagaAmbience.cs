@@ -76,8 +76,8 @@ namespace RE4Ganados
         {
             get
             {
-                Re4Rig bone=Rig;
-                Transform mouth=bone==null?null:bone.Bone(crawler||form==PlagaForm.Spider?2:9);
+                Re4Rig animated=Rig;
+                Transform mouth=animated==null?null:animated.Bone(crawler||form==PlagaForm.Spider?2:9);
                 return mouth==null?body.transform.position:mouth.position;
             }
         }
