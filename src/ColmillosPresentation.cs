@@ -143,9 +143,9 @@ namespace RE4Ganados
                 // Starting lastAge just below zero makes the frame-0 sound fire: floor(-0.03) + 1
                 // = 0. If the state is joined after 0.5 s, the entry sound and earlier sounds are
                 // skipped.
-                previous = state; lastStart = start; lastAge = age < 5e-1 ? -1e-3 : age;
+                previous = state; lastStart = start; lastAge = age < .5 ? -.001 : age;
                 events = 0; loop.Stop();
-                if (age < 5e-1)
+                if (age < .5)
                 {
                     switch (state)
                     {
