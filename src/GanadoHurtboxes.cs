@@ -44,8 +44,8 @@ public sealed class GanadoHurtboxes:System.IDisposable{
   // Only these rigs get a head subset. Elsewhere headVertices stays null, so Fit uses the whole
   // head skin.
   if(canine||indoor&&rig.gameObject.name=="armadura"){
-   bool Gored(int b)=>b>=0&&b<ids.Length&&(indoor?ids[b]==3||ids[b]==4:ids[b]>=3&&ids[b]<=8);
-   headVertices=Enumerable.Range(0,weights.Length).Where(i=>{var w=weights[i];return (Gored(w.boneIndex0)?w.weight0:0)+(Gored(w.boneIndex1)?w.weight1:0)+(Gored(w.boneIndex2)?w.weight2:0)>=.45f;}).ToArray();
+   bool HeadBone(int b)=>b>=0&&b<ids.Length&&(indoor?ids[b]==3||ids[b]==4:ids[b]>=3&&ids[b]<=8);
+   headVertices=Enumerable.Range(0,weights.Length).Where(i=>{var w=weights[i];return (HeadBone(w.boneIndex0)?w.weight0:0)+(HeadBone(w.boneIndex1)?w.weight1:0)+(HeadBone(w.boneIndex2)?w.weight2:0)>=.45f;}).ToArray();
   }
   // An empty subset would leave the torso box at the skin origin with only the margin as its size.
   if(torsoVertices.Length==0)throw new System.InvalidOperationException("Ganado torso has no skinned vertices");
