@@ -82,8 +82,8 @@ namespace RE4Ganados
                 var safeDistal=proximal.position+direction/length*Mathf.Max(.02f,hit.distance-.015f);
                 // The end bone's rotation is saved and restored after solving, so only its
                 // position changes.
-                var safeMiddleSource=middle.position;var rotation=distal.rotation;
-                Re4Rig.SolveLimb(proximal,middle,distal,safeDistal,safeMiddleSource);
+                var pole=middle.position;var rotation=distal.rotation;
+                Re4Rig.SolveLimb(proximal,middle,distal,safeDistal,pole);
                 distal.rotation=rotation;
             }
         }
