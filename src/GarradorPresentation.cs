@@ -330,7 +330,7 @@ internal sealed class GarradorPresentation : IDisposable
                 state == GanadoState.GarradorFatal ? 1f / 3
                     : state == GanadoState.GarradorWindup && GarradorRules.Action(variant) is 0 or 1 ? 1f / 3 : .1f);
         }
-        this.claws.Step((variant & 16) != 0, (variant & 32) != 0, Time.deltaTime);
+        this.claws.Step((variant & GarradorRules.LeftClaw) != 0, (variant & GarradorRules.RightClaw) != 0, Time.deltaTime);
         Blade(34, this.claws.Left, this.claws.LeftScale);
         Blade(35, this.claws.Right, this.claws.RightScale);
     }
