@@ -379,7 +379,7 @@ public sealed class IndoorPresentation
                     HeadLossEffects.Burst(root.transform.position + Vector3.up * 1.4f);
                 }
             }
-            else if ((anatomy & 0x10000u) != 0)
+            else if ((anatomy & IndoorRules.Exposed) != 0)
             {
                 if (noHelmet != null)
                     skin.sharedMesh = noHelmet;
@@ -417,7 +417,7 @@ public sealed class IndoorPresentation
                     weakMotion[i].SampleRole("regenerator_083", Plugin.Now, true);
             }
         }
-        else if (parasiteMotion != null && (anatomy & 0x10000) != 0)
+        else if (parasiteMotion != null && (anatomy & IndoorRules.Exposed) != 0)
         {
             double since = Math.Max(0, (held ? started : Plugin.Now) - anatomyAt);
             double coreSince = Math.Max(0, (held ? started : Plugin.Now) - coreStarted);
