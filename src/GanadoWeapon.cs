@@ -112,7 +112,7 @@ public sealed class GanadoWeapon {
 			var vertical = (character!=null?character.transform.up:Vector3.up)*Mathf.Max(0,height*0.5f-bodyRadius);
 			// The blade runs from local z -0.5 to 1, and the contact radius adds half the weapon's
 			// Y scale.
-			return ProjectileRules.CapsuleContact(N(Root.transform.TransformPoint(new(0,0,-0.5f))),N(Root.transform.TransformPoint(new(0,0,1))),N(center-vertical),N(center+vertical),bodyRadius+0.5f*Root.transform.lossyScale.y,out _);
+			return ProjectileRules.CapsuleContact(N(Root.transform.TransformPoint(new(0,0,-0.5f))),N(Root.transform.TransformPoint(new(0,0,1))),N(center-vertical),N(center+vertical),bodyRadius+ChainsawRules.ContactRadius*Root.transform.lossyScale.y,out _);
 		}
 		// The hoe sweeps six capsules from z=2 and others two from z=1. The first hit returns.
 		float[] distances = kind==VillageWeapon.Hoe?new[]{1f,.7f,.4f,.1f,-.3f,-0.6f}:new[]{.2f,-.05f};
