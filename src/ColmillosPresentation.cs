@@ -88,7 +88,7 @@ namespace RE4Ganados
             // Reset every frame so the hips lift and the death sink below start from zero instead
             // of adding up.
             body.transform.localPosition = Vector3.zero;
-            var hips = MotionBank.Clips[action].Tracks.FirstOrDefault(t => t.Kind == 1);
+            var hips = MotionBank.Clips[action].Tracks.FirstOrDefault(t => t.Kind == AnimKind.Root);
             if (poseFrame < 0 && hips != null &&
                 (state == GanadoState.DogPounce || state == GanadoState.DogBlown || state == GanadoState.DogDead ||
                  state == GanadoState.DogGetUp))
@@ -143,9 +143,9 @@ namespace RE4Ganados
                 // Starting lastAge just below zero makes the frame-0 sound fire: floor(-0.03) + 1
                 // = 0. If the state is joined after 0.5 s, the entry sound and earlier sounds are
                 // skipped.
-                previous = state; lastStart = start; lastAge = age < 5e-1 ? -1e-3 : age;
+                previous = state; lastStart = start; lastAge = age < .5 ? -.001 : age;
                 events = 0; loop.Stop();
-                if (age < 5e-1)
+                if (age < .5)
                 {
                     switch (state)
                     {
@@ -185,17 +185,17 @@ namespace RE4Ganados
                     var frame = motion.CurrentFrame; var foot = false;
                     for (var i = 0; i < step.Count; i++)
                     {
-                        var ended = step.Frames[i];
+                        var authored = step.Frames[i];
                         // When frame is below oldFrame the loop has wrapped, so events after
                         // oldFrame or up to frame both count.
-                        if (frame >= oldFrame ? ended > oldFrame && ended <= frame : ended > oldFrame || ended <= frame)
+                        if (frame >= oldFrame ? authored > oldFrame && authored <= frame : authored > oldFrame || authored <= frame)
                             SequenceSound(step.Sounds[i]);
                     }
                     for (var i = 0; i < step.Count; i++)
                         if (step.Sounds[i] is 3 or 5 or 6 or 9 or 10)
                         {
-                            var ended = step.Frames[i];
-                            if (frame >= oldFrame ? ended > oldFrame && ended <= frame : ended > oldFrame || ended <= frame)
+                            var authored = step.Frames[i];
+                            if (frame >= oldFrame ? authored > oldFrame && authored <= frame : authored > oldFrame || authored <= frame)
                                 foot = true;
                         }
                     if (foot && StartOfRound.Instance?.footstepSurfaces?.FirstOrDefault(s => s.clips != null && s.clips.Length > 0) is FootstepSurface surface)

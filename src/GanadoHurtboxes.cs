@@ -44,8 +44,8 @@ public sealed class GanadoHurtboxes:System.IDisposable{
   // Only these rigs get a head subset. Elsewhere headVertices stays null, so Fit uses the whole
   // head skin.
   if(canine||indoor&&rig.gameObject.name=="armadura"){
-   bool Gored(int b)=>b>=0&&b<ids.Length&&(indoor?ids[b]==3||ids[b]==4:ids[b]>=3&&ids[b]<=8);
-   headVertices=Enumerable.Range(0,weights.Length).Where(i=>{var w=weights[i];return (Gored(w.boneIndex0)?w.weight0:0)+(Gored(w.boneIndex1)?w.weight1:0)+(Gored(w.boneIndex2)?w.weight2:0)>=.45f;}).ToArray();
+   bool HeadBone(int b)=>b>=0&&b<ids.Length&&(indoor?ids[b]==3||ids[b]==4:ids[b]>=3&&ids[b]<=8);
+   headVertices=Enumerable.Range(0,weights.Length).Where(i=>{var w=weights[i];return (HeadBone(w.boneIndex0)?w.weight0:0)+(HeadBone(w.boneIndex1)?w.weight1:0)+(HeadBone(w.boneIndex2)?w.weight2:0)>=.45f;}).ToArray();
   }
   // An empty subset would leave the torso box at the skin origin with only the margin as its size.
   if(torsoVertices.Length==0)throw new System.InvalidOperationException("Ganado torso has no skinned vertices");
@@ -95,7 +95,7 @@ public sealed class GanadoHurtboxes:System.IDisposable{
   float scale=rig.transform.lossyScale.y;
   // The height adds both caps so the capsule ends reach the bones. Example: span 0.4 and radius
   // 0.13 give 0.66. A missing bone leaves that capsule at its last pose.
-  foreach(var (collider,from,to,radius)in limbs){var from0=rig.Bone(from);var to0=rig.Bone(to);if(from0==null||to0==null)continue;var span=to0.position-from0.position;collider.transform.position=(from0.position+to0.position)*.5f;collider.transform.rotation=Quaternion.FromToRotation(Vector3.up,span);collider.radius=radius*scale;collider.height=span.magnitude+2*collider.radius;}
+  foreach(var (collider,from,to,radius)in limbs){var fromBone=rig.Bone(from);var toBone=rig.Bone(to);if(fromBone==null||toBone==null)continue;var span=toBone.position-fromBone.position;collider.transform.position=(fromBone.position+toBone.position)*.5f;collider.transform.rotation=Quaternion.FromToRotation(Vector3.up,span);collider.radius=radius*scale;collider.height=span.magnitude+2*collider.radius;}
  }
  public void Dispose(){Object.Destroy(extraBake);Object.Destroy(bodyBake);Object.Destroy(headBake);}
 }

@@ -77,7 +77,7 @@ internal sealed class GarradorPresentation : IDisposable
 
     public static string Role(GanadoState state, int variant = 0)
     {
-        string action = state switch
+        return state switch
         {
             GanadoState.GarradorInvestigate => "garrador_walk",
             GanadoState.GarradorWindup => GarradorRules.Action(variant) switch
@@ -101,7 +101,6 @@ internal sealed class GarradorPresentation : IDisposable
             GanadoState.Dead => "garrador_death",
             _ => "garrador_idle",
         };
-        return action;
     }
 
     public int Part(Vector3 world)
@@ -174,13 +173,13 @@ internal sealed class GarradorPresentation : IDisposable
         {
             return false;
         }
-        CharacterController player_capsule = player.thisController;
-        Vector3 center = player_capsule.transform.TransformPoint(player_capsule.center);
-        Vector3 scale = player_capsule.transform.lossyScale;
+        CharacterController capsule = player.thisController;
+        Vector3 center = capsule.transform.TransformPoint(capsule.center);
+        Vector3 scale = capsule.transform.lossyScale;
         // Radius uses the larger horizontal scale. The axis half-length is half the height minus
         // the radius, floored at zero so a squat capsule becomes a sphere.
-        float radius = player_capsule.radius * Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.z));
-        Vector3 axis = player_capsule.transform.up * Mathf.Max(0, player_capsule.height
+        float radius = capsule.radius * Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.z));
+        Vector3 axis = capsule.transform.up * Mathf.Max(0, capsule.height
             * Mathf.Abs(scale.y) * .5f - radius);
         Vector3 inner = wrist.TransformPoint(new(left ? -.5f : .5f, 0, 0));
         int passes = role == "garrador_overhead" ? 3 : 4;
@@ -331,7 +330,7 @@ internal sealed class GarradorPresentation : IDisposable
                 state == GanadoState.GarradorFatal ? 1f / 3
                     : state == GanadoState.GarradorWindup && GarradorRules.Action(variant) is 0 or 1 ? 1f / 3 : .1f);
         }
-        this.claws.Step((variant & 16) != 0, (variant & 32) != 0, Time.deltaTime);
+        this.claws.Step((variant & GarradorRules.LeftClaw) != 0, (variant & GarradorRules.RightClaw) != 0, Time.deltaTime);
         Blade(34, this.claws.Left, this.claws.LeftScale);
         Blade(35, this.claws.Right, this.claws.RightScale);
     }

@@ -76,8 +76,8 @@ namespace RE4Ganados
         {
             get
             {
-                Re4Rig bone=Rig;
-                Transform mouth=bone==null?null:bone.Bone(crawler||form==PlagaForm.Spider?2:9);
+                Re4Rig animated=Rig;
+                Transform mouth=animated==null?null:animated.Bone(crawler||form==PlagaForm.Spider?2:9);
                 return mouth==null?body.transform.position:mouth.position;
             }
         }
@@ -206,7 +206,7 @@ namespace RE4Ganados
                 // The position is rebuilt from basePosition every call, so offsets never add up
                 // across frames.
                 body.transform.localPosition=basePosition;
-                var track=MotionBank.Clips[role].Tracks.FirstOrDefault(t=>t.Kind==1);
+                var track=MotionBank.Clips[role].Tracks.FirstOrDefault(t=>t.Kind==AnimKind.Root);
                 if(track!=null&&(state==GanadoState.SpiderLand||state==GanadoState.SpiderLeap||
                     state==GanadoState.SpiderGetUp||state==GanadoState.SpiderBurn))
                 {
@@ -231,7 +231,7 @@ namespace RE4Ganados
             }
             if(value==PlagaForm.Spider&&!crawler&&root!=null)
             {
-                tracking.Step(Plugin.Now,PlagaTracking.Desired(((Component)host).transform,target),true,(posture&16)!=0);
+                tracking.Step(Plugin.Now,PlagaTracking.Desired(host.transform,target),true,(posture&16)!=0);
                 root.transform.localRotation=Quaternion.Euler(0,tracking.Yaw,0);
                 // Grows as 1-0.9^frames. After 10 frames the scale is about 0.65; after 30 it is
                 // about 0.96.
@@ -239,7 +239,7 @@ namespace RE4Ganados
             }
             if(value==PlagaForm.Blade||value==PlagaForm.Biter)
             {
-                tracking.Step(Plugin.Now,PlagaTracking.Desired(((Component)host).transform,target),false);
+                tracking.Step(Plugin.Now,PlagaTracking.Desired(host.transform,target),false);
                 PlagaTracking.Apply(rig,tracking.Yaw,
                     value==PlagaForm.Blade?HostInclination*Mathf.Rad2Deg:0);
             }
@@ -327,7 +327,7 @@ namespace RE4Ganados
         public static float Reach(PlagaForm form,bool poisonReady)
             =>form==PlagaForm.Spider?(poisonReady?3500:1300)
                 :form==PlagaForm.Biter?2000
-                :HostHealth;
+                :3000;
         public static bool CanAttack(PlagaForm form,float distance,float height,float facing,
             bool clear,bool ready,bool poisonReady)
             =>form!=PlagaForm.None&&form!=PlagaForm.Crawler&&ready&&clear
@@ -340,14 +340,14 @@ namespace RE4Ganados
         public static int BiterSlot(float horizontal,float rise)
             =>rise>500?6:horizontal<1200?3:horizontal<1800?4:5;
         public static bool Window(double previous,double age,int start,int ticks)
-            =>age*CrawlerLifetime>=start&&previous*CrawlerLifetime<start+ticks;
+            =>age*30>=start&&previous*30<start+ticks;
         public static bool CrawlerLeap(float distance,float facing,bool clear,bool occupied,bool ready)
             =>distance<2000&&facing>.8660254f&&clear&&!occupied&&ready;
         public static bool CrawlerCatch(float x,float height,float forward,bool clear,bool occupied)
             =>!occupied&&clear&&Math.Abs(x)<=300&&Math.Abs(height)<=250&&forward>=0&&forward<=1000;
         public static int BiteTicks(double previous,double age)
-            =>Math.Max(0,Math.Min(50,(int)(age*CrawlerLifetime))
-                -Math.Min(50,Math.Max(0,(int)(previous*CrawlerLifetime))));
+            =>Math.Max(0,Math.Min(50,(int)(age*30))
+                -Math.Min(50,Math.Max(0,(int)(previous*30))));
         public static int CrawlerDamage(int baseDamage,bool flash)
             =>flash?9999:Math.Min(19998,Math.Max(0,baseDamage)*2);
         public static bool Exposed(PlagaForm form)=>form!=PlagaForm.None

@@ -84,8 +84,8 @@ public sealed class GanadoWeapon {
 		if (flying) {
 			var rotation = OriginalAxe.Rotation(new(velocity.x,velocity.y,velocity.z),Plugin.Now-launched);
 			Root.transform.rotation = new(rotation.X,rotation.Y,rotation.Z,rotation.W);
-			var velocityProblem = OriginalAxe.Predict(new(drop.x,drop.y,drop.z),new(velocity.x,velocity.y,velocity.z),weaponScale,extrapolate);
-			var center = new Vector3(velocityProblem.X,velocityProblem.Y,velocityProblem.Z);
+			var predicted = OriginalAxe.Predict(new(drop.x,drop.y,drop.z),new(velocity.x,velocity.y,velocity.z),weaponScale,extrapolate);
+			var center = new Vector3(predicted.X,predicted.Y,predicted.Z);
 			// Subtracting the rotated pivot puts the mesh center, not the transform origin, on the
 			// predicted point.
 			Root.transform.position = center-Root.transform.TransformVector(flightCenter);
@@ -112,7 +112,7 @@ public sealed class GanadoWeapon {
 			var vertical = (character!=null?character.transform.up:Vector3.up)*Mathf.Max(0,height*0.5f-bodyRadius);
 			// The blade runs from local z -0.5 to 1, and the contact radius adds half the weapon's
 			// Y scale.
-			return ProjectileRules.CapsuleContact(N(Root.transform.TransformPoint(new(0,0,-0.5f))),N(Root.transform.TransformPoint(new(0,0,1))),N(center-vertical),N(center+vertical),bodyRadius+0.5f*Root.transform.lossyScale.y,out _);
+			return ProjectileRules.CapsuleContact(N(Root.transform.TransformPoint(new(0,0,-0.5f))),N(Root.transform.TransformPoint(new(0,0,1))),N(center-vertical),N(center+vertical),bodyRadius+ChainsawRules.ContactRadius*Root.transform.lossyScale.y,out _);
 		}
 		// The hoe sweeps six capsules from z=2 and others two from z=1. The first hit returns.
 		float[] distances = kind==VillageWeapon.Hoe?new[]{1f,.7f,.4f,.1f,-.3f,-0.6f}:new[]{.2f,-.05f};
