@@ -197,15 +197,15 @@ public sealed partial class GanadoBrain
         if (falling || (OnLadder && !MotionBank.LadderVulnerable(State, Plugin.Now - Started, Variant))) return;
 
         double now = Plugin.Now;
-        double now2 = Math.Max(0, now - Started);
+        double currentAge = Math.Max(0, now - Started);
         // 183 is a multiple of 3, so random % 3 is even across 0..2, while random % 2 favours 0 by
         // 92 to 91.
         int random = UnityEngine.Random.Range(0, 183);
-        bool activeLegStagger = State == GanadoState.LegStagger && now2 >= MotionBank.Sequences["leg_stagger"].FirstEvent(2);
+        bool activeLegStagger = State == GanadoState.LegStagger && currentAge >= MotionBank.Sequences["leg_stagger"].FirstEvent(2);
 
         if (Weapon == VillageWeapon.Chainsaw && region == HitRegion.RightArm) region = HitRegion.Body;
 
-        GanadoState? selected = DamageReactionRules.Select(State, region, ankle, random % 3, now < reactionGuard, MotionBank.Prone(State, now2, Variant), activeLegStagger, kick, kind, front, Armed);
+        GanadoState? selected = DamageReactionRules.Select(State, region, ankle, random % 3, now < reactionGuard, MotionBank.Prone(State, currentAge, Variant), activeLegStagger, kick, kind, front, Armed);
 
         if (selected is null) return;
 
