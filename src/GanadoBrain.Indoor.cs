@@ -38,7 +38,7 @@ namespace RE4Ganados
 				return;
 			}
 			// These are read before any reaction changes State.
-			bool b = IndoorRules.Captured(State), floor = OnFloor, leap = State == GanadoState.RegLeap;
+			bool captured = IndoorRules.Captured(State), floor = OnFloor, leap = State == GanadoState.RegLeap;
 			if (IsArmor)
 			{
 				// A frozen armor judges the hit by the state it will thaw into.
@@ -110,7 +110,7 @@ namespace RE4Ganados
 			RegeneratorReaction reaction = RegeneratorReactionRules.Select(weaponRoll, distanceRoll < 6, floor, leap, severed);
 			if (reaction == RegeneratorReaction.None)
 			{
-				if (b)
+				if (captured)
 				{
 					RestartIndoor(IndoorIdle, now);
 				}
