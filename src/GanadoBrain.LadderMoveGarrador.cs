@@ -119,11 +119,11 @@ namespace RE4Ganados {
                             if (HitPoints <= 0) { Set(GanadoState.DeadBlownBack, now); Plugin.Instance.OnDeath(this); Enemy.KillEnemyOnOwnerClient(false); }
                             else Set(GanadoState.LadderLand, now);
                         }
-                    } else transform_root_y(world.y);
-                } else transform_root_y(world.y);
+                    } else MoveVertically(world.y);
+                } else MoveVertically(world.y);
                 // Below -99 * s the enemy is killed outright.
                 if (Enemy.transform.position.y < -99f * s && !Enemy.isEnemyDead) Hit(10000, null, HitRegion.Body, false, false, ImpactKind.Blast, null, false, -1, -1f, null);
-                void transform_root_y(float y) => Enemy.transform.position += Vector3.up * y;
+                void MoveVertically(float y) => Enemy.transform.position += Vector3.up * y;
                 return true;
             }
             if (!OnLadder) return false;
