@@ -109,13 +109,13 @@ namespace RE4Ganados
             offset.y=0;Vector3 backward=Enemy.transform.position-Target.transform.position;backward.y=0;
             // A sprinting target counts as a grab chance when its sideways offset is within 1500
             // model units.
-            bool factGrab=Target.isSprinting&&Math.Abs(Vector3.Dot(Target.transform.right,backward))<=1500*worldScale;
+            bool runningToward=Target.isSprinting&&Math.Abs(Vector3.Dot(Target.transform.right,backward))<=1500*worldScale;
             bool companion=CompanionTargets.Is(Target);
             bool ready=companion
                 ?ChainsawRules.CompanionAttack(offset.magnitude/worldScale,offsetRaw.y/worldScale,
                     Vector3.Dot(Enemy.transform.forward,offset.normalized),Clear(Target))
                 :ChainsawRules.CanAttack(offset.magnitude/worldScale,offsetRaw.y/worldScale,
-                    Vector3.Dot(Enemy.transform.forward,offset.normalized),factGrab,Clear(Target));
+                    Vector3.Dot(Enemy.transform.forward,offset.normalized),runningToward,Clear(Target));
             if(now>=NextAttack&&ready)
             {
                 Set(!companion&&ChainsawRules.Critical(UnityEngine.Random.Range(0,100),1)?GanadoState.SawCritical:GanadoState.SawSwing,now);
