@@ -111,12 +111,12 @@ namespace RE4Ganados
             // model units.
             bool runningToward=Target.isSprinting&&Math.Abs(Vector3.Dot(Target.transform.right,backward))<=1500*worldScale;
             bool companion=CompanionTargets.Is(Target);
-            bool ready=companion
+            bool canAttack=companion
                 ?ChainsawRules.CompanionAttack(offset.magnitude/worldScale,offsetRaw.y/worldScale,
                     Vector3.Dot(Enemy.transform.forward,offset.normalized),Clear(Target))
                 :ChainsawRules.CanAttack(offset.magnitude/worldScale,offsetRaw.y/worldScale,
                     Vector3.Dot(Enemy.transform.forward,offset.normalized),runningToward,Clear(Target));
-            if(now>=NextAttack&&ready)
+            if(now>=NextAttack&&canAttack)
             {
                 Set(!companion&&ChainsawRules.Critical(UnityEngine.Random.Range(0,100),1)?GanadoState.SawCritical:GanadoState.SawSwing,now);
                 Stop();return true;
