@@ -218,10 +218,10 @@ namespace RE4Ganados
                 return true;
             }
             Set(GanadoState.PlagaWalk, now);
-            var change = Plaga == PlagaForm.Biter ? "plaga_biter_walk" : "walk";
+            var walkClip = Plaga == PlagaForm.Biter ? "plaga_biter_walk" : "walk";
             // Walk speed is the clip's root travel per second times model scale, with a floor of
             // 0.1 so it never stalls.
-            Move(LastSeen, Mathf.Max(.1f, MotionBank.Clips[change].RootDistance / MotionBank.Duration(change) * Plugin.Instance.ModelScale(Enemy.NetworkObjectId)), now);
+            Move(LastSeen, Mathf.Max(.1f, MotionBank.Clips[walkClip].RootDistance / MotionBank.Duration(walkClip) * Plugin.Instance.ModelScale(Enemy.NetworkObjectId)), now);
             return true;
         }
         void TickCrawler(double now)
