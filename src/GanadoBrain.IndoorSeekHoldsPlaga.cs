@@ -54,7 +54,7 @@ namespace RE4Ganados {
             // Drops the footstep cache once it holds more entries than there are player slots.
             if (indoorSteps.Count > StartOfRound.Instance.allPlayerScripts.Length) indoorSteps.Clear();
             PlayerControllerB best = null;
-            float bestArc = float.PositiveInfinity;
+            float bestSquared = float.PositiveInfinity;
             float indoor = IndoorRules.Scale(Enemy.Pool);
             foreach (PlayerControllerB player in CompanionTargets.Players(StartOfRound.Instance)) {
                 if (!Eligible(player)) continue;
@@ -62,17 +62,17 @@ namespace RE4Ganados {
                 Vector3 offset = player.transform.position - Enemy.transform.position;
                 // Squared distance divided by the squared indoor scale, so 625 here is the same 25
                 // unit limit as in HearIndoor.
-                float arc = offset.sqrMagnitude / (indoor * indoor);
+                float squared = offset.sqrMagnitude / (indoor * indoor);
                 // Only a strictly nearer player can replace the best one, and this runs before the
                 // costly view, line and path checks.
-                if (arc >= bestArc) continue;
+                if (squared >= bestSquared) continue;
                 Vector3 direction = offset; direction.y = 0;
                 float view = Vector3.Dot(Enemy.transform.forward, direction.normalized);
                 bool primary = IndoorPerceptionRules.Find(
-                    IsArmor, arc, view, stepping, true);
+                    IsArmor, squared, view, stepping, true);
                 // A noise counts only within its 0.5 s window and inside the scaled 25 unit
                 // radius.
-                bool noisy = now <= indoorNoiseUntil && arc < 625;
+                bool noisy = now <= indoorNoiseUntil && squared < 625;
                 // && binds tighter than ||, so a candidate is dropped when it is neither seen nor
                 // heard, or when Clear fails either way.
                 if (!primary && !noisy || !Clear(player)) continue;
@@ -85,7 +85,7 @@ namespace RE4Ganados {
                             distance / indoor, true)) continue;
                 }
                 best = player;
-                bestArc = arc;
+                bestSquared = squared;
             }
             if (best == null) return;
             Target = best;
