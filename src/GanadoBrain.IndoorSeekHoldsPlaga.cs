@@ -205,11 +205,11 @@ namespace RE4Ganados {
             if (CompanionTargets.Is(Target)) return TryAshleyCatch(now, clear, distance);
             // The dimensionless distance and height are independent of model scale.
             float worldUnit = .001f * Plugin.Instance.ModelScale(Enemy.NetworkObjectId);
-            Vector3 origin = Target.transform.position - Enemy.transform.position;
-            float raised = origin.y / worldUnit;
-            origin.y = 0;
-            float enemyFacing = Vector3.Dot(Enemy.transform.forward, origin.normalized);
-            float targetFacing = Vector3.Dot(Target.transform.forward, -origin.normalized);
+            Vector3 offset = Target.transform.position - Enemy.transform.position;
+            float raised = offset.y / worldUnit;
+            offset.y = 0;
+            float enemyFacing = Vector3.Dot(Enemy.transform.forward, offset.normalized);
+            float targetFacing = Vector3.Dot(Target.transform.forward, -offset.normalized);
             bool dynamite = Armed && Weapon == VillageWeapon.Dynamite;
             if (OriginalCombatRules.DashCatch(Armed, dynamite, distance / worldUnit, raised,
                 enemyFacing, targetFacing, clear, false, now, dashCatchAt)) {
