@@ -14,11 +14,11 @@ namespace RE4Ganados {
             ladderScanAt = now + 0.5;
             // ToArray lets stale owners be removed while walking the keys.
             foreach (var stale in ladderOwners.Keys.Where(k => k == null || ladderOwners[k].Enemy == null || !ladderOwners[k].OnLadder).ToArray()) ladderOwners.Remove(stale);
-            float s = Plugin.Instance.ModelScale(Enemy.NetworkObjectId), lead = 0.001f * s;
-            // lead is 0.001 * s, so this ratio is the height gap in thousandths of a model unit.
+            float s = Plugin.Instance.ModelScale(Enemy.NetworkObjectId), unit = 0.001f * s;
+            // unit is 0.001 * s, so this ratio is the height gap in thousandths of a model unit.
             // The check passes only when the target is at least s units above. For example, with s
             // = 1.5 the target must be 1.5 or more higher.
-            if ((LastSeen.y - Enemy.transform.position.y) / lead < 1000f) return false;
+            if ((LastSeen.y - Enemy.transform.position.y) / unit < 1000f) return false;
             // Without a navigation budget the scan retries next tick instead of in 0.5 s.
             if (!PerformanceWork.Navigation()) { ladderScanAt = now; return false; }
             using var search = new PerformanceSample("ladder route search");
@@ -37,7 +37,7 @@ namespace RE4Ganados {
                 var bottomDelta = bottom - Enemy.transform.position;
                 float facing = Vector3.Dot(Enemy.transform.forward, bottomDelta.normalized);
                 var side = t.transform.InverseTransformDirection(Enemy.transform.position - bottom);
-                if (!OriginalCombatRules.CanLadder((LastSeen.y - Enemy.transform.position.y) / lead, bottomDelta.magnitude / lead, facing, side.x / lead, -side.z / lead, true)) continue;
+                if (!OriginalCombatRules.CanLadder((LastSeen.y - Enemy.transform.position.y) / unit, bottomDelta.magnitude / unit, facing, side.x / unit, -side.z / unit, true)) continue;
                 if (Physics.Linecast(Enemy.transform.position + Vector3.up * 0.7f, bottom + Vector3.up * 0.7f, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore)) continue;
                 // The enemy walks to the sampled bottom first. Returning true tells the caller the
                 // tick was used.
