@@ -33,7 +33,7 @@ namespace RE4Ganados {
                 // Short ladders, and ladders whose top is no closer to the target than the bottom,
                 // are skipped.
                 if (top.y - bottom.y < 0.5f || Vector3.Distance(top, LastSeen) >= Vector3.Distance(bottom, LastSeen)) continue;
-                if (!NavMesh.SamplePosition(bottom, out var b, 1.5f, Enemy.agent.areaMask) || !NavMesh.SamplePosition(top, out var e, 1.5f, Enemy.agent.areaMask)) continue;
+                if (!NavMesh.SamplePosition(bottom, out var bottomHit, 1.5f, Enemy.agent.areaMask) || !NavMesh.SamplePosition(top, out var topHit, 1.5f, Enemy.agent.areaMask)) continue;
                 var bottomDelta = bottom - Enemy.transform.position;
                 float facing = Vector3.Dot(Enemy.transform.forward, bottomDelta.normalized);
                 var side = t.transform.InverseTransformDirection(Enemy.transform.position - bottom);
@@ -41,12 +41,12 @@ namespace RE4Ganados {
                 if (Physics.Linecast(Enemy.transform.position + Vector3.up * 0.7f, bottom + Vector3.up * 0.7f, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore)) continue;
                 // The enemy walks to the sampled bottom first. Returning true tells the caller the
                 // tick was used.
-                if (Vector3.Distance(Enemy.transform.position, b.position) > 0.65f) {
-                    Set(GanadoState.Walk, now); Move(b.position, 1.25f, now); return true;
+                if (Vector3.Distance(Enemy.transform.position, bottomHit.position) > 0.65f) {
+                    Set(GanadoState.Walk, now); Move(bottomHit.position, 1.25f, now); return true;
                 }
                 // The agent is disabled and ready is cleared, so Move does nothing while the
                 // transform is driven directly.
-                ladder = t; ladderOwners[t] = this; ladderBottom = b.position; ladderTop = e.position; Stop();
+                ladder = t; ladderOwners[t] = this; ladderBottom = bottomHit.position; ladderTop = topHit.position; Stop();
                 Enemy.agent.enabled = false; ready = false; var axis = (t.ladderPlayerPositionNode != null ? t.ladderPlayerPositionNode.forward : t.transform.forward); axis.y = 0;
                 if (axis.sqrMagnitude > 0.001f) Enemy.transform.rotation = Quaternion.LookRotation(axis);
                 // Variant 2 is used when the ladder is within about 18 degrees of vertical (cos >
