@@ -52,7 +52,7 @@ namespace RE4Ganados
         /// </summary>
         private static readonly Dictionary<InteractTrigger, GanadoBrain> ladderOwners = new Dictionary<InteractTrigger, GanadoBrain>();
         /// Ladder bottom's squared distance to our enemy.
-        private float en(InteractTrigger t) => (t.bottomOfLadderPosition.position - Enemy.transform.position).sqrMagnitude;
+        private float LadderBottomDistance(InteractTrigger t) => (t.bottomOfLadderPosition.position - Enemy.transform.position).sqrMagnitude;
 
         /// <summary>
         /// Example: a fuse due at now+5 becomes now+3, while one due at now+1 stays.
