@@ -126,11 +126,11 @@ public sealed partial class GanadoBrain {
 	internal void HitFactionWeapon(float force,GameNetcodeStuff.PlayerControllerB player,HitRegion region,bool ankle,ImpactKind kind,Vector3? source,bool suppressPlaga,int nativeWeapon,float distance,Vector3? impact){factionExact=true;try{Hit(force,player,region,false,ankle,kind,source,suppressPlaga,nativeWeapon,distance,impact);}finally{factionExact=false;}}
 	private bool FactionDefense(ref float force,ref HitRegion region,GameNetcodeStuff.PlayerControllerB player,ImpactKind kind,Vector3? source,int weapon,float distance,Vector3? impact){
 		if(Enemy.Faction==GanadoFaction.None)return true;
-		bool contact=(Anatomy&524288u)!=0&&Plaga==PlagaForm.None;int part=1;
+		bool shielded=(Anatomy&524288u)!=0&&Plaga==PlagaForm.None;int part=1;
 		// Without a source, the attacker's chest height is used, or null when there is no player.
 		// Without an impact point, a point one unit above the enemy is used.
-		bool projectile=contact&&Plugin.Instance.FactionShieldContact(Enemy,source??(player!=null?player.transform.position+Vector3.up*1.3f:(Vector3?)null),impact??Enemy.transform.position+Vector3.up,ref part);
-		if(contact&&(region==HitRegion.Shield||projectile||kind==ImpactKind.Blast)){
+		bool projectile=shielded&&Plugin.Instance.FactionShieldContact(Enemy,source??(player!=null?player.transform.position+Vector3.up*1.3f:(Vector3?)null),impact??Enemy.transform.position+Vector3.up,ref part);
+		if(shielded&&(region==HitRegion.Shield||projectile||kind==ImpactKind.Blast)){
 			if(region==HitRegion.Shield&&impact!=null)part=Plugin.Instance.FactionShieldPart(Enemy,impact.Value);
 			factionShield??=new GanadoShieldRules(UnityEngine.Random.Range(0,256));
 			// A negative weapon means 19 for blasts and 16 otherwise. A negative distance means 2.
