@@ -511,7 +511,7 @@ public sealed partial class GanadoBrain
         return true;
     }
 
-    private bool FactionShielded => (Anatomy & 0x80000u) != 0 && Plaga == PlagaForm.None;
+    private bool FactionShielded => (Anatomy & GanadoFactionRules.Shield) != 0 && Plaga == PlagaForm.None;
 
     private void BeginVictim(double now, PlayerControllerB player, bool mirror)
     {

@@ -118,15 +118,15 @@ public sealed partial class GanadoBrain {
 	/// <summary>
 	/// The shield and helmet are chosen from the network id, so one id always gets the same gear.
 	/// </summary>
-	private void InitializeFaction(){if(Enemy.Faction==GanadoFaction.None)return;if(GanadoFactionRules.ShieldWeapon(Weapon)&&(Enemy.NetworkObjectId/3UL&1UL)!=0){Anatomy|=524288u;factionShield=new GanadoShieldRules(UnityEngine.Random.Range(0,256));}var native=GanadoFactionRules.NativeType(GanadoFactionRules.Appearance(Enemy.Faction,Enemy.NetworkObjectId));if(Enemy.Faction==GanadoFaction.Zealot&&native!=8&&Enemy.NetworkObjectId%4UL==0||Enemy.Faction==GanadoFaction.Soldier&&(native==15||native==19))Anatomy|=1048576u;AnatomyAt=Plugin.Now;}
-	internal bool FactionHelmet(HitRegion region)=>Enemy.Faction!=GanadoFaction.None&&region==HitRegion.Head&&(Anatomy&1048576u)!=0&&Plaga==PlagaForm.None;
+	private void InitializeFaction(){if(Enemy.Faction==GanadoFaction.None)return;if(GanadoFactionRules.ShieldWeapon(Weapon)&&(Enemy.NetworkObjectId/3UL&1UL)!=0){Anatomy|=GanadoFactionRules.Shield;factionShield=new GanadoShieldRules(UnityEngine.Random.Range(0,256));}var native=GanadoFactionRules.NativeType(GanadoFactionRules.Appearance(Enemy.Faction,Enemy.NetworkObjectId));if(Enemy.Faction==GanadoFaction.Zealot&&native!=8&&Enemy.NetworkObjectId%4UL==0||Enemy.Faction==GanadoFaction.Soldier&&(native==15||native==19))Anatomy|=GanadoFactionRules.Helmet;AnatomyAt=Plugin.Now;}
+	internal bool FactionHelmet(HitRegion region)=>Enemy.Faction!=GanadoFaction.None&&region==HitRegion.Head&&(Anatomy&GanadoFactionRules.Helmet)!=0&&Plaga==PlagaForm.None;
 	/// <summary>
 	/// The finally clears factionExact even when Hit throws, so later hits are rescaled again.
 	/// </summary>
 	internal void HitFactionWeapon(float force,GameNetcodeStuff.PlayerControllerB player,HitRegion region,bool ankle,ImpactKind kind,Vector3? source,bool suppressPlaga,int nativeWeapon,float distance,Vector3? impact){factionExact=true;try{Hit(force,player,region,false,ankle,kind,source,suppressPlaga,nativeWeapon,distance,impact);}finally{factionExact=false;}}
 	private bool FactionDefense(ref float force,ref HitRegion region,GameNetcodeStuff.PlayerControllerB player,ImpactKind kind,Vector3? source,int weapon,float distance,Vector3? impact){
 		if(Enemy.Faction==GanadoFaction.None)return true;
-		bool shielded=(Anatomy&524288u)!=0&&Plaga==PlagaForm.None;int part=1;
+		bool shielded=(Anatomy&GanadoFactionRules.Shield)!=0&&Plaga==PlagaForm.None;int part=1;
 		// Without a source, the attacker's chest height is used, or null when there is no player.
 		// Without an impact point, a point one unit above the enemy is used.
 		bool projectile=shielded&&Plugin.Instance.FactionShieldContact(Enemy,source??(player!=null?player.transform.position+Vector3.up*1.3f:(Vector3?)null),impact??Enemy.transform.position+Vector3.up,ref part);
@@ -136,9 +136,9 @@ public sealed partial class GanadoBrain {
 			// A negative weapon means 19 for blasts and 16 otherwise. A negative distance means 2.
 			bool changed=factionShield.Hit(weapon<0?kind==ImpactKind.Blast?19:16:weapon,distance<0?2f:distance,part,UnityEngine.Random.Range(0,256));
 			// The low nine bits of Anatomy mirror the shield's broken parts.
-			Anatomy=Anatomy&~511u|factionShield.Broken;
+			Anatomy=Anatomy&~GanadoFactionRules.Planks|factionShield.Broken;
 			if(factionShield.Destroyed){
-				Anatomy&=~524288u;
+				Anatomy&=~GanadoFactionRules.Shield;
 				if(!GanadoRules.Capturing(State))Set(GanadoState.ForwardKnockdown,Plugin.Now);
 			}
 			if(changed){AnatomyAt=Plugin.Now;Plugin.Instance.Dirty=true;}

@@ -151,7 +151,7 @@ namespace RE4Ganados
                     Target = seen;
                     LastSeen = seen.transform.position;
                     seenAt = now;
-                    if (initial && GanadoFactionRules.PointOnDiscovery(Weapon, (Anatomy & 0x00080000u) != 0))
+                    if (initial && GanadoFactionRules.PointOnDiscovery(Weapon, (Anatomy & GanadoFactionRules.Shield) != 0))
                         Set(GanadoState.Alert, now);
                 }
             }
@@ -193,7 +193,7 @@ namespace RE4Ganados
                 }
                 // NetworkObjectId % 5 gives each network object a stable variant from 0 to 4.
                 string clip = FactionMotion.Role(Enemy.Faction, State, Variant, Weapon,
-                    (int)(Enemy.NetworkObjectId % 5), Armed, (Anatomy & 0x00080000u) != 0 && Plaga == PlagaForm.None);
+                    (int)(Enemy.NetworkObjectId % 5), Armed, (Anatomy & GanadoFactionRules.Shield) != 0 && Plaga == PlagaForm.None);
                 // Walk speed matches the clip's root speed at model scale, but is never below
                 // 1.25.
                 Move(investigation, Mathf.Max(1.25f, MotionBank.Clips[clip].RootDistance / MotionBank.Duration(clip) *
@@ -488,7 +488,7 @@ namespace RE4Ganados
                 var action = backWalk ? State : run ? GanadoState.Run : GanadoState.Walk;
                 var before = Enemy.transform.position;
                 string clip = FactionMotion.Role(Enemy.Faction, action, Variant, Weapon,
-                    (int)(Enemy.NetworkObjectId % 5), Armed, (Anatomy & 0x00080000u) != 0 && Plaga == PlagaForm.None);
+                    (int)(Enemy.NetworkObjectId % 5), Armed, (Anatomy & GanadoFactionRules.Shield) != 0 && Plaga == PlagaForm.None);
                 // Chase speed is 1.15 times the clip's root speed. The clip duration is floored at
                 // 0.01 to avoid dividing by zero.
                 float speed = 1.15f * MotionBank.Clips[clip].RootDistance / Mathf.Max(0.01f, MotionBank.Duration(clip)) *
