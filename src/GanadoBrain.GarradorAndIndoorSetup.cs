@@ -559,8 +559,8 @@ public sealed partial class GanadoBrain
         Variant = IsArmor ? (int)(Enemy.NetworkObjectId & 1UL) : 0;
         // Weak points use bits 0-4; the maiden starts with all five plus bit 18. Random.Range(0,
         // 4) yields 0 to 3.
-        Anatomy = IsArmor ? (Variant == 1 ? 1u << 17 : 0u) :
-            IsMaiden ? (1u << 18) | 31u : (uint)IndoorRules.WeakMask(UnityEngine.Random.Range(0, 4));
+        Anatomy = IsArmor ? (Variant == 1 ? IndoorRules.Weapon : 0u) :
+            IsMaiden ? IronMaidenRules.Flag | 31u : (uint)IndoorRules.WeakMask(UnityEngine.Random.Range(0, 4));
         indoorTick = Plugin.Now;
         if (!IsArmor)
         {
@@ -612,7 +612,7 @@ public sealed partial class GanadoBrain
         if (!IndoorRules.Pool(Enemy.Pool) || Enemy.isEnemyDead) return false;
         // Armor with bit 16 set dies to a flash through a maximal head hit; everything else
         // flinches and is stunned.
-        if (IsArmor && (Anatomy & (1u << 16)) != 0)
+        if (IsArmor && (Anatomy & IndoorRules.Exposed) != 0)
         {
             indoorGuard = 0;
             HitIndoor(float.MaxValue, player, HitRegion.Head, ImpactKind.Heavy, player?.transform.position);

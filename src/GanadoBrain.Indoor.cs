@@ -47,7 +47,7 @@ namespace RE4Ganados
 					return;
 				}
 				bool head = region == HitRegion.Head || region == HitRegion.Parasite;
-				bool exposed = (Anatomy & 0x10000) != 0;
+				bool exposed = (Anatomy & IndoorRules.Exposed) != 0;
 				if (head)
 				{
 					armorHeadHealth -= reactionDamage >= 0 ? reactionDamage : force;
@@ -333,7 +333,7 @@ namespace RE4Ganados
 					// Resume reports the frozen time, or 0 without a core. While exposed, that
 					// time is added to AnatomyAt so frozen time does not count.
 					double blockedFor = armorCore?.Resume(now) ?? 0;
-					if ((Anatomy & 0x10000) != 0)
+					if ((Anatomy & IndoorRules.Exposed) != 0)
 					{
 						AnatomyAt += blockedFor;
 					}
@@ -414,7 +414,7 @@ namespace RE4Ganados
 				if (IsArmor && armorBreakPending && (State == GanadoState.ArmorHeavy ? age >= armorExposeAt :
 					MotionBank.Sequences.TryGetValue(role, out MotionSequence breakMotion) && breakMotion.Crossed(previousAge, age, 1) || age >= MotionBank.Duration(role)))
 				{
-					Anatomy |= 0x10000;
+					Anatomy |= IndoorRules.Exposed;
 					AnatomyAt = now;
 					armorBreakPending = false;
 					Plugin.Instance.Dirty = true;
@@ -615,7 +615,7 @@ namespace RE4Ganados
 			{
 				Vector3 point = Enemy.transform.InverseTransformPoint(ArmorPrediction);
 				float targetYaw = Mathf.Atan2(point.x, point.z);
-				IndoorSet((Anatomy & 0x10000) != 0 ? GanadoState.ArmorCoreAttack : ArmaduraRules.Lunge(targetYaw, UnityEngine.Random.Range(0, 256), false) ? GanadoState.ArmorKick : GanadoState.ArmorSwing, now);
+				IndoorSet((Anatomy & IndoorRules.Exposed) != 0 ? GanadoState.ArmorCoreAttack : ArmaduraRules.Lunge(targetYaw, UnityEngine.Random.Range(0, 256), false) ? GanadoState.ArmorKick : GanadoState.ArmorSwing, now);
 				return;
 			}
 			if (now >= NextAttack && visible && !IsArmor)

@@ -153,7 +153,7 @@ namespace RE4Ganados
         public int CoreState => armorCore?.Packet ?? (ParasitePosture.Attached(Plaga) ? parasitePosture?.Packet ?? 0 : 0);
         public double CoreStarted => armorCore?.Started ?? parasitePosture?.Started ?? 0d;
         private void TickArmorCore(double now)
-        { if (!IsArmor || (Anatomy & 65536u) == 0) return; if (armorCore == null) { armorCore = new ArmaduraCore(now); Plugin.Instance.Dirty = true; }
+        { if (!IsArmor || (Anatomy & IndoorRules.Exposed) == 0) return; if (armorCore == null) { armorCore = new ArmaduraCore(now); Plugin.Instance.Dirty = true; }
             // While stunned the core clock is paused and nothing below runs.
             if (Enemy.stunNormalizedTimer > 0f || Enemy.stunnedIndefinitely > 0) { armorCore.Pause(now); return; }
             AnatomyAt += armorCore.Resume(now);
