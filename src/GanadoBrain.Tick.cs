@@ -207,7 +207,7 @@ namespace RE4Ganados
             {
                 Stop();
                 var sequence = MotionBank.Sequences["axe_throw"];
-                var root = MotionBank.Clips["axe_throw"].Tracks.FirstOrDefault(t => t.Kind == 1);
+                var root = MotionBank.Clips["axe_throw"].Tracks.FirstOrDefault(t => t.Kind == AnimKind.Root);
                 if (root != null)
                 {
                     float old = MotionBank.Frame("axe_throw", Math.Max(0, previousAge), false);
@@ -290,7 +290,7 @@ namespace RE4Ganados
                 var sequence = MotionBank.Sequences["axe_swing"];
                 if (Target != null)
                 {
-                    var root = MotionBank.Clips["axe_swing"].Tracks.FirstOrDefault(t => t.Kind == 1);
+                    var root = MotionBank.Clips["axe_swing"].Tracks.FirstOrDefault(t => t.Kind == AnimKind.Root);
                     if (root != null)
                     {
                         float old = MotionBank.Frame("axe_swing", Math.Max(0, previousAge), false);
@@ -337,7 +337,7 @@ namespace RE4Ganados
                     Face(Target.transform.position, 337.5f);
                 float begin = MotionBank.Frame(id, Math.Max(0, previousAge), false);
                 float endFrame = MotionBank.Frame(id, age, false);
-                var rootTrack = MotionBank.Clips[id].Tracks.FirstOrDefault(t => t.Kind == 1);
+                var rootTrack = MotionBank.Clips[id].Tracks.FirstOrDefault(t => t.Kind == AnimKind.Root);
                 // If the frame went backwards since last tick, root motion is skipped so the body
                 // never slides in reverse.
                 if (rootTrack != null && endFrame >= begin)

@@ -274,7 +274,7 @@ namespace RE4Ganados
         /// </summary>
         private static Vector3 AshleyRoot(string role, double age, bool loop)
         {
-            FcvClip clip = MotionBank.Clips[role]; FcvClip.Track root = clip.Tracks.FirstOrDefault(t => t.Kind == 1);
+            FcvClip clip = MotionBank.Clips[role]; FcvClip.Track root = clip.Tracks.FirstOrDefault(t => t.Kind == AnimKind.Root);
             if (root == null) return Vector3.zero;
             double frame = Math.Max(0d, age) * 30d, cycles = loop ? Math.Floor(frame / Math.Max(1, clip.MaxFrame)) : 0d;
             float local = loop ? (float)(frame % Math.Max(1, clip.MaxFrame)) : (float)Math.Min(clip.MaxFrame, frame);
