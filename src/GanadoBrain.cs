@@ -292,12 +292,12 @@ namespace RE4Ganados
             Target = ashleyVictim; int role = State == GanadoState.AshleyLift ? 1 : State == GanadoState.AshleyCarry ? 2 : 6;
             if (!CompanionTargets.Pose(Enemy, role, Started, ashleyAdjustment, ashleyYaw)) { ReleaseAshley(); Set(GanadoState.Recover, now); return true; }
             if (State == GanadoState.AshleyExit)
-            { if (age >= 1.0) { Plugin.Instance.FatalHold(this, ashleyVictim, CauseOfDeath.Blast); ReleaseAshley(); Target = null; Set(GanadoState.Search, now); } return true; }
+            { if (age >= AshleyCarryRules.ExitTime) { Plugin.Instance.FatalHold(this, ashleyVictim, CauseOfDeath.Blast); ReleaseAshley(); Target = null; Set(GanadoState.Search, now); } return true; }
             string clipRole = State == GanadoState.AshleyLift ? "ashley_village_lift" : "ashley_village_carry";
             double previous = Math.Max(0d, previousAge);
             if (State == GanadoState.AshleyCarry)
             {
-                if (Vector3.Distance(Enemy.transform.position, ashleyExit) < 0.8f * scale) { Set(GanadoState.AshleyExit, now); return true; }
+                if (Vector3.Distance(Enemy.transform.position, ashleyExit) < AshleyCarryRules.ExitDistance * scale) { Set(GanadoState.AshleyExit, now); return true; }
                 if (now >= routeAt && PerformanceWork.Navigation())
                 {
                     // Re-paths every 0.35 s. A lost route releases the companion.
@@ -308,7 +308,7 @@ namespace RE4Ganados
                 // Takes the first corner over 0.25 units away. If none exists the zero default
                 // makes it face the exit instead.
                 Vector3 next = ashleyNavPath.corners.FirstOrDefault(p => Vector3.Distance(p, Enemy.transform.position) > 0.25f);
-                Face(next == Vector3.zero ? ashleyExit : next, 168.75f);
+                Face(next == Vector3.zero ? ashleyExit : next, AshleyCarryRules.TurnSpeed);
                 if (now >= ashleyVoiceAt)
                 { CompanionTargets.Voice(Enemy, ashleyVoice++ % 2 == 0 ? 2 : 1); ashleyVoiceAt = now + (60 + Random.Range(0, 30)) / 30.0; }
             }
