@@ -53,7 +53,7 @@ public sealed partial class GanadoBrain
         if (State == GanadoState.GarradorStagger) flags &= ~48;
         // During the grab, bit 32 stays clear until 124/30 s (about 4.13 s), the kill moment
         // below, and is set from then on.
-        if (State == GanadoState.GarradorFatal) flags = age < 124 / 30.0 ? flags & ~32 : flags | 32;
+        if (State == GanadoState.GarradorFatal) flags = age < GarradorRules.FatalAt ? flags & ~32 : flags | 32;
         // Variant is written and marked dirty only when the flags changed, not every tick.
         if (flags != Variant)
         {
@@ -79,7 +79,7 @@ public sealed partial class GanadoBrain
             // The full pull is consumed even when the move was clamped to 0.3 or skipped for lack
             // of navigation.
             garradorAdjustment -= pull;
-            if (!garradorKilled && age >= 124 / 30.0)
+            if (!garradorKilled && age >= GarradorRules.FatalAt)
             {
                 garradorKilled = true;
                 Plugin.Instance.FatalHold(this, Target, CauseOfDeath.Mauling);
@@ -133,7 +133,7 @@ public sealed partial class GanadoBrain
             {
                 // After the stuck clip, a sound heard within the last 7 s leads to pulling out
                 // toward it instead of going idle.
-                if (garradorHasSound && now - garradorHeardAt <= 7)
+                if (garradorHasSound && now - garradorHeardAt <= GarradorRules.Memory)
                 {
                     BeginGarradorPullout(now);
                     return;
@@ -254,7 +254,7 @@ public sealed partial class GanadoBrain
             GarradorCharge(round, now);
             return;
         }
-        if (garradorHasSound && now - garradorHeardAt <= 7)
+        if (garradorHasSound && now - garradorHeardAt <= GarradorRules.Memory)
         {
             VectorMath toSound = LastSeen - Enemy.transform.position;
             float rise = Mathf.Abs(toSound.y);
@@ -290,7 +290,7 @@ public sealed partial class GanadoBrain
                 return;
             }
             Set(GanadoState.GarradorInvestigate, now);
-            if (Move(LastSeen, 1.35f, now)) Plugin.Instance.IndoorDoor(Enemy);
+            if (Move(LastSeen, GarradorRules.PatrolSpeed, now)) Plugin.Instance.IndoorDoor(Enemy);
             return;
         }
         garradorHasSound = false;
@@ -394,9 +394,9 @@ public sealed partial class GanadoBrain
             // ends once the count passes 5.
             garradorChargeBlockedTicks = blocked ? Math.Min(6, garradorChargeBlockedTicks + ticks) : 0;
         }
-        VectorMath eye = Enemy.transform.position + VectorMath.up * (0.5f * scale);
+        VectorMath eye = Enemy.transform.position + VectorMath.up * (GarradorChargeRules.ProbeHeight * scale);
         // Probes 2.8 scaled units ahead at half height; any hit there ends the charge.
-        VectorMath ahead = eye + Enemy.transform.forward * (2.8f * scale);
+        VectorMath ahead = eye + Enemy.transform.forward * (GarradorChargeRules.LookAhead * scale);
         if (Physics.Linecast(eye, ahead, round.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore) ||
             GarradorPlayerAhead(round, scale) || garradorChargeBlockedTicks > 5)
             FinishGarradorCharge(now);
@@ -408,7 +408,7 @@ public sealed partial class GanadoBrain
         toSound.y = 0f;
         bool turn = GarradorChargeRules.TurnPullout(VectorMath.Dot(Enemy.transform.forward, toSound.normalized));
         // Bit 64 marks a pullout that returns to idle instead of leading into the walk attack.
-        Variant = Variant & ~15 | 64 | (turn ? 5 : 4);
+        Variant = Variant & ~15 | GarradorChargeRules.PullOnly | (turn ? 5 : 4);
         Set(GanadoState.GarradorWindup, now);
     }
 
@@ -430,9 +430,9 @@ public sealed partial class GanadoBrain
             (sequence.Active(age, 1) || sequence.Crossed(previousAge, age, 1));
         previousAge = age;
         if (age < MotionBank.Duration(clip) && !released) return;
-        if ((Variant & 64) != 0)
+        if ((Variant & GarradorChargeRules.PullOnly) != 0)
         {
-            Variant &= ~64;
+            Variant &= ~GarradorChargeRules.PullOnly;
             Set(GanadoState.GarradorIdle, now);
             return;
         }
@@ -469,7 +469,7 @@ public sealed partial class GanadoBrain
         };
         if (clip.Length > 0 && age >= MotionBank.Duration(clip))
         {
-            Variant &= ~64;
+            Variant &= ~GarradorChargeRules.PullOnly;
             Set(GanadoState.GarradorIdle, now);
         }
     }
@@ -519,7 +519,7 @@ public sealed partial class GanadoBrain
                 if (!Eligible(player) || !Clear(player) || Plugin.Instance.Grabbed(player)) continue;
                 if (!Plugin.Instance.GarradorClawContact(this, player, "garrador_walk_attack", hitAge,
                         GarradorCombat.LeftHand(sequence, hitAge, true))) continue;
-                Plugin.Instance.DogDamage(this, player, 53);
+                Plugin.Instance.DogDamage(this, player, GarradorCombat.WalkingDamage);
                 GarradorVictim(now, player);
                 garradorHit = true;
                 garradorCombat.Wait(30);
