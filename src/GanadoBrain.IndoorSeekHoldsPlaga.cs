@@ -145,7 +145,7 @@ namespace RE4Ganados {
                 Stop();
                 // neckThrowHit makes the throw damage land exactly once, at frame 37 of 30 per
                 // second.
-                if (!neckThrowHit && age >= 37d / 30) {
+                if (!neckThrowHit && age >= NeckHangRules.ThrowDamageAt) {
                     neckThrowHit = true;
                     if (Target != null && Eligible(Target) && neck != null) {
                         neck.Observe(Target.health);
@@ -176,9 +176,8 @@ namespace RE4Ganados {
             neck.Observe(Target.health);
             int drain = neck.Drain(age);
             if (drain > 0) ApplyNeckDamage(drain, true);
-            double threshold = 35d / 30;
             // Escape is judged only after 35 frames of holding.
-            if (age < threshold) return true;
+            if (age < NeckHangRules.Checkpoint) return true;
             // Each press counts as 4 toward the escape rules.
             int presses = escapePresses * 4;
             if (neck.Escapes(presses)) {
