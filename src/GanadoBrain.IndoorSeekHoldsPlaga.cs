@@ -265,7 +265,7 @@ namespace RE4Ganados {
                     }
                     bool bomb = State == GanadoState.BombHold;
                     // 80 frames at 30 per second.
-                    if (bomb && age >= 2.6666666666666665) {
+                    if (bomb && age >= OriginalCombatRules.BombHoldLimit) {
                         Plugin.Instance.FatalHold(this, Target, CauseOfDeath.Blast);
                         DetonateBomb();
                         Hit(10000, null, RE4Ganados.HitRegion.Ground, false, false,
@@ -275,7 +275,7 @@ namespace RE4Ganados {
                     // Read as (bomb && RearEscape) || (!bomb && age >= 1.5): a bomb hold ends only
                     // through escape presses, while a plain rear hold always ends after 1.5 s.
                     if (bomb && OriginalCombatRules.RearEscape(escapePresses * 4) ||
-                        !bomb && age >= 1.5) {
+                        !bomb && age >= OriginalCombatRules.RearHoldLimit) {
                         if (bomb) DropWeapon();
                         else {
                             // A critical escape deals 10000, far beyond any pool; otherwise it
