@@ -239,17 +239,16 @@ namespace RE4Ganados
         {
             if(Target==null||!Eligible(Target)||!Clear(Target)||Plugin.Instance.Grabbed(Target))return false;
             Vector3 local=Enemy.transform.InverseTransformPoint(Target.transform.position);
-            float volume=1.3586956f;
             // The contact box spans 1.2 units vertically and reaches from 0.2 behind to the scaled
             // length ahead, with a half-width scaled and widened by 0.3.
             return Math.Abs(local.y)<1.2f&&local.z>=-.2f
-                &&local.z<length*volume&&Math.Abs(local.x)<width*.5f*volume+.3f;
+                &&local.z<length*ColmillosRules.Scale&&Math.Abs(local.x)<width*.5f*ColmillosRules.Scale+.3f;
         }
         private void DogTravel(double age)
         {
             ReactionTravel(age);
         }
-        private float DogSpeed(string role)=>Mathf.Max(.1f,MotionBank.Clips[role].RootDistance/Mathf.Max(.01f,MotionBank.Duration(role))*1.3586956f);
+        private float DogSpeed(string role)=>Mathf.Max(.1f,MotionBank.Clips[role].RootDistance/Mathf.Max(.01f,MotionBank.Duration(role))*ColmillosRules.Scale);
         private bool DogDodge(double now)
         {
             float side=(UnityEngine.Random.Range(0,256)&1)==0?-1:1;

@@ -59,7 +59,7 @@ public sealed partial class GanadoBrain
             var offset = MotionBank.ReactionStep(role, previousAge, age);
             // Odd variants mirror the sideways step.
             if (Variant % 2 != 0) offset.X = -offset.X;
-            if (ready) Enemy.agent.Move(Enemy.transform.TransformDirection(new Vector3(offset.X, 0, offset.Z)) * 1.3586956f);
+            if (ready) Enemy.agent.Move(Enemy.transform.TransformDirection(new Vector3(offset.X, 0, offset.Z)) * ColmillosRules.Scale);
             previousAge = age;
             if (age >= MotionBank.Duration(role))
             {
@@ -323,7 +323,7 @@ public sealed partial class GanadoBrain
             }
         }
         var distance = Vector3.Distance(Enemy.transform.position, LastSeen);
-        const float mapScale = 1.3586956f;
+        const float mapScale = ColmillosRules.Scale;
         // Visible requires a clear line and a sighting in the last 0.5 s.
         var visible = Clear(Target) && now - seenAt < 0.5;
         var direction = LastSeen - Enemy.transform.position;
