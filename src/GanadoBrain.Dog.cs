@@ -133,7 +133,7 @@ public sealed partial class GanadoBrain
                 if (bites > 0)
                 {
                     dogDamageTick += bites / 30.0;
-                    DogHurtPlayer(10 * bites);
+                    DogHurtPlayer(ColmillosRules.NativeHoldDamage * bites);
                 }
                 if (State == GanadoState.DogLashHold) Face(Target.transform.position, 168.75f);
                 // A lash hold lasts as long as the player lash clip; its 1.5 s only limits the
@@ -149,7 +149,7 @@ public sealed partial class GanadoBrain
                     }
                     // A hold the player failed to break with at least 15 presses ends with 200
                     // extra damage.
-                    if (State == GanadoState.DogHold && escapePresses < 15) DogHurtPlayer(200);
+                    if (State == GanadoState.DogHold && escapePresses < ColmillosRules.MashRequired) DogHurtPlayer(ColmillosRules.FailedMashDamage);
                     // Health 1 or below counts as lethal here.
                     if (Target.health <= 1 || Target.isPlayerDead)
                     {
