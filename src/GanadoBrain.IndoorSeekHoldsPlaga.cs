@@ -503,7 +503,7 @@ namespace RE4Ganados {
                 Enemy.enemyHP = Mathf.CeilToInt(hitPoints.Remaining);
                 // Keeps the previous target when this player is not eligible.
                 Target = Eligible(player) ? player : Target;
-                NextAttack = PlagaAt + 1.5;
+                NextAttack = PlagaAt + PlagaRules.AttackWait;
                 poisonReady = Plugin.Now;
                 Set(GanadoState.PlagaEmerge, Plugin.Now);
                 Stop();
@@ -530,7 +530,7 @@ namespace RE4Ganados {
             Enemy.enemyHP = Mathf.CeilToInt(hitPoints.Remaining);
             State = GanadoState.PlagaIdle;
             Started = now;
-            NextAttack = now + 1.5;
+            NextAttack = now + PlagaRules.AttackWait;
             poisonReady = now;
         }
         public void InitializeCrawler(double now) {

@@ -172,7 +172,7 @@ namespace RE4Ganados
                 // adds a half-second delay before the next attack.
                 if (State == GanadoState.PlagaAttack)
                 {
-                    NextAttack = now + (coreContact ? .5d : 0);
+                    NextAttack = now + (coreContact ? PlagaRules.HitWait : 0);
                     Set(GanadoState.PlagaWalk, now);
                 }
                 if (local >= finish)
@@ -230,7 +230,7 @@ namespace RE4Ganados
             var age = now - Started;
             var unit = 0.001f * Plugin.Instance.ModelScale(Enemy.NetworkObjectId);
             // A crawler lives 30 s and is then killed outright.
-            if (now - born >= 30)
+            if (now - born >= PlagaRules.CrawlerLifetime)
             {
                 hitPoints.Hit(float.MaxValue);
                 Enemy.enemyHP = 0;
