@@ -224,9 +224,9 @@ public sealed partial class GanadoBrain {
 		// steps. The 1e-8 makes an exact multiple count in full. The cap of 15 limits one tick to
 		// half a second, and flightAt moves only by the steps taken, so any leftover backlog
 		// carries over to the next tick.
-		int steps=Math.Min(15,Math.Max(0,(int)Math.Floor((now-flightAt)/(1/30d)+1e-8)));
+		int steps=Math.Min(15,Math.Max(0,(int)Math.Floor((now-flightAt)/OriginalAxe.Tick+1e-8)));
 		while(steps-- >0&&InFlight){
-			float dt=1/30f;flightAt+=1/30d;System.Numerics.Vector3 delta=System.Numerics.Vector3.Zero,velocity=Numeric(WeaponVelocity);OriginalAxe.Step(ref delta,ref velocity,WeaponScale,dt);Vector3 move=new Vector3(delta.X,delta.Y,delta.Z);WeaponVelocity=new Vector3(velocity.X,velocity.Y,velocity.Z);float length=move.magnitude;
+			float dt=1/30f;flightAt+=OriginalAxe.Tick;System.Numerics.Vector3 delta=System.Numerics.Vector3.Zero,velocity=Numeric(WeaponVelocity);OriginalAxe.Step(ref delta,ref velocity,WeaponScale,dt);Vector3 move=new Vector3(delta.X,delta.Y,delta.Z);WeaponVelocity=new Vector3(velocity.X,velocity.Y,velocity.Z);float length=move.magnitude;
 			// The weapon is treated as a 0.12 sphere. Player capsules are widened by the same
 			// 0.12, and the segment is cut short at any wall, so players behind a wall are never
 			// struck. The player with the smallest contact fraction wins, and a hit or wall ends
