@@ -189,7 +189,7 @@ public sealed partial class GanadoBrain {
 	/// Trigger colliders don't block sight. Eye height depends on the pool.
 	/// </summary>
 	private bool Clear(GameNetcodeStuff.PlayerControllerB p){var center=Enemy.transform.position+Vector3.up*(Enemy.Pool==GanadoPool.Colmillos?.7f:SpawnRules.Crawler(Enemy.Pool)?.3f:1.6f);var target=p.transform.position+Vector3.up*1.2f;return !UnityEngine.Physics.Linecast(center,target,StartOfRound.Instance.collidersAndRoomMaskAndDefault,UnityEngine.QueryTriggerInteraction.Ignore);}
-	private bool Visible(GameNetcodeStuff.PlayerControllerB p){var delta=p.transform.position-Enemy.transform.position;var distance=delta.magnitude;return distance<=32&&GanadoRules.Detect(distance,Vector3.Dot(Enemy.transform.forward,delta.normalized),Clear(p),p.isSprinting);}
+	private bool Visible(GameNetcodeStuff.PlayerControllerB p){var delta=p.transform.position-Enemy.transform.position;var distance=delta.magnitude;return distance<=GanadoRules.Sight&&GanadoRules.Detect(distance,Vector3.Dot(Enemy.transform.forward,delta.normalized),Clear(p),p.isSprinting);}
 	/// <summary>
 	/// Degrees are per second. Near-zero directions are skipped before LookRotation.
 	/// </summary>

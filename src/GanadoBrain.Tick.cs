@@ -409,7 +409,7 @@ namespace RE4Ganados
                 // Armed reach scales with the model, but unarmed reach is a fixed 1.65.
                 float selectedReach = Armed && Weapon == VillageWeapon.Hoe ? 2.0f * Plugin.Instance.ModelScale(Enemy.NetworkObjectId)
                     : Armed && Weapon == VillageWeapon.Torch ? 2.5f * Plugin.Instance.ModelScale(Enemy.NetworkObjectId)
-                    : Armed ? 1.7f * Plugin.Instance.ModelScale(Enemy.NetworkObjectId) : 1.65f;
+                    : Armed ? 1.7f * Plugin.Instance.ModelScale(Enemy.NetworkObjectId) : GanadoRules.AttackRange;
                 if (TryCatch(now, freshContact, targetDistance)) return;
                 // Dynamite, ranged weapons, scythe and flail are left out here
                 // because other branches handle them.
