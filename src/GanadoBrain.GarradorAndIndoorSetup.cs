@@ -1,12 +1,10 @@
 using System;
-using System.Numerics;
 using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
 using Object = UnityEngine.Object;
-using VectorMath = UnityEngine.Vector3;
 
 namespace RE4Ganados;
 
@@ -74,8 +72,8 @@ public sealed partial class GanadoBrain
             Plugin.Instance.ReserveSawCapture(this, now);
             // Frame-rate independent ease: 20% of the remaining offset per 30 Hz frame. At dt =
             // 1/30 the fraction is 0.2; at dt = 1/60 it is about 0.106.
-            VectorMath pull = garradorAdjustment * (1f - MathF.Pow(0.8f, Time.deltaTime * 30f));
-            if (ready) Enemy.agent.Move(VectorMath.ClampMagnitude(pull, 0.3f));
+            Vector3 pull = garradorAdjustment * (1f - MathF.Pow(0.8f, Time.deltaTime * 30f));
+            if (ready) Enemy.agent.Move(Vector3.ClampMagnitude(pull, 0.3f));
             // The full pull is consumed even when the move was clamped to 0.3 or skipped for lack
             // of navigation.
             garradorAdjustment -= pull;
@@ -170,7 +168,7 @@ public sealed partial class GanadoBrain
                     foreach (PlayerControllerB player in CompanionTargets.Players(round))
                     {
                         if (!Eligible(player) || !Clear(player) || Plugin.Instance.Grabbed(player)) continue;
-                        VectorMath toPlayer = player.transform.position - Enemy.transform.position;
+                        Vector3 toPlayer = player.transform.position - Enemy.transform.position;
                         bool leftHand = action == 0 && GarradorCombat.LeftHand(sequence, hitAge, false);
                         if (!Plugin.Instance.GarradorClawContact(this, player, clip, hitAge, leftHand)) continue;
                         // An overhead blow that would be lethal (36 after the damage bridge)
@@ -180,12 +178,12 @@ public sealed partial class GanadoBrain
                         {
                             Target = LootOwner = player;
                             garradorKilled = false;
-                            VectorMath flat = toPlayer;
+                            Vector3 flat = toPlayer;
                             flat.y = 0f;
                             // The zero-length guard keeps LookRotation away from a zero vector.
                             if (flat.sqrMagnitude > 0.001f) Enemy.transform.rotation = UnityEngine.Quaternion.LookRotation(flat);
                             System.Numerics.Vector3 offset = GarradorRules.CaptureOffset;
-                            VectorMath hold = Enemy.transform.TransformPoint(new VectorMath(offset.X, 0f, offset.Z) *
+                            Vector3 hold = Enemy.transform.TransformPoint(new Vector3(offset.X, 0f, offset.Z) *
                                 Plugin.Instance.ModelScale(Enemy.NetworkObjectId));
                             // Only half the horizontal gap to the hold point is eased in during
                             // the grab.
@@ -256,17 +254,17 @@ public sealed partial class GanadoBrain
         }
         if (garradorHasSound && now - garradorHeardAt <= GarradorRules.Memory)
         {
-            VectorMath toSound = LastSeen - Enemy.transform.position;
+            Vector3 toSound = LastSeen - Enemy.transform.position;
             float rise = Mathf.Abs(toSound.y);
             toSound.y = 0f;
             float flatDistance = toSound.magnitude;
             float scale = Plugin.Instance.ModelScale(Enemy.NetworkObjectId);
-            bool open = !Physics.Linecast(Enemy.transform.position + VectorMath.up, LastSeen + VectorMath.up,
+            bool open = !Physics.Linecast(Enemy.transform.position + Vector3.up, LastSeen + Vector3.up,
                 round.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
             // Distances are divided by the model scale, so Select's thresholds stay in unscaled
             // units.
-            int attack = garradorCombat.Select(VectorMath.Distance(LastSeen, Enemy.transform.position) / scale,
-                flatDistance / scale, rise / scale, VectorMath.Dot(Enemy.transform.forward, toSound.normalized), open,
+            int attack = garradorCombat.Select(Vector3.Distance(LastSeen, Enemy.transform.position) / scale,
+                flatDistance / scale, rise / scale, Vector3.Dot(Enemy.transform.forward, toSound.normalized), open,
                 now <= garradorFoundUntil, () => UnityEngine.Random.Range(0, 256), false);
             if (attack != 0)
             {
@@ -303,7 +301,7 @@ public sealed partial class GanadoBrain
         foreach (PlayerControllerB player in CompanionTargets.Players(round))
         {
             if (!Eligible(player) || !Clear(player)) continue;
-            VectorMath local = Enemy.transform.InverseTransformPoint(player.transform.position) / scale;
+            Vector3 local = Enemy.transform.InverseTransformPoint(player.transform.position) / scale;
             if (GarradorChargeRules.Ahead(local.x, local.y, local.z)) return true;
         }
         return false;
@@ -329,7 +327,7 @@ public sealed partial class GanadoBrain
 
     private void GarradorCharge(StartOfRound round, double now)
     {
-        static System.Numerics.Vector3 ToNumerics(VectorMath value) => new(value.x, value.y, value.z);
+        static System.Numerics.Vector3 ToNumerics(Vector3 value) => new(value.x, value.y, value.z);
 
         float scale = Plugin.Instance.ModelScale(Enemy.NetworkObjectId);
         double age = Math.Max(0, now - Started);
@@ -338,10 +336,10 @@ public sealed partial class GanadoBrain
             FinishGarradorCharge(now);
             return;
         }
-        VectorMath toTarget = LastSeen - Enemy.transform.position;
-        VectorMath flat = toTarget;
+        Vector3 toTarget = LastSeen - Enemy.transform.position;
+        Vector3 flat = toTarget;
         flat.y = 0f;
-        float facing = VectorMath.Dot(Enemy.transform.forward, flat.normalized);
+        float facing = Vector3.Dot(Enemy.transform.forward, flat.normalized);
         garradorChargeSteer = GarradorChargeRules.Steer(toTarget.sqrMagnitude / (scale * scale), facing, garradorChargeSteer);
         if (garradorChargeSteer) Face(LastSeen, 84.375f);
         // Whole 30 Hz frames crossed this update, capped at 8. With previousAge 1.02 (frame 30)
@@ -351,13 +349,13 @@ public sealed partial class GanadoBrain
         // Root motion is sampled 0.1 s ahead of the state clock.
         System.Numerics.Vector3 travel = GarradorCombat.Travel("garrador_charge", Math.Max(0, previousAge) + 0.1, age + 0.1);
         previousAge = age;
-        VectorMath step = Enemy.transform.TransformDirection(new VectorMath(travel.X, 0f, travel.Z)) * scale;
+        Vector3 step = Enemy.transform.TransformDirection(new Vector3(travel.X, 0f, travel.Z)) * scale;
         float length = step.magnitude;
         if (length > 1e-6f)
         {
-            VectorMath position = Enemy.transform.position;
-            VectorMath origin = position + VectorMath.up * (0.5f * scale);
-            VectorMath direction = step / length;
+            Vector3 position = Enemy.transform.position;
+            Vector3 origin = position + Vector3.up * (0.5f * scale);
+            Vector3 direction = step / length;
             float reach = length;
             bool blocked = false;
             // The cast reaches 0.1 past the step and stops 0.1 short of the hit.
@@ -376,10 +374,10 @@ public sealed partial class GanadoBrain
             {
                 if (!Eligible(player) || !Clear(player) || player.thisController == null) continue;
                 CharacterController body = player.thisController;
-                VectorMath center = body.transform.TransformPoint(body.center);
-                VectorMath size = body.transform.lossyScale;
+                Vector3 center = body.transform.TransformPoint(body.center);
+                Vector3 size = body.transform.lossyScale;
                 float radius = body.radius * Mathf.Max(Mathf.Abs(size.x), Mathf.Abs(size.z));
-                VectorMath half = body.transform.up * Mathf.Max(0f, body.height * Mathf.Abs(size.y) * 0.5f - radius);
+                Vector3 half = body.transform.up * Mathf.Max(0f, body.height * Mathf.Abs(size.y) * 0.5f - radius);
                 // The player capsule is widened by 0.34 around the swept segment; the contact
                 // fraction shortens the step.
                 if (ProjectileRules.CapsuleContact(ToNumerics(origin), ToNumerics(origin + direction * reach),
@@ -394,9 +392,9 @@ public sealed partial class GanadoBrain
             // ends once the count passes 5.
             garradorChargeBlockedTicks = blocked ? Math.Min(6, garradorChargeBlockedTicks + ticks) : 0;
         }
-        VectorMath eye = Enemy.transform.position + VectorMath.up * (GarradorChargeRules.ProbeHeight * scale);
+        Vector3 eye = Enemy.transform.position + Vector3.up * (GarradorChargeRules.ProbeHeight * scale);
         // Probes 2.8 scaled units ahead at half height; any hit there ends the charge.
-        VectorMath ahead = eye + Enemy.transform.forward * (GarradorChargeRules.LookAhead * scale);
+        Vector3 ahead = eye + Enemy.transform.forward * (GarradorChargeRules.LookAhead * scale);
         if (Physics.Linecast(eye, ahead, round.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore) ||
             GarradorPlayerAhead(round, scale) || garradorChargeBlockedTicks > 5)
             FinishGarradorCharge(now);
@@ -404,9 +402,9 @@ public sealed partial class GanadoBrain
 
     private void BeginGarradorPullout(double now)
     {
-        VectorMath toSound = LastSeen - Enemy.transform.position;
+        Vector3 toSound = LastSeen - Enemy.transform.position;
         toSound.y = 0f;
-        bool turn = GarradorChargeRules.TurnPullout(VectorMath.Dot(Enemy.transform.forward, toSound.normalized));
+        bool turn = GarradorChargeRules.TurnPullout(Vector3.Dot(Enemy.transform.forward, toSound.normalized));
         // Bit 64 marks a pullout that returns to idle instead of leading into the walk attack.
         Variant = Variant & ~15 | GarradorChargeRules.PullOnly | (turn ? 5 : 4);
         Set(GanadoState.GarradorWindup, now);
@@ -420,9 +418,9 @@ public sealed partial class GanadoBrain
         {
             (System.Numerics.Vector3 motion, float yaw) = OriginalRootMotion.Step(clip, previousAge, age, false);
             if (ready)
-                Enemy.agent.Move(Enemy.transform.TransformDirection(new VectorMath(motion.X, 0f, motion.Z)) *
+                Enemy.agent.Move(Enemy.transform.TransformDirection(new Vector3(motion.X, 0f, motion.Z)) *
                     Plugin.Instance.ModelScale(Enemy.NetworkObjectId));
-            Enemy.transform.rotation = UnityEngine.Quaternion.AngleAxis(yaw * Mathf.Rad2Deg, VectorMath.up) *
+            Enemy.transform.rotation = UnityEngine.Quaternion.AngleAxis(yaw * Mathf.Rad2Deg, Vector3.up) *
                 Enemy.transform.rotation;
         }
         // The turning pullout may end early once marker 1 is reached.
@@ -479,7 +477,7 @@ public sealed partial class GanadoBrain
         if (CompanionTargets.Is(player)) return;
         // The last argument is true when the brute is behind the player.
         BeginVictim(now, player,
-            VectorMath.Dot(player.transform.forward, Enemy.transform.position - player.transform.position) < 0f);
+            Vector3.Dot(player.transform.forward, Enemy.transform.position - player.transform.position) < 0f);
     }
 
     private void GarradorWalkAttack(StartOfRound round, double now, double age)
@@ -487,28 +485,28 @@ public sealed partial class GanadoBrain
         Stop();
         float scale = Plugin.Instance.ModelScale(Enemy.NetworkObjectId);
         // Within one scaled unit, turning stops and the remaining walk budget is dropped.
-        if (VectorMath.Distance(LastSeen, Enemy.transform.position) / scale < 1f)
+        if (Vector3.Distance(LastSeen, Enemy.transform.position) / scale < 1f)
         {
             garradorWalkTicks = 0;
         }
         else
         {
-            VectorMath toTarget = LastSeen - Enemy.transform.position;
+            Vector3 toTarget = LastSeen - Enemy.transform.position;
             toTarget.y = 0f;
-            VectorMath forward = Enemy.transform.forward;
-            float angle = Mathf.Atan2(VectorMath.Cross(forward, toTarget).y, VectorMath.Dot(forward, toTarget)) * Mathf.Rad2Deg;
+            Vector3 forward = Enemy.transform.forward;
+            float angle = Mathf.Atan2(Vector3.Cross(forward, toTarget).y, Vector3.Dot(forward, toTarget)) * Mathf.Rad2Deg;
             // Turns 30% of the remaining angle per 30 Hz frame, expressed in deg/s. At 90 degrees
             // and dt = 1/30 that is 810, capped to 337.5.
             float blend = 1f - MathF.Pow(0.7f, Time.deltaTime * 30f);
             Face(LastSeen, Math.Min(337.5f, Math.Abs(angle) * blend / Math.Max(0.0001f, Time.deltaTime)));
         }
         System.Numerics.Vector3 travel = GarradorCombat.Travel("garrador_walk_attack", Math.Max(0, previousAge), age);
-        VectorMath step = Enemy.transform.TransformDirection(new VectorMath(travel.X, 0f, travel.Z)) * scale;
+        Vector3 step = Enemy.transform.TransformDirection(new Vector3(travel.X, 0f, travel.Z)) * scale;
         if (step.sqrMagnitude > 0f)
         {
-            VectorMath position = Enemy.transform.position;
+            Vector3 position = Enemy.transform.position;
             if (NavMesh.Raycast(position, position + step, out NavMeshHit edge, Enemy.agent.areaMask))
-                step = VectorMath.ClampMagnitude(step, Math.Max(0f, edge.distance - 0.03f));
+                step = Vector3.ClampMagnitude(step, Math.Max(0f, edge.distance - 0.03f));
             Enemy.agent.Move(step);
         }
         MotionSequence sequence = MotionBank.Sequences["garrador_walk_attack"];
@@ -577,7 +575,7 @@ public sealed partial class GanadoBrain
         armorHeadCount = UnityEngine.Random.Range(1, 4);
     }
 
-    public void BurnIndoor(PlayerControllerB player, VectorMath point)
+    public void BurnIndoor(PlayerControllerB player, Vector3 point)
     {
         if (Enemy.Pool != GanadoPool.Regenerator || Enemy.isEnemyDead || Plugin.Now < indoorBurnAt) return;
         // Burning registers at most once every 4 s; the guard is cleared so the hit lands.
@@ -656,7 +654,7 @@ public sealed partial class GanadoBrain
     }
 
     internal void IndoorWeaponHit(float force, PlayerControllerB player, HitRegion region, ImpactKind kind,
-        VectorMath source, int nativeWeapon, float weaponDistance, VectorMath impactPoint, float reactionDamage)
+        Vector3 source, int nativeWeapon, float weaponDistance, Vector3 impactPoint, float reactionDamage)
     {
         // NaN, infinite, zero and negative forces are dropped.
         if (!IndoorRules.Pool(Enemy.Pool) || !float.IsFinite(force) || force <= 0) return;
