@@ -142,7 +142,7 @@ namespace RE4Ganados {
                 Enemy.transform.position = new Vector3(rungAxis.x, ladderBottom.y + nativeRise, rungAxis.z);
                 if (rise >= ladderRemaining) { climbStart = Enemy.transform.position; PoseFrame = 0; Set(GanadoState.LadderTop, now); }
             } else {
-                float progress = Mathf.Clamp01((float)(age / Math.Max(0.001, (double)length)));
+                float progress = Mathf.Clamp01((float)(age / Math.Max(0.001, length)));
                 PoseFrame = progress * MotionBank.Clips[clip].MaxFrame;
                 PoseRate = MotionBank.Clips[clip].MaxFrame / Mathf.Max(0.001f, length);
                 var mounted = rungAxis + Vector3.up * mountRise;
