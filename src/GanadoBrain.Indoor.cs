@@ -625,7 +625,7 @@ namespace RE4Ganados
 				bool companion = CompanionTargets.Is(Target);
 				GanadoState? attack = companion ? (OnFloor ? null :
 					IndoorPerceptionRules.CompanionAttack(lateral, Math.Abs(Target.transform.position.y - Enemy.transform.position.y) / scale, RegeneratorCaptureRules.Armless(Anatomy))) : IsMaiden ? IronMaidenRules.Attack(lateral, Math.Abs(Target.transform.position.y - Enemy.transform.position.y) / scale, front, RegeneratorCaptureRules.ArmsMissing(Anatomy), RegeneratorCaptureRules.Armless(Anatomy), regFindTicks == 0, UnityEngine.Random.Range(0, 256), OnFloor) :
-				IndoorRules.LegsLost(Anatomy) ? (lateral < 36 && front > 0.8660254f ? (GanadoState?)GanadoState.RegCatch : null) :
+				IndoorRules.LegsLost(Anatomy) ? (lateral < 36 && front > 0.8660254f ? GanadoState.RegCatch : null) :
 				IndoorPerceptionRules.StandingAttack(lateral, Math.Abs(Target.transform.position.y - Enemy.transform.position.y) / scale, front, RegeneratorCaptureRules.ArmsMissing(Anatomy), RegeneratorCaptureRules.Armless(Anatomy), regFindTicks == 0, UnityEngine.Random.Range(0, 256));
 				if (companion && attack == GanadoState.RegGrowArm)
 				{
