@@ -42,7 +42,7 @@ namespace RE4Ganados
                 if(Target==null&&!contact){Set(GanadoState.Recover,now);return true;}
                 // The enemy turns toward the target only during the first 5 frames at 30 fps,
                 // about 0.17 s, at a rate of 168.75.
-                if(age<5/30.0&&Target!=null)Face(Target.transform.position,33750f/200f);
+                if(age<5/30.0&&Target!=null)Face(Target.transform.position,168.75f);
                 System.Numerics.Vector3 delta=MotionBank.ReactionStep(clip,Math.Max(0,previousAge)+shift,age+shift);
                 Vector3 move=Enemy.transform.TransformDirection(new Vector3(delta.X,delta.Y,delta.Z))*Plugin.Instance.ModelScale(Enemy.NetworkObjectId);
                 // Root motion is capped at 0.6 units per tick.
