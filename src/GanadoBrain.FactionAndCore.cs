@@ -159,7 +159,7 @@ public sealed partial class GanadoBrain {
 		return true;
 	}
 	public float HitPoints => hitPoints.Remaining;
-	private double armorObserved=-1;private double coreBodyInstance=-1;private readonly UnityEngine.AI.NavMeshPath ashleyNavPath=new UnityEngine.AI.NavMeshPath();private UnityEngine.Vector3[] ashleyNodes=Array.Empty<UnityEngine.Vector3>();private readonly ColmillosLockClock dogLock=new ColmillosLockClock();public double VictimAt=-1;private int factionBolts=2;private readonly DynamiteSupply bombSupply=new DynamiteSupply(0x2000);public float WeaponScale=1f;
+	private double armorObserved=-1;private double coreBodyInstance=-1;private readonly UnityEngine.AI.NavMeshPath ashleyNavPath=new UnityEngine.AI.NavMeshPath();private UnityEngine.Vector3[] ashleyNodes=Array.Empty<UnityEngine.Vector3>();private readonly ColmillosLockClock dogLock=new ColmillosLockClock();public double VictimAt=-1;private int factionBolts=2;private readonly DynamiteSupply bombSupply=new DynamiteSupply(DynamiteSupply.SpareFlag);public float WeaponScale=1f;
 	public double WeaponAt=>flightAt;
 	public bool Kickable=>MotionBank.Kickable(State,Plugin.Now-Started,Variant);
 	public void ReleaseLocks(double now){NextAttack=throwAt=now;}
