@@ -17,10 +17,10 @@ namespace RE4Ganados {
         public void HearIndoor(Vector3 point, float loudness, double now) {
             if (!IndoorRules.Pool(Enemy.Pool) || Enemy.isEnemyDead || loudness <= .3f ||
                 StartOfRound.Instance.inShipPhase || StartOfRound.Instance.shipIsLeaving) return;
-            float indoor = IndoorRules.Scale(Enemy.Pool);
+            float scale = IndoorRules.Scale(Enemy.Pool);
             // Squared distances are compared, so 625 is a 25 unit radius scaled by the indoor
             // factor; at scale 1.2 the radius is 30.
-            if ((point - Enemy.transform.position).sqrMagnitude >= 625 * indoor * indoor) return;
+            if ((point - Enemy.transform.position).sqrMagnitude >= 625 * scale * scale) return;
             indoorNoise = point;
             indoorNoiseUntil = now + .5;
         }
@@ -55,14 +55,14 @@ namespace RE4Ganados {
             if (indoorSteps.Count > StartOfRound.Instance.allPlayerScripts.Length) indoorSteps.Clear();
             PlayerControllerB best = null;
             float bestSquared = float.PositiveInfinity;
-            float indoor = IndoorRules.Scale(Enemy.Pool);
+            float scale = IndoorRules.Scale(Enemy.Pool);
             foreach (PlayerControllerB player in CompanionTargets.Players(StartOfRound.Instance)) {
                 if (!Eligible(player)) continue;
                 bool stepping = IndoorFootsteps(player, now);
                 Vector3 offset = player.transform.position - Enemy.transform.position;
                 // Squared distance divided by the squared indoor scale, so 625 here is the same 25
                 // unit limit as in HearIndoor.
-                float squared = offset.sqrMagnitude / (indoor * indoor);
+                float squared = offset.sqrMagnitude / (scale * scale);
                 // Only a strictly nearer player can replace the best one, and this runs before the
                 // costly view, line and path checks.
                 if (squared >= bestSquared) continue;
@@ -81,8 +81,8 @@ namespace RE4Ganados {
                 if (!primary) {
                     if (!IndoorHearingRoute(player, out float distance) ||
                         !IndoorPerceptionRules.Hear(
-                            (indoorNoise - Enemy.transform.position).sqrMagnitude / (indoor * indoor),
-                            distance / indoor, true)) continue;
+                            (indoorNoise - Enemy.transform.position).sqrMagnitude / (scale * scale),
+                            distance / scale, true)) continue;
                 }
                 best = player;
                 bestSquared = squared;
