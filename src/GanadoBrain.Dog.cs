@@ -59,7 +59,7 @@ public sealed partial class GanadoBrain
             var offset = MotionBank.ReactionStep(role, previousAge, age);
             // Odd variants mirror the sideways step.
             if (Variant % 2 != 0) offset.X = -offset.X;
-            if (ready) Enemy.agent.Move(Enemy.transform.TransformDirection(new Vector3(offset.X, 0, offset.Z)) * 1.3586956f);
+            if (ready) Enemy.agent.Move(Enemy.transform.TransformDirection(new Vector3(offset.X, 0, offset.Z)) * ColmillosRules.Scale);
             previousAge = age;
             if (age >= MotionBank.Duration(role))
             {
@@ -133,7 +133,7 @@ public sealed partial class GanadoBrain
                 if (bites > 0)
                 {
                     dogDamageTick += bites / 30.0;
-                    DogHurtPlayer(10 * bites);
+                    DogHurtPlayer(ColmillosRules.NativeHoldDamage * bites);
                 }
                 if (State == GanadoState.DogLashHold) Face(Target.transform.position, 168.75f);
                 // A lash hold lasts as long as the player lash clip; its 1.5 s only limits the
@@ -149,7 +149,7 @@ public sealed partial class GanadoBrain
                     }
                     // A hold the player failed to break with at least 15 presses ends with 200
                     // extra damage.
-                    if (State == GanadoState.DogHold && escapePresses < 15) DogHurtPlayer(200);
+                    if (State == GanadoState.DogHold && escapePresses < ColmillosRules.MashRequired) DogHurtPlayer(ColmillosRules.FailedMashDamage);
                     // Health 1 or below counts as lethal here.
                     if (Target.health <= 1 || Target.isPlayerDead)
                     {
@@ -323,7 +323,7 @@ public sealed partial class GanadoBrain
             }
         }
         var distance = Vector3.Distance(Enemy.transform.position, LastSeen);
-        const float mapScale = 1.3586956f;
+        const float mapScale = ColmillosRules.Scale;
         // Visible requires a clear line and a sighting in the last 0.5 s.
         var visible = Clear(Target) && now - seenAt < 0.5;
         var direction = LastSeen - Enemy.transform.position;
@@ -511,7 +511,7 @@ public sealed partial class GanadoBrain
         return true;
     }
 
-    private bool FactionShielded => (Anatomy & 0x80000u) != 0 && Plaga == PlagaForm.None;
+    private bool FactionShielded => (Anatomy & GanadoFactionRules.Shield) != 0 && Plaga == PlagaForm.None;
 
     private void BeginVictim(double now, PlayerControllerB player, bool mirror)
     {

@@ -153,7 +153,7 @@ namespace RE4Ganados
         public int CoreState => armorCore?.Packet ?? (ParasitePosture.Attached(Plaga) ? parasitePosture?.Packet ?? 0 : 0);
         public double CoreStarted => armorCore?.Started ?? parasitePosture?.Started ?? 0d;
         private void TickArmorCore(double now)
-        { if (!IsArmor || (Anatomy & 65536u) == 0) return; if (armorCore == null) { armorCore = new ArmaduraCore(now); Plugin.Instance.Dirty = true; }
+        { if (!IsArmor || (Anatomy & IndoorRules.Exposed) == 0) return; if (armorCore == null) { armorCore = new ArmaduraCore(now); Plugin.Instance.Dirty = true; }
             // While stunned the core clock is paused and nothing below runs.
             if (Enemy.stunNormalizedTimer > 0f || Enemy.stunnedIndefinitely > 0) { armorCore.Pause(now); return; }
             AnatomyAt += armorCore.Resume(now);
@@ -274,7 +274,7 @@ namespace RE4Ganados
         /// </summary>
         private static Vector3 AshleyRoot(string role, double age, bool loop)
         {
-            FcvClip clip = MotionBank.Clips[role]; FcvClip.Track root = clip.Tracks.FirstOrDefault(t => t.Kind == 1);
+            FcvClip clip = MotionBank.Clips[role]; FcvClip.Track root = clip.Tracks.FirstOrDefault(t => t.Kind == AnimKind.Root);
             if (root == null) return Vector3.zero;
             double frame = Math.Max(0d, age) * 30d, cycles = loop ? Math.Floor(frame / Math.Max(1, clip.MaxFrame)) : 0d;
             float local = loop ? (float)(frame % Math.Max(1, clip.MaxFrame)) : (float)Math.Min(clip.MaxFrame, frame);
@@ -292,12 +292,12 @@ namespace RE4Ganados
             Target = ashleyVictim; int role = State == GanadoState.AshleyLift ? 1 : State == GanadoState.AshleyCarry ? 2 : 6;
             if (!CompanionTargets.Pose(Enemy, role, Started, ashleyAdjustment, ashleyYaw)) { ReleaseAshley(); Set(GanadoState.Recover, now); return true; }
             if (State == GanadoState.AshleyExit)
-            { if (age >= 1.0) { Plugin.Instance.FatalHold(this, ashleyVictim, CauseOfDeath.Blast); ReleaseAshley(); Target = null; Set(GanadoState.Search, now); } return true; }
+            { if (age >= AshleyCarryRules.ExitTime) { Plugin.Instance.FatalHold(this, ashleyVictim, CauseOfDeath.Blast); ReleaseAshley(); Target = null; Set(GanadoState.Search, now); } return true; }
             string clipRole = State == GanadoState.AshleyLift ? "ashley_village_lift" : "ashley_village_carry";
             double previous = Math.Max(0d, previousAge);
             if (State == GanadoState.AshleyCarry)
             {
-                if (Vector3.Distance(Enemy.transform.position, ashleyExit) < 0.8f * scale) { Set(GanadoState.AshleyExit, now); return true; }
+                if (Vector3.Distance(Enemy.transform.position, ashleyExit) < AshleyCarryRules.ExitDistance * scale) { Set(GanadoState.AshleyExit, now); return true; }
                 if (now >= routeAt && PerformanceWork.Navigation())
                 {
                     // Re-paths every 0.35 s. A lost route releases the companion.
@@ -308,7 +308,7 @@ namespace RE4Ganados
                 // Takes the first corner over 0.25 units away. If none exists the zero default
                 // makes it face the exit instead.
                 Vector3 next = ashleyNavPath.corners.FirstOrDefault(p => Vector3.Distance(p, Enemy.transform.position) > 0.25f);
-                Face(next == Vector3.zero ? ashleyExit : next, 168.75f);
+                Face(next == Vector3.zero ? ashleyExit : next, AshleyCarryRules.TurnSpeed);
                 if (now >= ashleyVoiceAt)
                 { CompanionTargets.Voice(Enemy, ashleyVoice++ % 2 == 0 ? 2 : 1); ashleyVoiceAt = now + (60 + Random.Range(0, 30)) / 30.0; }
             }

@@ -118,27 +118,27 @@ public sealed partial class GanadoBrain {
 	/// <summary>
 	/// The shield and helmet are chosen from the network id, so one id always gets the same gear.
 	/// </summary>
-	private void InitializeFaction(){if(Enemy.Faction==GanadoFaction.None)return;if(GanadoFactionRules.ShieldWeapon(Weapon)&&(Enemy.NetworkObjectId/3UL&1UL)!=0){Anatomy|=524288u;factionShield=new GanadoShieldRules(UnityEngine.Random.Range(0,256));}var native=GanadoFactionRules.NativeType(GanadoFactionRules.Appearance(Enemy.Faction,Enemy.NetworkObjectId));if(Enemy.Faction==GanadoFaction.Zealot&&native!=8&&Enemy.NetworkObjectId%4UL==0||Enemy.Faction==GanadoFaction.Soldier&&(native==15||native==19))Anatomy|=1048576u;AnatomyAt=Plugin.Now;}
-	internal bool FactionHelmet(HitRegion region)=>Enemy.Faction!=GanadoFaction.None&&region==HitRegion.Head&&(Anatomy&1048576u)!=0&&Plaga==PlagaForm.None;
+	private void InitializeFaction(){if(Enemy.Faction==GanadoFaction.None)return;if(GanadoFactionRules.ShieldWeapon(Weapon)&&(Enemy.NetworkObjectId/3UL&1UL)!=0){Anatomy|=GanadoFactionRules.Shield;factionShield=new GanadoShieldRules(UnityEngine.Random.Range(0,256));}var native=GanadoFactionRules.NativeType(GanadoFactionRules.Appearance(Enemy.Faction,Enemy.NetworkObjectId));if(Enemy.Faction==GanadoFaction.Zealot&&native!=8&&Enemy.NetworkObjectId%4UL==0||Enemy.Faction==GanadoFaction.Soldier&&(native==15||native==19))Anatomy|=GanadoFactionRules.Helmet;AnatomyAt=Plugin.Now;}
+	internal bool FactionHelmet(HitRegion region)=>Enemy.Faction!=GanadoFaction.None&&region==HitRegion.Head&&(Anatomy&GanadoFactionRules.Helmet)!=0&&Plaga==PlagaForm.None;
 	/// <summary>
 	/// The finally clears factionExact even when Hit throws, so later hits are rescaled again.
 	/// </summary>
 	internal void HitFactionWeapon(float force,GameNetcodeStuff.PlayerControllerB player,HitRegion region,bool ankle,ImpactKind kind,Vector3? source,bool suppressPlaga,int nativeWeapon,float distance,Vector3? impact){factionExact=true;try{Hit(force,player,region,false,ankle,kind,source,suppressPlaga,nativeWeapon,distance,impact);}finally{factionExact=false;}}
 	private bool FactionDefense(ref float force,ref HitRegion region,GameNetcodeStuff.PlayerControllerB player,ImpactKind kind,Vector3? source,int weapon,float distance,Vector3? impact){
 		if(Enemy.Faction==GanadoFaction.None)return true;
-		bool contact=(Anatomy&524288u)!=0&&Plaga==PlagaForm.None;int part=1;
+		bool shielded=(Anatomy&GanadoFactionRules.Shield)!=0&&Plaga==PlagaForm.None;int part=1;
 		// Without a source, the attacker's chest height is used, or null when there is no player.
 		// Without an impact point, a point one unit above the enemy is used.
-		bool projectile=contact&&Plugin.Instance.FactionShieldContact(Enemy,source??(player!=null?player.transform.position+Vector3.up*1.3f:(Vector3?)null),impact??Enemy.transform.position+Vector3.up,ref part);
-		if(contact&&(region==HitRegion.Shield||projectile||kind==ImpactKind.Blast)){
+		bool projectile=shielded&&Plugin.Instance.FactionShieldContact(Enemy,source??(player!=null?player.transform.position+Vector3.up*1.3f:(Vector3?)null),impact??Enemy.transform.position+Vector3.up,ref part);
+		if(shielded&&(region==HitRegion.Shield||projectile||kind==ImpactKind.Blast)){
 			if(region==HitRegion.Shield&&impact!=null)part=Plugin.Instance.FactionShieldPart(Enemy,impact.Value);
 			factionShield??=new GanadoShieldRules(UnityEngine.Random.Range(0,256));
 			// A negative weapon means 19 for blasts and 16 otherwise. A negative distance means 2.
 			bool changed=factionShield.Hit(weapon<0?kind==ImpactKind.Blast?19:16:weapon,distance<0?2f:distance,part,UnityEngine.Random.Range(0,256));
 			// The low nine bits of Anatomy mirror the shield's broken parts.
-			Anatomy=Anatomy&~511u|factionShield.Broken;
+			Anatomy=Anatomy&~GanadoFactionRules.Planks|factionShield.Broken;
 			if(factionShield.Destroyed){
-				Anatomy&=~524288u;
+				Anatomy&=~GanadoFactionRules.Shield;
 				if(!GanadoRules.Capturing(State))Set(GanadoState.ForwardKnockdown,Plugin.Now);
 			}
 			if(changed){AnatomyAt=Plugin.Now;Plugin.Instance.Dirty=true;}
@@ -159,7 +159,7 @@ public sealed partial class GanadoBrain {
 		return true;
 	}
 	public float HitPoints => hitPoints.Remaining;
-	private double armorObserved=-1;private double coreBodyInstance=-1;private readonly UnityEngine.AI.NavMeshPath ashleyNavPath=new UnityEngine.AI.NavMeshPath();private UnityEngine.Vector3[] ashleyNodes=Array.Empty<UnityEngine.Vector3>();private readonly ColmillosLockClock dogLock=new ColmillosLockClock();public double VictimAt=-1;private int factionBolts=2;private readonly DynamiteSupply bombSupply=new DynamiteSupply(0x2000);public float WeaponScale=1f;
+	private double armorObserved=-1;private double coreBodyInstance=-1;private readonly UnityEngine.AI.NavMeshPath ashleyNavPath=new UnityEngine.AI.NavMeshPath();private UnityEngine.Vector3[] ashleyNodes=Array.Empty<UnityEngine.Vector3>();private readonly ColmillosLockClock dogLock=new ColmillosLockClock();public double VictimAt=-1;private int factionBolts=2;private readonly DynamiteSupply bombSupply=new DynamiteSupply(DynamiteSupply.SpareFlag);public float WeaponScale=1f;
 	public double WeaponAt=>flightAt;
 	public bool Kickable=>MotionBank.Kickable(State,Plugin.Now-Started,Variant);
 	public void ReleaseLocks(double now){NextAttack=throwAt=now;}
@@ -189,7 +189,7 @@ public sealed partial class GanadoBrain {
 	/// Trigger colliders don't block sight. Eye height depends on the pool.
 	/// </summary>
 	private bool Clear(GameNetcodeStuff.PlayerControllerB p){var center=Enemy.transform.position+Vector3.up*(Enemy.Pool==GanadoPool.Colmillos?.7f:SpawnRules.Crawler(Enemy.Pool)?.3f:1.6f);var target=p.transform.position+Vector3.up*1.2f;return !UnityEngine.Physics.Linecast(center,target,StartOfRound.Instance.collidersAndRoomMaskAndDefault,UnityEngine.QueryTriggerInteraction.Ignore);}
-	private bool Visible(GameNetcodeStuff.PlayerControllerB p){var delta=p.transform.position-Enemy.transform.position;var distance=delta.magnitude;return distance<=32&&GanadoRules.Detect(distance,Vector3.Dot(Enemy.transform.forward,delta.normalized),Clear(p),p.isSprinting);}
+	private bool Visible(GameNetcodeStuff.PlayerControllerB p){var delta=p.transform.position-Enemy.transform.position;var distance=delta.magnitude;return distance<=GanadoRules.Sight&&GanadoRules.Detect(distance,Vector3.Dot(Enemy.transform.forward,delta.normalized),Clear(p),p.isSprinting);}
 	/// <summary>
 	/// Degrees are per second. Near-zero directions are skipped before LookRotation.
 	/// </summary>
@@ -224,14 +224,14 @@ public sealed partial class GanadoBrain {
 		// steps. The 1e-8 makes an exact multiple count in full. The cap of 15 limits one tick to
 		// half a second, and flightAt moves only by the steps taken, so any leftover backlog
 		// carries over to the next tick.
-		int steps=Math.Min(15,Math.Max(0,(int)Math.Floor((now-flightAt)/(1/30d)+1e-8)));
+		int steps=Math.Min(15,Math.Max(0,(int)Math.Floor((now-flightAt)/OriginalAxe.Tick+1e-8)));
 		while(steps-- >0&&InFlight){
-			float dt=1/30f;flightAt+=1/30d;System.Numerics.Vector3 delta=System.Numerics.Vector3.Zero,velocity=Numeric(WeaponVelocity);OriginalAxe.Step(ref delta,ref velocity,WeaponScale,dt);Vector3 move=new Vector3(delta.X,delta.Y,delta.Z);WeaponVelocity=new Vector3(velocity.X,velocity.Y,velocity.Z);float length=move.magnitude;
+			float dt=1/30f;flightAt+=OriginalAxe.Tick;System.Numerics.Vector3 delta=System.Numerics.Vector3.Zero,velocity=Numeric(WeaponVelocity);OriginalAxe.Step(ref delta,ref velocity,WeaponScale,dt);Vector3 move=new Vector3(delta.X,delta.Y,delta.Z);WeaponVelocity=new Vector3(velocity.X,velocity.Y,velocity.Z);float length=move.magnitude;
 			// The weapon is treated as a 0.12 sphere. Player capsules are widened by the same
 			// 0.12, and the segment is cut short at any wall, so players behind a wall are never
 			// struck. The player with the smallest contact fraction wins, and a hit or wall ends
 			// the flight.
-			if(length>1e-5f){bool wall=UnityEngine.Physics.SphereCast(DropPosition,.12f,move/length,out var barrier,length,StartOfRound.Instance.collidersAndRoomMaskAndDefault,UnityEngine.QueryTriggerInteraction.Ignore);float distance=wall?barrier.distance:length;GameNetcodeStuff.PlayerControllerB struck=null;float best=1f;var traveled=move/length*distance;foreach(var player in CompanionTargets.Players(StartOfRound.Instance).Where(Eligible).Where(CompanionTargets.Hittable)){var controller=player.thisController;var center=controller!=null?controller.transform.TransformPoint(controller.center):player.transform.position+Vector3.up*.9f;var scale=controller!=null?controller.transform.lossyScale:Vector3.one;var radius=controller!=null?controller.radius*Mathf.Max(Mathf.Abs(scale.x),Mathf.Abs(scale.z)):.35f;var height=controller!=null?controller.height*Mathf.Abs(scale.y):1.8f;var half=(controller!=null?controller.transform.up:Vector3.up)*Mathf.Max(0,height*.5f-radius);if(ProjectileRules.CapsuleContact(Numeric(DropPosition),Numeric(DropPosition+traveled),Numeric(center-half),Numeric(center+half),radius+.12f,out float value)&&value<=best){struck=player;best=value;}}if(struck!=null){DropPosition+=traveled*best;Plugin.Instance.Hurt(this,struck,true);LandWeapon(DropPosition);break;}if(wall){DropPosition+=move/length*barrier.distance;LandWeapon(DropPosition);break;}}
+			if(length>1e-5f){bool wall=UnityEngine.Physics.SphereCast(DropPosition,EncounterRules.ProjectileRadius,move/length,out var barrier,length,StartOfRound.Instance.collidersAndRoomMaskAndDefault,UnityEngine.QueryTriggerInteraction.Ignore);float distance=wall?barrier.distance:length;GameNetcodeStuff.PlayerControllerB struck=null;float best=1f;var traveled=move/length*distance;foreach(var player in CompanionTargets.Players(StartOfRound.Instance).Where(Eligible).Where(CompanionTargets.Hittable)){var controller=player.thisController;var center=controller!=null?controller.transform.TransformPoint(controller.center):player.transform.position+Vector3.up*.9f;var scale=controller!=null?controller.transform.lossyScale:Vector3.one;var radius=controller!=null?controller.radius*Mathf.Max(Mathf.Abs(scale.x),Mathf.Abs(scale.z)):.35f;var height=controller!=null?controller.height*Mathf.Abs(scale.y):1.8f;var half=(controller!=null?controller.transform.up:Vector3.up)*Mathf.Max(0,height*.5f-radius);if(ProjectileRules.CapsuleContact(Numeric(DropPosition),Numeric(DropPosition+traveled),Numeric(center-half),Numeric(center+half),radius+EncounterRules.ProjectileRadius,out float value)&&value<=best){struck=player;best=value;}}if(struck!=null){DropPosition+=traveled*best;Plugin.Instance.Hurt(this,struck,true);LandWeapon(DropPosition);break;}if(wall){DropPosition+=move/length*barrier.distance;LandWeapon(DropPosition);break;}}
 			// Reached only when nothing was struck, including moves too short to test.
 			DropPosition+=move;
 		}

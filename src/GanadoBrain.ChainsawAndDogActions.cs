@@ -42,7 +42,7 @@ namespace RE4Ganados
                 if(Target==null&&!contact){Set(GanadoState.Recover,now);return true;}
                 // The enemy turns toward the target only during the first 5 frames at 30 fps,
                 // about 0.17 s, at a rate of 168.75.
-                if(age<5/30.0&&Target!=null)Face(Target.transform.position,33750f/200f);
+                if(age<5/30.0&&Target!=null)Face(Target.transform.position,168.75f);
                 System.Numerics.Vector3 delta=MotionBank.ReactionStep(clip,Math.Max(0,previousAge)+shift,age+shift);
                 Vector3 move=Enemy.transform.TransformDirection(new Vector3(delta.X,delta.Y,delta.Z))*Plugin.Instance.ModelScale(Enemy.NetworkObjectId);
                 // Root motion is capped at 0.6 units per tick.
@@ -109,14 +109,14 @@ namespace RE4Ganados
             offset.y=0;Vector3 backward=Enemy.transform.position-Target.transform.position;backward.y=0;
             // A sprinting target counts as a grab chance when its sideways offset is within 1500
             // model units.
-            bool factGrab=Target.isSprinting&&Math.Abs(Vector3.Dot(Target.transform.right,backward))<=1500*worldScale;
+            bool runningToward=Target.isSprinting&&Math.Abs(Vector3.Dot(Target.transform.right,backward))<=1500*worldScale;
             bool companion=CompanionTargets.Is(Target);
-            bool ready=companion
+            bool canAttack=companion
                 ?ChainsawRules.CompanionAttack(offset.magnitude/worldScale,offsetRaw.y/worldScale,
                     Vector3.Dot(Enemy.transform.forward,offset.normalized),Clear(Target))
                 :ChainsawRules.CanAttack(offset.magnitude/worldScale,offsetRaw.y/worldScale,
-                    Vector3.Dot(Enemy.transform.forward,offset.normalized),factGrab,Clear(Target));
-            if(now>=NextAttack&&ready)
+                    Vector3.Dot(Enemy.transform.forward,offset.normalized),runningToward,Clear(Target));
+            if(now>=NextAttack&&canAttack)
             {
                 Set(!companion&&ChainsawRules.Critical(UnityEngine.Random.Range(0,100),1)?GanadoState.SawCritical:GanadoState.SawSwing,now);
                 Stop();return true;
@@ -239,17 +239,16 @@ namespace RE4Ganados
         {
             if(Target==null||!Eligible(Target)||!Clear(Target)||Plugin.Instance.Grabbed(Target))return false;
             Vector3 local=Enemy.transform.InverseTransformPoint(Target.transform.position);
-            float volume=1.3586956f;
             // The contact box spans 1.2 units vertically and reaches from 0.2 behind to the scaled
             // length ahead, with a half-width scaled and widened by 0.3.
             return Math.Abs(local.y)<1.2f&&local.z>=-.2f
-                &&local.z<length*volume&&Math.Abs(local.x)<width*.5f*volume+.3f;
+                &&local.z<length*ColmillosRules.Scale&&Math.Abs(local.x)<width*.5f*ColmillosRules.Scale+.3f;
         }
         private void DogTravel(double age)
         {
             ReactionTravel(age);
         }
-        private float DogSpeed(string role)=>Mathf.Max(.1f,MotionBank.Clips[role].RootDistance/Mathf.Max(.01f,MotionBank.Duration(role))*1.3586956f);
+        private float DogSpeed(string role)=>Mathf.Max(.1f,MotionBank.Clips[role].RootDistance/Mathf.Max(.01f,MotionBank.Duration(role))*ColmillosRules.Scale);
         private bool DogDodge(double now)
         {
             float side=(UnityEngine.Random.Range(0,256)&1)==0?-1:1;

@@ -14,11 +14,11 @@ namespace RE4Ganados {
             ladderScanAt = now + 0.5;
             // ToArray lets stale owners be removed while walking the keys.
             foreach (var stale in ladderOwners.Keys.Where(k => k == null || ladderOwners[k].Enemy == null || !ladderOwners[k].OnLadder).ToArray()) ladderOwners.Remove(stale);
-            float s = Plugin.Instance.ModelScale(Enemy.NetworkObjectId), lead = 0.001f * s;
-            // lead is 0.001 * s, so this ratio is the height gap in thousandths of a model unit.
+            float s = Plugin.Instance.ModelScale(Enemy.NetworkObjectId), unit = 0.001f * s;
+            // unit is 0.001 * s, so this ratio is the height gap in thousandths of a model unit.
             // The check passes only when the target is at least s units above. For example, with s
             // = 1.5 the target must be 1.5 or more higher.
-            if ((LastSeen.y - Enemy.transform.position.y) / lead < 1000f) return false;
+            if ((LastSeen.y - Enemy.transform.position.y) / unit < 1000f) return false;
             // Without a navigation budget the scan retries next tick instead of in 0.5 s.
             if (!PerformanceWork.Navigation()) { ladderScanAt = now; return false; }
             using var search = new PerformanceSample("ladder route search");
@@ -33,20 +33,20 @@ namespace RE4Ganados {
                 // Short ladders, and ladders whose top is no closer to the target than the bottom,
                 // are skipped.
                 if (top.y - bottom.y < 0.5f || Vector3.Distance(top, LastSeen) >= Vector3.Distance(bottom, LastSeen)) continue;
-                if (!NavMesh.SamplePosition(bottom, out var b, 1.5f, Enemy.agent.areaMask) || !NavMesh.SamplePosition(top, out var e, 1.5f, Enemy.agent.areaMask)) continue;
+                if (!NavMesh.SamplePosition(bottom, out var bottomHit, 1.5f, Enemy.agent.areaMask) || !NavMesh.SamplePosition(top, out var topHit, 1.5f, Enemy.agent.areaMask)) continue;
                 var bottomDelta = bottom - Enemy.transform.position;
                 float facing = Vector3.Dot(Enemy.transform.forward, bottomDelta.normalized);
                 var side = t.transform.InverseTransformDirection(Enemy.transform.position - bottom);
-                if (!OriginalCombatRules.CanLadder((LastSeen.y - Enemy.transform.position.y) / lead, bottomDelta.magnitude / lead, facing, side.x / lead, -side.z / lead, true)) continue;
+                if (!OriginalCombatRules.CanLadder((LastSeen.y - Enemy.transform.position.y) / unit, bottomDelta.magnitude / unit, facing, side.x / unit, -side.z / unit, true)) continue;
                 if (Physics.Linecast(Enemy.transform.position + Vector3.up * 0.7f, bottom + Vector3.up * 0.7f, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore)) continue;
                 // The enemy walks to the sampled bottom first. Returning true tells the caller the
                 // tick was used.
-                if (Vector3.Distance(Enemy.transform.position, b.position) > 0.65f) {
-                    Set(GanadoState.Walk, now); Move(b.position, 1.25f, now); return true;
+                if (Vector3.Distance(Enemy.transform.position, bottomHit.position) > 0.65f) {
+                    Set(GanadoState.Walk, now); Move(bottomHit.position, 1.25f, now); return true;
                 }
                 // The agent is disabled and ready is cleared, so Move does nothing while the
                 // transform is driven directly.
-                ladder = t; ladderOwners[t] = this; ladderBottom = b.position; ladderTop = e.position; Stop();
+                ladder = t; ladderOwners[t] = this; ladderBottom = bottomHit.position; ladderTop = topHit.position; Stop();
                 Enemy.agent.enabled = false; ready = false; var axis = (t.ladderPlayerPositionNode != null ? t.ladderPlayerPositionNode.forward : t.transform.forward); axis.y = 0;
                 if (axis.sqrMagnitude > 0.001f) Enemy.transform.rotation = Quaternion.LookRotation(axis);
                 // Variant 2 is used when the ladder is within about 18 degrees of vertical (cos >
@@ -119,11 +119,11 @@ namespace RE4Ganados {
                             if (HitPoints <= 0) { Set(GanadoState.DeadBlownBack, now); Plugin.Instance.OnDeath(this); Enemy.KillEnemyOnOwnerClient(false); }
                             else Set(GanadoState.LadderLand, now);
                         }
-                    } else transform_root_y(world.y);
-                } else transform_root_y(world.y);
+                    } else MoveVertically(world.y);
+                } else MoveVertically(world.y);
                 // Below -99 * s the enemy is killed outright.
                 if (Enemy.transform.position.y < -99f * s && !Enemy.isEnemyDead) Hit(10000, null, HitRegion.Body, false, false, ImpactKind.Blast, null, false, -1, -1f, null);
-                void transform_root_y(float y) => Enemy.transform.position += Vector3.up * y;
+                void MoveVertically(float y) => Enemy.transform.position += Vector3.up * y;
                 return true;
             }
             if (!OnLadder) return false;
@@ -142,7 +142,7 @@ namespace RE4Ganados {
                 Enemy.transform.position = new Vector3(rungAxis.x, ladderBottom.y + nativeRise, rungAxis.z);
                 if (rise >= ladderRemaining) { climbStart = Enemy.transform.position; PoseFrame = 0; Set(GanadoState.LadderTop, now); }
             } else {
-                float progress = Mathf.Clamp01((float)(age / Math.Max(0.001, (double)length)));
+                float progress = Mathf.Clamp01((float)(age / Math.Max(0.001, length)));
                 PoseFrame = progress * MotionBank.Clips[clip].MaxFrame;
                 PoseRate = MotionBank.Clips[clip].MaxFrame / Mathf.Max(0.001f, length);
                 var mounted = rungAxis + Vector3.up * mountRise;

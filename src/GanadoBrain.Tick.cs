@@ -151,7 +151,7 @@ namespace RE4Ganados
                     Target = seen;
                     LastSeen = seen.transform.position;
                     seenAt = now;
-                    if (initial && GanadoFactionRules.PointOnDiscovery(Weapon, (Anatomy & 0x00080000u) != 0))
+                    if (initial && GanadoFactionRules.PointOnDiscovery(Weapon, (Anatomy & GanadoFactionRules.Shield) != 0))
                         Set(GanadoState.Alert, now);
                 }
             }
@@ -193,7 +193,7 @@ namespace RE4Ganados
                 }
                 // NetworkObjectId % 5 gives each network object a stable variant from 0 to 4.
                 string clip = FactionMotion.Role(Enemy.Faction, State, Variant, Weapon,
-                    (int)(Enemy.NetworkObjectId % 5), Armed, (Anatomy & 0x00080000u) != 0 && Plaga == PlagaForm.None);
+                    (int)(Enemy.NetworkObjectId % 5), Armed, (Anatomy & GanadoFactionRules.Shield) != 0 && Plaga == PlagaForm.None);
                 // Walk speed matches the clip's root speed at model scale, but is never below
                 // 1.25.
                 Move(investigation, Mathf.Max(1.25f, MotionBank.Clips[clip].RootDistance / MotionBank.Duration(clip) *
@@ -207,7 +207,7 @@ namespace RE4Ganados
             {
                 Stop();
                 var sequence = MotionBank.Sequences["axe_throw"];
-                var root = MotionBank.Clips["axe_throw"].Tracks.FirstOrDefault(t => t.Kind == 1);
+                var root = MotionBank.Clips["axe_throw"].Tracks.FirstOrDefault(t => t.Kind == AnimKind.Root);
                 if (root != null)
                 {
                     float old = MotionBank.Frame("axe_throw", Math.Max(0, previousAge), false);
@@ -290,7 +290,7 @@ namespace RE4Ganados
                 var sequence = MotionBank.Sequences["axe_swing"];
                 if (Target != null)
                 {
-                    var root = MotionBank.Clips["axe_swing"].Tracks.FirstOrDefault(t => t.Kind == 1);
+                    var root = MotionBank.Clips["axe_swing"].Tracks.FirstOrDefault(t => t.Kind == AnimKind.Root);
                     if (root != null)
                     {
                         float old = MotionBank.Frame("axe_swing", Math.Max(0, previousAge), false);
@@ -337,7 +337,7 @@ namespace RE4Ganados
                     Face(Target.transform.position, 337.5f);
                 float begin = MotionBank.Frame(id, Math.Max(0, previousAge), false);
                 float endFrame = MotionBank.Frame(id, age, false);
-                var rootTrack = MotionBank.Clips[id].Tracks.FirstOrDefault(t => t.Kind == 1);
+                var rootTrack = MotionBank.Clips[id].Tracks.FirstOrDefault(t => t.Kind == AnimKind.Root);
                 // If the frame went backwards since last tick, root motion is skipped so the body
                 // never slides in reverse.
                 if (rootTrack != null && endFrame >= begin)
@@ -409,7 +409,7 @@ namespace RE4Ganados
                 // Armed reach scales with the model, but unarmed reach is a fixed 1.65.
                 float selectedReach = Armed && Weapon == VillageWeapon.Hoe ? 2.0f * Plugin.Instance.ModelScale(Enemy.NetworkObjectId)
                     : Armed && Weapon == VillageWeapon.Torch ? 2.5f * Plugin.Instance.ModelScale(Enemy.NetworkObjectId)
-                    : Armed ? 1.7f * Plugin.Instance.ModelScale(Enemy.NetworkObjectId) : 1.65f;
+                    : Armed ? 1.7f * Plugin.Instance.ModelScale(Enemy.NetworkObjectId) : GanadoRules.AttackRange;
                 if (TryCatch(now, freshContact, targetDistance)) return;
                 // Dynamite, ranged weapons, scythe and flail are left out here
                 // because other branches handle them.
@@ -488,7 +488,7 @@ namespace RE4Ganados
                 var action = backWalk ? State : run ? GanadoState.Run : GanadoState.Walk;
                 var before = Enemy.transform.position;
                 string clip = FactionMotion.Role(Enemy.Faction, action, Variant, Weapon,
-                    (int)(Enemy.NetworkObjectId % 5), Armed, (Anatomy & 0x00080000u) != 0 && Plaga == PlagaForm.None);
+                    (int)(Enemy.NetworkObjectId % 5), Armed, (Anatomy & GanadoFactionRules.Shield) != 0 && Plaga == PlagaForm.None);
                 // Chase speed is 1.15 times the clip's root speed. The clip duration is floored at
                 // 0.01 to avoid dividing by zero.
                 float speed = 1.15f * MotionBank.Clips[clip].RootDistance / Mathf.Max(0.01f, MotionBank.Duration(clip)) *

@@ -17,10 +17,10 @@ namespace RE4Ganados {
         public void HearIndoor(Vector3 point, float loudness, double now) {
             if (!IndoorRules.Pool(Enemy.Pool) || Enemy.isEnemyDead || loudness <= .3f ||
                 StartOfRound.Instance.inShipPhase || StartOfRound.Instance.shipIsLeaving) return;
-            float indoor = IndoorRules.Scale(Enemy.Pool);
+            float scale = IndoorRules.Scale(Enemy.Pool);
             // Squared distances are compared, so 625 is a 25 unit radius scaled by the indoor
             // factor; at scale 1.2 the radius is 30.
-            if ((point - Enemy.transform.position).sqrMagnitude >= 625 * indoor * indoor) return;
+            if ((point - Enemy.transform.position).sqrMagnitude >= 625 * scale * scale) return;
             indoorNoise = point;
             indoorNoiseUntil = now + .5;
         }
@@ -54,25 +54,25 @@ namespace RE4Ganados {
             // Drops the footstep cache once it holds more entries than there are player slots.
             if (indoorSteps.Count > StartOfRound.Instance.allPlayerScripts.Length) indoorSteps.Clear();
             PlayerControllerB best = null;
-            float bestArc = float.PositiveInfinity;
-            float indoor = IndoorRules.Scale(Enemy.Pool);
+            float bestSquared = float.PositiveInfinity;
+            float scale = IndoorRules.Scale(Enemy.Pool);
             foreach (PlayerControllerB player in CompanionTargets.Players(StartOfRound.Instance)) {
                 if (!Eligible(player)) continue;
                 bool stepping = IndoorFootsteps(player, now);
                 Vector3 offset = player.transform.position - Enemy.transform.position;
                 // Squared distance divided by the squared indoor scale, so 625 here is the same 25
                 // unit limit as in HearIndoor.
-                float arc = offset.sqrMagnitude / (indoor * indoor);
+                float squared = offset.sqrMagnitude / (scale * scale);
                 // Only a strictly nearer player can replace the best one, and this runs before the
                 // costly view, line and path checks.
-                if (arc >= bestArc) continue;
+                if (squared >= bestSquared) continue;
                 Vector3 direction = offset; direction.y = 0;
                 float view = Vector3.Dot(Enemy.transform.forward, direction.normalized);
                 bool primary = IndoorPerceptionRules.Find(
-                    IsArmor, arc, view, stepping, true);
+                    IsArmor, squared, view, stepping, true);
                 // A noise counts only within its 0.5 s window and inside the scaled 25 unit
                 // radius.
-                bool noisy = now <= indoorNoiseUntil && arc < 625;
+                bool noisy = now <= indoorNoiseUntil && squared < 625;
                 // && binds tighter than ||, so a candidate is dropped when it is neither seen nor
                 // heard, or when Clear fails either way.
                 if (!primary && !noisy || !Clear(player)) continue;
@@ -81,11 +81,11 @@ namespace RE4Ganados {
                 if (!primary) {
                     if (!IndoorHearingRoute(player, out float distance) ||
                         !IndoorPerceptionRules.Hear(
-                            (indoorNoise - Enemy.transform.position).sqrMagnitude / (indoor * indoor),
-                            distance / indoor, true)) continue;
+                            (indoorNoise - Enemy.transform.position).sqrMagnitude / (scale * scale),
+                            distance / scale, true)) continue;
                 }
                 best = player;
-                bestArc = arc;
+                bestSquared = squared;
             }
             if (best == null) return;
             Target = best;
@@ -145,7 +145,7 @@ namespace RE4Ganados {
                 Stop();
                 // neckThrowHit makes the throw damage land exactly once, at frame 37 of 30 per
                 // second.
-                if (!neckThrowHit && age >= 37d / 30) {
+                if (!neckThrowHit && age >= NeckHangRules.ThrowDamageAt) {
                     neckThrowHit = true;
                     if (Target != null && Eligible(Target) && neck != null) {
                         neck.Observe(Target.health);
@@ -176,9 +176,8 @@ namespace RE4Ganados {
             neck.Observe(Target.health);
             int drain = neck.Drain(age);
             if (drain > 0) ApplyNeckDamage(drain, true);
-            double threshold = 35d / 30;
             // Escape is judged only after 35 frames of holding.
-            if (age < threshold) return true;
+            if (age < NeckHangRules.Checkpoint) return true;
             // Each press counts as 4 toward the escape rules.
             int presses = escapePresses * 4;
             if (neck.Escapes(presses)) {
@@ -205,11 +204,11 @@ namespace RE4Ganados {
             if (CompanionTargets.Is(Target)) return TryAshleyCatch(now, clear, distance);
             // The dimensionless distance and height are independent of model scale.
             float worldUnit = .001f * Plugin.Instance.ModelScale(Enemy.NetworkObjectId);
-            Vector3 origin = Target.transform.position - Enemy.transform.position;
-            float raised = origin.y / worldUnit;
-            origin.y = 0;
-            float enemyFacing = Vector3.Dot(Enemy.transform.forward, origin.normalized);
-            float targetFacing = Vector3.Dot(Target.transform.forward, -origin.normalized);
+            Vector3 offset = Target.transform.position - Enemy.transform.position;
+            float raised = offset.y / worldUnit;
+            offset.y = 0;
+            float enemyFacing = Vector3.Dot(Enemy.transform.forward, offset.normalized);
+            float targetFacing = Vector3.Dot(Target.transform.forward, -offset.normalized);
             bool dynamite = Armed && Weapon == VillageWeapon.Dynamite;
             if (OriginalCombatRules.DashCatch(Armed, dynamite, distance / worldUnit, raised,
                 enemyFacing, targetFacing, clear, false, now, dashCatchAt)) {
@@ -266,7 +265,7 @@ namespace RE4Ganados {
                     }
                     bool bomb = State == GanadoState.BombHold;
                     // 80 frames at 30 per second.
-                    if (bomb && age >= 2.6666666666666665) {
+                    if (bomb && age >= OriginalCombatRules.BombHoldLimit) {
                         Plugin.Instance.FatalHold(this, Target, CauseOfDeath.Blast);
                         DetonateBomb();
                         Hit(10000, null, RE4Ganados.HitRegion.Ground, false, false,
@@ -276,7 +275,7 @@ namespace RE4Ganados {
                     // Read as (bomb && RearEscape) || (!bomb && age >= 1.5): a bomb hold ends only
                     // through escape presses, while a plain rear hold always ends after 1.5 s.
                     if (bomb && OriginalCombatRules.RearEscape(escapePresses * 4) ||
-                        !bomb && age >= 1.5) {
+                        !bomb && age >= OriginalCombatRules.RearHoldLimit) {
                         if (bomb) DropWeapon();
                         else {
                             // A critical escape deals 10000, far beyond any pool; otherwise it
@@ -504,7 +503,7 @@ namespace RE4Ganados {
                 Enemy.enemyHP = Mathf.CeilToInt(hitPoints.Remaining);
                 // Keeps the previous target when this player is not eligible.
                 Target = Eligible(player) ? player : Target;
-                NextAttack = PlagaAt + 1.5;
+                NextAttack = PlagaAt + PlagaRules.AttackWait;
                 poisonReady = Plugin.Now;
                 Set(GanadoState.PlagaEmerge, Plugin.Now);
                 Stop();
@@ -531,7 +530,7 @@ namespace RE4Ganados {
             Enemy.enemyHP = Mathf.CeilToInt(hitPoints.Remaining);
             State = GanadoState.PlagaIdle;
             Started = now;
-            NextAttack = now + 1.5;
+            NextAttack = now + PlagaRules.AttackWait;
             poisonReady = now;
         }
         public void InitializeCrawler(double now) {

@@ -38,7 +38,7 @@ namespace RE4Ganados
 				return;
 			}
 			// These are read before any reaction changes State.
-			bool b = IndoorRules.Captured(State), floor = OnFloor, leap = State == GanadoState.RegLeap;
+			bool captured = IndoorRules.Captured(State), floor = OnFloor, leap = State == GanadoState.RegLeap;
 			if (IsArmor)
 			{
 				// A frozen armor judges the hit by the state it will thaw into.
@@ -47,7 +47,7 @@ namespace RE4Ganados
 					return;
 				}
 				bool head = region == HitRegion.Head || region == HitRegion.Parasite;
-				bool exposed = (Anatomy & 0x10000) != 0;
+				bool exposed = (Anatomy & IndoorRules.Exposed) != 0;
 				if (head)
 				{
 					armorHeadHealth -= reactionDamage >= 0 ? reactionDamage : force;
@@ -110,7 +110,7 @@ namespace RE4Ganados
 			RegeneratorReaction reaction = RegeneratorReactionRules.Select(weaponRoll, distanceRoll < 6, floor, leap, severed);
 			if (reaction == RegeneratorReaction.None)
 			{
-				if (b)
+				if (captured)
 				{
 					RestartIndoor(IndoorIdle, now);
 				}
@@ -333,7 +333,7 @@ namespace RE4Ganados
 					// Resume reports the frozen time, or 0 without a core. While exposed, that
 					// time is added to AnatomyAt so frozen time does not count.
 					double blockedFor = armorCore?.Resume(now) ?? 0;
-					if ((Anatomy & 0x10000) != 0)
+					if ((Anatomy & IndoorRules.Exposed) != 0)
 					{
 						AnatomyAt += blockedFor;
 					}
@@ -414,7 +414,7 @@ namespace RE4Ganados
 				if (IsArmor && armorBreakPending && (State == GanadoState.ArmorHeavy ? age >= armorExposeAt :
 					MotionBank.Sequences.TryGetValue(role, out MotionSequence breakMotion) && breakMotion.Crossed(previousAge, age, 1) || age >= MotionBank.Duration(role)))
 				{
-					Anatomy |= 0x10000;
+					Anatomy |= IndoorRules.Exposed;
 					AnatomyAt = now;
 					armorBreakPending = false;
 					Plugin.Instance.Dirty = true;
@@ -615,7 +615,7 @@ namespace RE4Ganados
 			{
 				Vector3 point = Enemy.transform.InverseTransformPoint(ArmorPrediction);
 				float targetYaw = Mathf.Atan2(point.x, point.z);
-				IndoorSet((Anatomy & 0x10000) != 0 ? GanadoState.ArmorCoreAttack : ArmaduraRules.Lunge(targetYaw, UnityEngine.Random.Range(0, 256), false) ? GanadoState.ArmorKick : GanadoState.ArmorSwing, now);
+				IndoorSet((Anatomy & IndoorRules.Exposed) != 0 ? GanadoState.ArmorCoreAttack : ArmaduraRules.Lunge(targetYaw, UnityEngine.Random.Range(0, 256), false) ? GanadoState.ArmorKick : GanadoState.ArmorSwing, now);
 				return;
 			}
 			if (now >= NextAttack && visible && !IsArmor)
@@ -625,7 +625,7 @@ namespace RE4Ganados
 				bool companion = CompanionTargets.Is(Target);
 				GanadoState? attack = companion ? (OnFloor ? null :
 					IndoorPerceptionRules.CompanionAttack(lateral, Math.Abs(Target.transform.position.y - Enemy.transform.position.y) / scale, RegeneratorCaptureRules.Armless(Anatomy))) : IsMaiden ? IronMaidenRules.Attack(lateral, Math.Abs(Target.transform.position.y - Enemy.transform.position.y) / scale, front, RegeneratorCaptureRules.ArmsMissing(Anatomy), RegeneratorCaptureRules.Armless(Anatomy), regFindTicks == 0, UnityEngine.Random.Range(0, 256), OnFloor) :
-				IndoorRules.LegsLost(Anatomy) ? (lateral < 36 && front > 0.8660254f ? (GanadoState?)GanadoState.RegCatch : null) :
+				IndoorRules.LegsLost(Anatomy) ? (lateral < 36 && front > 0.8660254f ? GanadoState.RegCatch : null) :
 				IndoorPerceptionRules.StandingAttack(lateral, Math.Abs(Target.transform.position.y - Enemy.transform.position.y) / scale, front, RegeneratorCaptureRules.ArmsMissing(Anatomy), RegeneratorCaptureRules.Armless(Anatomy), regFindTicks == 0, UnityEngine.Random.Range(0, 256));
 				if (companion && attack == GanadoState.RegGrowArm)
 				{

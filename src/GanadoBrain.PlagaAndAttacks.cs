@@ -172,7 +172,7 @@ namespace RE4Ganados
                 // adds a half-second delay before the next attack.
                 if (State == GanadoState.PlagaAttack)
                 {
-                    NextAttack = now + (coreContact ? .5d : 0);
+                    NextAttack = now + (coreContact ? PlagaRules.HitWait : 0);
                     Set(GanadoState.PlagaWalk, now);
                 }
                 if (local >= finish)
@@ -218,10 +218,10 @@ namespace RE4Ganados
                 return true;
             }
             Set(GanadoState.PlagaWalk, now);
-            var change = Plaga == PlagaForm.Biter ? "plaga_biter_walk" : "walk";
+            var walkClip = Plaga == PlagaForm.Biter ? "plaga_biter_walk" : "walk";
             // Walk speed is the clip's root travel per second times model scale, with a floor of
             // 0.1 so it never stalls.
-            Move(LastSeen, Mathf.Max(.1f, MotionBank.Clips[change].RootDistance / MotionBank.Duration(change) * Plugin.Instance.ModelScale(Enemy.NetworkObjectId)), now);
+            Move(LastSeen, Mathf.Max(.1f, MotionBank.Clips[walkClip].RootDistance / MotionBank.Duration(walkClip) * Plugin.Instance.ModelScale(Enemy.NetworkObjectId)), now);
             return true;
         }
         void TickCrawler(double now)
@@ -230,7 +230,7 @@ namespace RE4Ganados
             var age = now - Started;
             var unit = 0.001f * Plugin.Instance.ModelScale(Enemy.NetworkObjectId);
             // A crawler lives 30 s and is then killed outright.
-            if (now - born >= 30)
+            if (now - born >= PlagaRules.CrawlerLifetime)
             {
                 hitPoints.Hit(float.MaxValue);
                 Enemy.enemyHP = 0;
