@@ -6,7 +6,7 @@ internal struct DynamitePacket
 {
     /// <summary>
     /// Must match the field order in Write/Read: five 8-byte fields, a float, two 3-float vectors
-    /// and a bool, which is 65 bytes.
+    /// and a bool, which is 69 bytes.
     /// </summary>
     public const int Bytes = 8 + 8 + 8 + 8 + 8 + 4 + (3 * 4) + (3 * 4) + 1;
     public const int MaxBatch = 12;
