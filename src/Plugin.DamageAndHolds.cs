@@ -203,8 +203,7 @@ namespace RE4Ganados
         }
         void OnState(ulong sender, FastBufferReader reader)
         {
-            // A snapshot must be exactly 252 bytes, which matches the writer size in Send. Change
-            // both together if StatePacket grows.
+            // A snapshot must be exactly StatePacket.Bytes (252), the size Send writes.
             if (sender != NetworkManager.ServerClientId || reader.Length - reader.Position != StatePacket.Bytes) return;
             AcceptState(StatePacket.Read(ref reader));
         }
